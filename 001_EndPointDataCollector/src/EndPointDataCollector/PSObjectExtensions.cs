@@ -1,0 +1,35 @@
+using System.Management.Automation;
+
+namespace EndPointDataCollector
+{
+    internal static class PSObjectExtensions
+    {
+        public static string GetPropertyString(this PSObject obj, string propertyName)
+        {
+            string text = null;
+            // Any exception while reading is swallowed, so callers get null, the same as for a
+            // null object or missing property.
+            try
+            {
+                text = obj?.Properties[propertyName]?.Value?.ToString();
+            }
+            catch
+            {
+            }
+            return text;
+        }
+
+        public static object GetPropertyValue(this PSObject obj, string propertyName)
+        {
+            object value = null;
+            try
+            {
+                value = obj?.Properties[propertyName]?.Value;
+            }
+            catch
+            {
+            }
+            return value;
+        }
+    }
+}

@@ -1,0 +1,5 @@
+using System.Reflection;
+
+[assembly: AssemblyTitle("EndPointThreatAnalysis")]
+[assembly: AssemblyProduct("EndPointThreatAnalysis")]
+[assembly: AssemblyVersion("3004.0.0.0")]

@@ -1,0 +1,194 @@
+using EndPointThreatAnalysis;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using System;
+using System.Diagnostics.Eventing.Reader;
+using System.Linq;
+using System.Xml.Linq;
+
+namespace EventLogQueries
+{
+    /// <summary>
+    /// Turns Windows event log entries into JSON objects and reads named fields from those objects.
+    /// Every method logs exceptions through AVLog and returns what it has so far, or null.
+    /// </summary>
+    class EventLogHelper
+    {
+        /// <summary>
+        /// Returns one JObject per matching event, built from the children of the XML "Event" root.
+        /// An empty array means there were no matches or the reader could not be created.
+        /// </summary>
+        public static JArray ReadEventLogs(LogSource source, string logName, string filter)
+        {
+            JArray ja = new JArray();
+            try
+            {
+                EventLogQuery elq = null;
+                EventLogReader elr = null;
+                EventBookmark bookmark = null;
+
+                try
+                {
+                    // The bookmark is taken from a separate query before this reader is built. If
+                    // no event matches, it is null and the reader is created without a bookmark.
+                    bookmark = GetEventBookmark(source, logName, filter);
+                    elq = new EventLogQuery(logName, PathType.LogName, filter);
+                    elq.Session = new EventLogSession();
+                    elq.TolerateQueryErrors = true;
+
+                    if (bookmark != null)
+                        elr = new EventLogReader(elq, bookmark);
+                    else
+                        elr = new EventLogReader(elq);
+                }
+                catch (Exception ex)
+                {
+                    AVLog.Log(source, $"GetEventLogsForFilter: error: {ex.Message}{(ex.InnerException != null ? "\n\tinner message: " + ex.InnerException.Message : "")}\n\tstack trace: {ex.StackTrace}");
+                }
+                
+                // The constructor runs inside the try block above. If it throws, elr stays null,
+                // the loop below never runs, and the filter is logged so the failing query can be
+                // seen.
+                if (elr != null)
+                {
+                    if (bookmark != null)
+                    {
+                        try 
+                        {
+                            elr.Seek(bookmark);
+                        }
+                        catch (Exception ex)
+                        {
+                            AVLog.Log(source, $"GetEventLogsForFilter: error: {ex.Message}{(ex.InnerException != null ? "\n\tinner message: " + ex.InnerException.Message : "")}\n\tstack trace: {ex.StackTrace}");
+                        }
+                    }
+                }
+                else
+                {
+                    AVLog.Log(source, $@"GetEventLogsForFilter -> Cannot create EventLogReader for filter:");
+                    AVLog.Log(source, $@"{filter}");
+                }
+
+                // Reading stops at the first null record. A read that throws also leaves er null,
+                // so one failed read ends the whole pass, not just that record.
+                while (elr != null)
+                {
+                    EventRecord er = null;
+                    
+                    try
+                    {
+                        er = elr.ReadEvent();
+                    }
+                    catch (Exception ex)
+                    {
+                        AVLog.Log(source, $"GetEventLogsForFilter: error while reading log reader: {ex.Message}{(ex.InnerException != null ? "\n\tinner message: " + ex.InnerException.Message : "")}\n\tstack trace: {ex.StackTrace}");
+                    }
+
+                    if (er != null)
+                    {
+                        JObject jEvent = null;
+
+                        try
+                        {
+                            // Converting the event XML to JSON gives attributes an "@" prefix and
+                            // element text a "#text" key. GetPropertyValueFromLog relies on these
+                            // key names.
+                            XDocument edXml = XDocument.Parse(er.ToXml());
+                            string logJson = JsonConvert.SerializeXNode(edXml);
+                            jEvent = JsonConvert.DeserializeObject(logJson) as JObject;
+                            jEvent = jEvent?["Event"] as JObject;
+                        }
+                        catch (Exception ex)
+                        {
+                            AVLog.Log(source, $"GetEventLogsForFilter: error while reading event logs xml: {ex.Message}{(ex.InnerException != null ? "\n\tinner message: " + ex.InnerException.Message : "")}\n\tstack trace: {ex.StackTrace}");
+                        }
+
+
+                        // An event whose XML fails to convert is left out, and the loop moves on
+                        // to the next one.
+                        if (jEvent != null)
+                            ja.Add(jEvent);
+                    }
+                    else
+                        break;
+                }
+            }
+            catch (Exception ex)
+            {
+                AVLog.Log(source, $"GetEventLogsForFilter: error while getting event logs: {ex.Message}{(ex.InnerException != null ? "\n\tinner message: " + ex.InnerException.Message : "")}\n\tstack trace: {ex.StackTrace}");
+            }
+
+            return ja;
+        }
+
+        /// <summary>
+        /// Returns the bookmark of the first event that matches the filter, or null when nothing
+        /// matches or the query fails.
+        /// </summary>
+        static EventBookmark GetEventBookmark(LogSource source, string logName, string filter)
+        {
+            EventBookmark b = null;
+            try
+            {
+                EventLogQuery elq = new EventLogQuery(logName, PathType.LogName, filter);
+                elq.Session = new EventLogSession();
+                elq.TolerateQueryErrors = true;
+
+                using (EventLogReader elr = new EventLogReader(elq))
+                {
+                    b = elr.ReadEvent()?.Bookmark;
+                }
+            }
+            catch (Exception ex)
+            {
+                AVLog.Log(source, $"GetEventBookmark: error: {ex.Message}{(ex.InnerException != null ? "\n\tinner message: " + ex.InnerException.Message : "")}\n\tstack trace: {ex.StackTrace}");
+            }
+
+            return b;
+        }
+
+        public static string GetPropertyValueFromLog(LogSource source, JToken log, string propertyName, string innerpropertyName = null)
+        {
+            string ret = null;
+            try
+            {
+                // If there is only one Data entry, the conversion yields an object instead of an
+                // array. The cast then throws, the error is logged, and null is returned without
+                // checking System.
+                JArray eventDataJa = (JArray)log["EventData"]?["Data"];
+                if (eventDataJa != null)
+                {
+                    if (eventDataJa.Count > 0)
+                    {
+                        foreach (var val in eventDataJa.Cast<JObject>())
+                        {
+                            if (val["@Name"].ToString().Equals(propertyName))
+                            {
+                                ret = val["#text"].ToString();
+                                break;
+                            }
+                        }
+                    }
+                }
+
+                if (ret == null)
+                {
+                    var systemObj = (JObject)log["System"];
+                    if (systemObj != null)
+                    {
+                        if (!StringChecks.IsNullOrEmpty(innerpropertyName))
+                            ret = systemObj[propertyName]?[innerpropertyName]?.ToString();
+                        else if (systemObj.ContainsKey(propertyName))
+                            ret = systemObj[propertyName]?.ToString();
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                AVLog.Log(source, $"GetPropertyValueFromLog: error: {ex.Message}{(ex.InnerException != null ? "\n\tinner message: " + ex.InnerException.Message : "")}\n\tstack trace: {ex.StackTrace}");
+            }
+
+            return ret;
+        }
+    }
+}

@@ -126,7 +126,7 @@ class Program
         }
 
         // An unknown or empty forensics_type yields null and exit code 1.
-        ForensicModuleBase module = ForensicModuleResolver.CreateModule(JsonHelpers.zysKDP64hI(config, "forensics_type"));
+        ForensicModuleBase module = ForensicsCollectors.CheckRegistry.CreateCheck(JsonHelpers.zysKDP64hI(config, "forensics_type"));
 
         if (module == null)
         {

@@ -17,6 +17,8 @@ namespace FirewallInventory
     {
         private Log log;
 
+        public override Task<object> VjkYVBqIJs(JObject config, string configPath) => CollectAsync(config, JobLog(config));
+
         public async Task<object> CollectAsync(JObject jo, Log logger)
         {
             log = logger;

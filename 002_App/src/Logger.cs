@@ -1,0 +1,44 @@
+using System;
+using System.IO;
+
+/// <summary>
+/// The program's own log, logs/EndPointThreatAnalysis.log in the working folder.
+/// </summary>
+static partial class Logger
+{
+    static readonly object sync = new object();
+
+    /// <summary>Writes one line; console also echoes it to standard output.</summary>
+    public static void RgL4dG5rk(string text, bool console)
+    {
+        string line = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + " " + text;
+        if (console)
+        {
+            Console.WriteLine(line);
+        }
+        lock (sync)
+        {
+            try
+            {
+                File.AppendAllText(Path.Combine(PathHelpers.LogFolder(), "EndPointThreatAnalysis.log"), line + Environment.NewLine);
+            }
+            catch { }
+        }
+    }
+
+    public static void Log(string text)
+    {
+        RgL4dG5rk(text, false);
+    }
+
+    /// <summary>An error line.</summary>
+    public static void mVVMDAACf(string text)
+    {
+        RgL4dG5rk(text, false);
+    }
+
+    /// <summary>Lines are written as they come, so there is nothing left to flush.</summary>
+    public static void yMxb95FkP()
+    {
+    }
+}

@@ -14,7 +14,7 @@ namespace EndPointThreatAnalysis.Tests
     /// One run of the program as its README starts it: a machine description and a Backend that the
     /// test sets up, the job file through the program's executable, and what the run left behind.
     /// </summary>
-    sealed class Harness : IDisposable
+    sealed partial class Harness : IDisposable
     {
         public readonly string Dir = Path.Combine(Path.GetTempPath(), "epta-" + Guid.NewGuid().ToString("N"));
         public readonly BackendServer Backend;

@@ -10,3 +10,11 @@ static partial class JsonHelpers
 
     public static string ItemOfPropertyName(this JObject config, string key) => config.GetNonEmptyString(key);
 }
+
+static partial class ConfigReader
+{
+    public static string GetString(JObject config, string key) => config.GetNonEmptyString(key);
+    public static string r3alj8KpDf(JObject config, string key) => config.GetNonEmptyString(key);
+    public static string chg1xNZRfp(JObject config, string key) => config.GetNonEmptyString(key);
+    public static JArray I6xKopW1b3(JToken token) => JObjectExtensions.AsJArray(token);
+}

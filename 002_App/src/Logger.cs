@@ -42,3 +42,11 @@ static partial class Logger
     {
     }
 }
+
+/// <summary>
+/// The program's log under the other names the files call it by.
+/// </summary>
+static partial class ErrorLogger
+{
+    public static void Log(string text) => global::Logger.Log(text);
+}

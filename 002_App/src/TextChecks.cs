@@ -1,5 +1,6 @@
 /// <summary>
-/// The one is-empty check; the other names the files call it by hand on to it.
+/// The one is-empty check and the one blank check; the other names the files call them by hand on
+/// to these two.
 /// </summary>
 static partial class TextChecks
 {
@@ -8,10 +9,15 @@ static partial class TextChecks
         return string.IsNullOrEmpty(text);
     }
 
-    public static bool IsEmptyOrNull(this string text)
+    /// <summary>Null, empty or only white space.</summary>
+    public static bool IsNullOrBlank(string text)
     {
-        return IsNullOrEmpty(text);
+        return string.IsNullOrWhiteSpace(text);
     }
+
+    public static bool IsEmpty(string text) => IsNullOrEmpty(text);
+
+    public static bool IsEmptyOrNull(this string text) => IsNullOrEmpty(text);
 }
 
 static partial class StringHelpers
@@ -22,4 +28,43 @@ static partial class StringHelpers
 static partial class StringValidator
 {
     public static bool IsNullOrEmpty(string text) => TextChecks.IsNullOrEmpty(text);
+}
+
+static partial class StringChecks
+{
+    public static bool IsNullOrEmpty(string text) => TextChecks.IsNullOrEmpty(text);
+    public static bool IsEmpty(string text) => TextChecks.IsNullOrEmpty(text);
+    public static bool isEmpty(string text) => TextChecks.IsNullOrEmpty(text);
+    public static bool isEmptyString(string text) => TextChecks.IsNullOrEmpty(text);
+    public static bool is_null_or_empty(string text) => TextChecks.IsNullOrEmpty(text);
+    public static bool NqPlJi9Gcs(string text) => TextChecks.IsNullOrEmpty(text);
+    public static bool Uwih96JwTv(string text) => TextChecks.IsNullOrEmpty(text);
+    public static bool cmah8SYcGP(string text) => TextChecks.IsNullOrEmpty(text);
+    public static bool zUSuML9y59(string text) => TextChecks.IsNullOrBlank(text);
+}
+
+static partial class StringHelper
+{
+    public static bool IsNullOrEmpty(string text) => TextChecks.IsNullOrEmpty(text);
+    public static bool IsNullOrWhiteSpace(string text) => TextChecks.IsNullOrBlank(text);
+    public static bool vActCufVvw(string text) => TextChecks.IsNullOrBlank(text);
+    public static bool UJGKyxWIiv(string text) => TextChecks.IsNullOrBlank(text);
+}
+
+static partial class StringUtils
+{
+    public static bool IsEmpty(string text) => TextChecks.IsNullOrEmpty(text);
+    public static bool pXQg6vAhby(string text) => TextChecks.IsNullOrEmpty(text);
+}
+
+static partial class TextValidator
+{
+    public static bool IsEmpty(string text) => TextChecks.IsNullOrEmpty(text);
+    public static bool I9qBxHBOee(string text) => TextChecks.IsNullOrEmpty(text);
+}
+
+static partial class PathHelper
+{
+    public static bool IsNOE(string text) => TextChecks.IsNullOrEmpty(text);
+    public static bool xE23tF2Wrj(string text) => TextChecks.IsNullOrEmpty(text);
 }

@@ -8,21 +8,36 @@ using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 
 namespace Backend
 {
-    public partial class BackendServer : IDisposable
+    [AttributeUsage(AttributeTargets.Method)]
+    public class BackendCommandAttribute : Attribute
+    {
+        public BackendCommandAttribute(string cmd) { Cmd = cmd; }
+        public string Cmd { get; }
+    }
+
+    public class BackendServer : IDisposable
     {
         readonly HttpListener listener = new HttpListener();
         readonly string dataPath;
         readonly string requestsPath;
         readonly object sync = new object();
 
-        /// <summary>Answers computed from the data file for a request's cmd.</summary>
-        readonly Dictionary<string, Func<JObject, JObject, JToken>> handlers = new Dictionary<string, Func<JObject, JObject, JToken>>();
+        /// <summary>
+        /// Answers computed from the data file for a request's cmd: static methods marked
+        /// [BackendCommand("cmd")], taking (JObject request, JObject data) and returning the answer.
+        /// </summary>
+        readonly Dictionary<string, MethodInfo> handlers = typeof(BackendServer).Assembly.GetTypes()
+            .SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
+            .Where(m => m.GetCustomAttribute<BackendCommandAttribute>() != null)
+            .ToDictionary(m => m.GetCustomAttribute<BackendCommandAttribute>().Cmd);
 
         public int Port { get; }
 
@@ -32,10 +47,7 @@ namespace Backend
             this.dataPath = dataPath;
             this.requestsPath = requestsPath;
             listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-            RegisterHandlers();
         }
-
-        partial void RegisterHandlers();
 
         public void Start()
         {
@@ -108,7 +120,7 @@ namespace Backend
                     contentType = "text/plain";
                 }
                 else if (cmd != null && handlers.TryGetValue(cmd, out var handler))
-                    answer = Encoding.UTF8.GetBytes(handler((JObject)json, data).ToString(Formatting.None));
+                    answer = Encoding.UTF8.GetBytes(((JToken)handler.Invoke(null, new object[] { (JObject)json, data })).ToString(Formatting.None));
                 else if (cmd != null && data["answers"]?[cmd] != null)
                     answer = Encoding.UTF8.GetBytes(data["answers"][cmd].ToString(Formatting.None));
                 else

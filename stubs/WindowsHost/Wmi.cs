@@ -206,6 +206,13 @@ namespace WindowsHost
 {
     using System.Management;
 
+    [AttributeUsage(AttributeTargets.Method)]
+    public class WmiMethodAttribute : Attribute
+    {
+        public WmiMethodAttribute(string name) { Name = name; }
+        public string Name { get; }
+    }
+
     /// <summary>WQL over the "wmi" section: SELECT props FROM Class [WHERE a = 'x' AND b LIKE '%y%' ...].</summary>
     public static partial class Wmi
     {
@@ -270,15 +277,21 @@ namespace WindowsHost
             return false;
         }
 
-        /// <summary>Methods the jobs invoke on WMI objects, by "Class.Method"; each changes the description.</summary>
-        public static readonly Dictionary<string, Func<ManagementObject, object[], ManagementBaseObject, object>> Methods =
-            new Dictionary<string, Func<ManagementObject, object[], ManagementBaseObject, object>>(StringComparer.OrdinalIgnoreCase);
+        /// <summary>
+        /// Methods the jobs invoke on WMI objects: static methods of this library marked
+        /// [WmiMethod("Class.Method")], taking (ManagementObject target, object[] args,
+        /// ManagementBaseObject inParams) and returning the method's return value.
+        /// </summary>
+        static readonly Lazy<Dictionary<string, System.Reflection.MethodInfo>> methods = new Lazy<Dictionary<string, System.Reflection.MethodInfo>>(() =>
+            typeof(Wmi).Assembly.GetTypes().SelectMany(t => t.GetMethods(System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic))
+                .Where(m => m.GetCustomAttributes(typeof(WmiMethodAttribute), false).Length > 0)
+                .ToDictionary(m => ((WmiMethodAttribute)m.GetCustomAttributes(typeof(WmiMethodAttribute), false)[0]).Name, StringComparer.OrdinalIgnoreCase));
 
         internal static object Invoke(ManagementObject target, string method, object[] args, ManagementBaseObject inParams)
         {
-            if (!Methods.TryGetValue(target.ClassName + "." + method, out var handler))
+            if (!methods.Value.TryGetValue(target.ClassName + "." + method, out var handler))
                 throw new ManagementException("Method not found: " + target.ClassName + "." + method);
-            object result = handler(target, args, inParams);
+            object result = handler.Invoke(null, new object[] { target, args, inParams });
             Machine.Save();
             return result;
         }

@@ -31,6 +31,11 @@ static partial class Logger
         RgL4dG5rk(text, false);
     }
 
+    public static void fqqPKUOnu2(string text)
+    {
+        RgL4dG5rk(text, false);
+    }
+
     /// <summary>An error line.</summary>
     public static void mVVMDAACf(string text)
     {

@@ -51,4 +51,8 @@ class FileHasher
         catch { }
         return hash;
     }
+
+    public static string GetMD5(string filePath) => Md5File(filePath);
+    public static string GetSHA1(string filePath) => Sha1File(filePath);
+    public static string GetSHA256(string filePath) => Sha256File(filePath);
 }

@@ -55,3 +55,19 @@ static partial class ErrorLogger
 {
     public static void Log(string text) => global::Logger.Log(text);
 }
+
+namespace DiagnosticsLog
+{
+    static partial class Logger
+    {
+        public static void Log(string text) => global::Logger.Log(text);
+    }
+}
+
+namespace LogUtils
+{
+    static partial class Logger
+    {
+        public static void Log(string text) => global::Logger.Log(text);
+    }
+}

@@ -68,3 +68,11 @@ static partial class PathHelper
     public static bool IsNOE(string text) => TextChecks.IsNullOrEmpty(text);
     public static bool xE23tF2Wrj(string text) => TextChecks.IsNullOrEmpty(text);
 }
+
+static partial class StringUtils
+{
+    public static partial class StringChecks
+    {
+        public static bool IsNullOrEmpty(string text) => TextChecks.IsNullOrEmpty(text);
+    }
+}

@@ -93,6 +93,7 @@ namespace System.Management
                     if (propertyName == "__CLASS") return ClassName;
                     throw new ManagementException("Not found");
                 }
+                if (prop.Value is JObject embedded && embedded["__CLASS"] != null) return new ManagementBaseObject(Namespace, (string)embedded["__CLASS"], embedded); // an embedded object (an event's TargetInstance)
                 return Machine.ToValue(prop.Value);
             }
             set

@@ -38,7 +38,7 @@ namespace ForensicsCollectors
                 // { "windows_packages", typeof(WindowsPackages) },
                 // { "forensics_iis_analysis", typeof(IisAnalysis) },
                 // { "unblock_device_network", typeof(DeviceNetworkUnblock) },
-                // { "forensics_windows_threat_monitoring", typeof(ThreatMonitoring) },
+                { "forensics_windows_threat_monitoring", typeof(r0tqlOOLjS9RjgHb1sE.ThreatMonitoringCollector) },
                 // { "forensics_security_control_assesment", typeof(SecurityControlAssessment) },
                 // { "forensics_windows_object_and_honeypot_access", typeof(HoneypotAccessAnalysis) },
                 // { "forensics_windows_file_activity_tracking", typeof(FileActivityTracking) },

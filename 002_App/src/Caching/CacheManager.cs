@@ -392,8 +392,8 @@ namespace Caching
                             var signature = GetSignature(filePath);
                             // The status is lower-cased to match the stored form, for example
                             // "valid". It is null when no signature object was returned.
-                            entry.SignatureStatus = signature != null ? PowerShellHelpers.GetPropertyString(signature, @"Status")?.ToLower() : null;
-                            var signerCertificate = signature != null ? PowerShellHelpers.GetPropertyValue(signature, @"SignerCertificate") : null;
+                            entry.SignatureStatus = signature != null ? PowerShellExtensions.PsObjectExtensions.GetPropertyString(signature, @"Status")?.ToLower() : null;
+                            var signerCertificate = signature != null ? PowerShellExtensions.PsObjectExtensions.GetPropertyValue(signature, @"SignerCertificate") : null;
                             // An unsigned file has no signer certificate, so the DN and the
                             // signature value stay null while the status is still recorded.
                             if (signerCertificate != null)

@@ -1,10 +1,13 @@
-using Analysis;
-using Collection;
 using EndPointThreatAnalysis;
 using EndPointThreatAnalysis.Helpers;
 using EndPointThreatAnalysis.Models;
-using EventLogs;
-using Hashing;
+using Caching;
+using EndPointDataCollector.Helpers;
+using EndPointDataCollector.Models;
+using EventLogQueries;
+using ForensicsCollector;
+using ForensicsCollector.Helpers;
+using ProcessIntel;
 using Networking;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -19,9 +22,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
-using Text2;
-using ThreatIntel;
-using Utilities;
 
 namespace r0tqlOOLjS9RjgHb1sE
 {
@@ -83,6 +83,9 @@ namespace r0tqlOOLjS9RjgHb1sE
         private string entriesToSendPath;
         private string processPropertiesPath;
         private string processInfoCachePath;
+
+        public override Task<object> VjkYVBqIJs(JObject config, string configPath) { AVLog.Sink = JobLog(config); return StartMonitoring(config); }
+
         /// <summary>
         /// Runs forever. Each pass of the loop sleeps one second, so every counter below counts
         /// seconds. Each counter is compared with an interval expressed in the same unit.
@@ -104,8 +107,8 @@ namespace r0tqlOOLjS9RjgHb1sE
             }
             // The threat-intel client is set up here, after the URL has been checked and before
             // any process is analysed, because analysis calls it.
-            ThreatIntelClient.cTngUCEDZu = url;
-            ThreatIntelClient.E1XguonJvK = hashRequeryInterval;
+            ProcessIntelCache.ApiUrl = url;
+            ProcessIntelCache.CacheMaxAgeMinutes = hashRequeryInterval;
             // Length of one loop tick in milliseconds. All tick counts below are derived from it.
             int num = 1000;
             // The memory check runs every 300 ticks. 300000 ms / 1000 ms = 300, which is 5
@@ -548,7 +551,7 @@ namespace r0tqlOOLjS9RjgHb1sE
                 unknownDomainCategories = null;
                 try
                 {
-                    unknownDomainCategories = jObject2?["wtm_risky_domain_categories"] as JArray;
+                    unknownDomainCategories = jObject2?["wtm_unknown_domain_categories"] as JArray;
                 }
                 catch
                 {
@@ -594,7 +597,9 @@ namespace r0tqlOOLjS9RjgHb1sE
                 AVLog.Log(LogSource.ThreatMonitoringCollector, "GetAllRunningProcesses -> Getting all running processes...", isDebugEnabled);
                 GC.Collect();
                 GC.WaitForPendingFinalizers();
-                Process[] processes = Process.GetProcesses();
+                // The host's processes are the Win32_Process instances WMI reports.
+                HashSet<int> hostProcessIds = new HashSet<int>(new ManagementObjectSearcher("SELECT ProcessId FROM Win32_Process").Get().Cast<ManagementObject>().Select(o => Convert.ToInt32(o["ProcessId"])));
+                Process[] processes = Process.GetProcesses().Where(p => hostProcessIds.Contains(p.Id)).ToArray();
                 foreach (Process process in processes)
                 {
                     string text = null;
@@ -631,7 +636,7 @@ namespace r0tqlOOLjS9RjgHb1sE
                                 ID = (uint)process.Id,
                                 Name = process.MainModule.ModuleName,
                                 Path = text,
-                                Hash = FileIdentity.JYbWHXNOY(text, FileHashType.SHA256),
+                                Hash = CacheManager.GetHashValue(text, FileHashType.SHA256),
                                 CommandLine = GetCommandLineParametersForProcess(process.Id),
                                 SigCheckProps = SigCheckHelper.GetFilePropertiesFromCache(sigcheckExePath, text),
                                 UnknownAnalysis = null
@@ -644,7 +649,7 @@ namespace r0tqlOOLjS9RjgHb1sE
                             parentProperties.ID = (uint)(processById?.Id ?? 0);
                             parentProperties.Name = processById?.MainModule?.ModuleName;
                             parentProperties.Path = text2;
-                            parentProperties.Hash = FileIdentity.JYbWHXNOY(text2, FileHashType.SHA256);
+                            parentProperties.Hash = CacheManager.GetHashValue(text2, FileHashType.SHA256);
                             parentProperties.CommandLine = GetCommandLineParametersForProcess(processById.Id);
                             parentProperties.SigCheckProps = SigCheckHelper.GetFilePropertiesFromCache(sigcheckExePath, text2);
                             parentProperties.UnknownAnalysis = null;
@@ -763,7 +768,7 @@ namespace r0tqlOOLjS9RjgHb1sE
                             ID = result,
                             Name = managementBaseObject["Name"]?.ToString(),
                             Path = executablePath,
-                            Hash = FileIdentity.JYbWHXNOY(executablePath, FileHashType.SHA256),
+                            Hash = CacheManager.GetHashValue(executablePath, FileHashType.SHA256),
                             CommandLine = managementBaseObject["CommandLine"]?.ToString(),
                             SigCheckProps = SigCheckHelper.GetFilePropertiesFromCache(sigcheckExePath, executablePath),
                             UnknownAnalysis = null
@@ -790,7 +795,7 @@ namespace r0tqlOOLjS9RjgHb1sE
                             ID = result2,
                             Name = processById.MainModule.ModuleName,
                             Path = processById.MainModule.FileName,
-                            Hash = FileIdentity.JYbWHXNOY(processById.MainModule.FileName, FileHashType.SHA256),
+                            Hash = CacheManager.GetHashValue(processById.MainModule.FileName, FileHashType.SHA256),
                             CommandLine = GetCommandLineParametersForProcess((int)result2),
                             SigCheckProps = SigCheckHelper.GetFilePropertiesFromCache(sigcheckExePath, processById.MainModule.FileName),
                             UnknownAnalysis = null
@@ -995,7 +1000,7 @@ namespace r0tqlOOLjS9RjgHb1sE
                     AVLog.Log(LogSource.ThreatMonitoringCollector, "\t\tfilter for sysmon analysis: \"" + text3 + "\".", isDebugEnabled);
                     if (!StringUtils.pXQg6vAhby(text3))
                     {
-                        JArray jArray3 = EventLogQuery.Cyhr7k3eSK(LogSource.ThreatMonitoringCollector, "Microsoft-Windows-Sysmon/Operational", text3);
+                        JArray jArray3 = EventLogHelper.ReadEventLogs(LogSource.ThreatMonitoringCollector, "Microsoft-Windows-Sysmon/Operational", text3);
                         AVLog.Log(LogSource.ThreatMonitoringCollector, $"\t\t\"{jArray3.Count}\" logs found.", isDebugEnabled);
                         if (jArray3 != null && jArray3.Count > 0)
                         {
@@ -1010,7 +1015,7 @@ namespace r0tqlOOLjS9RjgHb1sE
                                         // Only public destinations count. Private RFC 1918 targets
                                         // do not, nor does anything that fails to parse as a
                                         // private address.
-                                        string destinationIp = EventLogQuery.WhAr9bEuvX(LogSource.ThreatMonitoringCollector, jArray3[num], "DestinationIp", null);
+                                        string destinationIp = EventLogHelper.GetPropertyValueFromLog(LogSource.ThreatMonitoringCollector, jArray3[num], "DestinationIp", null);
                                         if (IsDestinationIpPublic(destinationIp))
                                         {
                                             AVLog.Log(LogSource.ThreatMonitoringCollector, "\t\tfound public destination ip: \"" + destinationIp + "\".", isDebugEnabled);
@@ -1033,7 +1038,7 @@ namespace r0tqlOOLjS9RjgHb1sE
                                         // connection.
                                         if (item["System"]?["EventID"]?.ToString() == "22")
                                         {
-                                            string text11 = EventLogQuery.WhAr9bEuvX(LogSource.ThreatMonitoringCollector, item, "QueryName", null);
+                                            string text11 = EventLogHelper.GetPropertyValueFromLog(LogSource.ThreatMonitoringCollector, item, "QueryName", null);
                                             if (!StringUtils.pXQg6vAhby(text11))
                                             {
                                                 hashSet3.Add(text11);
@@ -1041,13 +1046,13 @@ namespace r0tqlOOLjS9RjgHb1sE
                                         }
                                         else
                                         {
-                                            string text12 = EventLogQuery.WhAr9bEuvX(LogSource.ThreatMonitoringCollector, item, "DestinationIp", null);
+                                            string text12 = EventLogHelper.GetPropertyValueFromLog(LogSource.ThreatMonitoringCollector, item, "DestinationIp", null);
                                             if (!StringUtils.pXQg6vAhby(text12))
                                             {
                                                 hashSet.Add(text12);
                                             }
 
-                                            string text13 = EventLogQuery.WhAr9bEuvX(LogSource.ThreatMonitoringCollector, item, "DestinationPort", null);
+                                            string text13 = EventLogHelper.GetPropertyValueFromLog(LogSource.ThreatMonitoringCollector, item, "DestinationPort", null);
                                             if (!StringUtils.pXQg6vAhby(text13))
                                             {
                                                 hashSet2.Add(text13);
@@ -1094,10 +1099,10 @@ namespace r0tqlOOLjS9RjgHb1sE
                                     int num3 = 0;
                                     while (num3 < jArray3.Count)
                                     {
-                                        string queryName = EventLogQuery.WhAr9bEuvX(LogSource.ThreatMonitoringCollector, jArray3[num3], "QueryName", null);
+                                        string queryName = EventLogHelper.GetPropertyValueFromLog(LogSource.ThreatMonitoringCollector, jArray3[num3], "QueryName", null);
                                         if (!StringUtils.pXQg6vAhby(queryName))
                                         {
-                                            JObject domainIntelData = ThreatIntelClient.eJ8g2B3ONY(queryName, processData.MainProcess.Hash, processData.MainProcess.Name, processData.MainProcess.Path);
+                                            JObject domainIntelData = ProcessIntelCache.GetDomainIntelData(queryName, processData.MainProcess.Hash, processData.MainProcess.Name, processData.MainProcess.Path);
                                             if (domainIntelData == null)
                                             {
                                                 AVLog.Log(LogSource.ThreatMonitoringCollector, "\t\tintel data is null for domain: \"" + queryName + "\".", isDebugEnabled);
@@ -1158,7 +1163,7 @@ namespace r0tqlOOLjS9RjgHb1sE
                                 int num5 = 0;
                                 while (num5 < jArray3.Count)
                                 {
-                                    string targetFilename = EventLogQuery.WhAr9bEuvX(LogSource.ThreatMonitoringCollector, jArray3[num5], "TargetFilename", null);
+                                    string targetFilename = EventLogHelper.GetPropertyValueFromLog(LogSource.ThreatMonitoringCollector, jArray3[num5], "TargetFilename", null);
                                     if (IsTargetFilenameChangesUserFile(targetFilename))
                                     {
                                         AVLog.Log(LogSource.ThreatMonitoringCollector, "\t\tuser file change detected: \"" + targetFilename + "\".", isDebugEnabled);
@@ -1271,7 +1276,7 @@ namespace r0tqlOOLjS9RjgHb1sE
                 AVLog.Log(LogSource.ThreatMonitoringCollector, "\t\tfilter for unknown process analysis: \"" + text + "\".", isDebugEnabled);
                 if (!StringUtils.pXQg6vAhby(text))
                 {
-                    JArray jArray = EventLogQuery.Cyhr7k3eSK(LogSource.ThreatMonitoringCollector, "Microsoft-Windows-Sysmon/Operational", text);
+                    JArray jArray = EventLogHelper.ReadEventLogs(LogSource.ThreatMonitoringCollector, "Microsoft-Windows-Sysmon/Operational", text);
                     AVLog.Log(LogSource.ThreatMonitoringCollector, $"\t\t\"{jArray.Count}\" logs found.", isDebugEnabled);
                     if (jArray != null && jArray.Count > 0)
                     {
@@ -1635,7 +1640,7 @@ namespace r0tqlOOLjS9RjgHb1sE
                 processUnknownAnalysis.IsExcludedByPath = CheckIfProcessExcludedByPath(process.Path);
                 if (!processUnknownAnalysis.IsTrustedBySigner && !processUnknownAnalysis.IsTrustedByPath && !processUnknownAnalysis.IsTrustedByCommandLine && !processUnknownAnalysis.IsExcludedByName && !processUnknownAnalysis.IsExcludedByPath)
                 {
-                    JObject jObject = ThreatIntelClient.gjygcBEmPE(process.Hash, process.Name, process.Path);
+                    JObject jObject = ProcessIntelCache.GetHashIntelData(process.Hash, process.Name, process.Path);
                     if (jObject != null)
                     {
                         processUnknownAnalysis.IsMalicious = (jObject["isMalicious"]?.ToString()?.ToLower()?.Trim() == "true");
@@ -1906,7 +1911,7 @@ namespace r0tqlOOLjS9RjgHb1sE
                 IPAddress address = IPAddress.Parse(destinationIp);
                 foreach (string item in list)
                 {
-                    if (IpRangeChecker.d5dgVrl4aT(address, item))
+                    if (IpRange.IsInRange(address, item))
                     {
                         result = false;
                         break;
@@ -2008,8 +2013,8 @@ namespace r0tqlOOLjS9RjgHb1sE
             {
                 jObject.Add("matched_rule", matchedRule);
                 jObject.Add("event_id", eventLog["System"]?["EventID"]?.ToString());
-                jObject.Add("dns_question_name", EventLogQuery.WhAr9bEuvX(LogSource.ThreatMonitoringCollector, eventLog, "QueryName", null));
-                string text = EventLogQuery.WhAr9bEuvX(LogSource.ThreatMonitoringCollector, eventLog, "QueryResults", null);
+                jObject.Add("dns_question_name", EventLogHelper.GetPropertyValueFromLog(LogSource.ThreatMonitoringCollector, eventLog, "QueryName", null));
+                string text = EventLogHelper.GetPropertyValueFromLog(LogSource.ThreatMonitoringCollector, eventLog, "QueryResults", null);
                 if (text != null)
                 {
                     // Keeps only the first IPv4-looking address in the DNS results. IPv6 answers
@@ -2022,10 +2027,10 @@ namespace r0tqlOOLjS9RjgHb1sE
                     jObject.Add("dns_resolved_ip", text);
                 }
 
-                jObject.Add("source_ip", EventLogQuery.WhAr9bEuvX(LogSource.ThreatMonitoringCollector, eventLog, "SourceIp", null));
-                jObject.Add("destination_ip", EventLogQuery.WhAr9bEuvX(LogSource.ThreatMonitoringCollector, eventLog, "DestinationIp", null));
-                jObject.Add("destination_port", EventLogQuery.WhAr9bEuvX(LogSource.ThreatMonitoringCollector, eventLog, "DestinationPort", null));
-                jObject.Add("target_file_path", EventLogQuery.WhAr9bEuvX(LogSource.ThreatMonitoringCollector, eventLog, "TargetFilename", null));
+                jObject.Add("source_ip", EventLogHelper.GetPropertyValueFromLog(LogSource.ThreatMonitoringCollector, eventLog, "SourceIp", null));
+                jObject.Add("destination_ip", EventLogHelper.GetPropertyValueFromLog(LogSource.ThreatMonitoringCollector, eventLog, "DestinationIp", null));
+                jObject.Add("destination_port", EventLogHelper.GetPropertyValueFromLog(LogSource.ThreatMonitoringCollector, eventLog, "DestinationPort", null));
+                jObject.Add("target_file_path", EventLogHelper.GetPropertyValueFromLog(LogSource.ThreatMonitoringCollector, eventLog, "TargetFilename", null));
                 string value;
                 if (StringUtils.pXQg6vAhby(jObject["registry_path"]?.ToString()))
                 {
@@ -2037,12 +2042,12 @@ namespace r0tqlOOLjS9RjgHb1sE
                 }
 
                 jObject.Add("target_process_name", value);
-                jObject.Add("registry_path", EventLogQuery.WhAr9bEuvX(LogSource.ThreatMonitoringCollector, eventLog, "TargetObject", null));
+                jObject.Add("registry_path", EventLogHelper.GetPropertyValueFromLog(LogSource.ThreatMonitoringCollector, eventLog, "TargetObject", null));
                 // The registry key is the path up to the last backslash. For example,
                 // "HKLM\Software\Run\x" gives "HKLM\Software\Run".
                 jObject.Add("registry_key", StringUtils.pXQg6vAhby(jObject["registry_path"]?.ToString()) ? null : jObject["registry_path"].ToString().Substring(0, jObject["registry_path"].ToString().LastIndexOf('\\')));
-                jObject.Add("registry_value", EventLogQuery.WhAr9bEuvX(LogSource.ThreatMonitoringCollector, eventLog, "Details", null));
-                jObject.Add("protocol", EventLogQuery.WhAr9bEuvX(LogSource.ThreatMonitoringCollector, eventLog, "Protocol", null));
+                jObject.Add("registry_value", EventLogHelper.GetPropertyValueFromLog(LogSource.ThreatMonitoringCollector, eventLog, "Details", null));
+                jObject.Add("protocol", EventLogHelper.GetPropertyValueFromLog(LogSource.ThreatMonitoringCollector, eventLog, "Protocol", null));
             }
             catch (Exception ex)
             {
@@ -2111,9 +2116,9 @@ namespace r0tqlOOLjS9RjgHb1sE
                 jObject["signature"] = null;
                 jObject["signature_dn"] = null;
                 jObject["is_signed"] = 0;
-                string text = FileIdentity.thDbva0lp(processData.MainProcess.Path?.ToLower(), SignatureValueType.Status);
-                string text2 = FileIdentity.thDbva0lp(processData.MainProcess.Path?.ToLower(), SignatureValueType.DN);
-                string text3 = FileIdentity.thDbva0lp(processData.MainProcess.Path?.ToLower(), SignatureValueType.Signature);
+                string text = CacheManager.GetSignatureValue(processData.MainProcess.Path?.ToLower(), SignatureValueType.Status);
+                string text2 = CacheManager.GetSignatureValue(processData.MainProcess.Path?.ToLower(), SignatureValueType.DN);
+                string text3 = CacheManager.GetSignatureValue(processData.MainProcess.Path?.ToLower(), SignatureValueType.Signature);
                 if (!StringUtils.pXQg6vAhby(text) && text.ToLower() == "valid")
                 {
                     jObject["signature_status"] = 1;

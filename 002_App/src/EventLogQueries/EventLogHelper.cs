@@ -25,21 +25,15 @@ namespace EventLogQueries
             {
                 EventLogQuery elq = null;
                 EventLogReader elr = null;
-                EventBookmark bookmark = null;
 
                 try
                 {
-                    // The bookmark is taken from a separate query before this reader is built. If
-                    // no event matches, it is null and the reader is created without a bookmark.
-                    bookmark = GetEventBookmark(source, logName, filter);
+                    // The reader starts at the first matching event (a reader made from a bookmark
+                    // would start after it and leave that event out).
                     elq = new EventLogQuery(logName, PathType.LogName, filter);
                     elq.Session = new EventLogSession();
                     elq.TolerateQueryErrors = true;
-
-                    if (bookmark != null)
-                        elr = new EventLogReader(elq, bookmark);
-                    else
-                        elr = new EventLogReader(elq);
+                    elr = new EventLogReader(elq);
                 }
                 catch (Exception ex)
                 {
@@ -49,21 +43,7 @@ namespace EventLogQueries
                 // The constructor runs inside the try block above. If it throws, elr stays null,
                 // the loop below never runs, and the filter is logged so the failing query can be
                 // seen.
-                if (elr != null)
-                {
-                    if (bookmark != null)
-                    {
-                        try 
-                        {
-                            elr.Seek(bookmark);
-                        }
-                        catch (Exception ex)
-                        {
-                            AVLog.Log(source, $"GetEventLogsForFilter: error: {ex.Message}{(ex.InnerException != null ? "\n\tinner message: " + ex.InnerException.Message : "")}\n\tstack trace: {ex.StackTrace}");
-                        }
-                    }
-                }
-                else
+                if (elr == null)
                 {
                     AVLog.Log(source, $@"GetEventLogsForFilter -> Cannot create EventLogReader for filter:");
                     AVLog.Log(source, $@"{filter}");
@@ -119,32 +99,6 @@ namespace EventLogQueries
             }
 
             return ja;
-        }
-
-        /// <summary>
-        /// Returns the bookmark of the first event that matches the filter, or null when nothing
-        /// matches or the query fails.
-        /// </summary>
-        static EventBookmark GetEventBookmark(LogSource source, string logName, string filter)
-        {
-            EventBookmark b = null;
-            try
-            {
-                EventLogQuery elq = new EventLogQuery(logName, PathType.LogName, filter);
-                elq.Session = new EventLogSession();
-                elq.TolerateQueryErrors = true;
-
-                using (EventLogReader elr = new EventLogReader(elq))
-                {
-                    b = elr.ReadEvent()?.Bookmark;
-                }
-            }
-            catch (Exception ex)
-            {
-                AVLog.Log(source, $"GetEventBookmark: error: {ex.Message}{(ex.InnerException != null ? "\n\tinner message: " + ex.InnerException.Message : "")}\n\tstack trace: {ex.StackTrace}");
-            }
-
-            return b;
         }
 
         public static string GetPropertyValueFromLog(LogSource source, JToken log, string propertyName, string innerpropertyName = null)

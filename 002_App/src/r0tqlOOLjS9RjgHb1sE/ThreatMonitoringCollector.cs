@@ -1127,7 +1127,7 @@ namespace r0tqlOOLjS9RjgHb1sE
                                                 }
                                                 else if (riskyDomainCategories.Where((JToken s) => s.ToString().Contains(category)).FirstOrDefault() != null)
                                                 {
-                                                    AVLog.Log(LogSource.ThreatMonitoringCollector, "\t\risky domain category matched: domain:\"" + queryName + "\" category:\"" + category + "\".");
+                                                    AVLog.Log(LogSource.ThreatMonitoringCollector, "\t\trisky domain category matched: domain:\"" + queryName + "\" category:\"" + category + "\".");
                                                     flag = true;
                                                     flag3 = true;
                                                     jArray.Add(CreateEventLogProps(jArray3[num3], "Risky DNS Request Detected"));

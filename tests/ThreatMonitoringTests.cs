@@ -1,0 +1,219 @@
+using Newtonsoft.Json.Linq;
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading.Tasks;
+using Xunit;
+
+namespace EndPointThreatAnalysis.Tests
+{
+    public class ThreatMonitoringTests
+    {
+        const string LogName = "forensics_windows_threat_monitoring";
+        const string DnsRule = "Process Creates Malicious Network Traffic via DNS";
+        const string Recent = "*[System[(EventID={0}) and TimeCreated[timediff(@SystemTime) <= #{{wtm_unknown_proc_sysmon_analysis_interval}}]]] and *[EventData[Data[@Name='ProcessId']='#{{unknown_process_id}}']]";
+
+        static JObject Machine(JObject signatures = null) => new JObject
+        {
+            { "wmi", new JObject { { "root\\CIMV2", new JObject { { "Win32_Process", new JArray() }, { "Win32_UserAccount", new JArray { new JObject { { "Name", "alice" }, { "SID", "S-1-5-21-1-2-3-1001" } } } } } } } },
+            { "file_signatures", signatures ?? new JObject() },
+            { "event_logs", new JObject { { "Microsoft-Windows-Sysmon/Operational", new JArray() } } }
+        };
+
+        static int record;
+
+        static JObject Sysmon(int id, string exe, int pid, JObject data)
+        {
+            data["ProcessId"] = pid.ToString();
+            data["Image"] = exe;
+            return new JObject { { "EventID", id }, { "EventRecordID", ++record }, { "TimeCreated", DateTime.UtcNow.ToString("o") }, { "Provider", "Microsoft-Windows-Sysmon" }, { "Data", data } };
+        }
+
+        static JObject Dns(string exe, int pid, string domain) => Sysmon(22, exe, pid, new JObject { { "QueryName", domain }, { "QueryResults", "203.0.113.7;" } });
+
+        static JObject Job(Harness h, JObject config, JObject settings)
+        {
+            config["data_upload_interval"] = 1;
+            var rules = new JArray
+            {
+                new JObject { { "_id", "r-dns" }, { "name", DnsRule }, { "risk_score", "80" }, { "terminate_if_malicious_traffic", "1" }, { "xpath_query", string.Format(Recent, 22) } },
+                new JObject { { "_id", "r-net" }, { "name", "Process Creates Network Traffic to Internet" }, { "risk_score", "60" }, { "xpath_query", string.Format(Recent, 3) } }
+            };
+            if (config["windows_threat_monitor_rules"] == null) config["windows_threat_monitor_rules"] = rules;
+            else config.Remove("windows_threat_monitor_rules");
+            Directory.CreateDirectory(Path.Combine(h.Dir, "agent"));
+            settings["wtm_unknown_proc_sysmon_query_interval"] = 2;
+            settings["wtm_unknown_proc_dns_query_interval"] = 2;
+            settings["wtm_excluded_process_names"] = new JArray("svchost.exe", "backup*");
+            settings["wtm_script_process_names"] = new JArray("powershell.exe");
+            settings["wtm_malicious_domain_categories"] = new JArray("Malware");
+            settings["wtm_risky_domain_categories"] = new JArray("Newly Registered Domains");
+            settings["wtm_unknown_domain_categories"] = new JArray("Uncategorized");
+            return new JObject
+            {
+                { "forensics_type", LogName }, { "from_agent", "true" }, { "url", h.Url + "/api/agent" },
+                { "agent_dir", Path.Combine(h.Dir, "agent") }, { "asset_guid", "asset-1" }, { "hostname", "WS-1" }, { "ip_address", "10.0.0.5" },
+                { "username", "alice" }, { "sigcheck_exe_path", Path.Combine(Harness.RepoRoot, "stubs", "bin", "sigcheck.exe") },
+                { "policy", new JObject { { "name", "Threat monitoring" }, { "config", config } } }, { "settings", settings }
+            };
+        }
+
+        static string AgentFile(Harness h, string name) => Path.Combine(h.Dir, "agent", "files\\analysis\\" + name);
+
+        static JArray Findings(Harness h)
+        {
+            try { return JArray.Parse(File.ReadAllText(AgentFile(h, "Threat_Monitoring_Processes_To_Send.json"))); }
+            catch (Exception) { return new JArray(); }
+        }
+
+        static int Count(string text, string part) => (text.Length - text.Replace(part, "").Length) / part.Length;
+
+        /// <summary>Runs the job in the background (killed after the given seconds) and starts the processes once the watcher is up.</summary>
+        static Dictionary<string, Process> Start(Harness h, JObject job, int seconds, out Task<int> run, IEnumerable<string> exes, Func<string, int, JArray> events)
+        {
+            int watchers = Count(Harness.Log(LogName), "Event watcher registered.");
+            run = Task.Run(() => h.Run(job, seconds));
+            Assert.True(Harness.WaitFor(() => Count(Harness.Log(LogName), "Event watcher registered.") > watchers, 30));
+            return h.StartProcesses(exes, events);
+        }
+
+        static void Stop(Dictionary<string, Process> processes, Task<int> run)
+        {
+            foreach (var p in processes.Values)
+            {
+                try { if (!p.HasExited) p.Kill(); } catch (Exception) { }
+            }
+            run?.Wait();
+        }
+
+        [Fact]
+        public void FindingsAndInventoryReachTheBackendAndTheMaliciousProcessIsTerminated()
+        {
+            using (var h = new Harness(Machine()))
+            {
+                var malware = h.NewExecutable("malware.exe");
+                var contoso = h.NewExecutable("contoso.exe");
+                var tool = h.NewExecutable("tool.exe");
+                var machine = h.Machine;
+                machine["file_signatures"][contoso.path] = new JObject { { "signer", "Contoso Software" }, { "signing_date", "2026-03-01T10:00:00" }, { "sha256", contoso.sha256 } };
+                File.WriteAllText(h.MachinePath, machine.ToString());
+                File.WriteAllText(Path.Combine(h.Dir, "backend.json"), new JObject
+                {
+                    { "hash_verdicts", new JObject { { malware.sha256, new JObject { { "isMalicious", true }, { "riskScore", 100 } } } } },
+                    { "domain_verdicts", new JObject { { "fresh-domain.example", new JObject { { "category", "Newly Registered Domains" } } } } }
+                }.ToString());
+                var job = Job(h, new JObject
+                {
+                    { "terminate_if_hash_is_malicious_except_whitelisted", true }, { "report_unknown_processes_except_whitelisted", true },
+                    { "trusted_process_signer_list", new JArray("Contoso Software") }
+                }, new JObject());
+
+                Task<int> run = null;
+                Dictionary<string, Process> p = null;
+                try
+                {
+                    p = Start(h, job, 90, out run, new[] { malware.path, contoso.path, tool.path }, (exe, pid) => exe != tool.path ? new JArray() : new JArray
+                    {
+                        Dns(exe, pid, "fresh-domain.example"),
+                        Sysmon(3, exe, pid, new JObject { { "SourceIp", "10.0.0.5" }, { "DestinationIp", "203.0.113.7" }, { "DestinationPort", "443" }, { "Protocol", "tcp" } })
+                    });
+                    Assert.True(Harness.WaitFor(() => h.Requests.Any(r => (string)r["body"]["cmd"] == "send_data_win_autoruns_deep"), 85));
+
+                    Assert.True(p[malware.path].HasExited);
+                    Assert.False(p[contoso.path].HasExited);
+                    Assert.False(p[tool.path].HasExited);
+
+                    var bodies = h.Requests.Select(r => (JObject)r["body"]).ToList();
+                    Assert.DoesNotContain(bodies, b => (string)b["q"] == contoso.sha256);
+                    var findings = bodies.Where(b => (string)b["cmd"] == "send_data_threat_monitoring_results").SelectMany(b => (JArray)b["entries"]).ToList();
+                    var killed = Assert.Single(findings, f => (string)f["process_name"] == "malware.exe");
+                    Assert.Equal("Malicious File Hash Detected", (string)killed["matched_rule"]);
+                    Assert.Equal("Terminated", (string)killed["action"]);
+                    Assert.Contains(findings, f => (string)f["matched_rule"] == "Risky DNS Request Detected" && (string)f["dns_question_name"] == "fresh-domain.example" && (string)f["process_name"] == "tool.exe");
+                    Assert.Contains(findings, f => (string)f["matched_rule"] == "Process Creates Network Traffic to Internet" && (string)f["destination_ip"] == "203.0.113.7");
+                    Assert.Contains(findings, f => (string)f["matched_rule"] == "Unknown File Hash Detected" && (string)f["process_name"] == "tool.exe");
+                    Assert.DoesNotContain(findings, f => (string)f["process_name"] == "contoso.exe");
+
+                    var inventory = bodies.First(b => (string)b["cmd"] == "send_data_win_autoruns_deep")["content"];
+                    Assert.Equal("asset-1", (string)inventory["device_id"]);
+                    var processes = JArray.Parse(Encoding.UTF8.GetString(Convert.FromBase64String((string)inventory["processes"])));
+                    Assert.Equal(new[] { "contoso.exe", "malware.exe", "tool.exe" }, processes.Select(x => (string)x["process_name"]).OrderBy(x => x).ToArray());
+                    Assert.Equal(tool.sha256, (string)processes.First(x => (string)x["process_name"] == "tool.exe")["hash_sha256"]);
+                    Assert.True(File.Exists(AgentFile(h, "Threat_Monitoring_Collector_Results.txt")));
+                    Assert.True(File.Exists(AgentFile(h, "Threat_Monitoring_Collected_Process_Properties.json")));
+                }
+                finally
+                {
+                    Stop(p ?? new Dictionary<string, Process>(), run);
+                }
+            }
+        }
+
+        [Fact]
+        public void WithoutRulesTheJobStops()
+        {
+            using (var h = new Harness(Machine()))
+            {
+                var job = Job(h, new JObject { { "windows_threat_monitor_rules", "none" } }, new JObject());
+                Assert.Equal(0, h.Run(job, 60));
+                Assert.Contains("Saved entries path is null or empty. Terminating...", Harness.Log(LogName));
+                Assert.Empty(h.Requests);
+            }
+        }
+
+        [Fact]
+        public void TrustExclusionVerdictsAndRulesDecideWhatIsReportedAndTerminated()
+        {
+            using (var h = new Harness(Machine()))
+            {
+                var backup = h.NewExecutable("backup-agent.exe");    // excluded by name
+                var trusted = h.NewExecutable("updater.exe");        // trusted by path
+                var listed = h.NewExecutable("listed.exe");          // whitelisted hash
+                var dropper = h.NewExecutable("dropper.exe");        // malicious hash, hash termination off
+                var beacon = h.NewExecutable("beacon.exe");          // unknown hash, malicious DNS
+                File.WriteAllText(Path.Combine(h.Dir, "backend.json"), new JObject
+                {
+                    { "hash_verdicts", new JObject {
+                        { listed.sha256, new JObject { { "isMalicious", true }, { "isWhitelisted", true } } },
+                        { dropper.sha256, new JObject { { "isMalicious", true }, { "riskScore", 100 } } } } },
+                    { "domain_verdicts", new JObject { { "evil.example", new JObject { { "category", "Malware" } } } } }
+                }.ToString());
+                var job = Job(h, new JObject { { "trusted_process_path_list", new JArray(Path.GetDirectoryName(trusted.path) + "/upd*") } }, new JObject());
+
+                Task<int> run = null;
+                Dictionary<string, Process> p = null;
+                try
+                {
+                    p = Start(h, job, 40, out run, new[] { backup.path, trusted.path, listed.path, dropper.path, beacon.path }, (exe, pid) => exe != beacon.path ? new JArray() : new JArray
+                    {
+                        Dns(exe, pid, "nowhere.example"), Dns(exe, pid, "evil.example"),
+                        Sysmon(3, exe, pid, new JObject { { "SourceIp", "10.0.0.5" }, { "DestinationIp", "192.168.1.20" }, { "DestinationPort", "445" } })
+                    });
+                    Assert.True(Harness.WaitFor(() => Findings(h).Any(f => (string)f["matched_rule"] == "Malicious DNS Request Detected") && p[beacon.path].HasExited, 30));
+                    var findings = Findings(h);
+
+                    var asked = h.Requests.Where(r => (string)r["body"]["cmd"] == "get_process_hash_check_result").Select(r => (string)r["body"]["q"]).ToList();
+                    Assert.Equal(new[] { beacon.sha256, dropper.sha256, listed.sha256 }.OrderBy(x => x), asked.Distinct().OrderBy(x => x));
+                    Assert.DoesNotContain(findings, f => new[] { "backup-agent.exe", "updater.exe", "listed.exe" }.Contains((string)f["process_name"]));
+
+                    Assert.False(p[dropper.path].HasExited);
+                    var dropperFinding = Assert.Single(findings, f => (string)f["process_name"] == "dropper.exe");
+                    Assert.Equal("Malicious File Hash Detected", (string)dropperFinding["matched_rule"]);
+                    Assert.Equal("Logged", (string)dropperFinding["action"]);
+
+                    var beaconRules = findings.Where(f => (string)f["process_name"] == "beacon.exe").Select(f => (string)f["matched_rule"]).ToList();
+                    Assert.Contains("Uncategorized DNS Request Detected", beaconRules);
+                    Assert.DoesNotContain("Process Creates Network Traffic to Internet", beaconRules);
+                    Assert.Equal("Terminated", (string)findings.First(f => (string)f["matched_rule"] == "Malicious DNS Request Detected")["action"]);
+                }
+                finally
+                {
+                    Stop(p ?? new Dictionary<string, Process>(), run);
+                }
+            }
+        }
+    }
+}

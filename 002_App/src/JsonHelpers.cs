@@ -18,3 +18,23 @@ static partial class ConfigReader
     public static string chg1xNZRfp(JObject config, string key) => config.GetNonEmptyString(key);
     public static JArray I6xKopW1b3(JToken token) => JObjectExtensions.AsJArray(token);
 }
+
+static partial class JsonFieldReader
+{
+    public static string JString(JObject config, string key) => config.GetNonEmptyString(key);
+}
+
+static partial class JsonValueReader
+{
+    public static string safeGetValue(JObject config, string key) => config.GetNonEmptyString(key);
+}
+
+static partial class SettingsReader
+{
+    public static string GetStringKeyValue(JObject config, string key) => config.GetNonEmptyString(key);
+}
+
+static partial class JsonArgs
+{
+    public static string VhAutJltvH(JObject config, string key) => config.GetNonEmptyString(key);
+}

@@ -68,3 +68,13 @@ static partial class PathHelper
     public static bool IsNOE(string text) => TextChecks.IsNullOrEmpty(text);
     public static bool xE23tF2Wrj(string text) => TextChecks.IsNullOrEmpty(text);
 }
+
+static partial class FileHelper
+{
+    public static bool RYVN5mPWuQ(string text) => TextChecks.IsNullOrEmpty(text);
+}
+
+static partial class StringUtility
+{
+    public static bool IsNullOrEmpty(string text) => TextChecks.IsNullOrEmpty(text);
+}

@@ -8,3 +8,12 @@ static partial class WmiHelper
 {
     public static string ValueOfPropertyName(ManagementObject obj, string name) => obj.GetPropertyString(name);
 }
+
+static partial class WmiPropertyReader
+{
+    public static string GetString(ManagementObject obj, string name) => obj.GetPropertyString(name);
+    public static string XdJunAjsnE(ManagementObject obj, string name) => obj.GetPropertyString(name);
+    public static string j0Fl1BEnZg(ManagementObject obj, string name) => obj.GetPropertyString(name);
+    public static object GetValue(ManagementObject obj, string name) => obj.GetPropertyValue(name);
+    public static object sD2ux2hWPN(ManagementObject obj, string name) => obj.GetPropertyValue(name);
+}

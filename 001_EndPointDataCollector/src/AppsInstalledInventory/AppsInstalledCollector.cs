@@ -1,12 +1,6 @@
-using bhumgPQbrgBgmyk4EjI;
-using CKWO4u1ObgoCt0Mlo9l;
 using EndPointDataCollector;
 using EndPointDataCollector.Collectors;
-using FudNUQbWveK7IGLmFh;
-using FvMfgmtA1nEyAa3KiKR;
-using hBKRdFPaR9SGUD5eALD;
-using kFFZL56YCxXP4jZ98li;
-using kHEc3PtrZZsiV4t6xG6;
+using ForensicsCollector;
 using Lf4YAj6WvXtfkUSBhvW;
 using Microsoft.Win32;
 using Newtonsoft.Json;
@@ -23,6 +17,8 @@ namespace AppsInstalledInventory
 {
 	internal class AppsInstalledCollector : CollectorBase
 	{
+		public override Task<object> VjkYVBqIJs(JObject config, string configPath) => Collect(config);
+
 		public async Task<object> Collect(JObject jo)
 		{
 			Logger.fqqPKUOnu2("inventory_apps_installed started");
@@ -181,7 +177,7 @@ namespace AppsInstalledInventory
 					// Tracking output goes next to the results file as
 					// Inventory_Apps_Installed_Tracking.txt.
 					jobject.Add("results_path", Path.Combine(Directory.GetParent(path2).FullName, "Inventory_Apps_Installed_Tracking.txt"));
-					jobject.Add("is_agent", true);
+					jobject.Add("agent", true);
 					JArray activeResults = null;
 					try
 					{
@@ -190,7 +186,7 @@ namespace AppsInstalledInventory
 					catch
 					{
 					}
-					new InstalledAppsTracker(jobject, jarray).cXC622hMIg(GfOXDA6LQCStctoww0l.Application, source, activeResults);
+					await new AssetTracking.AssetTrackingEvents(JobLog(jo), jobject, jarray).AnalyzeChangeAsync(InventoryModel.InventoryCategory.Application, source, activeResults);
 				}
 				try
 				{

@@ -5,11 +5,10 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using ForensicsCollector;
-using mgM7pkVbRrx190jwTwW;
+using HardwareChangeModel;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using WLrQkuVwSa4ne7FePGY;
-using XoMdwbNKuPi0jERSORA;
+using AssetEventType = InventoryModel.InventoryCategory;
 
 namespace AssetTracking
 {

@@ -6,5 +6,11 @@ namespace C9XPNvSbpkg3FraSHf6 {
         /// </summary>
         Task<object> Collect(Newtonsoft.Json.Linq.JObject settings, EndPointDataCollector.Log log);
     }
-    
+
+    /// <summary>
+    /// The job base under the name the data collectors give it.
+    /// </summary>
+    abstract class xhfsiESFSOVO9jt8tm4 : ForensicModuleBase
+    {
+    }
 }

@@ -32,4 +32,13 @@ namespace EndPointDataCollector
             return value;
         }
     }
+
+    /// <summary>
+    /// The PSObject reads under the name the computer inventory calls them by.
+    /// </summary>
+    internal static class PowerShellPropertyReader
+    {
+        public static object GetValue(PSObject obj, string propertyName) => obj.GetPropertyValue(propertyName);
+        public static string GetString(PSObject obj, string propertyName) => obj.GetPropertyString(propertyName);
+    }
 }

@@ -18,11 +18,11 @@ namespace ForensicsCollectors
             new Dictionary<string, Type>
             {
                 // { "autoruns_deep", typeof(AutorunsDeepCollector) },
-                // { "forensics_inventory_apps_installed", typeof(InstalledAppsInventory) },
-                // { "forensics_inventory_computer_analysis", typeof(ComputerAnalysisInventory) },
-                // { "forensics_inventory_network_adapters", typeof(NetworkAdaptersInventory) },
-                // { "forensics_inventory_network_shares", typeof(NetworkSharesInventory) },
-                // { "forensics_inventory_ports_listening", typeof(ListeningPortsInventory) },
+                { "forensics_inventory_apps_installed", typeof(AppsInstalledInventory.AppsInstalledCollector) },
+                { "forensics_inventory_computer_analysis", typeof(App.ComputerInventory.ComputerAnalysisCollector) },
+                { "forensics_inventory_network_adapters", typeof(NetworkAdapterInventory.NetworkAdapterInventoryCollector) },
+                { "forensics_inventory_network_shares", typeof(NetworkSharesInventory.InventoryNetworkSharesCollector) },
+                { "forensics_inventory_ports_listening", typeof(PortsListingInventory.InventoryPortsListeningCollector) },
                 // { "forensics_inventory_security_center_av", typeof(AntivirusInventory) },
                 // { "forensics_inventory_security_center_antivirus", typeof(AntivirusInventory) },
                 { "forensics_inventory_security_center_firewall", typeof(FirewallInventory.FirewallInventoryCollector) },

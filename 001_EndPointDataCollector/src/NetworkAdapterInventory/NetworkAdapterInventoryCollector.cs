@@ -11,15 +11,13 @@ using System.Threading.Tasks;
 using EndPointDataCollector;
 using EndPointDataCollector.Collectors;
 using System.IO;
-using DJQbVrKGBCPnRbQGaEW;
-using GZHOKiKv6E3JWj6voge;
-using MGNebTK4SV4smB9WDtw;
-using xtXqxEKkjwmhjJVmfe7;
 
 namespace NetworkAdapterInventory
 {
     internal class NetworkAdapterInventoryCollector : C9XPNvSbpkg3FraSHf6.xhfsiESFSOVO9jt8tm4
     {
+        public override Task<object> VjkYVBqIJs(JObject config, string configPath) => Collect(config, JobLog(config));
+
         private Log log;
 
         public async Task<object> Collect(JObject jo, Log logger)

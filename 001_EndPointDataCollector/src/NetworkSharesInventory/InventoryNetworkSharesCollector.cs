@@ -19,8 +19,10 @@ using ForensicsCollector;
 namespace NetworkSharesInventory
 {
 
-    class InventoryNetworkSharesCollector : IRequestHandler
+    class InventoryNetworkSharesCollector : CollectorBase, IRequestHandler
     {
+        public override Task<object> VjkYVBqIJs(JObject config, string configPath) => HandleAsync(config, JobLog(config));
+
         Log logger;
         public async Task<object> HandleAsync(JObject jo, Log logger)
         {

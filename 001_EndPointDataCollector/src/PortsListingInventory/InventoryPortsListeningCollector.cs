@@ -1,16 +1,11 @@
-using DxN8CklC0l8piFNjEYW;
 using EndPointDataCollector;
 using EndPointDataCollector.Collectors;
-using ihA3496sbCF6UgTIMll;
-using kIk3u3l3XerOTPJVcAL;
-using o0WkhhxEgA6HSgeLXvi;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Management;
 using System.Management.Automation;
 using System.Threading.Tasks;
-using VtwvjJlAoCbS05Feoyu;
 
 namespace PortsListingInventory
 {
@@ -18,6 +13,8 @@ namespace PortsListingInventory
 
     class InventoryPortsListeningCollector : CollectorBase
     {
+        public override Task<object> VjkYVBqIJs(Newtonsoft.Json.Linq.JObject config, string configPath) => CollectAsync(config, JobLog(config));
+
         Log log;
         public async Task<Object> CollectAsync(Newtonsoft.Json.Linq.JObject data, Log logger)
         {

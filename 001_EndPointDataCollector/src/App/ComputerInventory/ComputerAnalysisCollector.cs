@@ -22,6 +22,8 @@ namespace App.ComputerInventory
     /// </summary>
     internal class ComputerAnalysisCollector : CollectorBase
     {
+        public override Task<object> VjkYVBqIJs(JObject config, string configPath) => CollectAsync(config, JobLog(config));
+
         private EndPointDataCollector.Log logger;
 
         public async Task<object> CollectAsync(JObject jo, EndPointDataCollector.Log logger)

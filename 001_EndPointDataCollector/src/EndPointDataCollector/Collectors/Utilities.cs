@@ -6,7 +6,6 @@ using System.Management.Automation.Runspaces;
 using System.Text;
 using System.Threading;
 using System.Linq;
-using Microsoft.WindowsAPICodePack.Shell;
 using System.Threading.Tasks;
 using ForensicsCollector;
 using Newtonsoft.Json;
@@ -16,10 +15,6 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using EndPointDataCollector;
 using EndPointDataCollector.Collectors;
-using Framework;
-using Utilities;
-using Helpers;
-using Configuration;
 
 namespace EndPointDataCollector.Collectors
 {
@@ -35,6 +30,7 @@ namespace EndPointDataCollector.Collectors
         public string accesscontroltype { get; set; }
         public string accessright { get; set; }
         public string entry_guid { get; set; }
+        public string modified_entry_guid { get; set; }
     }
 }
 
@@ -42,6 +38,8 @@ namespace NetworkSharesInventory
 {
     class NetworkSharesCollector : CollectorBase
     {
+        public override Task<object> VjkYVBqIJs(JObject config, string configPath) => CollectAsync(config, JobLog(config));
+
         Log logger;
 
 

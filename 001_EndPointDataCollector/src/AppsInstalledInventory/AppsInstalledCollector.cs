@@ -141,7 +141,7 @@ namespace AppsInstalledInventory
 				}
 			}
 			Logger.fqqPKUOnu2(string.Format("Collected entries: {0}", internetInstalledEntry.Count));
-			string path2 = ConfigReader.chg1xNZRfp(jo, "results_path");
+			string path2 = Environment.ExpandEnvironmentVariables(ConfigReader.chg1xNZRfp(jo, "results_path") ?? "");
 			string resultsUrl = ConfigReader.chg1xNZRfp(jo, "results_url");
 			string text3 = JsonConvert.SerializeObject(internetInstalledEntry, Formatting.None);
 			// An earlier results file is the baseline for change tracking; it is read, compared
@@ -210,8 +210,6 @@ namespace AppsInstalledInventory
 				Logger.fqqPKUOnu2("Saving results");
 				try
 				{
-					// Environment variables are expanded only for writing; the File.Exists and
-					// Delete above use the unexpanded path.
 					string text5 = Environment.ExpandEnvironmentVariables(path2);
 					new FileInfo(text5).Directory.Create();
 					JObject jobject4 = new JObject();

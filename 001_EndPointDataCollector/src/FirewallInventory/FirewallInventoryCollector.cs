@@ -17,21 +17,26 @@ namespace FirewallInventory
     {
         private Log log;
 
+        // The SecurityCenter2 class the job reads and the inventory name it reports: the other
+        // SecurityCenter2 inventories differ from this one only in these.
+        protected virtual string ProductClass => "FirewallProduct";
+        protected virtual string InventoryName => "security_center_firewall";
+
         public override Task<object> VjkYVBqIJs(JObject config, string configPath) => CollectAsync(config, JobLog(config));
 
         public async Task<object> CollectAsync(JObject jo, Log logger)
         {
             log = logger;
-            log.Add("inventory_security_center_firewall started");
+            log.Add("inventory_" + InventoryName + " started");
             var entries = new List<InventorySecurityCenterFirewallEntry>();
             var added_entries = new List<String>();
 
             // The named mutex lets only one run at a time on the machine; a second caller waits 1
             // ms and then returns false instead of collecting.
-            var autoEvent = new System.Threading.Mutex(false, "forensics_inventory_security_center_firewall");
+            var autoEvent = new System.Threading.Mutex(false, "forensics_inventory_" + InventoryName);
             if (!autoEvent.WaitOne(TimeSpan.FromMilliseconds(1)))
             {
-                log.Add("canceled. another instance of inventory_security_center_firewall running.");
+                log.Add("canceled. another instance of inventory_" + InventoryName + " running.");
                 return false;
             }
 
@@ -42,7 +47,7 @@ namespace FirewallInventory
             List<ManagementObject> searchResults = null;
             try
             {
-                var searcher = new ManagementObjectSearcher(@"root\SecurityCenter2", "select * from FirewallProduct");
+                var searcher = new ManagementObjectSearcher(@"root\SecurityCenter2", "select * from " + ProductClass);
                 searchResults = searcher.Get().Cast<ManagementObject>().ToList();
 
             }
@@ -146,7 +151,7 @@ namespace FirewallInventory
             metadata.Add("device_id", jo["device_guid"].ToString());
 
             metadata.Add("host", jo?["host"]);
-            metadata.Add("inventory", "security_center_firewall");
+            metadata.Add("inventory", InventoryName);
             metadata.Add("broker_callback_url", jo.ItemOfPropertyName("broker_callback_url"));
             var results_path = jo.ItemOfPropertyName("results_path");
             var results_url = jo.ItemOfPropertyName("results_url");
@@ -211,7 +216,7 @@ namespace FirewallInventory
                     log.Add("error: " + e.Message + ((e.InnerException != null) ? "\n\tinner message: " + e.InnerException.Message : "") + "\n\tstack trace: " + e.StackTrace);
                 }
             }
-            log.Add("inventory_security_center_firewall finished");
+            log.Add("inventory_" + InventoryName + " finished");
 
             return result;
         }

@@ -23,8 +23,8 @@ namespace ForensicsCollectors
                 { "forensics_inventory_network_adapters", typeof(NetworkAdapterInventory.NetworkAdapterInventoryCollector) },
                 { "forensics_inventory_network_shares", typeof(NetworkSharesInventory.InventoryNetworkSharesCollector) },
                 { "forensics_inventory_ports_listening", typeof(PortsListingInventory.InventoryPortsListeningCollector) },
-                // { "forensics_inventory_security_center_av", typeof(AntivirusInventory) },
-                // { "forensics_inventory_security_center_antivirus", typeof(AntivirusInventory) },
+                { "forensics_inventory_security_center_av", typeof(SecurityCenterInventory.AntivirusInventory) },
+                { "forensics_inventory_security_center_antivirus", typeof(SecurityCenterInventory.AntivirusInventory) },
                 { "forensics_inventory_security_center_firewall", typeof(FirewallInventory.FirewallInventoryCollector) },
                 // { "forensics_winlog_eventlog", typeof(EventLogAnalysis) },
                 // { "forensics_winlog_sysmon", typeof(SysmonAnalysis) },
@@ -52,7 +52,7 @@ namespace ForensicsCollectors
                 // { "endpoint_security_software", typeof(EndpointSecuritySoftware) },
                 // { "microsoft_defender_health_analysis", typeof(DefenderHealthAnalysis) },
                 // { "active_directory_collection", typeof(ActiveDirectoryCollection) },
-                // { "forensics_inventory_security_software", typeof(SecuritySoftwareCheck) }
+                { "forensics_inventory_security_software", typeof(SecurityCenterInventory.SecuritySoftwareCheck) }
             };
 
         /// <summary>

@@ -84,3 +84,8 @@ static partial class HashUtility
 {
     public static string MD5(string text) => EntryHashing.HashString(text);
 }
+
+static partial class HashHelper
+{
+    public static string GenerateSHA1Guid(string text) => EntryHashing.HashString(text);
+}

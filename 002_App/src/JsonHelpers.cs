@@ -38,3 +38,13 @@ static partial class JsonArgs
 {
     public static string VhAutJltvH(JObject config, string key) => config.GetNonEmptyString(key);
 }
+
+static partial class JsonHelpers
+{
+    public static string GetSettingString(this JObject config, string key) => config.GetNonEmptyString(key);
+}
+
+static partial class ConfigReader
+{
+    public static string TryGetValueAsString(JObject config, string key) => config.GetNonEmptyString(key);
+}

@@ -78,3 +78,11 @@ static partial class StringUtility
 {
     public static bool IsNullOrEmpty(string text) => TextChecks.IsNullOrEmpty(text);
 }
+
+static partial class StringHelper
+{
+    public static class TextHelpers
+    {
+        public static bool IsNullOrWhiteSpace(string text) => TextChecks.IsNullOrBlank(text);
+    }
+}

@@ -17,3 +17,9 @@ static partial class WmiPropertyReader
     public static object GetValue(ManagementObject obj, string name) => obj.GetPropertyValue(name);
     public static object sD2ux2hWPN(ManagementObject obj, string name) => obj.GetPropertyValue(name);
 }
+
+static partial class WmiHelper
+{
+    public static string GetStringPropertyValue(this ManagementObject obj, string name) => obj.GetPropertyString(name);
+    public static object GetManagementPropertyValue(this ManagementObject obj, string name) => obj.GetPropertyValue(name);
+}

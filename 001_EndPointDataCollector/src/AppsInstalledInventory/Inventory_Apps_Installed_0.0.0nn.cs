@@ -14,6 +14,8 @@ namespace AppsInstalledInventory
 {
     class InventoryAppsInstalledCollector : CollectorBase
     {
+        public override Task<object> VjkYVBqIJs(JObject config, string configPath) => CollectAsync(config, JobLog(config));
+
 
         Log logger;
 
@@ -164,7 +166,7 @@ namespace AppsInstalledInventory
                     // Change tracking writes its own file next to the results file instead of
                     // overwriting it.
                     additionalJO.Add("results_path", Path.Combine(Directory.GetParent(resultsPath).FullName, @"Inventory_Apps_Installed_Tracking.txt"));
-                    additionalJO.Add("is_agent", true);
+                    additionalJO.Add("agent", true);
 
                     JArray activityTrackingExcludedValuesJSON = null;
                     try
@@ -177,8 +179,8 @@ namespace AppsInstalledInventory
                     {
 
                     }
-                    TrackingReporter appinsinst = new TrackingReporter(this.logger, additionalJO, activityTrackingExcludedValues);
-                    appinsinst.IndicateChange(ReportScope.Application, oldResultsJArray, activityTrackingExcludedValuesJSON);
+                    AssetTracking.AssetTrackingEvents appinsinst = new AssetTracking.AssetTrackingEvents(this.logger, additionalJO, activityTrackingExcludedValues);
+                    await appinsinst.AnalyzeChangeAsync(InventoryModel.InventoryCategory.Application, oldResultsJArray, activityTrackingExcludedValuesJSON);
                 }
                 try
                 {

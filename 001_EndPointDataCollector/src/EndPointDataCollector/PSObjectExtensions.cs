@@ -19,6 +19,8 @@ namespace EndPointDataCollector
             return text;
         }
 
+        public static string GetStringPropertyValue(this PSObject obj, string propertyName) => obj.GetPropertyString(propertyName);
+
         public static object GetPropertyValue(this PSObject obj, string propertyName)
         {
             object value = null;

@@ -1,5 +1,4 @@
 using ForensicsCollector;
-using Microsoft.WindowsAPICodePack.Taskbar;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
@@ -17,6 +16,8 @@ namespace EndPointDataCollector
 {
     class inventory_computer_analysis : AgentCollector
     {
+        public override Task<object> VjkYVBqIJs(JObject config, string configPath) => Run(config, JobLog(config));
+
         Log Logger { get; set; }
         public async Task<dynamic> Run(JObject settings, Log logger)
         {

@@ -1,11 +1,8 @@
 namespace NetworkAdapters
 {
-    using Agent;
-    using Arguments;
     using EndPointDataCollector;
     using EndPointDataCollector.Collectors;
     using ForensicsCollector;
-    using Hashing;
     using Newtonsoft.Json;
     using Newtonsoft.Json.Linq;
     using System;
@@ -16,8 +13,6 @@ namespace NetworkAdapters
     using System.Text;
     using System.Threading;
     using System.Threading.Tasks;
-    using Utilities;
-    using WmiHelpers;
 
     /// <summary>
     /// Gathers one inventory entry per IP-enabled network adapter, then writes the entries to a
@@ -27,6 +22,8 @@ namespace NetworkAdapters
     /// </summary>
     internal class NetworkAdapterInventory : CollectorBase
     {
+        public override Task<object> VjkYVBqIJs(JObject config, string configPath) => CollectAsync(config, JobLog(config));
+
         private Log log;
 
         public async Task<object> CollectAsync(JObject request, Log logger)

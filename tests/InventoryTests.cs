@@ -138,6 +138,13 @@ namespace EndPointThreatAnalysis.Tests
                 Assert.Equal(new[] { "ADMIN$ BUILTIN\\Administrators 0", "Projects ACME\\dev 1", "Projects Everyone 2" },
                     sent.Select(e => e["name"] + " " + e["accountname"] + " " + e["accessright"]).ToArray());
                 Assert.Equal("D:\\Projects", (string)sent[2]["path"]);
+
+                // A single share comes back the same way.
+                var m = h.Machine;
+                ((JArray)m["smb_shares"]).RemoveAt(0);
+                File.WriteAllText(h.MachinePath, m.ToString());
+                Assert.Equal(0, h.Run(h.InventoryJob("forensics_inventory_network_shares")));
+                Assert.Equal(2, Harness.SentEntries((JObject)h.Requests.Last()["body"]).Count);
             }
         }
 

@@ -36,11 +36,12 @@ namespace EndPointDataCollector
     }
 
     /// <summary>
-    /// The PSObject reads under the name the computer inventory calls them by.
+    /// The PSObject reads under the names the jobs call them by.
     /// </summary>
     internal static class PowerShellPropertyReader
     {
         public static object GetValue(PSObject obj, string propertyName) => obj.GetPropertyValue(propertyName);
         public static string GetString(PSObject obj, string propertyName) => obj.GetPropertyString(propertyName);
+        public static string GetValueFromProperty(PSObject obj, string propertyName) => obj.GetPropertyString(propertyName);
     }
 }

@@ -50,7 +50,7 @@ namespace NetworkSharesInventory
 
             PowerShell ps = PowerShell.Create(RunspaceMode.NewRunspace);
             ps.AddCommand("Invoke-Command");
-            ps.AddParameter("ScriptBlock", ScriptBlock.Create(@"$(Get-SMBshare | Select-Object Name,Path,Description | ConvertTo-Json);"));
+            ps.AddParameter("ScriptBlock", ScriptBlock.Create(@"$(ConvertTo-Json -InputObject @(Get-SMBshare | Select-Object Name,Path,Description));"));
 
             var result = ps.Invoke().ToList();
             string errorString = null;

@@ -84,3 +84,13 @@ static partial class SignatureHasher
 {
     public static string GetHash(string text) => EntryHashing.HashString(text);
 }
+
+static partial class HashUtility
+{
+    public static string MD5(string text) => EntryHashing.HashString(text);
+}
+
+static partial class HashHelper
+{
+    public static string GenerateSHA1Guid(string text) => EntryHashing.HashString(text);
+}

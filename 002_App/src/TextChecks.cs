@@ -76,3 +76,21 @@ static partial class StringUtils
         public static bool IsNullOrEmpty(string text) => TextChecks.IsNullOrEmpty(text);
     }
 }
+
+static partial class FileHelper
+{
+    public static bool RYVN5mPWuQ(string text) => TextChecks.IsNullOrEmpty(text);
+}
+
+static partial class StringUtility
+{
+    public static bool IsNullOrEmpty(string text) => TextChecks.IsNullOrEmpty(text);
+}
+
+static partial class StringHelper
+{
+    public static class TextHelpers
+    {
+        public static bool IsNullOrWhiteSpace(string text) => TextChecks.IsNullOrBlank(text);
+    }
+}

@@ -19,6 +19,8 @@ namespace EndPointDataCollector
             return text;
         }
 
+        public static string GetStringPropertyValue(this PSObject obj, string propertyName) => obj.GetPropertyString(propertyName);
+
         public static object GetPropertyValue(this PSObject obj, string propertyName)
         {
             object value = null;
@@ -31,5 +33,15 @@ namespace EndPointDataCollector
             }
             return value;
         }
+    }
+
+    /// <summary>
+    /// The PSObject reads under the names the jobs call them by.
+    /// </summary>
+    internal static class PowerShellPropertyReader
+    {
+        public static object GetValue(PSObject obj, string propertyName) => obj.GetPropertyValue(propertyName);
+        public static string GetString(PSObject obj, string propertyName) => obj.GetPropertyString(propertyName);
+        public static string GetValueFromProperty(PSObject obj, string propertyName) => obj.GetPropertyString(propertyName);
     }
 }

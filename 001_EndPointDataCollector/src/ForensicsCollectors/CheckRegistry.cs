@@ -18,13 +18,13 @@ namespace ForensicsCollectors
             new Dictionary<string, Type>
             {
                 // { "autoruns_deep", typeof(AutorunsDeepCollector) },
-                // { "forensics_inventory_apps_installed", typeof(InstalledAppsInventory) },
-                // { "forensics_inventory_computer_analysis", typeof(ComputerAnalysisInventory) },
-                // { "forensics_inventory_network_adapters", typeof(NetworkAdaptersInventory) },
-                // { "forensics_inventory_network_shares", typeof(NetworkSharesInventory) },
-                // { "forensics_inventory_ports_listening", typeof(ListeningPortsInventory) },
-                // { "forensics_inventory_security_center_av", typeof(AntivirusInventory) },
-                // { "forensics_inventory_security_center_antivirus", typeof(AntivirusInventory) },
+                { "forensics_inventory_apps_installed", typeof(AppsInstalledInventory.AppsInstalledCollector) },
+                { "forensics_inventory_computer_analysis", typeof(App.ComputerInventory.ComputerAnalysisCollector) },
+                { "forensics_inventory_network_adapters", typeof(NetworkAdapterInventory.NetworkAdapterInventoryCollector) },
+                { "forensics_inventory_network_shares", typeof(NetworkSharesInventory.InventoryNetworkSharesCollector) },
+                { "forensics_inventory_ports_listening", typeof(PortsListingInventory.InventoryPortsListeningCollector) },
+                { "forensics_inventory_security_center_av", typeof(SecurityCenterInventory.AntivirusInventory) },
+                { "forensics_inventory_security_center_antivirus", typeof(SecurityCenterInventory.AntivirusInventory) },
                 { "forensics_inventory_security_center_firewall", typeof(FirewallInventory.FirewallInventoryCollector) },
                 // { "forensics_winlog_eventlog", typeof(EventLogAnalysis) },
                 // { "forensics_winlog_sysmon", typeof(SysmonAnalysis) },
@@ -52,7 +52,7 @@ namespace ForensicsCollectors
                 // { "endpoint_security_software", typeof(EndpointSecuritySoftware) },
                 // { "microsoft_defender_health_analysis", typeof(DefenderHealthAnalysis) },
                 // { "active_directory_collection", typeof(ActiveDirectoryCollection) },
-                // { "forensics_inventory_security_software", typeof(SecuritySoftwareCheck) }
+                { "forensics_inventory_security_software", typeof(SecurityCenterInventory.SecuritySoftwareCheck) }
             };
 
         /// <summary>

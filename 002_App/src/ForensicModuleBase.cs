@@ -24,4 +24,10 @@ abstract class ForensicModuleBase
     {
         return new EndPointDataCollector.Log(JsonHelpers.zysKDP64hI(config, "forensics_type") ?? "job");
     }
+
+    /// <summary>
+    /// The call form WindowsArtifactCollector runs its artifact types by; a job that doesn't take
+    /// it runs its Program form.
+    /// </summary>
+    public virtual Task<object> CollectAsync(JObject config, ILogSink logger) => VjkYVBqIJs(config, null);
 }

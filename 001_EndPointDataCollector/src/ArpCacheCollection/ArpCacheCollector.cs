@@ -14,11 +14,14 @@ namespace ArpCacheCollection
 	class ArpCacheCollector : CollectorBase
 	{
 		private EndPointDataCollector.Log logger;
-		private string name,
+		protected string name,
 			tableName;
 
+		// The fields of a script row that its entry id is made of, after hostname and asset guid.
+		protected string[] keyFields = { "if_index", "ip_address", "link_layer_address", "state", "policy_store" };
 
-		public async Task<object> CollectAsync(JObject jo, EndPointDataCollector.Log logger)
+
+		public override async Task<object> CollectAsync(JObject jo, EndPointDataCollector.Log logger)
 		{
 			this.logger = logger;
 
@@ -142,17 +145,14 @@ namespace ArpCacheCollection
 						jo_item["hostname"] = jo["hostname"]?.ToString() ?? Environment.MachineName;
 						jo_item["asset_guid"] = jo["device_guid"];
 
-						// The id is an MD5 over hostname, asset guid, interface index, IP, MAC,
-						// state and policy store joined by "_", so identical rows from the same
-						// device collapse to one id and are kept only once below.
+						// The id is an MD5 over hostname, asset guid and the key fields (for the
+						// ARP cache interface index, IP, MAC, state and policy store) joined by
+						// "_", so identical rows from the same device collapse to one id and are
+						// kept only once below.
 						string entry_guid = EntryHasher.MakeMD5(
 							jo_item["hostname"]?.ToString()
 							+ "_" + jo_item["asset_guid"]?.ToString()
-							+ "_" + jo_item["if_index"]?.ToString()
-							+ "_" + jo_item["ip_address"]?.ToString()
-							+ "_" + jo_item["link_layer_address"]?.ToString()
-							+ "_" + jo_item["state"]?.ToString()
-							+ "_" + jo_item["policy_store"]?.ToString()
+							+ string.Concat(keyFields.Select(k => "_" + jo_item[k]?.ToString()))
 							);
 
 						jo_item["entry_guid"] = entry_guid;
@@ -181,7 +181,7 @@ namespace ArpCacheCollection
 
 				// save results
 
-				string file = @"%programdata%\forensics\tools\data\" + tableName + ".json";
+				string file = Path.Combine("%programdata%", "forensics", "tools", "data", tableName + ".json");
 
 				logger.Add($"[{name}] saving results");
 
@@ -298,6 +298,8 @@ namespace ArpCacheCollection
 			return result;
 		}
 
+
+		public override Task<object> VjkYVBqIJs(JObject config, string configPath) => CollectAsync(config, JobLog(config));
 
 		public ArpCacheCollector()
 		{

@@ -1,3 +1,5 @@
+// The job log under the name the artifact collectors take it by.
+global using ILogSink = EndPointDataCollector.Log;
 using System;
 using System.IO;
 

@@ -34,7 +34,7 @@ namespace ForensicsCollectors
                 // { "forensics_file_analysis", typeof(FileAnalysis) },
                 // { "forensics_security_control_by_hardening", typeof(HardeningControlAnalysis) },
                 // { "forensics_remediation_job", typeof(RemediationJob) },
-                // { "forensics_windows_generic_artifacts", typeof(GenericArtifactsAnalysis) },
+                { "forensics_windows_generic_artifacts", typeof(WindowsArtifactCollection.WindowsArtifactCollector) },
                 // { "windows_packages", typeof(WindowsPackages) },
                 // { "forensics_iis_analysis", typeof(IisAnalysis) },
                 // { "unblock_device_network", typeof(DeviceNetworkUnblock) },

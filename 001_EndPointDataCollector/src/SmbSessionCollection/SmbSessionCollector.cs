@@ -1,5 +1,4 @@
 using Newtonsoft.Json.Linq;
-using PathHelpers;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -121,7 +120,7 @@ namespace SmbSessionCollection
 
                     // The file is named after the script, so each run overwrites the previous
                     // results.
-                    var new_data_path = $@"%programdata%\forensics\tools\data\{ps1SrcFilename}.json";
+                    var new_data_path = Path.Combine("%programdata%", "forensics", "tools", "data", ps1SrcFilename + ".json");
                     Logger.Log($"[{name}] saving results");
                     try
                     {
@@ -193,7 +192,7 @@ namespace SmbSessionCollection
                                 }
                                 // A failed batch is logged and skipped; later batches are still
                                 // sent and there is no retry.
-                                var writeresultstemp = await EndPointDataCollector.APIClient.POST(results_url, postdatajo);
+                                var writeresultstemp = await ForensicsCollector.APIClient.POST(results_url, postdatajo);
                                 Logger.Log($"[{name}] sent entries: {chunk.Count}");
                             }
                             catch (Exception ex)
@@ -214,6 +213,10 @@ namespace SmbSessionCollection
             }
             return running;
         }
+
+        public override System.Threading.Tasks.Task<object> VjkYVBqIJs(JObject config, string configPath) => ExecuteAsync(config);
+
+        public override System.Threading.Tasks.Task<object> CollectAsync(JObject config, ILogSink logger) => ExecuteAsync(config);
 
         public SmbSessionCollector()
         {

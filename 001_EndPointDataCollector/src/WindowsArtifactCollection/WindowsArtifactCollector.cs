@@ -11,6 +11,10 @@ using System.Threading.Tasks;
 using System.Management;
 using System.Security.Principal;
 using System.ServiceProcess;
+using ArpCacheCollection;
+using SmbSessionCollection;
+using Forensics.WindowsLocalUsers;
+using WindowsLocalAdminForensics;
 
 namespace WindowsArtifactCollection
 {
@@ -42,7 +46,9 @@ namespace WindowsArtifactCollection
         /// Runs each artifact type listed in "collected_artifacts" in list order and returns true
         /// once the loop ends. Returns false only when the named mutex is held elsewhere.
         /// </summary>
-        public async Task<object> CollectAsync(JObject d, ILogSink f)
+        public override Task<object> VjkYVBqIJs(JObject config, string configPath) => CollectAsync(config, JobLog(config));
+
+        public override async Task<object> CollectAsync(JObject d, ILogSink f)
         {
             logger = f;
             logger.Add("[" + name + "] started");

@@ -20,7 +20,7 @@ namespace WindowsLocalAdminForensics
         EndPointDataCollector.Log log;
         string displayName;
         string tableName;
-        public async Task<object> CollectAsync(JObject jo, EndPointDataCollector.Log logger)
+        public override async Task<object> CollectAsync(JObject jo, EndPointDataCollector.Log logger)
         {
             log = logger;
             log.Add($@"[{this.displayName}] started");
@@ -300,6 +300,8 @@ namespace WindowsLocalAdminForensics
 
             return result;
         }
+
+        public override Task<object> VjkYVBqIJs(JObject config, string configPath) => CollectAsync(config, JobLog(config));
 
         public LocalAdminCollector()
         {

@@ -21,11 +21,13 @@ namespace Forensics.WindowsLocalUsers
         public static Log Logger;
         public static string CollectorName = "Windows Local Users";
         private string script;
+        public override Task<object> VjkYVBqIJs(JObject config, string configPath) => CollectAsync(config, JobLog(config));
+
         public LocalUsersCollector() {
             script = "forensics_windows_local_users";
         }
 
-        public async Task<object> CollectAsync(JObject jo, Log logger)
+        public override async Task<object> CollectAsync(JObject jo, Log logger)
         {
             LocalUsersCollector.Logger = logger;
             LocalUsersCollector.Logger.Add("[" + CollectorName + "] started");
@@ -140,7 +142,7 @@ namespace Forensics.WindowsLocalUsers
 
                 // The file is overwritten on every run, so it only ever holds the latest
                 // collection.
-                var path = $"%programdata%\\forensics\\tools\\data\\{script}.json";
+                var path = Path.Combine("%programdata%", "forensics", "tools", "data", script + ".json");
 
                 // save the json result
                 LocalUsersCollector.Logger.Add("[" + CollectorName + "] saving results");

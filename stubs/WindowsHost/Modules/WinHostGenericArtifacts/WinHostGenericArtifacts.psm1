@@ -1,7 +1,8 @@
 # Stand-in for Windows (see README): the Windows-only commands the generic-artifacts scripts call,
 # answering from the machine description (Get-WindowsHostMachine). Objects that only these
 # commands give live in sections named after their noun ("net_neighbors", "smb_sessions",
-# "local_users", "local_group_members", "dns_client_cache"); Get-HotFix and Get-PnpDevice read the
+# "local_users", "local_group_members" (each member with its group's "Group" name and "GroupSID"),
+# "dns_client_cache"); Get-HotFix and Get-PnpDevice read the
 # WMI classes they wrap (root\CIMV2 Win32_QuickFixEngineering, Win32_PnPEntity). Dates in the
 # description are ISO strings and come out as [datetime], as on Windows.
 
@@ -60,11 +61,9 @@ function Get-LocalUser {
 function Get-LocalGroupMember {
     [CmdletBinding(DefaultParameterSetName = 'Group')]
     param([Parameter(ParameterSetName = 'Group', Position = 0)] [string] $Group, [Parameter(ParameterSetName = 'SID')] [string] $SID)
-    $members = @(Get-WinHostSection 'local_group_members' | Where-Object {
+    Get-WinHostSection 'local_group_members' | Where-Object {
         if ($PSCmdlet.ParameterSetName -eq 'SID') { $_.GroupSID -eq $SID } else { $_.Group -eq $Group }
-    })
-    if ($members.Count -eq 0) { Write-Error "Group $Group$SID was not found." -Category ObjectNotFound; return }
-    $members | ForEach-Object { ConvertTo-WinHostObject $_ }
+    } | ForEach-Object { ConvertTo-WinHostObject $_ }
 }
 
 function Get-HotFix {

@@ -22,6 +22,8 @@ namespace DlpAnalysis
             documentExtensions = new string[] { ".doc", ".docx", ".pdf", ".xls", ".xlsx", ".txt", ".csv" };
         }
 
+        public override Task<object> VjkYVBqIJs(JObject config, string configPath) => AnalyzeAsync(config, JobLog(config));
+
         public async Task<object> AnalyzeAsync(JObject jo, Log logger)
         {
             log = logger;

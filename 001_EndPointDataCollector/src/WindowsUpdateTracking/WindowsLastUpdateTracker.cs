@@ -7,14 +7,14 @@ namespace WindowsUpdateTracking
     using EndPointDataCollector;
     using EndPointDataCollector.Helpers;
     using ForensicsCollector;
-    using UWySZo7qh1u4sDt6095;
-    using xLeg85mDkd6y8DMMWFL;
     using System.Threading;
     using System.Threading.Tasks;
 
     class WindowsLastUpdateTracker : CollectorBase
     {
         private Log log;
+        public override Task<object> VjkYVBqIJs(JObject config, string configPath) => RunAsync(config, JobLog(config));
+
         public async Task<Object> RunAsync(JObject jo, Log logger)
         {
             log = logger;
@@ -152,9 +152,10 @@ namespace WindowsUpdateTracking
                 }
                 if (last_installation_json_2 != null)
                 {
-                    // ConvertTo-Json writes a DateTime as an object, so the date string is read
-                    // from its "value" property.
-                    DateTime.TryParse(last_installation_json_2["InstalledOn"]?["value"]?.ToString(), out DateTime dt);
+                    // Windows PowerShell's ConvertTo-Json writes a DateTime as an object, so the
+                    // date string is read from its "value" property; PowerShell 7 writes it plain.
+                    JToken installedOn = last_installation_json_2["InstalledOn"];
+                    DateTime.TryParse((installedOn is JObject ? installedOn["value"] : installedOn)?.ToString(), out DateTime dt);
                     // Keep whichever install date is later, the Windows Update agent's or the
                     // newest hotfix's. A missing or unparsable hotfix date is MinValue and never
                     // wins.

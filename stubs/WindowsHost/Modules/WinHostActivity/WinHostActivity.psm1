@@ -1,0 +1,28 @@
+# Stand-in for Windows (see README): the Windows-only cmdlets the activity and tracking jobs call,
+# answering from the machine description (Get-WindowsHostMachine).
+
+# Installed updates: the "hot_fixes" section, [{HotFixID, Description, InstalledBy, InstalledOn}].
+function Get-HotFix {
+    $machine = Get-WindowsHostMachine
+    foreach ($fix in @($machine['hot_fixes'])) {
+        if ($null -eq $fix) { continue }
+        [pscustomobject]@{
+            Source      = $machine['computer_name']
+            Description = $fix['Description']
+            HotFixID    = $fix['HotFixID']
+            InstalledBy = $fix['InstalledBy']
+            InstalledOn = if ($fix['InstalledOn']) { [datetime]::Parse($fix['InstalledOn'], [cultureinfo]::InvariantCulture) } else { $null }
+        }
+    }
+}
+
+# WMI instances of one class: the "wmi" section, namespace root\cimv2 unless given.
+function Get-CimInstance {
+    param([Parameter(Position = 0)] [string] $ClassName, [string] $Namespace = 'root\cimv2')
+    $machine = Get-WindowsHostMachine
+    $ns = @($machine['wmi'].Keys) | Where-Object { $_ -eq $Namespace } | Select-Object -First 1
+    if ($null -eq $ns) { return }
+    $class = @($machine['wmi'][$ns].Keys) | Where-Object { $_ -eq $ClassName } | Select-Object -First 1
+    if ($null -eq $class) { return }
+    foreach ($item in @($machine['wmi'][$ns][$class])) { [pscustomobject]$item }
+}

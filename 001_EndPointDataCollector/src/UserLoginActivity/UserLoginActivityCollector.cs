@@ -30,13 +30,14 @@ namespace UserLoginActivity
         private bool from_agent;
         private string settings_path;
 
-        [DllImport("kernel32", EntryPoint = "GetTickCount64")]
-        public static extern ulong GetTickCount64();
+        public static ulong GetTickCount64() => (ulong)Environment.TickCount64;
 
         public UserLoginActivityCollector()
         {
-            settings_path = Environment.ExpandEnvironmentVariables("%programdata%\\forensics\\tools\\settings\\user_activity_state.json");
+            settings_path = Path.Combine(Environment.ExpandEnvironmentVariables("%programdata%"), "forensics", "tools", "settings", "user_activity_state.json");
         }
+
+        public override Task<object> VjkYVBqIJs(JObject config, string configPath) => RunAsync(config, JobLog(config));
 
         /// <summary>Main</summary>
         public async Task<object> RunAsync(JObject input_data, Log logger)
@@ -281,7 +282,7 @@ namespace UserLoginActivity
                             is_state_notified = true;
                         }
                     }
-                    else if (old_pc_state.State == ComputerStateType.Unknown && old_pc_state.LogTime < DateTime.Now.AddMinutes(-5 * collection_interval_mins))
+                    else if (old_pc_state.State == ComputerStateType.User_Active && old_pc_state.LogTime < DateTime.Now.AddMinutes(-5 * collection_interval_mins))
                     {
                         pc_state.Username = username;
                         pc_state.State = ComputerStateType.Predicted_Shutdown;
@@ -503,6 +504,7 @@ namespace UserLoginActivity
             try
             {
                 computer_state.LogTime = DateTime.Now;
+                Directory.CreateDirectory(Path.GetDirectoryName(settings_path));
 
                 File.WriteAllText(settings_path, JsonConvert.SerializeObject(computer_state, Formatting.Indented));
             }

@@ -158,6 +158,8 @@ namespace WindowsHost
                 new XElement(n + "Channel", log),
                 new XElement(n + "Computer", (string)data["Computer"] ?? Machine.ComputerName));
             if (data["UserID"] != null) system.Add(new XElement(n + "Security", new XAttribute("UserID", (string)data["UserID"])));
+            if (data["Qualifiers"] != null) system.Element(n + "EventID").Add(new XAttribute("Qualifiers", (string)data["Qualifiers"]));
+            if (data["Keywords"] != null) system.Element(n + "Level").AddAfterSelf(new XElement(n + "Keywords", (string)data["Keywords"]));
             var eventData = new XElement(n + "EventData");
             foreach (var p in (data["Data"] as JObject)?.Properties() ?? Enumerable.Empty<JProperty>())
                 eventData.Add(new XElement(n + "Data", new XAttribute("Name", p.Name), p.Value.Type == JTokenType.Null ? "" : p.Value.ToString()));

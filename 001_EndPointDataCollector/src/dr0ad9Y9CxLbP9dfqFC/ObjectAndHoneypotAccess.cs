@@ -101,6 +101,8 @@ namespace dr0ad9Y9CxLbP9dfqFC
         /// Reads settings, loads unsent entries, runs the analysis and then sends. Returns 0 when
         /// results_url is missing, otherwise true.
         /// </summary>
+        public override Task<object> VjkYVBqIJs(JObject config, string configPath) => RunAsync(config, JobLog(config));
+
         public async Task<Object> RunAsync(JObject job, Log logger)
         {
             this.job = job;
@@ -201,14 +203,13 @@ namespace dr0ad9Y9CxLbP9dfqFC
                 // The interval is in seconds and is stored in milliseconds because the XPath
                 // timediff(@SystemTime) filter compares in milliseconds. 1800 s gives 1800000 ms.
                 break_analyzer_after_so_many_ms = temp_wtm_object_access_analysis_interval * 1000;
-                // When last_exec_time is missing or cannot be parsed it stays DateTime.MinValue,
-                // so the difference is huge and the 1800000 ms cap holds.
-                DateTime.TryParse(this.job["last_exec_time"]?.ToString(), out DateTime last_exec_time);
+                // When last_exec_time is missing or cannot be parsed the 1800000 ms cap holds.
+                bool has_last_exec_time = DateTime.TryParse(this.job["last_exec_time"]?.ToString(), out DateTime last_exec_time);
                 // Subtracting two minutes from the last run time widens the window so events near
                 // the previous boundary are read again; duplicates are later dropped by
                 // entry_guid. With a last run 10 minutes ago the window is 12 minutes, or 720000
                 // ms, which is below the 1800000 ms cap, so the cap is lowered to 720000.
-                var time_diff = DateTime.Now.ToUniversalTime() - last_exec_time.AddMinutes(-2);
+                var time_diff = has_last_exec_time ? DateTime.Now.ToUniversalTime() - last_exec_time.AddMinutes(-2) : TimeSpan.MaxValue;
                 if (time_diff.TotalMilliseconds < break_analyzer_after_so_many_ms)
                     break_analyzer_after_so_many_ms = (int)(DateTime.Now.ToUniversalTime() - last_exec_time.AddMinutes(-2)).TotalMilliseconds;
 
@@ -946,7 +947,7 @@ namespace dr0ad9Y9CxLbP9dfqFC
         {
             try
             {
-                FileSecurity fSecurity = File.GetAccessControl(filePath);
+                FileSecurity fSecurity = new FileInfo(filePath).GetAccessControl();
                 // Set the list of events we want to audit.
                 fSecurity.AddAuditRule(
                     new FileSystemAuditRule(
@@ -955,7 +956,7 @@ namespace dr0ad9Y9CxLbP9dfqFC
                         InheritanceFlags.None,
                         PropagationFlags.None,
                         AuditFlags.Success | AuditFlags.Failure));
-                File.SetAccessControl(filePath, fSecurity);
+                new FileInfo(filePath).SetAccessControl(fSecurity);
             }
             catch (Exception ex)
             {

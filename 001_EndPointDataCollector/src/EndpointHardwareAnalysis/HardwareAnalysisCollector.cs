@@ -6,10 +6,9 @@ using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using EndPointDataCollector;
-using Framework;
-using Utilities;
 using ForensicsCollector;
-using Helpers;
+using EndPointThreatAnalysis.Helpers;
+using TrackedMetric = InventoryModel.InventoryCategory;
 using System.Threading.Tasks;
 using System.Threading;
 using System.IO;
@@ -21,6 +20,8 @@ namespace EndpointHardwareAnalysis
         Log log;
         string results_url;        
         bool from_agent = false;
+
+        public override Task<object> VjkYVBqIJs(JObject config, string configPath) => CollectHardwareAsync(config, JobLog(config));
 
         public async Task<object> CollectHardwareAsync(JObject request, Log logger)
         {
@@ -93,11 +94,11 @@ namespace EndpointHardwareAnalysis
                             try
                             {
                                 // ConvertTo-Json emits a single object, not an array, when exactly
-                                // one volume is returned, so JArray.Parse throws here and the
-                                // section continues with an empty list. When the command produces
-                                // no output, "result" is absent and ToString on null throws into
-                                // the same catch.
-                                temp_result_array = JArray.Parse(temp_result["result"].ToString());
+                                // one volume is returned; it is read as a list of one. When the
+                                // command produces no output, "result" is absent and ToString on
+                                // null throws into the catch.
+                                JToken parsed_result = JToken.Parse(temp_result["result"].ToString());
+                                temp_result_array = parsed_result as JArray ?? new JArray(parsed_result);
                             }
                             catch (Exception ex)
                             {
@@ -210,7 +211,8 @@ namespace EndpointHardwareAnalysis
                                 // and is also recorded as empty.
                                 if (temp_result["result"] != null)
                                 {
-                                    problem_devices = JArray.Parse(temp_result["result"].ToString());
+                                    JToken parsed_result = JToken.Parse(temp_result["result"].ToString());
+                                    problem_devices = parsed_result as JArray ?? new JArray(parsed_result);
                                 }
                             }
                             catch (Exception ex)
@@ -283,7 +285,7 @@ namespace EndpointHardwareAnalysis
                                         // Column "16" is expected to hold the Windows directory;
                                         // its root "C:\" is reduced to "C" to match drive_letter
                                         // values from Get-Volume.
-                                        var drive_letter = System.IO.Path.GetPathRoot(temp_result_object["16"].ToString()).Replace(":\\", "");
+                                        var drive_letter = temp_result_object["16"].ToString().Split(':')[0];
                                         var drive_info = asset_hardware_disk_drives_entries.Where(x => x["drive_letter"] != null && x["drive_letter"].ToString().Equals(drive_letter)).FirstOrDefault();
                                         // When the system drive is not among the collected volumes
                                         // (for example the disk section failed), sizes fall back
@@ -355,8 +357,8 @@ namespace EndpointHardwareAnalysis
                                             // previous run's summary; both trackers share one
                                             // context object, so their results go to the same
                                             // tracking file path and results_url.
-                                            asset_hardware_summary_tracker.Track(TrackedMetric.Physical_Memory, old_asset_hardware_summary_entries, asset_hardware_summary_entries);
-                                            asset_hardware_summary_tracker.Track(TrackedMetric.Total_Disk_Size, old_asset_hardware_summary_entries, asset_hardware_summary_entries);
+                                            await asset_hardware_summary_tracker.Track(TrackedMetric.Physical_Memory, old_asset_hardware_summary_entries, asset_hardware_summary_entries);
+                                            await asset_hardware_summary_tracker.Track(TrackedMetric.Total_Disk_Size, old_asset_hardware_summary_entries, asset_hardware_summary_entries);
                                         }
 
                                         // Delete old asset_hardware_summary results
@@ -414,7 +416,8 @@ namespace EndpointHardwareAnalysis
 
                             try
                             {
-                                temp_result_array = JArray.Parse(temp_result["result"].ToString());
+                                JToken parsed_result = JToken.Parse(temp_result["result"].ToString());
+                                temp_result_array = parsed_result as JArray ?? new JArray(parsed_result);
                             }
                             catch (Exception ex)
                             {
@@ -505,7 +508,8 @@ namespace EndpointHardwareAnalysis
 
                             try
                             {
-                                temp_result_array = JArray.Parse(temp_result["result"].ToString());
+                                JToken parsed_result = JToken.Parse(temp_result["result"].ToString());
+                                temp_result_array = parsed_result as JArray ?? new JArray(parsed_result);
                             }
                             catch (Exception ex)
                             {
@@ -573,7 +577,7 @@ namespace EndpointHardwareAnalysis
                                         csv_entry.Add("agent", from_agent);
 
                                         ChangeTracker usb_device_tracker = new ChangeTracker(log, csv_entry, activity_tracking_excluded_values);
-                                        usb_device_tracker.Track(TrackedMetric.USB_Device, old_asset_hardware_usb_devices_entries, asset_hardware_usb_devices_entries);
+                                        await usb_device_tracker.Track(TrackedMetric.USB_Device, old_asset_hardware_usb_devices_entries, asset_hardware_usb_devices_entries);
                                     }
 
                                     // Delete old asset_hardware_usb_devices results

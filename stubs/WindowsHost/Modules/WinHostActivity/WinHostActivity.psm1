@@ -1,18 +1,11 @@
 # Stand-in for Windows (see README): the Windows-only cmdlets the activity and tracking jobs call,
 # answering from the machine description (Get-WindowsHostMachine).
 
-# Installed updates: the "hot_fixes" section, [{HotFixID, Description, InstalledBy, InstalledOn}].
+# Installed updates: the Win32_QuickFixEngineering instances, InstalledOn as a date.
 function Get-HotFix {
-    $machine = Get-WindowsHostMachine
-    foreach ($fix in @($machine['hot_fixes'])) {
-        if ($null -eq $fix) { continue }
-        [pscustomobject]@{
-            Source      = $machine['computer_name']
-            Description = $fix['Description']
-            HotFixID    = $fix['HotFixID']
-            InstalledBy = $fix['InstalledBy']
-            InstalledOn = if ($fix['InstalledOn']) { [datetime]::Parse($fix['InstalledOn'], [cultureinfo]::InvariantCulture) } else { $null }
-        }
+    foreach ($fix in @(Get-CimInstance -ClassName Win32_QuickFixEngineering)) {
+        if ($fix.InstalledOn) { $fix.InstalledOn = [datetime]::Parse($fix.InstalledOn, [cultureinfo]::InvariantCulture) }
+        $fix
     }
 }
 

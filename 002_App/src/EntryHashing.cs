@@ -84,3 +84,8 @@ static partial class EntryIdHasher
 {
     public static string ComputeHash(string text) => EntryHashing.HashString(text);
 }
+
+static partial class SignatureHasher
+{
+    public static string GetHash(string text) => EntryHashing.HashString(text);
+}

@@ -73,3 +73,11 @@ static partial class TextHelper
 {
     public static bool IsEmpty(string text) => TextChecks.IsNullOrEmpty(text);
 }
+
+static partial class StringUtils
+{
+    public static partial class StringChecks
+    {
+        public static bool IsNullOrEmpty(string text) => TextChecks.IsNullOrEmpty(text);
+    }
+}

@@ -79,3 +79,16 @@ static partial class GuidHelper
     public static string infro8ChY5(string text) => MachineIdentity.HashToGuid(text);
     public static string zxjVtDmjxu(string text) => MachineIdentity.HashToGuid(text);
 }
+
+static partial class EntryKeyHelper
+{
+    public static string wfj8zKyld0(string text) => EntryHashing.HashString(text);
+}
+
+namespace HashUtils
+{
+    static partial class HashCalculator
+    {
+        public static string ComputeHash(string text) => EntryHashing.HashString(text);
+    }
+}

@@ -52,3 +52,15 @@ class FileHasher
         return hash;
     }
 }
+
+static partial class FileHashCalculator
+{
+    public static string lRY1VOcV6J(string filePath) => FileHasher.Md5File(filePath);
+    public static string fGn1GWhVUu(string filePath) => FileHasher.Sha1File(filePath);
+    public static string VSC1EFqDBj(string filePath) => FileHasher.Sha256File(filePath);
+}
+
+static partial class FileHashing
+{
+    public static string ComputeFileHash(string filePath) => FileHasher.Sha256File(filePath);
+}

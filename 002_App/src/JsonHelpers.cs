@@ -18,3 +18,8 @@ static partial class ConfigReader
     public static string chg1xNZRfp(JObject config, string key) => config.GetNonEmptyString(key);
     public static JArray I6xKopW1b3(JToken token) => JObjectExtensions.AsJArray(token);
 }
+
+static partial class FieldLookup
+{
+    public static JToken GetJToken(JObject entry, string[] names) => entry.GetFirstExistingValue(names);
+}

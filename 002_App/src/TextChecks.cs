@@ -67,4 +67,5 @@ static partial class PathHelper
 {
     public static bool IsNOE(string text) => TextChecks.IsNullOrEmpty(text);
     public static bool xE23tF2Wrj(string text) => TextChecks.IsNullOrEmpty(text);
+    public static string m053CBNfBB(string path) => path?.Trim().ToLowerInvariant();
 }

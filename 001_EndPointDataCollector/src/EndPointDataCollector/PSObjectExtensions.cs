@@ -33,3 +33,8 @@ namespace EndPointDataCollector
         }
     }
 }
+
+static partial class PowerShellPropertyReader
+{
+    public static string GetValueFromProperty(System.Management.Automation.PSObject obj, string propertyName) => EndPointDataCollector.PSObjectExtensions.GetPropertyString(obj, propertyName);
+}

@@ -29,6 +29,8 @@ namespace IisSecurityAssessment
         private string iis_version;
         private JArray websites;
 
+        public override Task<object> VjkYVBqIJs(JObject config, string configPath) => RunSecurityControlAssessment(config, JobLog(config));
+
         public async Task<object> RunSecurityControlAssessment(JObject jo, EndPointDataCollector.Log logger)
         {
             this.logger = logger;

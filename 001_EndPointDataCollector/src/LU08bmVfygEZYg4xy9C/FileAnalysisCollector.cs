@@ -29,6 +29,8 @@ namespace LU08bmVfygEZYg4xy9C
     {
         private string settingsFilePath;
 
+        public override Task<object> VjkYVBqIJs(JObject config, string configPath) => Collect(config);
+
         /// <summary>
         /// Runs one scan per policy. A named system mutex keeps a second scan from running at the
         /// same time; a caller that cannot get it within one second returns false at once.
@@ -318,10 +320,9 @@ namespace LU08bmVfygEZYg4xy9C
 
                         // The guid is built from name, path, owner, size and SHA-256 with the
                         // machine name, so an unchanged file hashes to the same guid on every
-                        // scan. The key file_full_path is read here while the entry stores
-                        // file_path.
+                        // scan.
                         string entryGuid = HashHelper.KUFPSnpb8S(
-                            $"{Environment.MachineName}_{fileEntry["file_name"]}_{fileEntry["file_full_path"]}" +
+                            $"{Environment.MachineName}_{fileEntry["file_name"]}_{fileEntry["file_path"]}" +
                             $"_{fileEntry["file_owner"]}_{fileEntry["file_size"]}_{fileEntry["hash_sha256"]}_");
 
                         fileEntry.Add("entry_guid", entryGuid);
@@ -400,7 +401,7 @@ namespace LU08bmVfygEZYg4xy9C
                                     request.Add("entries", new JArray(jsonList));
                                     request.Add("device_id", policy["device_guid"]?.ToString());
                                     request.Add("hostname", Environment.MachineName);
-                                    await APIClient.POST(resultsUrl, request);
+                                    await ForensicsCollector.APIClient.POST(resultsUrl, request);
 
                                     Logger.fqqPKUOnu2($"sent entries: {jsonList.Count}");
                                 }
@@ -669,7 +670,7 @@ namespace LU08bmVfygEZYg4xy9C
 
                 if (!File.Exists(settingsFilePath))
                 {
-                    Directory.CreateDirectory(Environment.ExpandEnvironmentVariables(@"%programdata%\forensics\tools\settings"));
+                    Directory.CreateDirectory(Path.Combine(Environment.ExpandEnvironmentVariables("%programdata%"), "forensics", "tools", "settings"));
 
                     //create new settings file
                     JObject settingsRecord = new JObject();
@@ -714,7 +715,7 @@ namespace LU08bmVfygEZYg4xy9C
         }
 
         /// <summary>
-        /// Runs the script in a fresh runspace with the file as "dir" and waits up to 30 s. The
+        /// Runs the analyzer in a fresh runspace with the file as -dir and waits up to 30 s. The
         /// file counts as detected only when there are at least two output objects and the first
         /// one parses as a JSON object.
         /// </summary>
@@ -727,7 +728,7 @@ namespace LU08bmVfygEZYg4xy9C
             try
             {
                 PowerShell powerShell = PowerShell.Create(RunspaceMode.NewRunspace);
-                powerShell.AddCommand(wsaPath).AddParameter("dir", filePath);
+                powerShell.AddCommand(wsaPath).AddParameter("-dir", filePath);
 
                 var asyncResult = powerShell.BeginInvoke();
                 if (asyncResult.AsyncWaitHandle.WaitOne(timeout))
@@ -770,8 +771,7 @@ namespace LU08bmVfygEZYg4xy9C
         public FileAnalysisCollector()
         {
             this.settingsFilePath =
-                Environment.ExpandEnvironmentVariables(
-                    @"%programdata%\forensics\tools\settings\forensics_windows_files_settings_executions.json");
+                Path.Combine(Environment.ExpandEnvironmentVariables("%programdata%"), "forensics", "tools", "settings", "forensics_windows_files_settings_executions.json");
         }
     }
 }

@@ -1,11 +1,8 @@
 namespace ThorCollection {
-    using CollectorCore;
     using EndPointDataCollector.Helpers;
     using ForensicsCollector.Helpers;
-    using JsonFields;
     using Newtonsoft.Json;
     using Newtonsoft.Json.Linq;
-    using StringChecks;
     using System;
     using System.Collections.Generic;
     using System.IO;
@@ -19,6 +16,8 @@ namespace ThorCollection {
         private EndPointDataCollector.Log logger;
         private string temp_output_folder = null;
         private bool from_agent = false;
+
+        public override Task<object> VjkYVBqIJs(JObject config, string configPath) => RunAsync(config, JobLog(config));
 
         public async Task<object> RunAsync(JObject jo, EndPointDataCollector.Log logger) {
             this.logger = logger;
@@ -1014,7 +1013,7 @@ namespace ThorCollection {
 
 
                                                 if (!TextValidator.IsEmpty(sigcheck_exe_path)) {
-                                                    var fileProperties = DORDETOAgentService.Helpers.SigCheckHelper.GetFilePropertiesAsJObject(sigcheck_exe_path, tmp_file.FullName);
+                                                    var fileProperties = SigCheckHelper.GetFilePropertiesAsJObject(sigcheck_exe_path, tmp_file.FullName);
                                                     if (fileProperties != null) {
                                                         newEntry.Add("is_signed", (fileProperties["Verified"]?.ToString() == "Signed") ? 1 : 0);
                                                         newEntry.Add("signed_date", EndPointDataCollector.Helpers.DateTimeHelper.ParseDateString(fileProperties["Signing date"]?.ToString(), null).ToJSONTime());

@@ -27,7 +27,9 @@ namespace FileAnalysis
                 // Group 0 is the whole match, so it is the full path. Any quotes are stripped.
                 // Because the capture is greedy, everything up to the last quote is kept.
                 Match m = Regex.Match(cmd, "\"(.*)\\\\(.*\\..*)[\\\\]?\"", RegexOptions.IgnoreCase);
-                if (m.Success)
+                if (File.Exists(cmd))
+                    fileName = cmd;
+                else if (m.Success)
                     fileName = m.Groups[0]?.Value?.Replace("\"", "");
                 else
                 {

@@ -18,3 +18,20 @@ namespace EndPointDataCollector.Helpers
         }
     }
 }
+
+namespace EndPointDataCollector.Helpers
+{
+    /// <summary>Dates as tools print them, in the machine's or the invariant culture; null when unreadable.</summary>
+    public static partial class DateTimeHelper
+    {
+        public static DateTime? ParseDateString(string text, IFormatProvider provider)
+        {
+            if (DateTime.TryParse(text, provider ?? System.Globalization.CultureInfo.CurrentCulture, System.Globalization.DateTimeStyles.AssumeLocal, out DateTime time)
+                || DateTime.TryParse(text, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AssumeLocal, out time))
+            {
+                return time;
+            }
+            return null;
+        }
+    }
+}

@@ -34,3 +34,10 @@ namespace Forensics.Files
         }
     }
 }
+
+/// <summary>The recursive file search under the name the file analysis calls it by.</summary>
+static partial class FileEnumerator
+{
+    public static System.Collections.Generic.IEnumerable<string> yrZ1PG9TwH(string path, string pattern, System.IO.SearchOption option)
+        => Forensics.Files.FileSearch.EnumerateFilesRecursive(path, pattern, option, new EndPointDataCollector.Log("forensics_file_analysis"));
+}

@@ -17,17 +17,13 @@ using Newtonsoft.Json.Linq;
 
 using ForensicsCollector;
 using EndPointDataCollector;
-using D0FtYsTpbO0cpuMpK3L;
 using ForensicsCollector.Helpers;
-using ghMSwm38u7xVJLyFRxX;
-using J286Dc3LfsgCGAGRg21;
-using EDSVe93oE8AdpMuQxM2;
-using SigCheckHelper = ICSFAgentService.Helpers.SigCheckHelper;
-using mMlVGV8lhA3J2bpJXng;
 
 internal class IisAnalysis : AnalysisTaskBase {
 
 	private Log logger;
+
+	public override Task<object> VjkYVBqIJs(JObject config, string configPath) => RunAsync(config, JobLog(config));
 
 	public async Task<object> RunAsync(JObject parameters, Log logger) {
 		this.logger = logger;

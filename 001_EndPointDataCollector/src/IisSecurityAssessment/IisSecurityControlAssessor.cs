@@ -115,8 +115,8 @@ namespace IisSecurityAssessment
                 // Get IIS version
                 if (StringChecks.IsEmpty(iis_version))
                 {
-                    output = RunPowershellCommand(true, "get-itemproperty HKLM:\\SOFTWARE\\Microsoft\\InetStp\\  | select setupstring,versionstring", "setupstring");
-                    iis_version = output["result"]?.ToString();
+                    // PowerShell's HKLM: drive exists only on Windows: the value is read from the registry itself.
+                    iis_version = Microsoft.Win32.Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\Microsoft\\InetStp", "SetupString", null)?.ToString();
 
                     if (StringChecks.IsEmpty(iis_version))
                     {
@@ -356,7 +356,9 @@ namespace IisSecurityAssessment
 
                     try
                     {
-                        JArray parsedBindingInformation = JArray.Parse(output["result"]?.ToString());
+                        // ConvertTo-Json writes a site's only binding as an object, not as a list.
+                        JToken parsedBindings = JToken.Parse(output["result"]?.ToString());
+                        JArray parsedBindingInformation = parsedBindings as JArray ?? new JArray(parsedBindings);
                         JArray bindingInformation = new JArray();
 
                         foreach (JObject binding in parsedBindingInformation)
@@ -742,7 +744,7 @@ namespace IisSecurityAssessment
         {
             try
             {
-                var backupDirectory = Environment.ExpandEnvironmentVariables("%programdata%\\forensics\\tools\\settings\\IIS_Config_Backup");
+                var backupDirectory = Path.Combine(Environment.ExpandEnvironmentVariables("%programdata%"), "forensics", "tools", "settings", "IIS_Config_Backup");
 
                 if (!Directory.Exists(backupDirectory))
                 {
@@ -751,9 +753,9 @@ namespace IisSecurityAssessment
 
                 var files = new List<string>
                 {
-                Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System),"inetsrv\\config\\administration.config"),
-                Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System),"inetsrv\\config\\applicationHost.config"),
-                Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System),"inetsrv\\config\\redirection.config"),
+                Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System),"inetsrv","config","administration.config"),
+                Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System),"inetsrv","config","applicationHost.config"),
+                Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System),"inetsrv","config","redirection.config"),
                 Path.Combine(System.Runtime.InteropServices.RuntimeEnvironment.GetRuntimeDirectory(),"Config","machine.config")
                 };
 

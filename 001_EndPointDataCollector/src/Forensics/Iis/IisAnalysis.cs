@@ -54,7 +54,7 @@ internal class IisAnalysis : AnalysisTaskBase {
 				return false;
 			}
 
-			string applicationhostConfigPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), @"inetsrv\config\applicationHost.config");
+			string applicationhostConfigPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "inetsrv", "config", "applicationHost.config");
 			if (!File.Exists(applicationhostConfigPath)) {
 				logger.Add("applicaitonHost.config file is not found. Terminating...");
 				return false;
@@ -238,7 +238,7 @@ internal class IisAnalysis : AnalysisTaskBase {
 				return iisVersion;
 			}
 
-			iisVersion = FileVersionInfo.GetVersionInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), @"inetsrv\w3wp.exe")).ProductVersion;
+			iisVersion = FileVersionInfo.GetVersionInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "inetsrv", "w3wp.exe")).ProductVersion;
 		} catch (Exception ex) {
 			logger.Add("GetIISVersion -> Error:");
 			logger.Add($"{ex.Message}{(ex.InnerException != null ? $"\n\tinner message: {ex.InnerException.Message}" : "")}\n\tstack trace: {ex.StackTrace}");

@@ -165,7 +165,7 @@ namespace ThorCollection {
 
                             if (!TextValidator.IsEmpty(thor_content_base64)) {
 
-                                var download_path = Environment.ExpandEnvironmentVariables("%programdata%\\forensics\\temp\\thor.zip");
+                                var download_path = Path.Combine(Environment.ExpandEnvironmentVariables("%programdata%"), "forensics", "temp", "thor.zip");
                                 new FileInfo(download_path).Directory.Create();
 
 
@@ -277,7 +277,7 @@ namespace ThorCollection {
 
 
 
-                    var tmp_dir = Environment.ExpandEnvironmentVariables("%programdata%\\forensics\\temp");
+                    var tmp_dir = Path.Combine(Environment.ExpandEnvironmentVariables("%programdata%"), "forensics", "temp");
 
 
                     var temp_output_folder_name = Guid.NewGuid().ToString().ToLower().Replace("-", "").Substring(0, 16);
@@ -285,14 +285,14 @@ namespace ThorCollection {
                     var temp_output_root_folder = (string) null;
 
                     if (!from_agent) {
-                        this.temp_output_folder = Path.Combine(thor_folder_path, "output\\" + temp_output_folder_name);
+                        this.temp_output_folder = Path.Combine(thor_folder_path, "output", temp_output_folder_name);
 
                         temp_output_root_folder = Path.Combine(thor_folder_path, "output");
                     }
                     else {
-                        this.temp_output_folder = Path.Combine(tmp_dir, "thor\\output\\" + temp_output_folder_name);
+                        this.temp_output_folder = Path.Combine(tmp_dir, "thor", "output", temp_output_folder_name);
 
-                        temp_output_root_folder = Path.Combine(tmp_dir, "thor\\output");
+                        temp_output_root_folder = Path.Combine(tmp_dir, "thor", "output");
                     }
 
 
@@ -559,7 +559,7 @@ namespace ThorCollection {
                     var directory_excludes = policy_config["directory_excludes"]?.ToString();
                     if (!TextValidator.IsEmpty(directory_excludes)) {
                         try {
-                            File.WriteAllText(Path.Combine(thor_folder_path, "config\\directory-excludes.cfg"), directory_excludes);
+                            File.WriteAllText(Path.Combine(thor_folder_path, "config", "directory-excludes.cfg"), directory_excludes);
                         }
                         catch (Exception ex) {
                             this.logger.AddException(ex);
@@ -568,7 +568,7 @@ namespace ThorCollection {
                     }
                     else {
                         try {
-                            File.WriteAllText(Path.Combine(thor_folder_path, "config\\directory-excludes.cfg"), "");
+                            File.WriteAllText(Path.Combine(thor_folder_path, "config", "directory-excludes.cfg"), "");
                         }
                         catch (Exception ex) {
                             this.logger.AddException(ex);
@@ -582,7 +582,7 @@ namespace ThorCollection {
                     var false_positive_filters = policy_config["false_positive_filters"]?.ToString();
                     if (!TextValidator.IsEmpty(false_positive_filters)) {
                         try {
-                            File.WriteAllText(Path.Combine(thor_folder_path, "config\\false_positive_filters.cfg"), false_positive_filters);
+                            File.WriteAllText(Path.Combine(thor_folder_path, "config", "false_positive_filters.cfg"), false_positive_filters);
                         }
                         catch (Exception ex) {
                             this.logger.AddException(ex);
@@ -591,7 +591,7 @@ namespace ThorCollection {
                     }
                     else {
                         try {
-                            File.WriteAllText(Path.Combine(thor_folder_path, "config\\false_positive_filters.cfg"), "");
+                            File.WriteAllText(Path.Combine(thor_folder_path, "config", "false_positive_filters.cfg"), "");
                         }
                         catch (Exception ex) {
                             this.logger.AddException(ex);
@@ -680,7 +680,7 @@ namespace ThorCollection {
                             this.logger.Add("temp_output_folder of running thor process: \"" + this.temp_output_folder + "\"");
                         }
                         else {
-                            var start = new System.Diagnostics.ProcessStartInfo("\"" + thor_path + "\"");
+                            var start = new System.Diagnostics.ProcessStartInfo(thor_path);
                             start.Arguments = thor_args;
                             start.CreateNoWindow = false;
                             start.UseShellExecute = false;
@@ -753,7 +753,7 @@ namespace ThorCollection {
 
 
 
-                                    for (int a = 1; a <= entryCount; a++) {
+                                    for (int a = 1; a <= Math.Max(1, entryMarkers.Count); a++) {
                                         var newEntry = new JObject();
                                         foreach (var eachParsedEntry in lineParsedEntries)
                                         {

@@ -1,0 +1,211 @@
+using Newtonsoft.Json.Linq;
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using Xunit;
+
+namespace EndPointThreatAnalysis.Tests
+{
+    public class FileIisThorTests
+    {
+        static JObject Entry(JArray entries, string key, string value) => (JObject)entries.Single(e => (string)e[key] == value);
+
+        [Fact]
+        public void FileAnalysisRatesTheWebRootFilesAndPostsThem()
+        {
+            using (var h = new Harness(new JObject()))
+            {
+                string upload = h.WriteFile("web/app/upload.php", "<?php system($_GET['c']); ?>");
+                string contact = h.WriteFile("web/app/contact.php", "<?php mail($to, $subject, $body); ?>");
+                string index = h.WriteFile("web/app/index.html", "<a href=\"http://example.com/a\">a</a>");
+                string notes = h.WriteFile("web/notes.txt", "same text");
+                string appNotes = h.WriteFile("web/app/notes.txt", "same text");
+                h.WriteFile("web/app/debug.LOG", "<?php system($_GET['c']); ?>");
+                h.WriteFile("web/cache/old.php", "<?php system($_GET['c']); ?>");
+                string results = Path.Combine(h.ProgramData, "results", "files.json");
+                var job = new JObject
+                {
+                    { "forensics_type", "forensics_file_analysis" }, { "from_agent", "true" }, { "device_guid", "dev-7" },
+                    { "wsa_path", Path.Combine(Harness.RepoRoot, "stubs", "bin", "wsa") },
+                    { "results_url", h.Url + "/api/results" }, { "results_path", results },
+                    { "policy", new JObject { { "config", new JObject {
+                        { "directory", Path.Combine(h.Dir, "web") }, { "file_types_json", new JArray() },
+                        { "excluded_directory_list_json", new JArray("/cache/") }, { "excluded_file_types_json", new JArray(".log") },
+                        { "wait_interval_ms", 0 }, { "entry_guid", "pol-1" }, { "name", "web root" },
+                        { "calculate_entropy", "1" }, { "enable_investigation", "1" }, { "enable_content_analysis_all_files", "0" },
+                        { "enable_content_analysis_updated_files", "0" }, { "get_content_for_risky_files", "0" },
+                        { "content_analysis_file_types_json", new JArray(".php", ".html") }, { "investigated_functions_json", new JArray("mail") } } } } }
+                };
+                Assert.Equal(0, h.Run(job));
+
+                var entries = JArray.Parse(File.ReadAllText(results));
+                Assert.Equal(5, entries.Count);
+                // Only wsa rates the upload a web shell: NeoPI's high-risk signatures don't match it.
+                Assert.Equal(3, (int)Entry(entries, "file_path", upload)["file_risk_detected"]);
+                Assert.Equal(new[] { "web_shell_analyzer" }, JArray.Parse((string)Entry(entries, "file_path", upload)["tags"]).Values<string>());
+                Assert.Equal(new[] { "risky_function" }, JArray.Parse((string)Entry(entries, "file_path", contact)["tags"]).Values<string>());
+                Assert.Equal(1, (int)Entry(entries, "file_path", index)["file_risk_detected"]);
+                Assert.Null(Entry(entries, "file_path", notes)["tags"]);
+                Assert.True((float)Entry(entries, "file_path", notes)["file_entropy"] > 0);
+                // Two files alike but for their folder keep their own guids.
+                Assert.NotEqual((string)Entry(entries, "file_path", notes)["entry_guid"], (string)Entry(entries, "file_path", appNotes)["entry_guid"]);
+
+                var body = (JObject)Assert.Single(h.Requests)["body"];
+                Assert.Equal("send_data_file_anaylsis_results", (string)body["cmd"]);
+                Assert.Equal("dev-7", (string)body["device_id"]);
+                Assert.Equal(5, ((JArray)body["entries"]).Count);
+                var settings = JObject.Parse(File.ReadAllText(Path.Combine(h.ProgramData, "forensics", "tools", "settings", "forensics_windows_files_settings_executions.json")));
+                Assert.NotNull(settings["pol-1"]["last_scan_time"]);
+            }
+        }
+
+        [Fact]
+        public void IisAnalysisReportsTheModulesOfApplicationHostConfig()
+        {
+            var machine = new JObject { { "services", new JArray { new JObject { { "name", "W3SVC" }, { "status", "Running" } } } } };
+            using (var h = new Harness(machine))
+            {
+                string system = Path.Combine(h.Dir, "System32");
+                Directory.CreateDirectory(Path.Combine(system, "inetsrv"));
+                string w3wp = Path.Combine(system, "inetsrv", "w3wp.exe");
+                File.Copy(Path.Combine(Harness.ProgramFolder, "WindowsHost.dll"), w3wp);
+                string managed = Path.Combine(h.Dir, "modules", "rewrite.dll");
+                Directory.CreateDirectory(Path.GetDirectoryName(managed));
+                File.Copy(typeof(JObject).Assembly.Location, managed);
+                string native = h.WriteFile("modules/cachuri.dll", "MZ native module");
+                h.WriteFile("System32/inetsrv/config/applicationHost.config",
+                    $"<configuration><globalModules><add name=\"UriCache\" image=\"{native}\" /><add name=\"Rewrite\" image=\"{managed}\" />" +
+                    $"<add name=\"UriCache2\" image=\"{native}\" /></globalModules></configuration>");
+                string results = Path.Combine(h.Dir, "iis.json");
+                var job = new JObject
+                {
+                    { "forensics_type", "forensics_iis_analysis" }, { "from_agent", "true" }, { "hostname", "WEB-01" }, { "device_guid", "dev-7" },
+                    { "results_url", h.Url + "/api/results" }, { "results_path", results }
+                };
+                Assert.Equal(0, h.RunFrom(system, job));
+
+                var entries = JArray.Parse(File.ReadAllText(results));
+                Assert.Equal(2, entries.Count);
+                var rewrite = Entry(entries, "file_path", managed);
+                var version = FileVersionInfo.GetVersionInfo(managed);
+                Assert.Equal(FileVersionInfo.GetVersionInfo(w3wp).ProductVersion, (string)rewrite["application_version"]);
+                Assert.Equal(version.FileMajorPart, (int)rewrite["version_level1"]);
+                Assert.Equal(version.FileBuildPart, (int)rewrite["version_level3"]);
+                Assert.Equal(new FileInfo(managed).Length.ToString(), (string)rewrite["file_size"]);
+                Assert.Equal(64, ((string)Entry(entries, "file_path", native)["hash_sha256"]).Length);
+                var body = (JObject)Assert.Single(h.Requests)["body"];
+                Assert.Equal("send_data_iis_anaylsis_results", (string)body["cmd"]);
+                Assert.Equal(2, ((JArray)body["entries"]).Count);
+            }
+        }
+
+        static JObject Control(string guid, string command, string special = null, string matching = null, string value = null, string method = "PowerShell", string version = "IIS 10") => new JObject
+        {
+            { "security_control_benchmark_name", "CIS Microsoft IIS 10 Benchmark" }, { "name", "control " + guid }, { "entry_guid", guid },
+            { "application_version", version }, { "audit_command_type1_method", method }, { "audit_command_type1", command },
+            { "special_processing_identifier", special }, { "matching_type", matching }, { "return_value", value }, { "severity", "High" }
+        };
+
+        static JObject Site(string name, string pool, params (string binding, string host)[] bindings) => new JObject
+        {
+            { "name", name }, { "id", 1 }, { "state", "Started" }, { "physicalPath", "/srv/" + name }, { "applicationPool", pool },
+            { "bindings", new JArray(bindings.Select(b => new JObject { { "protocol", "http" }, { "bindingInformation", b.binding }, { "host", b.host }, { "sslFlags", 0 } })) }
+        };
+
+        [Fact(Skip = "needs the Get-Service stand-in of issue 8 from main")]
+        public void SecurityControlsAreRunAndJudged()
+        {
+            var machine = new JObject
+            {
+                { "services", new JArray { new JObject { { "name", "W3SVC" }, { "status", "Running" } } } },
+                { "registry", new JObject { { "HKEY_LOCAL_MACHINE\\SOFTWARE\\Microsoft\\InetStp", new JObject { { "SetupString", "IIS 10.0" } } } } },
+                { "iis_sites", new JArray { Site("Shop", "ShopPool", ("*:443:shop.example.com", "shop.example.com")),
+                                            Site("Blog", "ShopPool", ("*:80:", ""), ("*:8080:blog.example.com", "blog.example.com")) } }
+            };
+            using (var h = new Harness(machine))
+            {
+                string results = Path.Combine(h.Dir, "controls.json");
+                var job = new JObject
+                {
+                    { "forensics_type", "forensics_security_control_assesment" }, { "from_agent", "true" }, { "hostname", "WEB-01" },
+                    { "device_guid", "dev-7" }, { "host", "10.0.0.7" }, { "results_url", h.Url + "/api/results" }, { "results_path", results },
+                    { "control_list", new JArray {
+                        Control("host-headers", "Get-IISSiteBinding '<website name>'", special: "HOSTHEADERSONALLSITES"),
+                        Control("unique-pools", "Import-Module WebAdministration; Get-ChildItem IIS:\\Sites | Select name,applicationPool", special: "UNIQUEAPPLICATIONPOOL"),
+                        Control("w3svc-running", "(Get-Service W3SVC).Status", matching: "Contains", value: "Stopped|Running"),
+                        Control("w3svc-not-stopped", "(Get-Service W3SVC).Status", matching: "Not Equals", value: "Stopped&Paused"),
+                        Control("w3svc-equals", "(Get-Service W3SVC).Status", matching: "Equals", value: "Stopped"),
+                        Control("content-length", "[pscustomobject]@{ Value = 30000000 } | Format-List", special: "MAXALLOWEDCONTENTLENGTH", value: "1000"),
+                        Control("old-iis", "(Get-Service W3SVC).Status", matching: "Contains", value: "Running", version: "IIS 8.5") } }
+                };
+                Assert.Equal(0, h.Run(job));
+
+                var entries = (JArray)JObject.Parse(File.ReadAllText(results))["entries"];
+                string Verdict(string guid) => string.Join(",", entries.Where(e => (string)e["security_control_controls_guid"] == guid).Select(e => (string)e["result_status"]));
+                Assert.Equal("Failed,Failed", Verdict("host-headers"));   // one entry per site; Blog has a binding without host
+                Assert.Equal("Failed", Verdict("unique-pools"));
+                Assert.Equal("Passed", Verdict("w3svc-running"));
+                Assert.Equal("Passed", Verdict("w3svc-not-stopped"));
+                Assert.Equal("Failed", Verdict("w3svc-equals"));
+                Assert.Equal("Passed", Verdict("content-length"));
+                Assert.Equal("", Verdict("old-iis"));
+                // Shop's only binding is read although ConvertTo-Json writes it as an object.
+                var sites = JArray.Parse((string)entries[0]["security_control_benchmark_property_values"]);
+                Assert.Equal("shop.example.com", (string)sites.Single(s => (string)s["name"] == "Shop")["bindingInformation"][0]["host"]);
+
+                var body = (JObject)Assert.Single(h.Requests)["body"];
+                Assert.Equal("send_security_control_assesment_data", (string)body["cmd"]);
+                Assert.Equal(7, ((JArray)body["entries"]).Count);
+            }
+        }
+
+        [Fact]
+        public void ThorIsDeployedFromTheBackendAndItsFindingsAreSent()
+        {
+            using (var h = new Harness(new JObject { { "computer_name", "WS-7" } }))
+            {
+                File.WriteAllText(Path.Combine(h.Dir, "backend.json"), new JObject { { "files", new JObject { { "thor-lite", h.ThorZip() } } } }.ToString());
+                string shell = h.WriteFile("scan/www/up.php", "<?php eval($_POST['c']); eval(base64_decode('ZWNobyAx')); ?>");
+                string tool = h.WriteFile("scan/tools/m.txt", "privilege::debug\nsekurlsa::logonpasswords\n");
+                h.WriteFile("scan/tools/dl.ps1", "IEX (New-Object Net.WebClient).DownloadString('http://x')");   // a Notice, below level 3
+                h.WriteFile("scan/skip/old.php", "<?php eval($_GET['x']); ?>");                                  // in an excluded folder
+                h.WriteFile("scan/www/legacy.php", "<?php eval($_REQUEST['x']); ?>");                            // a filtered false positive
+                string results = Path.Combine(h.Dir, "thor.json");
+                var job = new JObject
+                {
+                    { "forensics_type", "forensics_thor_analysis" }, { "asset_guid", "asset-7" }, { "host", "10.0.0.7" },
+                    { "app_folder", Path.Combine(h.Dir, "apps") }, { "thor_type", "lite" },
+                    { "thor_file_url", h.Url + "/api/download" }, { "download_url", "thor-lite" },
+                    { "license", new JObject { { "filename", "host.lic" }, { "content", Convert.ToBase64String(new byte[] { 1, 2, 3 }) } } },
+                    { "results_url", h.Url + "/api/results" }, { "results_path", results },
+                    { "policy", new JObject { { "config", new JObject {
+                        { "scan_additional_paths", new JArray(Path.Combine(h.Dir, "scan")) }, { "directory_excludes", "/skip$" },
+                        { "false_positive_filters", "legacy\\.php" }, { "min_collection_level", "3" } } } } }
+                };
+                Assert.Equal(0, h.Run(job, 180));
+
+                var entries = JArray.Parse(File.ReadAllText(results));
+                Assert.Equal(3, entries.Count);
+                // A finding with two reasons gives one entry per reason.
+                var shellEntries = entries.Where(e => (string)e["file_path"] == shell).ToList();
+                Assert.Equal(new[] { "SUSP_PHP_Obfuscated_Eval", "WEBSHELL_PHP_Request_Eval" }, shellEntries.Select(e => (string)e["rule_name"]).OrderBy(n => n));
+                Assert.All(shellEntries, e => Assert.Equal("Alert", (string)e["level"]));
+                Assert.Equal(75, (int)shellEntries.Single(e => (string)e["rule_name"] == "WEBSHELL_PHP_Request_Eval")["subscore"]);
+                Assert.NotEqual((string)shellEntries[0]["entry_guid"], (string)shellEntries[1]["entry_guid"]);
+                var toolEntry = Entry(entries, "file_path", tool);
+                Assert.Equal("Warning", (string)toolEntry["level"]);
+                Assert.Equal("asset-7", (string)toolEntry["asset_guid"]);
+                Assert.Equal("m.txt", (string)toolEntry["file_name"]);
+                Assert.True((float)toolEntry["file_entropy"] > 0);
+
+                Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(Path.Combine(h.Dir, "apps", "thor", "host.lic")));
+                var requests = h.Requests;
+                Assert.Equal("thor-lite", (string)requests[0]["body"]["download_url"]);
+                var body = (JObject)requests.Single(r => (string)r["path"] == "/api/results")["body"];
+                Assert.Equal(3, ((JArray)body["entries"]).Count);
+                Assert.Equal("10.0.0.7", (string)body["host"]);
+            }
+        }
+    }
+}

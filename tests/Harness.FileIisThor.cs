@@ -1,0 +1,42 @@
+using System.IO;
+using System.IO.Compression;
+using Newtonsoft.Json.Linq;
+
+namespace EndPointThreatAnalysis.Tests
+{
+    sealed partial class Harness
+    {
+        static readonly object workingFolderLock = new object();
+
+        /// <summary>
+        /// Runs the program from the given working folder, the way it is started from the Windows
+        /// system folder (which .NET reports as "" here, so the IIS jobs read inetsrv\ from there).
+        /// </summary>
+        public int RunFrom(string workingFolder, JObject job)
+        {
+            lock (workingFolderLock)
+            {
+                string before = Directory.GetCurrentDirectory();
+                Directory.SetCurrentDirectory(workingFolder);
+                try { return Run(job); }
+                finally { Directory.SetCurrentDirectory(before); }
+            }
+        }
+
+        /// <summary>The THOR replacement packed flat, as the Backend serves the scanner's download.</summary>
+        public string ThorZip()
+        {
+            string zip = Path.Combine(Dir, "thor.zip");
+            ZipFile.CreateFromDirectory(Path.Combine(RepoRoot, "stubs", "thor"), zip);
+            return zip;
+        }
+
+        public string WriteFile(string relativePath, string text)
+        {
+            string path = Path.Combine(Dir, relativePath);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, text);
+            return path;
+        }
+    }
+}

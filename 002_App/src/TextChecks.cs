@@ -69,3 +69,11 @@ static partial class PathHelper
     public static bool xE23tF2Wrj(string text) => TextChecks.IsNullOrEmpty(text);
     public static string m053CBNfBB(string path) => path?.Trim().ToLowerInvariant();
 }
+
+static partial class StringUtils
+{
+    public static partial class StringChecks
+    {
+        public static bool IsNullOrEmpty(string text) => TextChecks.IsNullOrEmpty(text);
+    }
+}

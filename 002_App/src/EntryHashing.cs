@@ -99,3 +99,16 @@ static partial class HashHelper
 {
     public static string GenerateSHA1Guid(string text) => EntryHashing.HashString(text);
 }
+
+static partial class EntryKeyHelper
+{
+    public static string wfj8zKyld0(string text) => EntryHashing.HashString(text);
+}
+
+namespace HashUtils
+{
+    static partial class HashCalculator
+    {
+        public static string ComputeHash(string text) => EntryHashing.HashString(text);
+    }
+}

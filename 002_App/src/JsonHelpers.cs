@@ -48,3 +48,8 @@ static partial class ConfigReader
 {
     public static string TryGetValueAsString(JObject config, string key) => config.GetNonEmptyString(key);
 }
+
+static partial class FieldLookup
+{
+    public static JToken GetJToken(JObject entry, string[] names) => entry.GetFirstExistingValue(names);
+}

@@ -1,11 +1,8 @@
 namespace ThorCollection {
-    using CollectorCore;
     using EndPointDataCollector.Helpers;
     using ForensicsCollector.Helpers;
-    using JsonFields;
     using Newtonsoft.Json;
     using Newtonsoft.Json.Linq;
-    using StringChecks;
     using System;
     using System.Collections.Generic;
     using System.IO;
@@ -19,6 +16,8 @@ namespace ThorCollection {
         private EndPointDataCollector.Log logger;
         private string temp_output_folder = null;
         private bool from_agent = false;
+
+        public override Task<object> VjkYVBqIJs(JObject config, string configPath) => RunAsync(config, JobLog(config));
 
         public async Task<object> RunAsync(JObject jo, EndPointDataCollector.Log logger) {
             this.logger = logger;
@@ -166,7 +165,7 @@ namespace ThorCollection {
 
                             if (!TextValidator.IsEmpty(thor_content_base64)) {
 
-                                var download_path = Environment.ExpandEnvironmentVariables("%programdata%\\forensics\\temp\\thor.zip");
+                                var download_path = Path.Combine(Environment.ExpandEnvironmentVariables("%programdata%"), "forensics", "temp", "thor.zip");
                                 new FileInfo(download_path).Directory.Create();
 
 
@@ -278,7 +277,7 @@ namespace ThorCollection {
 
 
 
-                    var tmp_dir = Environment.ExpandEnvironmentVariables("%programdata%\\forensics\\temp");
+                    var tmp_dir = Path.Combine(Environment.ExpandEnvironmentVariables("%programdata%"), "forensics", "temp");
 
 
                     var temp_output_folder_name = Guid.NewGuid().ToString().ToLower().Replace("-", "").Substring(0, 16);
@@ -286,14 +285,14 @@ namespace ThorCollection {
                     var temp_output_root_folder = (string) null;
 
                     if (!from_agent) {
-                        this.temp_output_folder = Path.Combine(thor_folder_path, "output\\" + temp_output_folder_name);
+                        this.temp_output_folder = Path.Combine(thor_folder_path, "output", temp_output_folder_name);
 
                         temp_output_root_folder = Path.Combine(thor_folder_path, "output");
                     }
                     else {
-                        this.temp_output_folder = Path.Combine(tmp_dir, "thor\\output\\" + temp_output_folder_name);
+                        this.temp_output_folder = Path.Combine(tmp_dir, "thor", "output", temp_output_folder_name);
 
-                        temp_output_root_folder = Path.Combine(tmp_dir, "thor\\output");
+                        temp_output_root_folder = Path.Combine(tmp_dir, "thor", "output");
                     }
 
 
@@ -560,7 +559,7 @@ namespace ThorCollection {
                     var directory_excludes = policy_config["directory_excludes"]?.ToString();
                     if (!TextValidator.IsEmpty(directory_excludes)) {
                         try {
-                            File.WriteAllText(Path.Combine(thor_folder_path, "config\\directory-excludes.cfg"), directory_excludes);
+                            File.WriteAllText(Path.Combine(thor_folder_path, "config", "directory-excludes.cfg"), directory_excludes);
                         }
                         catch (Exception ex) {
                             this.logger.AddException(ex);
@@ -569,7 +568,7 @@ namespace ThorCollection {
                     }
                     else {
                         try {
-                            File.WriteAllText(Path.Combine(thor_folder_path, "config\\directory-excludes.cfg"), "");
+                            File.WriteAllText(Path.Combine(thor_folder_path, "config", "directory-excludes.cfg"), "");
                         }
                         catch (Exception ex) {
                             this.logger.AddException(ex);
@@ -583,7 +582,7 @@ namespace ThorCollection {
                     var false_positive_filters = policy_config["false_positive_filters"]?.ToString();
                     if (!TextValidator.IsEmpty(false_positive_filters)) {
                         try {
-                            File.WriteAllText(Path.Combine(thor_folder_path, "config\\false_positive_filters.cfg"), false_positive_filters);
+                            File.WriteAllText(Path.Combine(thor_folder_path, "config", "false_positive_filters.cfg"), false_positive_filters);
                         }
                         catch (Exception ex) {
                             this.logger.AddException(ex);
@@ -592,7 +591,7 @@ namespace ThorCollection {
                     }
                     else {
                         try {
-                            File.WriteAllText(Path.Combine(thor_folder_path, "config\\false_positive_filters.cfg"), "");
+                            File.WriteAllText(Path.Combine(thor_folder_path, "config", "false_positive_filters.cfg"), "");
                         }
                         catch (Exception ex) {
                             this.logger.AddException(ex);
@@ -681,7 +680,7 @@ namespace ThorCollection {
                             this.logger.Add("temp_output_folder of running thor process: \"" + this.temp_output_folder + "\"");
                         }
                         else {
-                            var start = new System.Diagnostics.ProcessStartInfo("\"" + thor_path + "\"");
+                            var start = new System.Diagnostics.ProcessStartInfo(thor_path);
                             start.Arguments = thor_args;
                             start.CreateNoWindow = false;
                             start.UseShellExecute = false;
@@ -754,7 +753,7 @@ namespace ThorCollection {
 
 
 
-                                    for (int a = 1; a <= entryCount; a++) {
+                                    for (int a = 1; a <= Math.Max(1, entryMarkers.Count); a++) {
                                         var newEntry = new JObject();
                                         foreach (var eachParsedEntry in lineParsedEntries)
                                         {
@@ -1014,7 +1013,7 @@ namespace ThorCollection {
 
 
                                                 if (!TextValidator.IsEmpty(sigcheck_exe_path)) {
-                                                    var fileProperties = DORDETOAgentService.Helpers.SigCheckHelper.GetFilePropertiesAsJObject(sigcheck_exe_path, tmp_file.FullName);
+                                                    var fileProperties = SigCheckHelper.GetFilePropertiesAsJObject(sigcheck_exe_path, tmp_file.FullName);
                                                     if (fileProperties != null) {
                                                         newEntry.Add("is_signed", (fileProperties["Verified"]?.ToString() == "Signed") ? 1 : 0);
                                                         newEntry.Add("signed_date", EndPointDataCollector.Helpers.DateTimeHelper.ParseDateString(fileProperties["Signing date"]?.ToString(), null).ToJSONTime());

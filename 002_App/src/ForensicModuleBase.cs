@@ -25,3 +25,11 @@ abstract class ForensicModuleBase
         return new EndPointDataCollector.Log(JsonHelpers.zysKDP64hI(config, "forensics_type") ?? "job");
     }
 }
+
+namespace C9XPNvSbpkg3FraSHf6
+{
+    /// <summary>The job base under the name the network adapter jobs give it.</summary>
+    abstract class xhfsiESFSOVO9jt8tm4 : ForensicModuleBase
+    {
+    }
+}

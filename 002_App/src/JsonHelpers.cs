@@ -18,3 +18,18 @@ static partial class ConfigReader
     public static string chg1xNZRfp(JObject config, string key) => config.GetNonEmptyString(key);
     public static JArray I6xKopW1b3(JToken token) => JObjectExtensions.AsJArray(token);
 }
+
+static partial class VOloiNQB417ASNohEMo
+{
+    public static JObject U55QwVjx7h(JObject config, string key) => config.FindObject(key);
+    public static string trqQlHo4b9(JObject config, string key) => config.GetNonEmptyString(key);
+}
+
+namespace CollectionHelpers
+{
+    static partial class JsonHelpers
+    {
+        public static JArray V2qmfudtFo<T>(System.Collections.Generic.List<T> list) => list.ToJArray();
+        public static JArray ppomtPZqlp(JToken token) => JObjectExtensions.AsJArray(token);
+    }
+}

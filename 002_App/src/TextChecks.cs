@@ -68,3 +68,24 @@ static partial class PathHelper
     public static bool IsNOE(string text) => TextChecks.IsNullOrEmpty(text);
     public static bool xE23tF2Wrj(string text) => TextChecks.IsNullOrEmpty(text);
 }
+
+static partial class TextChecks
+{
+    public static bool PknQur8RUW(this string text) => IsNullOrEmpty(text);
+}
+
+static partial class StringHelpers
+{
+    public static bool JurtW9LunK(string text) => TextChecks.IsNullOrEmpty(text);
+
+    public static class Checks
+    {
+        public static bool AsOmoot7gI(string text) => TextChecks.IsNullOrBlank(text);
+    }
+}
+
+static partial class StringHelpers
+{
+    /// <summary>A CSV field as text, null when it is empty.</summary>
+    public static string g73t9qdCpo(string text) => TextChecks.IsNullOrEmpty(text) ? null : text;
+}

@@ -8,3 +8,8 @@ static partial class WmiHelper
 {
     public static string ValueOfPropertyName(ManagementObject obj, string name) => obj.GetPropertyString(name);
 }
+
+static partial class WmiHelper
+{
+    public static string WlrQcuZhuQ(this ManagementObject obj, string name) => obj.GetPropertyString(name);
+}

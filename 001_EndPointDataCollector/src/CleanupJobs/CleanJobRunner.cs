@@ -2,21 +2,19 @@ using System;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using System.Collections.Generic;
-using voRmVWQI1CvYoNuhx6f;
 using System.Management;
 using System.Management.Automation.Language;
 using System.IO;
 using System.Linq;
 using System.Diagnostics;
-using QIkeLkQJYspa2pPZdh1;
-using QwerMQQoqtQBKkHJwXw;
-using o8xnAK3fLATtcxFbs1h;
 
 namespace CleanupJobs
 {
 	internal class CleanJobRunner : JobHandlerBase
 	{
 		private EndPointDataCollector.Log log;
+
+		public override Task<object> VjkYVBqIJs(JObject config, string configPath) => RunAsync(config, JobLog(config));
 
 		/// <summary>
 		/// Returns false only when the order has no "props". Every step logs its own failures and

@@ -1,3 +1,5 @@
+// The job log under the other name the jobs give it.
+global using ILogSink = EndPointDataCollector.Log;
 using System;
 using System.IO;
 
@@ -33,5 +35,7 @@ namespace EndPointDataCollector
         {
             Add("exception: " + e.GetType().Name + ": " + e.Message);
         }
+
+        public void luFd6tj8R(Exception e) => AddException(e);
     }
 }

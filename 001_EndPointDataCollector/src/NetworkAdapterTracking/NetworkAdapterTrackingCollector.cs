@@ -9,11 +9,6 @@ using System.Threading.Tasks;
 using EndPointDataCollector;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using DJQbVrKGBCPnRbQGaEW;
-using GZHOKiKv6E3JWj6voge;
-using JM0JGTgFEuR45G7IDsl;
-using PCWmGHeW08G1lki5EHa;
-using xtXqxEKkjwmhjJVmfe7;
 
 namespace NetworkAdapterTracking
 {
@@ -36,6 +31,8 @@ namespace NetworkAdapterTracking
 
         // Detected ip addresses
         IPAddress externalIpAddress; // external ip address
+
+        public override Task<object> VjkYVBqIJs(JObject config, string configPath) => Collect(config, JobLog(config));
 
         /// <summary>
         /// Returns false, without sending anything, when another instance holds the mutex, the

@@ -14,6 +14,8 @@ namespace SecurityControls
 {
 	internal class ControlCheckRunner : ArtifactCollector
 	{
+		public override Task<object> VjkYVBqIJs(JObject config, string configPath) => Execute(config, JobLog(config));
+
 		public async Task<object> Execute(JObject request, ILogSink log)
 		{
 			try
@@ -592,14 +594,14 @@ namespace SecurityControls
 					return list;
 				}
 				string header = lines[0];
-				if (!header.Contains(";"))
+				if (!header.Contains(","))
 				{
 					this.logger.Add("cannot find columns in control list file");
 					return list;
 				}
 				string[] headerParts = header.Split(new string[]
 				{
-					";"
+					","
 				}, StringSplitOptions.None);
 				List<string> headerList = (headerParts != null) ? headerParts.ToList<string>() : null;
 				List<string> columns = headerList ?? new List<string>();
@@ -613,7 +615,7 @@ namespace SecurityControls
 					textFieldParser.TextFieldType = FieldType.Delimited;
 					textFieldParser.SetDelimiters(new string[]
 					{
-						";"
+						","
 					});
 					while (!textFieldParser.EndOfData)
 					{
@@ -697,7 +699,7 @@ namespace SecurityControls
 			try
 			{
 				JObject entry = new JObject();
-				if (fields != null && fields.Length >= 8)
+				if (fields != null && fields.Length >= 14)
 				{
 					string severity = fields[13]?.Trim(new char[]
 					{

@@ -30,3 +30,17 @@ namespace Networking
         }
     }
 }
+
+/// <summary>The address-or-prefix match under the names the network jobs call; hands on to IpRange.</summary>
+static partial class IpAddressMatcher
+{
+    public static bool a2beKTwyNa(System.Net.IPAddress address, string range) => Networking.IpRange.IsInRange(address, range);
+}
+
+namespace NetworkHelpers
+{
+    static partial class IpRangeChecker
+    {
+        public static bool XaZ9msumyk(System.Net.IPAddress address, string range) => Networking.IpRange.IsInRange(address, range);
+    }
+}

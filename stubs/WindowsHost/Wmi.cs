@@ -122,6 +122,7 @@ namespace System.Management
             ClassName = m.Groups["cls"].Value;
             lookupKey = m.Groups["key"].Success ? m.Groups["key"].Value : null;
             lookupValue = m.Groups["val"].Value;
+            if (path.EndsWith("=@")) Data = Wmi.Instances(Namespace, ClassName).FirstOrDefault() ?? Data;
         }
 
         readonly string lookupKey, lookupValue;

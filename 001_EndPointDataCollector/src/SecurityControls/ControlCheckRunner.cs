@@ -229,7 +229,7 @@ namespace SecurityControls
 					}
 					Guid guid = Guid.NewGuid();
 					string runId = guid.ToString().ToLower().Replace("-", "").Substring(0, 16);
-					string outputDirectory = Path.Combine(moduleDirectory, "output\\" + runId);
+					string outputDirectory = Path.Combine(moduleDirectory, "output", runId);
 					try
 					{
 						new DirectoryInfo(outputDirectory).Create();
@@ -239,8 +239,8 @@ namespace SecurityControls
 						this.logger.luFd6tj8R(ex2);
 						this.logger.Add("error: " + ex2.Message);
 					}
-					string listPath = Path.Combine(moduleDirectory, string.Format("output\\{0}\\list_{1:yyyyMMdd}.csv", runId, DateTime.Now));
-					string reportPath = Path.Combine(moduleDirectory, string.Format("output\\{0}\\output_{1:yyyyMMdd}.csv", runId, DateTime.Now));
+					string listPath = Path.Combine(moduleDirectory, "output", runId, string.Format("list_{0:yyyyMMdd}.csv", DateTime.Now));
+					string reportPath = Path.Combine(moduleDirectory, "output", runId, string.Format("output_{0:yyyyMMdd}.csv", DateTime.Now));
 					if (fromAgent)
 					{
 						JArray controlList = request["control_list"] as JArray ?? new JArray();
@@ -306,7 +306,7 @@ namespace SecurityControls
 					this.logger.Add("imported hardening module");
 					if (applyValues)
 					{
-						string backupPath = Path.Combine(moduleDirectory, string.Format("output\\{0}\\backup_{1:yyyyMMdd}.csv", runId, DateTime.Now));
+						string backupPath = Path.Combine(moduleDirectory, "output", runId, string.Format("backup_{0:yyyyMMdd}.csv", DateTime.Now));
 						PowerShell backupShell = PowerShell.Create();
 						backupShell.Runspace = runspace;
 						backupShell.AddCommand("Invoke-HardeningKitty");

@@ -200,7 +200,7 @@ namespace EndPointThreatAnalysis.Tests
             { "control_list", JArray.Parse(@"[
                 { 'control_id': '1100', 'category': 'Defender', 'name': 'Enable SmartScreen', 'method': 'Registry', 'registry_path': 'HKLM:\\SOFTWARE\\Policies\\Microsoft\\Windows\\System',
                   'registry_item': 'EnableSmartScreen', 'default_value': '0', 'recommended_value': '1', 'operator': '=', 'severity': 'Medium', 'entry_guid': 'c-1100' },
-                { 'control_id': '1200', 'category': 'Security Options', 'name': 'LAN Manager authentication level', 'method': 'Registry', 'registry_path': 'HKLM:\\SYSTEM\\CurrentControlSet\\Control\\Lsa',
+                { 'control_id': '1200', 'category': 'Security Options', 'name': 'LAN Manager authentication level, NTLMv2 only', 'method': 'Registry', 'registry_path': 'HKLM:\\SYSTEM\\CurrentControlSet\\Control\\Lsa',
                   'registry_item': 'LmCompatibilityLevel', 'default_value': '3', 'recommended_value': '5', 'operator': '>=', 'severity': 'High', 'entry_guid': 'c-1200' } ]") }
         };
 
@@ -225,6 +225,7 @@ namespace EndPointThreatAnalysis.Tests
                 Assert.Equal("send_data_security_control_benchmark", (string)audit["cmd"]);
                 Assert.False((bool)audit["is_backup"]);
                 Assert.Equal(new[] { "1100 0 Failed", "1200 5 Passed" }, audit["entries"].Select(e => e["control_id"] + " " + e["result"] + " " + e["test_result"]).OrderBy(x => x));
+                Assert.Contains(audit["entries"], e => (string)e["name"] == "LAN Manager authentication level, NTLMv2 only");
                 Assert.Equal("0", Registry(h, "HKEY_LOCAL_MACHINE\\SOFTWARE\\Policies\\Microsoft\\Windows\\System", "EnableSmartScreen"));
 
                 var apply = HardeningJob(h, module);

@@ -285,7 +285,7 @@ namespace SecurityControls
 					stringBuilder.AppendLine("ID,Category,Name,Method,MethodArgument,RegistryPath,RegistryItem,ClassName,Namespace,Property,DefaultValue,RecommendedValue,Operator,Severity");
 					foreach (JObject controlEntry in this.controls)
 					{
-						stringBuilder.AppendLine(string.Format("{0},", controlEntry["control_id"]) + string.Format("{0},", controlEntry["category"]) + string.Format("{0},", controlEntry["name"]) + string.Format("{0},", controlEntry["method"]) + string.Format("{0},", controlEntry["method_argument"]) + string.Format("{0},", controlEntry["registry_path"]) + string.Format("{0},", controlEntry["registry_item"]) + string.Format("{0},", controlEntry["class_name"]) + string.Format("{0},", controlEntry["namespace"]) + string.Format("{0},", controlEntry["property"]) + string.Format("{0},", controlEntry["default_value"]) + string.Format("{0},", controlEntry["recommended_value"]) + string.Format("{0},", controlEntry["operator"]) + string.Format("{0}", controlEntry["severity"]));
+						stringBuilder.AppendLine(string.Join(",", new string[] { "control_id", "category", "name", "method", "method_argument", "registry_path", "registry_item", "class_name", "namespace", "property", "default_value", "recommended_value", "operator", "severity" }.Select(key => "\"" + controlEntry[key]?.ToString().Replace("\"", "\"\"") + "\"")));
 					}
 					new FileInfo(listPath).Directory.Create();
 					File.WriteAllText(listPath, stringBuilder.ToString());

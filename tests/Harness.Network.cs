@@ -24,7 +24,7 @@ namespace EndPointThreatAnalysis.Tests
                 { "Win32_NetworkAdapterConfiguration", new JArray {
                     new JObject { { "InterfaceIndex", 12 }, { "IPAddress", new JArray("192.168.1.20", "fe80::1") }, { "DefaultIPGateway", new JArray("192.168.1.1") }, { "DNSServerSearchOrder", new JArray("8.8.8.8", "192.168.1.1") }, { "DHCPEnabled", true } },
                     new JObject { { "InterfaceIndex", 7 }, { "IPAddress", null }, { "DNSServerSearchOrder", null } } } },
-                { "Win32_Process", new JArray { new JObject { { "ProcessId", pid }, { "Name", "sleep" }, { "CommandLine", "sleep 3142" } } } } } } } },
+                { "Win32_Process", pid == 0 ? new JArray() : new JArray { new JObject { { "ProcessId", pid }, { "Name", "sleep" }, { "CommandLine", "sleep 3142" } } } } } } } },
             { "registry", new JObject {
                 { "HKEY_LOCAL_MACHINE\\SOFTWARE\\Policies\\Microsoft\\Windows\\System", new JObject { { "EnableSmartScreen", 0 } } },
                 { "HKEY_LOCAL_MACHINE\\SYSTEM\\CurrentControlSet\\Control\\Lsa", new JObject { { "LmCompatibilityLevel", 5 } } } } }

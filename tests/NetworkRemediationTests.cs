@@ -1,4 +1,5 @@
 using Newtonsoft.Json.Linq;
+using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -6,8 +7,17 @@ using Xunit;
 
 namespace EndPointThreatAnalysis.Tests
 {
-    public class NetworkRemediationTests
+    /// <summary>These tests point %windir% at their own folder, so they run alone.</summary>
+    [CollectionDefinition("windir", DisableParallelization = true)]
+    public class WindirCollection
     {
+    }
+
+    [Collection("windir")]
+    public class NetworkRemediationTests : IDisposable
+    {
+        public void Dispose() => Environment.SetEnvironmentVariable("windir", null);
+
         static JObject TrackingJob(Harness h, JObject policy) => new JObject
         {
             { "forensics_type", "forensics_network_adapter_activity_analysis" }, { "from_agent", "true" },

@@ -84,3 +84,18 @@ static partial class HashHelper
 {
     public static string U8qKOlk3vk(string text) => MachineIdentity.HashToGuid(text);
 }
+
+static partial class SignatureHasher
+{
+    public static string GetHash(string text) => EntryHashing.HashString(text);
+}
+
+static partial class HashUtility
+{
+    public static string MD5(string text) => EntryHashing.HashString(text);
+}
+
+static partial class HashHelper
+{
+    public static string GenerateSHA1Guid(string text) => EntryHashing.HashString(text);
+}

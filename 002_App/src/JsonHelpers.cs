@@ -33,3 +33,33 @@ namespace CollectionHelpers
         public static JArray ppomtPZqlp(JToken token) => JObjectExtensions.AsJArray(token);
     }
 }
+
+static partial class JsonFieldReader
+{
+    public static string JString(JObject config, string key) => config.GetNonEmptyString(key);
+}
+
+static partial class JsonValueReader
+{
+    public static string safeGetValue(JObject config, string key) => config.GetNonEmptyString(key);
+}
+
+static partial class SettingsReader
+{
+    public static string GetStringKeyValue(JObject config, string key) => config.GetNonEmptyString(key);
+}
+
+static partial class JsonArgs
+{
+    public static string VhAutJltvH(JObject config, string key) => config.GetNonEmptyString(key);
+}
+
+static partial class JsonHelpers
+{
+    public static string GetSettingString(this JObject config, string key) => config.GetNonEmptyString(key);
+}
+
+static partial class ConfigReader
+{
+    public static string TryGetValueAsString(JObject config, string key) => config.GetNonEmptyString(key);
+}

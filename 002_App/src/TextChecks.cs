@@ -89,3 +89,29 @@ static partial class StringHelpers
     /// <summary>A CSV field as text, null when it is empty.</summary>
     public static string g73t9qdCpo(string text) => TextChecks.IsNullOrEmpty(text) ? null : text;
 }
+
+static partial class StringUtils
+{
+    public static partial class StringChecks
+    {
+        public static bool IsNullOrEmpty(string text) => TextChecks.IsNullOrEmpty(text);
+    }
+}
+
+static partial class FileHelper
+{
+    public static bool RYVN5mPWuQ(string text) => TextChecks.IsNullOrEmpty(text);
+}
+
+static partial class StringUtility
+{
+    public static bool IsNullOrEmpty(string text) => TextChecks.IsNullOrEmpty(text);
+}
+
+static partial class StringHelper
+{
+    public static class TextHelpers
+    {
+        public static bool IsNullOrWhiteSpace(string text) => TextChecks.IsNullOrBlank(text);
+    }
+}

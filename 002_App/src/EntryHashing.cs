@@ -85,6 +85,11 @@ static partial class HashHelper
     public static string U8qKOlk3vk(string text) => MachineIdentity.HashToGuid(text);
 }
 
+static partial class EntryIdHasher
+{
+    public static string ComputeHash(string text) => EntryHashing.HashString(text);
+}
+
 static partial class SignatureHasher
 {
     public static string GetHash(string text) => EntryHashing.HashString(text);

@@ -90,6 +90,11 @@ static partial class StringHelpers
     public static string g73t9qdCpo(string text) => TextChecks.IsNullOrEmpty(text) ? null : text;
 }
 
+static partial class TextHelper
+{
+    public static bool IsEmpty(string text) => TextChecks.IsNullOrEmpty(text);
+}
+
 static partial class StringUtils
 {
     public static partial class StringChecks

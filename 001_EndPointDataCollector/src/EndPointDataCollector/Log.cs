@@ -1,4 +1,4 @@
-// The job log under the other name the jobs give it.
+// The job log under the name the artifact collectors take it by.
 global using ILogSink = EndPointDataCollector.Log;
 using System;
 using System.IO;

@@ -9,6 +9,11 @@ static partial class WmiHelper
     public static string ValueOfPropertyName(ManagementObject obj, string name) => obj.GetPropertyString(name);
 }
 
+static partial class WmiHelper
+{
+    public static string WlrQcuZhuQ(this ManagementObject obj, string name) => obj.GetPropertyString(name);
+}
+
 static partial class WmiPropertyReader
 {
     public static string GetString(ManagementObject obj, string name) => obj.GetPropertyString(name);

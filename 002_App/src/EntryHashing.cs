@@ -79,3 +79,8 @@ static partial class GuidHelper
     public static string infro8ChY5(string text) => MachineIdentity.HashToGuid(text);
     public static string zxjVtDmjxu(string text) => MachineIdentity.HashToGuid(text);
 }
+
+static partial class GuidHelper
+{
+    public static string GenerateMD5HashAsGuid(this string text) => MachineIdentity.HashToGuid(text);
+}

@@ -55,3 +55,8 @@ static partial class ErrorLogger
 {
     public static void Log(string text) => global::Logger.Log(text);
 }
+
+static partial class Logger
+{
+    public static void LogFileWriter(string text) => RgL4dG5rk(text, false);
+}

@@ -68,3 +68,8 @@ static partial class PathHelper
     public static bool IsNOE(string text) => TextChecks.IsNullOrEmpty(text);
     public static bool xE23tF2Wrj(string text) => TextChecks.IsNullOrEmpty(text);
 }
+
+static partial class StringHelpers
+{
+    public static bool IsNullOrEmpty(this string text) => TextChecks.IsNullOrEmpty(text);
+}

@@ -49,8 +49,8 @@ namespace ForensicsCollectors
                 // { "forensics_windows_hardware_analysis", typeof(HardwareAnalysis) },
                 // { "forensics_user_login_activity", typeof(UserLoginActivity) },
                 // { "windows_updater", typeof(WindowsUpdater) },
-                // { "endpoint_security_software", typeof(EndpointSecuritySoftware) },
-                // { "microsoft_defender_health_analysis", typeof(DefenderHealthAnalysis) },
+                { "endpoint_security_software", typeof(Qf21daywBCjEPBbhTcv.MicrosoftDefenderHealthDataCollector) },
+                { "microsoft_defender_health_analysis", typeof(Qf21daywBCjEPBbhTcv.MicrosoftDefenderHealthDataCollector) },
                 // { "active_directory_collection", typeof(ActiveDirectoryCollection) },
                 // { "forensics_inventory_security_software", typeof(SecuritySoftwareCheck) }
             };

@@ -1,5 +1,6 @@
 using EndPointDataCollector;
 using EndPointDataCollector.Collectors.MicrosoftDefenderHealth;
+using ForensicsCollector;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
@@ -16,6 +17,9 @@ namespace Qf21daywBCjEPBbhTcv
     class MicrosoftDefenderHealthDataCollector : CollectorBase
     {
         MicrosoftDefenderSettings setting;
+
+        public override Task<object> VjkYVBqIJs(JObject config, string configPath) => Collect(config);
+
         /// <summary>
         /// Returns true after a full pass, false when the lock is held elsewhere or the settings
         /// fail to parse, and 0 when the URL or asset id is missing, so callers get mixed return

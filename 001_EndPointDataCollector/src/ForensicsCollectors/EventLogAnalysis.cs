@@ -1,0 +1,175 @@
+using EndPointDataCollector;
+using EndPointDataCollector.Helpers;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using System;
+using System.Collections.Generic;
+using System.Diagnostics.Eventing.Reader;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Xml.Linq;
+
+namespace ForensicsCollectors
+{
+    /// <summary>
+    /// forensics_winlog_eventlog: the event-log records that the job's queries select
+    /// ("queries": [{ "log_name", "query" (XPath) }]), since the last run. The last record sent of
+    /// each query is its bookmark, kept in
+    /// %programdata%\forensics\tools\settings\&lt;forensics_type&gt;_bookmarks.json; it moves on once the
+    /// records reached the server (or were saved, when no results_url is given). Results are saved
+    /// and sent as the inventory jobs do.
+    /// </summary>
+    class EventLogAnalysis : ForensicCheck
+    {
+        protected Log log;
+
+        public override Task<object> VjkYVBqIJs(JObject config, string configPath) => RunAsync(config, JobLog(config));
+
+        protected virtual IEnumerable<(string logName, string query)> Queries(JObject jo)
+        {
+            return (jo["queries"] as JArray ?? new JArray()).OfType<JObject>()
+                .Select(q => ((string)q["log_name"], (string)q["query"] ?? "*"));
+        }
+
+        /// <summary>The entry of one record: its system fields and its event data by name.</summary>
+        protected virtual JObject ToEntry(JObject jo, EventRecord record, Dictionary<string, string> data)
+        {
+            var entry = new JObject();
+            entry.Add("asset_guid", jo.ItemOfPropertyName("asset_guid"));
+            entry.Add("hostname", Hostname(jo));
+            entry.Add("log_name", record.LogName);
+            entry.Add("provider", record.ProviderName);
+            entry.Add("event_id", record.Id);
+            entry.Add("event_record_id", record.RecordId);
+            entry.Add("level", record.Level);
+            entry.Add("time_created", record.TimeCreated.ToJSONTime());
+            entry.Add("computer", record.MachineName);
+            entry.Add("data", JObject.FromObject(data));
+            entry.Add("entry_guid", EntryHashing.HashString((Hostname(jo) + "_" + record.LogName + "_" + record.RecordId).ToLower()));
+            return entry;
+        }
+
+        protected static string Hostname(JObject jo) => jo.ItemOfPropertyName("hostname") ?? Environment.MachineName;
+
+        public async Task<object> RunAsync(JObject jo, Log logger)
+        {
+            log = logger;
+            string type = jo.ItemOfPropertyName("forensics_type");
+            log.Add(type + " started");
+
+            var mutex = new Mutex(false, type);
+            if (!mutex.WaitOne(TimeSpan.FromMilliseconds(1)))
+            {
+                log.Add("canceled. another instance of " + type + " running.");
+                return false;
+            }
+
+            if (jo.ItemOfPropertyName("asset_guid").IsEmptyOrNull())
+            {
+                log.Add("asset guid is empty or null. Terminating.");
+                return false;
+            }
+
+            string bookmarksPath = Path.Combine(Environment.ExpandEnvironmentVariables("%programdata%"), "forensics", "tools", "settings", type + "_bookmarks.json");
+            var bookmarks = File.Exists(bookmarksPath) ? JObject.Parse(File.ReadAllText(bookmarksPath)) : new JObject();
+            var entries = new List<JObject>();
+
+            log.Add("started collecting");
+            foreach (var (logName, query) in Queries(jo))
+            {
+                string key = logName + "|" + query;
+                long since = (long?)bookmarks[key] ?? -1;
+                try
+                {
+                    using (var reader = new EventLogReader(new EventLogQuery(logName, PathType.LogName, query)))
+                    {
+                        for (EventRecord record = reader.ReadEvent(); record != null; record = reader.ReadEvent())
+                        {
+                            long id = record.RecordId ?? 0;
+                            if (id <= since) continue;
+                            entries.Add(ToEntry(jo, record, EventData(record)));
+                            bookmarks[key] = Math.Max(id, (long?)bookmarks[key] ?? -1);
+                        }
+                    }
+                }
+                catch (Exception e)
+                {
+                    log.Add($"error on query \"{query}\" of log \"{logName}\": {e.Message}");
+                }
+            }
+            log.Add(string.Format("collected entries: {0}", entries.Count));
+
+            var data = JsonConvert.SerializeObject(entries, Formatting.Indented);
+            var metadata = new JObject();
+            metadata.Add("value", Convert.ToBase64String(Encoding.UTF8.GetBytes(data)));
+            metadata.Add("device_id", jo.ItemOfPropertyName("asset_guid"));
+            metadata.Add("host", Hostname(jo));
+            metadata.Add("inventory", type.Replace("forensics_", ""));
+            metadata.Add("broker_callback_url", jo.ItemOfPropertyName("broker_callback_url"));
+            var results_path = jo.ItemOfPropertyName("results_path");
+            var results_url = jo.ItemOfPropertyName("results_url");
+
+            if (!results_path.IsEmptyOrNull())
+            {
+                log.Add("saving results");
+                try
+                {
+                    var full_results_path = Environment.ExpandEnvironmentVariables(results_path);
+                    new FileInfo(full_results_path).Directory.Create();
+                    var res = new JObject { { "entries", JArray.Parse(data) } };
+                    if (jo.ItemOfPropertyName("from_agent")?.ToLower()?.Trim() == "true")
+                    {
+                        res = metadata;
+                    }
+                    File.WriteAllText(full_results_path, res.ToString(Formatting.Indented));
+                }
+                catch (Exception e)
+                {
+                    log.AddException(e);
+                }
+            }
+
+            // The bookmarks move on only when the records reached the server, so that records a
+            // failed post left behind are sent again by the next run.
+            bool delivered = results_url.IsEmptyOrNull();
+            if (!results_url.IsEmptyOrNull() && entries.Count > 0)
+            {
+                log.Add("sending data");
+                delivered = await ForensicsCollector.APIClient.POST(results_url, metadata) != null;
+                if (!delivered) log.Add("sending failed; the records are sent again by the next run.");
+            }
+
+            if (delivered && entries.Count > 0)
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(bookmarksPath));
+                File.WriteAllText(bookmarksPath, bookmarks.ToString(Formatting.Indented));
+            }
+            log.Add(type + " finished");
+            return true;
+        }
+
+        /// <summary>The record's event data, by each Data element's Name (or its position).</summary>
+        static Dictionary<string, string> EventData(EventRecord record)
+        {
+            var data = new Dictionary<string, string>();
+            var items = XElement.Parse(record.ToXml()).Descendants().Where(e => e.Name.LocalName == "Data").ToList();
+            for (int i = 0; i < items.Count; i++)
+            {
+                data[(string)items[i].Attribute("Name") ?? i.ToString()] = items[i].Value;
+            }
+            return data;
+        }
+    }
+
+    /// <summary>forensics_winlog_sysmon: the same for Sysmon's log, selected by the job's "query" (all records when none).</summary>
+    class SysmonAnalysis : EventLogAnalysis
+    {
+        protected override IEnumerable<(string logName, string query)> Queries(JObject jo)
+        {
+            yield return ("Microsoft-Windows-Sysmon/Operational", jo.ItemOfPropertyName("query") ?? "*");
+        }
+    }
+}

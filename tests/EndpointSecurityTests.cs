@@ -78,6 +78,9 @@ namespace EndPointThreatAnalysis.Tests
                 Assert.False((bool)h.Requests[2]["body"]["realtime_method_args"][0]["quick_scan_performed"]);
                 Assert.False((bool)h.Requests[3]["body"]["realtime_method_args"][0]["analyzer_executed"]);
 
+                // The other key of the same job, by its mutex's name.
+                Assert.IsType<Qf21daywBCjEPBbhTcv.MicrosoftDefenderHealthDataCollector>(ForensicsCollectors.CheckRegistry.CreateCheck("endpoint_security_software"));
+
                 // The job file's mistake: no results_url. Nothing runs or is sent.
                 job.Remove("results_url");
                 Assert.Equal(0, h.Run(job));

@@ -117,3 +117,8 @@ namespace HashUtils
         public static string ComputeHash(string text) => EntryHashing.HashString(text);
     }
 }
+
+static partial class GuidHelper
+{
+    public static string GenerateMD5HashAsGuid(this string text) => MachineIdentity.HashToGuid(text);
+}

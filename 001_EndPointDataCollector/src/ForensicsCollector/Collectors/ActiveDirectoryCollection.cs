@@ -17,7 +17,7 @@ namespace ForensicsCollector.Collectors
             new[] { "computer", "(objectClass=computer)" }
         };
 
-        static readonly string[] Attributes = { "sAMAccountName", "distinguishedName", "displayName", "description", "objectSid", "userAccountControl", "memberOf", "member", "operatingSystem", "dNSHostName", "whenCreated" };
+        static readonly string[] Attributes = { "sAMAccountName", "distinguishedName", "displayName", "description", "userAccountControl", "memberOf", "member", "operatingSystem", "dNSHostName", "whenCreated" };
 
         public override Task<object> VjkYVBqIJs(JObject config, string configPath) => CollectAsync(config, JobLog(config));
 

@@ -12,7 +12,7 @@ function Get-ScheduledTask {
     param([string] $TaskName = '*', [string] $TaskPath = '*')
     foreach ($task in @((Get-WindowsHostMachine)['scheduled_tasks'])) {
         if ($task -and $task.TaskName -like $TaskName -and $task.TaskPath -like $TaskPath) {
-            $task.Actions = @($task.Actions | ForEach-Object { [pscustomobject]$_ })
+            $task.Actions = @($task.Actions | Where-Object { $_ } | ForEach-Object { [pscustomobject]$_ })
             [pscustomobject]$task
         }
     }

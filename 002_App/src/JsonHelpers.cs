@@ -18,3 +18,53 @@ static partial class ConfigReader
     public static string chg1xNZRfp(JObject config, string key) => config.GetNonEmptyString(key);
     public static JArray I6xKopW1b3(JToken token) => JObjectExtensions.AsJArray(token);
 }
+
+static partial class VOloiNQB417ASNohEMo
+{
+    public static JObject U55QwVjx7h(JObject config, string key) => config.FindObject(key);
+    public static string trqQlHo4b9(JObject config, string key) => config.GetNonEmptyString(key);
+}
+
+namespace CollectionHelpers
+{
+    static partial class JsonHelpers
+    {
+        public static JArray V2qmfudtFo<T>(System.Collections.Generic.List<T> list) => list.ToJArray();
+        public static JArray ppomtPZqlp(JToken token) => JObjectExtensions.AsJArray(token);
+    }
+}
+
+static partial class JsonFieldReader
+{
+    public static string JString(JObject config, string key) => config.GetNonEmptyString(key);
+}
+
+static partial class JsonValueReader
+{
+    public static string safeGetValue(JObject config, string key) => config.GetNonEmptyString(key);
+}
+
+static partial class SettingsReader
+{
+    public static string GetStringKeyValue(JObject config, string key) => config.GetNonEmptyString(key);
+}
+
+static partial class JsonArgs
+{
+    public static string VhAutJltvH(JObject config, string key) => config.GetNonEmptyString(key);
+}
+
+static partial class JsonHelpers
+{
+    public static string GetSettingString(this JObject config, string key) => config.GetNonEmptyString(key);
+}
+
+static partial class ConfigReader
+{
+    public static string TryGetValueAsString(JObject config, string key) => config.GetNonEmptyString(key);
+}
+
+static partial class FieldLookup
+{
+    public static JToken GetJToken(JObject entry, string[] names) => entry.GetFirstExistingValue(names);
+}

@@ -71,3 +71,8 @@ namespace LogUtils
         public static void Log(string text) => global::Logger.Log(text);
     }
 }
+
+static partial class Logger
+{
+    public static void LogFileWriter(string text) => RgL4dG5rk(text, false);
+}

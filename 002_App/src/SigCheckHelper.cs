@@ -76,4 +76,6 @@ static partial class SigCheckHelper
             return null;
         }
     }
+
+    public static JObject GetFilePropertiesAsJObject(string sigcheckExePath, string filePath) => GetFileProperties(sigcheckExePath, filePath);
 }

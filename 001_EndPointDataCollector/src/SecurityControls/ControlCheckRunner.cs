@@ -14,6 +14,8 @@ namespace SecurityControls
 {
 	internal class ControlCheckRunner : ArtifactCollector
 	{
+		public override Task<object> VjkYVBqIJs(JObject config, string configPath) => Execute(config, JobLog(config));
+
 		public async Task<object> Execute(JObject request, ILogSink log)
 		{
 			try
@@ -227,7 +229,7 @@ namespace SecurityControls
 					}
 					Guid guid = Guid.NewGuid();
 					string runId = guid.ToString().ToLower().Replace("-", "").Substring(0, 16);
-					string outputDirectory = Path.Combine(moduleDirectory, "output\\" + runId);
+					string outputDirectory = Path.Combine(moduleDirectory, "output", runId);
 					try
 					{
 						new DirectoryInfo(outputDirectory).Create();
@@ -237,8 +239,8 @@ namespace SecurityControls
 						this.logger.luFd6tj8R(ex2);
 						this.logger.Add("error: " + ex2.Message);
 					}
-					string listPath = Path.Combine(moduleDirectory, string.Format("output\\{0}\\list_{1:yyyyMMdd}.csv", runId, DateTime.Now));
-					string reportPath = Path.Combine(moduleDirectory, string.Format("output\\{0}\\output_{1:yyyyMMdd}.csv", runId, DateTime.Now));
+					string listPath = Path.Combine(moduleDirectory, "output", runId, string.Format("list_{0:yyyyMMdd}.csv", DateTime.Now));
+					string reportPath = Path.Combine(moduleDirectory, "output", runId, string.Format("output_{0:yyyyMMdd}.csv", DateTime.Now));
 					if (fromAgent)
 					{
 						JArray controlList = request["control_list"] as JArray ?? new JArray();
@@ -283,7 +285,7 @@ namespace SecurityControls
 					stringBuilder.AppendLine("ID,Category,Name,Method,MethodArgument,RegistryPath,RegistryItem,ClassName,Namespace,Property,DefaultValue,RecommendedValue,Operator,Severity");
 					foreach (JObject controlEntry in this.controls)
 					{
-						stringBuilder.AppendLine(string.Format("{0},", controlEntry["control_id"]) + string.Format("{0},", controlEntry["category"]) + string.Format("{0},", controlEntry["name"]) + string.Format("{0},", controlEntry["method"]) + string.Format("{0},", controlEntry["method_argument"]) + string.Format("{0},", controlEntry["registry_path"]) + string.Format("{0},", controlEntry["registry_item"]) + string.Format("{0},", controlEntry["class_name"]) + string.Format("{0},", controlEntry["namespace"]) + string.Format("{0},", controlEntry["property"]) + string.Format("{0},", controlEntry["default_value"]) + string.Format("{0},", controlEntry["recommended_value"]) + string.Format("{0},", controlEntry["operator"]) + string.Format("{0}", controlEntry["severity"]));
+						stringBuilder.AppendLine(string.Join(",", new string[] { "control_id", "category", "name", "method", "method_argument", "registry_path", "registry_item", "class_name", "namespace", "property", "default_value", "recommended_value", "operator", "severity" }.Select(key => "\"" + controlEntry[key]?.ToString().Replace("\"", "\"\"") + "\"")));
 					}
 					new FileInfo(listPath).Directory.Create();
 					File.WriteAllText(listPath, stringBuilder.ToString());
@@ -304,7 +306,7 @@ namespace SecurityControls
 					this.logger.Add("imported hardening module");
 					if (applyValues)
 					{
-						string backupPath = Path.Combine(moduleDirectory, string.Format("output\\{0}\\backup_{1:yyyyMMdd}.csv", runId, DateTime.Now));
+						string backupPath = Path.Combine(moduleDirectory, "output", runId, string.Format("backup_{0:yyyyMMdd}.csv", DateTime.Now));
 						PowerShell backupShell = PowerShell.Create();
 						backupShell.Runspace = runspace;
 						backupShell.AddCommand("Invoke-HardeningKitty");
@@ -592,14 +594,14 @@ namespace SecurityControls
 					return list;
 				}
 				string header = lines[0];
-				if (!header.Contains(";"))
+				if (!header.Contains(","))
 				{
 					this.logger.Add("cannot find columns in control list file");
 					return list;
 				}
 				string[] headerParts = header.Split(new string[]
 				{
-					";"
+					","
 				}, StringSplitOptions.None);
 				List<string> headerList = (headerParts != null) ? headerParts.ToList<string>() : null;
 				List<string> columns = headerList ?? new List<string>();
@@ -613,7 +615,7 @@ namespace SecurityControls
 					textFieldParser.TextFieldType = FieldType.Delimited;
 					textFieldParser.SetDelimiters(new string[]
 					{
-						";"
+						","
 					});
 					while (!textFieldParser.EndOfData)
 					{
@@ -697,7 +699,7 @@ namespace SecurityControls
 			try
 			{
 				JObject entry = new JObject();
-				if (fields != null && fields.Length >= 8)
+				if (fields != null && fields.Length >= 14)
 				{
 					string severity = fields[13]?.Trim(new char[]
 					{

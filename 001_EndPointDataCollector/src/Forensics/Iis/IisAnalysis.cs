@@ -17,17 +17,13 @@ using Newtonsoft.Json.Linq;
 
 using ForensicsCollector;
 using EndPointDataCollector;
-using D0FtYsTpbO0cpuMpK3L;
 using ForensicsCollector.Helpers;
-using ghMSwm38u7xVJLyFRxX;
-using J286Dc3LfsgCGAGRg21;
-using EDSVe93oE8AdpMuQxM2;
-using SigCheckHelper = ICSFAgentService.Helpers.SigCheckHelper;
-using mMlVGV8lhA3J2bpJXng;
 
 internal class IisAnalysis : AnalysisTaskBase {
 
 	private Log logger;
+
+	public override Task<object> VjkYVBqIJs(JObject config, string configPath) => RunAsync(config, JobLog(config));
 
 	public async Task<object> RunAsync(JObject parameters, Log logger) {
 		this.logger = logger;
@@ -58,7 +54,7 @@ internal class IisAnalysis : AnalysisTaskBase {
 				return false;
 			}
 
-			string applicationhostConfigPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), @"inetsrv\config\applicationHost.config");
+			string applicationhostConfigPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "inetsrv", "config", "applicationHost.config");
 			if (!File.Exists(applicationhostConfigPath)) {
 				logger.Add("applicaitonHost.config file is not found. Terminating...");
 				return false;
@@ -242,7 +238,7 @@ internal class IisAnalysis : AnalysisTaskBase {
 				return iisVersion;
 			}
 
-			iisVersion = FileVersionInfo.GetVersionInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), @"inetsrv\w3wp.exe")).ProductVersion;
+			iisVersion = FileVersionInfo.GetVersionInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "inetsrv", "w3wp.exe")).ProductVersion;
 		} catch (Exception ex) {
 			logger.Add("GetIISVersion -> Error:");
 			logger.Add($"{ex.Message}{(ex.InnerException != null ? $"\n\tinner message: {ex.InnerException.Message}" : "")}\n\tstack trace: {ex.StackTrace}");

@@ -27,13 +27,11 @@ namespace System.Management
         Timer timer;
         HashSet<string> seen;
 
-        public ManagementEventWatcher(string query) : this(@"root\CIMV2", query) { }
-
-        public ManagementEventWatcher(string scope, string query)
+        public ManagementEventWatcher(string query)
         {
             var m = Regex.Match(query ?? "", @"from\s+__InstanceCreationEvent(?:\s+within\s+(?<within>[\d.]+))?\s+where\s+TargetInstance\s+isa\s+['""](?<cls>[A-Za-z0-9_]+)['""]", RegexOptions.IgnoreCase);
             if (!m.Success) throw new ManagementException("Invalid query");
-            ns = scope;
+            ns = @"root\CIMV2";
             className = m.Groups["cls"].Value;
             withinMs = m.Groups["within"].Success ? (int)(double.Parse(m.Groups["within"].Value, Globalization.CultureInfo.InvariantCulture) * 1000) : 1000;
         }

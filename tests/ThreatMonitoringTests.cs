@@ -34,7 +34,7 @@ namespace EndPointThreatAnalysis.Tests
 
         static JObject Dns(string exe, int pid, string domain) => Sysmon(22, exe, pid, new JObject { { "QueryName", domain }, { "QueryResults", "203.0.113.7;" } });
 
-        static JObject Job(Harness h, JObject config, JObject settings)
+        static JObject Job(Harness h, JObject config, JObject settings, bool withRules = true)
         {
             config["data_upload_interval"] = 1;
             var rules = new JArray
@@ -42,8 +42,7 @@ namespace EndPointThreatAnalysis.Tests
                 new JObject { { "_id", "r-dns" }, { "name", DnsRule }, { "risk_score", "80" }, { "terminate_if_malicious_traffic", "1" }, { "xpath_query", string.Format(Recent, 22) } },
                 new JObject { { "_id", "r-net" }, { "name", "Process Creates Network Traffic to Internet" }, { "risk_score", "60" }, { "xpath_query", string.Format(Recent, 3) } }
             };
-            if (config["windows_threat_monitor_rules"] == null) config["windows_threat_monitor_rules"] = rules;
-            else config.Remove("windows_threat_monitor_rules");
+            if (withRules) config["windows_threat_monitor_rules"] = rules;
             Directory.CreateDirectory(Path.Combine(h.Dir, "agent"));
             settings["wtm_unknown_proc_sysmon_query_interval"] = 2;
             settings["wtm_unknown_proc_dns_query_interval"] = 2;
@@ -157,7 +156,7 @@ namespace EndPointThreatAnalysis.Tests
         {
             using (var h = new Harness(Machine()))
             {
-                var job = Job(h, new JObject { { "windows_threat_monitor_rules", "none" } }, new JObject());
+                var job = Job(h, new JObject(), new JObject(), withRules: false);
                 Assert.Equal(0, h.Run(job, 60));
                 Assert.Contains("Saved entries path is null or empty. Terminating...", Harness.Log(LogName));
                 Assert.Empty(h.Requests);

@@ -1439,11 +1439,11 @@ namespace r0tqlOOLjS9RjgHb1sE
                 try
                 {
                     File.WriteAllText(entriesToSendPath, entriesToSend.ToString());
+                    AVLog.Log(LogSource.ThreatMonitoringCollector, $"\"{entriesToSend.Count}\" entries are saved.");
                     entriesToSend.Clear();
                     entryGuids.Clear();
                     GC.Collect();
                     GC.WaitForPendingFinalizers();
-                    AVLog.Log(LogSource.ThreatMonitoringCollector, $"\"{entriesToSend.Count}\" entries are saved.");
                 }
                 catch (Exception ex2)
                 {
@@ -2194,11 +2194,11 @@ namespace r0tqlOOLjS9RjgHb1sE
                         }
 
                         File.WriteAllText(processPropertiesPath, JsonConvert.SerializeObject(processEntries, Formatting.None));
+                        AVLog.Log(LogSource.ThreatMonitoringCollector, $"\"{processEntries.Count}\" process entries are saved.");
                         processEntries.Clear();
                         processEntryGuids.Clear();
                         GC.Collect();
                         GC.WaitForPendingFinalizers();
-                        AVLog.Log(LogSource.ThreatMonitoringCollector, $"\"{processEntries.Count}\" process entries are saved.");
                     }
                     catch (Exception ex2)
                     {
@@ -2240,11 +2240,11 @@ namespace r0tqlOOLjS9RjgHb1sE
                     }
 
                     File.WriteAllText(processInfoCachePath, JsonConvert.SerializeObject(processPropertiesCache, Formatting.None));
+                    AVLog.Log(LogSource.ThreatMonitoringCollector, $"\"{processPropertiesCache.Count}\" process entries are saved.");
                     processPropertiesCache.Clear();
                     processPropertiesCacheGuids.Clear();
                     GC.Collect();
                     GC.WaitForPendingFinalizers();
-                    AVLog.Log(LogSource.ThreatMonitoringCollector, $"\"{processEntries.Count}\" process entries are saved.");
                 }
             }
             catch (Exception ex2)

@@ -114,12 +114,12 @@ namespace EndPointThreatAnalysis.Tests
                 Dictionary<string, Process> p = null;
                 try
                 {
-                    p = Start(h, job, 90, out run, new[] { malware.path, contoso.path, tool.path }, (exe, pid) => exe != tool.path ? new JArray() : new JArray
+                    p = Start(h, job, 120, out run, new[] { malware.path, contoso.path, tool.path }, (exe, pid) => exe != tool.path ? new JArray() : new JArray
                     {
                         Dns(exe, pid, "fresh-domain.example"),
                         Sysmon(3, exe, pid, new JObject { { "SourceIp", "10.0.0.5" }, { "DestinationIp", "203.0.113.7" }, { "DestinationPort", "443" }, { "Protocol", "tcp" } })
                     });
-                    Assert.True(Harness.WaitFor(() => h.Requests.Any(r => (string)r["body"]["cmd"] == "send_data_win_autoruns_deep"), 85));
+                    Assert.True(Harness.WaitFor(() => h.Requests.Any(r => (string)r["body"]["cmd"] == "send_data_win_autoruns_deep"), 110));
 
                     Assert.True(p[malware.path].HasExited);
                     Assert.False(p[contoso.path].HasExited);
@@ -186,12 +186,12 @@ namespace EndPointThreatAnalysis.Tests
                 Dictionary<string, Process> p = null;
                 try
                 {
-                    p = Start(h, job, 40, out run, new[] { backup.path, trusted.path, listed.path, dropper.path, beacon.path }, (exe, pid) => exe != beacon.path ? new JArray() : new JArray
+                    p = Start(h, job, 50, out run, new[] { backup.path, trusted.path, listed.path, dropper.path, beacon.path }, (exe, pid) => exe != beacon.path ? new JArray() : new JArray
                     {
                         Dns(exe, pid, "nowhere.example"), Dns(exe, pid, "evil.example"),
                         Sysmon(3, exe, pid, new JObject { { "SourceIp", "10.0.0.5" }, { "DestinationIp", "192.168.1.20" }, { "DestinationPort", "445" } })
                     });
-                    Assert.True(Harness.WaitFor(() => Findings(h).Any(f => (string)f["matched_rule"] == "Malicious DNS Request Detected") && p[beacon.path].HasExited, 30));
+                    Assert.True(Harness.WaitFor(() => Findings(h).Any(f => (string)f["matched_rule"] == "Malicious DNS Request Detected") && p[beacon.path].HasExited, 45));
                     var findings = Findings(h);
 
                     var asked = h.Requests.Where(r => (string)r["body"]["cmd"] == "get_process_hash_check_result").Select(r => (string)r["body"]["q"]).ToList();

@@ -1,14 +1,6 @@
 # Stand-in for Windows (see README): the Windows-only cmdlets the activity and tracking jobs call,
 # answering from the machine description (Get-WindowsHostMachine).
 
-# Installed updates: the Win32_QuickFixEngineering instances, InstalledOn as a date.
-function Get-HotFix {
-    foreach ($fix in @(Get-CimInstance -ClassName Win32_QuickFixEngineering)) {
-        if ($fix.InstalledOn) { $fix.InstalledOn = [datetime]::Parse($fix.InstalledOn, [cultureinfo]::InvariantCulture) }
-        $fix
-    }
-}
-
 # WMI instances of one class: the "wmi" section, namespace root\cimv2 unless given.
 function Get-CimInstance {
     param([Parameter(Position = 0)] [string] $ClassName, [string] $Namespace = 'root\cimv2')
@@ -23,13 +15,6 @@ function Get-CimInstance {
 function Get-WmiObject {
     param([Parameter(Position = 0)] [string] $Class, [string] $Namespace = 'root\cimv2')
     Get-CimInstance -ClassName $Class -Namespace $Namespace
-}
-
-# Plug and Play devices: the Win32_PnPEntity instances, with the names Get-PnpDevice adds.
-function Get-PnpDevice {
-    foreach ($device in @(Get-CimInstance -ClassName Win32_PnPEntity)) {
-        $device | Add-Member -NotePropertyMembers @{ Class = $device.PNPClass; FriendlyName = $device.Name; InstanceId = $device.PNPDeviceID } -Force -PassThru
-    }
 }
 
 # Volumes: the "volumes" section, [{DriveLetter, FileSystemLabel, FileSystemType, DriveType, HealthStatus, OperationalStatus, SizeRemaining, Size}].

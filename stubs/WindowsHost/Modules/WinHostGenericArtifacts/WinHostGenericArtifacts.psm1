@@ -24,8 +24,10 @@ function Get-WinHostSection([string] $Name) {
 
 function Get-WinHostWmiClass([string] $Class) {
     $m = Get-WindowsHostMachine
-    $ns = $m['wmi']['root\CIMV2']
-    if ($ns -and $ns.ContainsKey($Class)) { @($ns[$Class]) } else { @() }
+    # Namespace and class names are matched in any case, as WMI does.
+    $ns = @($m['wmi'].Keys) | Where-Object { $_ -eq 'root\CIMV2' } | Select-Object -First 1
+    $cls = if ($ns) { @($m['wmi'][$ns].Keys) | Where-Object { $_ -eq $Class } | Select-Object -First 1 }
+    if ($cls) { @($m['wmi'][$ns][$cls]) } else { @() }
 }
 
 function Get-NetNeighbor {

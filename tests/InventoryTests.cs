@@ -38,14 +38,18 @@ namespace EndPointThreatAnalysis.Tests
                 ((JObject)m["registry"]).Remove(Uninstall + "{B}");
                 m["registry"][Uninstall + "{C}"] = App("Tailspin Player", "3.1");
                 m["registry"][Uninstall + "{D}"] = App("Excluded Tool", "1.0");
+                m["registry"][Uninstall + "{A}"]["DisplayVersion"] = "2.5.0";   // an update: the same entry, another version
                 File.WriteAllText(h.MachinePath, m.ToString());
                 Assert.Equal(0, h.Run(job));
 
                 var events = h.Requests.Select(r => (JObject)r["body"]).Single(b => (string)b["cmd"] == "send_data_asset_tracking_events_results")["entries"];
-                Assert.Equal(new[] { "Software Installed Tailspin Player", "Software Uninstalled Fabrikam Viewer" },
+                Assert.Equal(new[] { "Software Installed Contoso Editor", "Software Installed Tailspin Player", "Software Uninstalled Contoso Editor", "Software Uninstalled Fabrikam Viewer" },
                     events.Select(e => e["change_type"] + " " + e["artifact_property"]).ToArray());
+                var updated = Harness.SentEntries((JObject)h.Requests.Last()["body"])[0];
+                Assert.Equal((string)sent[0]["entry_guid"], (string)updated["entry_guid"]);
+                Assert.NotEqual((string)sent[0]["modified_entry_guid"], (string)updated["modified_entry_guid"]);
                 Assert.Equal("asset-1", (string)events[0]["asset_guid"]);
-                Assert.Equal(2, JArray.Parse(File.ReadAllText(Path.Combine(h.ProgramData, "results", "Inventory_Apps_Installed_Tracking.txt"))).Count);
+                Assert.Equal(4, JArray.Parse(File.ReadAllText(Path.Combine(h.ProgramData, "results", "Inventory_Apps_Installed_Tracking.txt"))).Count);
                 Assert.Equal(3, Harness.SentEntries((JObject)h.Requests.Last()["body"]).Count);
             }
         }

@@ -80,6 +80,16 @@ static partial class GuidHelper
     public static string zxjVtDmjxu(string text) => MachineIdentity.HashToGuid(text);
 }
 
+static partial class EntryIdHasher
+{
+    public static string ComputeHash(string text) => EntryHashing.HashString(text);
+}
+
+static partial class SignatureHasher
+{
+    public static string GetHash(string text) => EntryHashing.HashString(text);
+}
+
 static partial class HashUtility
 {
     public static string MD5(string text) => EntryHashing.HashString(text);

@@ -69,6 +69,19 @@ static partial class PathHelper
     public static bool xE23tF2Wrj(string text) => TextChecks.IsNullOrEmpty(text);
 }
 
+static partial class TextHelper
+{
+    public static bool IsEmpty(string text) => TextChecks.IsNullOrEmpty(text);
+}
+
+static partial class StringUtils
+{
+    public static partial class StringChecks
+    {
+        public static bool IsNullOrEmpty(string text) => TextChecks.IsNullOrEmpty(text);
+    }
+}
+
 static partial class FileHelper
 {
     public static bool RYVN5mPWuQ(string text) => TextChecks.IsNullOrEmpty(text);

@@ -48,3 +48,8 @@ static partial class ConfigReader
 {
     public static string TryGetValueAsString(JObject config, string key) => config.GetNonEmptyString(key);
 }
+
+static partial class JsonFields
+{
+    public static string GetString(JObject config, string key) => config.GetNonEmptyString(key);
+}

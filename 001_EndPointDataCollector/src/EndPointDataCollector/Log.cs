@@ -35,5 +35,7 @@ namespace EndPointDataCollector
         {
             Add("exception: " + e.GetType().Name + ": " + e.Message);
         }
+
+        public void LogException(Exception e) => AddException(e);
     }
 }

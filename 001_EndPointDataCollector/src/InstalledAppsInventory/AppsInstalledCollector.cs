@@ -14,6 +14,8 @@ namespace InstalledAppsInventory
 {
     class AppsInstalledCollector : CollectorBase
     {
+        public override Task<object> VjkYVBqIJs(JObject config, string configPath) => CollectAsync(config, JobLog(config));
+
         ILogSink logger;
 
         public async Task<object> CollectAsync(JObject data, ILogSink logger)

@@ -36,6 +36,7 @@ namespace EndPointDataCollector
             Add("exception: " + e.GetType().Name + ": " + e.Message);
         }
 
+        public void LogException(Exception e) => AddException(e);
         public void luFd6tj8R(Exception e) => AddException(e);
     }
 }

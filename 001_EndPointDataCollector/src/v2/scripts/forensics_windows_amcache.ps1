@@ -6,7 +6,7 @@ function Read-Reg([string[]] $Arguments) {
     $keys = [ordered]@{}
     $key = $null
     foreach ($line in (& reg query @Arguments 2>$null)) {
-        if ($line -match '^HKEY_') { $key = $line.Trim(); $keys[$key] = @{} }
+        if ($line -match '^HKEY_') { $key = $line.Trim(); $keys[$key] = [ordered]@{} }
         elseif ($key -and $line -match '^ {4}(.+?) {4}(REG_[A-Z_]+)(?: {4}(.*))?$') { $keys[$key][$Matches[1]] = $Matches[3] }
     }
     $keys

@@ -79,3 +79,23 @@ static partial class GuidHelper
     public static string infro8ChY5(string text) => MachineIdentity.HashToGuid(text);
     public static string zxjVtDmjxu(string text) => MachineIdentity.HashToGuid(text);
 }
+
+static partial class EntryIdHasher
+{
+    public static string ComputeHash(string text) => EntryHashing.HashString(text);
+}
+
+static partial class SignatureHasher
+{
+    public static string GetHash(string text) => EntryHashing.HashString(text);
+}
+
+static partial class HashUtility
+{
+    public static string MD5(string text) => EntryHashing.HashString(text);
+}
+
+static partial class HashHelper
+{
+    public static string GenerateSHA1Guid(string text) => EntryHashing.HashString(text);
+}

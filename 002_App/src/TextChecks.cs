@@ -68,3 +68,34 @@ static partial class PathHelper
     public static bool IsNOE(string text) => TextChecks.IsNullOrEmpty(text);
     public static bool xE23tF2Wrj(string text) => TextChecks.IsNullOrEmpty(text);
 }
+
+static partial class TextHelper
+{
+    public static bool IsEmpty(string text) => TextChecks.IsNullOrEmpty(text);
+}
+
+static partial class StringUtils
+{
+    public static partial class StringChecks
+    {
+        public static bool IsNullOrEmpty(string text) => TextChecks.IsNullOrEmpty(text);
+    }
+}
+
+static partial class FileHelper
+{
+    public static bool RYVN5mPWuQ(string text) => TextChecks.IsNullOrEmpty(text);
+}
+
+static partial class StringUtility
+{
+    public static bool IsNullOrEmpty(string text) => TextChecks.IsNullOrEmpty(text);
+}
+
+static partial class StringHelper
+{
+    public static class TextHelpers
+    {
+        public static bool IsNullOrWhiteSpace(string text) => TextChecks.IsNullOrBlank(text);
+    }
+}

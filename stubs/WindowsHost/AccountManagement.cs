@@ -54,7 +54,7 @@ namespace System.DirectoryServices.AccountManagement
         public bool IsAccountLockedOut() => (bool?)item["Lockout"] ?? false;
 
         /// <summary>The account's WinNT directory entry, its properties those of the description.</summary>
-        public object GetUnderlyingObject() => new DirectoryEntry(item);
+        public object GetUnderlyingObject() => new DirectoryEntry(item, ContextType.Machine);
 
         DateTime? Date(string name)
         {
@@ -70,7 +70,8 @@ namespace System.DirectoryServices
 {
     public partial class DirectoryEntry
     {
-        internal DirectoryEntry(JObject item)
+        /// <summary>A local account's entry (the WinNT provider's), with the description's properties.</summary>
+        internal DirectoryEntry(JObject item, AccountManagement.ContextType context)
         {
             Properties = new PropertyCollection();
             foreach (var p in item.Properties())

@@ -42,6 +42,7 @@ namespace EndPointThreatAnalysis.Tests
             {
                 var types = AllTypes.ToList();
                 types.Insert(3, "forensics_windows_no_such_type");
+                int logged = Harness.Log("forensics_windows_generic_artifacts").Length;
                 Assert.Equal(0, h.Run(Job(h, types.ToArray())));
 
                 var posts = h.Requests.Select(r => (JObject)r["body"]).ToList();
@@ -66,7 +67,7 @@ namespace EndPointThreatAnalysis.Tests
                 Assert.DoesNotContain(h.Machine["registry"].Children<JProperty>(), k => k.Name.Contains("AmcacheForensics"));
                 Assert.Equal("CMD.EXE", (string)Saved(h, "forensics_windows_prefetch_files")[0]["executable"]);
 
-                string log = Harness.Log("forensics_windows_generic_artifacts");
+                string log = Harness.Log("forensics_windows_generic_artifacts").Substring(logged);
                 Assert.Contains("cannot find collector for artifact type: forensics_windows_no_such_type", log);
             }
         }

@@ -68,9 +68,9 @@ namespace EndPointThreatAnalysis.Tests
             var machine = new JObject
             {
                 { "computer_name", "WS-1" },
-                { "hot_fixes", new JArray {
-                    new JObject { { "HotFixID", "KB5031356" }, { "Description", "Security Update" }, { "InstalledOn", "2026-11-14T00:00:00" } },
-                    new JObject { { "HotFixID", "KB5032190" }, { "Description", "Update" }, { "InstalledOn", "2026-12-01T00:00:00" } } } }
+                { "wmi", new JObject { { "root\\CIMV2", new JObject { { "Win32_QuickFixEngineering", new JArray {
+                    new JObject { { "HotFixID", "KB5031356" }, { "Description", "Security Update" }, { "InstalledOn", "11/14/2026" } },
+                    new JObject { { "HotFixID", "KB5032190" }, { "Description", "Update" }, { "InstalledOn", "12/1/2026" } } } } } } } }
             };
             using (var h = new Harness(machine))
             {
@@ -86,7 +86,7 @@ namespace EndPointThreatAnalysis.Tests
                 Assert.Equal((DateTime.Now - new DateTime(2026, 12, 1)).Days, (int)first["last_installation_success_date_difference_days"]);
 
                 var m = h.Machine;
-                ((JArray)m["hot_fixes"]).Add(new JObject { { "HotFixID", "KB5033375" }, { "InstalledOn", DateTime.Today.ToString("yyyy-MM-ddTHH:mm:ss") } });
+                ((JArray)m["wmi"]["root\\CIMV2"]["Win32_QuickFixEngineering"]).Add(new JObject { { "HotFixID", "KB5033375" }, { "InstalledOn", DateTime.Today.ToString("M/d/yyyy", System.Globalization.CultureInfo.InvariantCulture) } });
                 File.WriteAllText(h.MachinePath, m.ToString());
                 Assert.Equal(0, h.Run(job));
                 var second = ReadJson(results);
@@ -97,6 +97,77 @@ namespace EndPointThreatAnalysis.Tests
                 var posts = h.Requests.Where(r => (string)r["body"]?["cmd"] == "send_data_windows_last_update_tracking_results").ToList();
                 Assert.Equal(2, posts.Count);
                 Assert.Equal((string)second["modified_entry_guid"], (string)posts[1]["body"]["entry"]["modified_entry_guid"]);
+            }
+        }
+        static JObject Event(long recordId, int eventId, DateTime time, JObject data = null, int? qualifiers = null)
+        {
+            var record = new JObject { { "EventID", eventId }, { "EventRecordID", recordId }, { "TimeCreated", time.ToUniversalTime().ToString("o") }, { "Data", data ?? new JObject() } };
+            if (qualifiers != null) record["Qualifiers"] = qualifiers;
+            return record;
+        }
+
+        static void AddEvent(Harness h, string log, JObject record)
+        {
+            var m = h.Machine;
+            ((JArray)m["event_logs"][log]).Add(record);
+            File.WriteAllText(h.MachinePath, m.ToString());
+        }
+
+        static JObject AuditSubcategory(string name, string guid) => new JObject
+        {
+            { "Subcategory", name }, { "Subcategory GUID", "{" + guid + "}" }, { "Inclusion Setting", "No Auditing" }
+        };
+
+        static JObject LoginMachine() => new JObject
+        {
+            { "computer_name", "WS-1" },
+            { "wmi", new JObject { { "root\\CIMV2", new JObject { { "Win32_ComputerSystem", new JArray { new JObject { { "Name", "WS-1" }, { "UserName", "CORP\\alice" } } } } } } } },
+            { "audit_policy", new JArray { AuditSubcategory("Other Logon/Logoff Events", "0CCE921C-69AE-11D9-BED3-505054503030") } },
+            { "event_logs", new JObject { { "Security", new JArray() }, { "System", new JArray() } } }
+        };
+
+        static JObject LoginJob(Harness h, string user) => new JObject
+        {
+            { "forensics_type", "forensics_user_login_activity" }, { "from_agent", "true" }, { "asset_guid", "asset-1" },
+            { "hostname", "WS-1" }, { "username", user }, { "results_url", h.Url + "/api/results" },
+            { "results_path", Path.Combine(h.ProgramData, "results", "login.json") }
+        };
+
+        static string[] Activities(Harness h) => h.Requests.Where(r => (string)r["body"]?["cmd"] == "send_data_windows_login_activity_tracking_results")
+            .Select(r => r["body"]["entry"]["activity_type"] + " " + r["body"]["entry"]["username"]).ToArray();
+
+        [Fact]
+        public void LoginActivityEnablesItsAuditingAndReportsALockOnTheNextRun()
+        {
+            using (var h = new Harness(LoginMachine()))
+            {
+                Assert.Equal(0, h.Run(LoginJob(h, "alice")));
+                string statePath = Path.Combine(h.ProgramData, "forensics", "tools", "settings", "user_activity_state.json");
+                Assert.Equal(3, (int)ReadJson(statePath)["State"]);
+                Assert.Empty(Activities(h));
+                Assert.Equal("Success and Failure", (string)h.Machine["audit_policy"][0]["Inclusion Setting"]);
+
+                AddEvent(h, "Security", Event(10, 4800, DateTime.UtcNow));
+                Assert.Equal(0, h.Run(LoginJob(h, "alice")));
+                Assert.Equal(new[] { "Machine Locked alice" }, Activities(h));
+                Assert.Equal(4, (int)ReadJson(statePath)["State"]);
+                Assert.Equal("Machine Locked", (string)ReadJson(Path.Combine(h.ProgramData, "results", "login.json"))["activity_type"]);
+            }
+        }
+
+        [Fact]
+        public void LoginStateMachineReportsAShutdownAndThenAUserSwitch()
+        {
+            using (var h = new Harness(LoginMachine()))
+            {
+                Assert.Equal(0, h.Run(LoginJob(h, "alice")));
+                AddEvent(h, "System", Event(20, 6006, DateTime.UtcNow.AddSeconds(1), qualifiers: 32768));
+                System.Threading.Thread.Sleep(1500);
+                Assert.Equal(0, h.Run(LoginJob(h, "bob")));
+                Assert.Equal(new[] { "System Shutdown alice", "User Logoff alice", "System Start bob", "User Login bob" }, Activities(h));
+
+                Assert.Equal(0, h.Run(LoginJob(h, "carol")));
+                Assert.Equal(new[] { "User Logoff bob", "User Login carol" }, Activities(h).Skip(4));
             }
         }
     }

@@ -33,3 +33,8 @@ namespace EndPointDataCollector
         }
     }
 }
+
+static partial class PowerShellResultConverter
+{
+    public static string get_value_from_psobject(PSObject obj, string propertyName) => EndPointDataCollector.PSObjectExtensions.GetPropertyString(obj, propertyName);
+}

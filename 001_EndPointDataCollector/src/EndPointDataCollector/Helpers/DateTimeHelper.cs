@@ -16,5 +16,7 @@ namespace EndPointDataCollector.Helpers
             AVLog.Log(source, "ParseDateString: not a date: \"" + text + "\"");
             return null;
         }
+
+        public static DateTime? ParseDateString(string text, object provider) => ParseDateString(default(LogSource), text);
     }
 }

@@ -170,5 +170,99 @@ namespace EndPointThreatAnalysis.Tests
                 Assert.Equal(new[] { "User Logoff bob", "User Login carol" }, Activities(h).Skip(4));
             }
         }
+
+
+        static JObject HoneypotMachine(int pid, params JObject[] security) => new JObject
+        {
+            { "computer_name", "WS-1" },
+            { "wmi", new JObject { { "root\\CIMV2", new JObject { { "Win32_Process", pid == 0 ? new JArray() : new JArray { new JObject {
+                { "ProcessId", pid }, { "Name", "sleep" }, { "ExecutablePath", "/bin/sleep" }, { "CommandLine", "sleep 300" }, { "ParentProcessId", 1 } } } } } } } },
+            { "audit_policy", new JArray { AuditSubcategory("File System", "0CCE921D-69AE-11D9-BED3-505054503030"), AuditSubcategory("Registry", "0CCE921E-69AE-11D9-BED3-505054503030") } },
+            { "event_logs", new JObject { { "Security", new JArray(security) } } }
+        };
+
+        static JObject ObjectAccess(long recordId, DateTime time, string user, string objectName, int pid, string processName, string accessList) =>
+            new JObject(Event(recordId, 4663, time, new JObject
+            {
+                { "SubjectUserName", user }, { "ObjectName", objectName }, { "ProcessId", "0x" + pid.ToString("x") },
+                { "ProcessName", processName }, { "AccessList", accessList }, { "ObjectType", "File" }
+            })) { { "Keywords", "0x8020000000000000" } };
+
+        static JObject HoneypotJob(Harness h, JObject rule) => new JObject
+        {
+            { "forensics_type", "forensics_windows_object_and_honeypot_access" }, { "asset_guid", "asset-1" }, { "hostname", "WS-1" }, { "username", "alice" },
+            { "results_url", h.Url + "/api/results" }, { "results_path", Path.Combine(h.Dir, "object_access.json") },
+            { "logs_to_send_path", Path.Combine(h.Dir, "to_send.json") }, { "analyze_object_access", "true" }, { "send_object_access_data", "true" },
+            { "policy", new JObject { { "name", "Honeypots" }, { "config", new JObject { { "windows_object_access_rules", new JArray { rule } } } } } }
+        };
+
+        static JArray ObjectAccessEntries(Harness h) => (JArray)h.Requests.Single(r => (string)r["body"]?["cmd"] == "send_data_windows_object_access_results")["body"]["entries"];
+
+        [Fact]
+        public void HoneypotIsCreatedAuditedAndItsAccessorTerminated()
+        {
+            using (var sleeper = System.Diagnostics.Process.Start("sleep", "300"))
+            using (var h = new Harness(new JObject()))
+            {
+                string honeypot = Path.Combine(h.Dir, "Finance", "salaries.xlsx");
+                File.WriteAllText(h.MachinePath, HoneypotMachine(sleeper.Id,
+                    ObjectAccess(101, DateTime.UtcNow.AddMinutes(-1), "mallory", honeypot, sleeper.Id, "/bin/sleep", "%%4416"),
+                    ObjectAccess(102, DateTime.UtcNow.AddMinutes(-1), "mallory", Path.Combine(h.Dir, "other.txt"), sleeper.Id, "/bin/sleep", "%%4416")).ToString());
+                var rule = new JObject
+                {
+                    { "name", "Finance honeypot" }, { "object_type", "file" }, { "object_property", honeypot }, { "is_honeypot", true },
+                    { "enable_tracking_for", "risky_process_document_access" }, { "audit_level", 2 }, { "terminate_if_accessed", true }
+                };
+                Assert.Equal(0, h.Run(HoneypotJob(h, rule)));
+
+                Assert.True(File.Exists(honeypot));
+                var machine = h.Machine;
+                Assert.All(machine["audit_policy"], p => Assert.Equal("Success and Failure", (string)p["Inclusion Setting"]));
+                var auditRule = Assert.Single(machine["audit_rules"][honeypot]);
+                Assert.Equal("S-1-1-0", (string)auditRule["identity"]);
+                Assert.Equal("Success, Failure", (string)auditRule["flags"]);
+
+                var entry = Assert.Single(ObjectAccessEntries(h));
+                Assert.Equal("Terminated", (string)entry["action"]);
+                Assert.Equal(honeypot, (string)entry["object_full_path"]);
+                Assert.Equal("ReadData (or ListDirectory)", (string)entry["access_type"]);
+                Assert.Equal("AuditSuccess", (string)entry["keywords"]);
+                Assert.Equal(FileHasher.Sha256File("/bin/sleep"), (string)entry["hash_sha256"]);
+                Assert.True(sleeper.WaitForExit(5000));
+                Assert.Single(JArray.Parse(File.ReadAllText(Path.Combine(h.Dir, "object_access.json"))));
+                Assert.False(File.Exists(Path.Combine(h.Dir, "to_send.json")));
+            }
+        }
+
+        [Fact]
+        public void ObjectAccessMatchesOnlyOtherUsersOutsideExcludedProcessesSinceTheLastRun()
+        {
+            using (var h = new Harness(new JObject()))
+            {
+                string doc = Path.Combine(h.Dir, "plan.docx");
+                File.WriteAllText(doc, "plan");
+                var now = DateTime.UtcNow;
+                File.WriteAllText(h.MachinePath, HoneypotMachine(0,
+                    ObjectAccess(201, now.AddMinutes(-1), "alice", doc, 0x999999, "/usr/bin/cat", "%%4416"),
+                    ObjectAccess(202, now.AddMinutes(-1), "mallory", doc, 0x999999, "/usr/bin/backup", "%%4416"),
+                    ObjectAccess(203, now.AddMinutes(-20), "mallory", doc, 0x999999, "/usr/bin/cat", "%%4416"),
+                    ObjectAccess(204, now.AddMinutes(-1), "mallory", doc, 0x999999, "/usr/bin/cat", "%%4416 %%4417")).ToString());
+                var rule = new JObject
+                {
+                    { "name", "Plans" }, { "object_type", "file" }, { "object_property", doc },
+                    { "enable_tracking_for", "user_file_access" }, { "audit_level", 1 }, { "terminate_if_accessed", true }
+                };
+                var job = HoneypotJob(h, rule);
+                job["wtm_excluded_process_paths"] = new JArray { "/usr/bin/backup" };
+                job["last_exec_time"] = now.AddMinutes(-10).ToString("o");
+                Assert.Equal(0, h.Run(job));
+
+                var entry = Assert.Single(ObjectAccessEntries(h));
+                Assert.Equal("Logged", (string)entry["action"]);
+                Assert.Equal("mallory", (string)entry["username"]);
+                Assert.Equal("ReadData (or ListDirectory), WriteData (or AddFile)", (string)entry["access_type"]);
+                Assert.False((bool)entry["is_honeypot"]);
+            }
+        }
     }
 }

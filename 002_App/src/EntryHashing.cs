@@ -80,6 +80,11 @@ static partial class GuidHelper
     public static string zxjVtDmjxu(string text) => MachineIdentity.HashToGuid(text);
 }
 
+static partial class HashHelper
+{
+    public static string U8qKOlk3vk(string text) => MachineIdentity.HashToGuid(text);
+}
+
 static partial class EntryIdHasher
 {
     public static string ComputeHash(string text) => EntryHashing.HashString(text);
@@ -88,4 +93,32 @@ static partial class EntryIdHasher
 static partial class SignatureHasher
 {
     public static string GetHash(string text) => EntryHashing.HashString(text);
+}
+
+static partial class HashUtility
+{
+    public static string MD5(string text) => EntryHashing.HashString(text);
+}
+
+static partial class HashHelper
+{
+    public static string GenerateSHA1Guid(string text) => EntryHashing.HashString(text);
+}
+
+static partial class EntryKeyHelper
+{
+    public static string wfj8zKyld0(string text) => EntryHashing.HashString(text);
+}
+
+namespace HashUtils
+{
+    static partial class HashCalculator
+    {
+        public static string ComputeHash(string text) => EntryHashing.HashString(text);
+    }
+}
+
+static partial class GuidHelper
+{
+    public static string GenerateMD5HashAsGuid(this string text) => MachineIdentity.HashToGuid(text);
 }

@@ -12,7 +12,7 @@ namespace EndPointThreatAnalysis.Tests
     {
         static string StandIn(string name) => Path.Combine(Harness.RepoRoot, "stubs", "bin", name);
 
-        static JObject ReadJson(string path) => JsonConvert.DeserializeObject<JObject>(File.ReadAllText(path), new JsonSerializerSettings { DateParseHandling = DateParseHandling.None });
+        static JToken ReadJson(string path) => JsonConvert.DeserializeObject<JToken>(File.ReadAllText(path), new JsonSerializerSettings { DateParseHandling = DateParseHandling.None });
 
         [Fact]
         public void DlpTestValueThatGetsOutIsReportedAsSuccess()
@@ -262,6 +262,64 @@ namespace EndPointThreatAnalysis.Tests
                 Assert.Equal("mallory", (string)entry["username"]);
                 Assert.Equal("ReadData (or ListDirectory), WriteData (or AddFile)", (string)entry["access_type"]);
                 Assert.False((bool)entry["is_honeypot"]);
+            }
+        }
+
+        static JObject UsbDevice(string name, string id) => new JObject { { "Name", name }, { "PNPDeviceID", id }, { "PNPClass", "USB" }, { "ConfigManagerErrorCode", 0 } };
+
+        [Fact]
+        public void HardwareAnalysisSavesItsSectionsAndReportsMemoryAndUsbChangesOnTheNextRun()
+        {
+            using (var h = new Harness(new JObject()))
+            {
+                string inf = Path.Combine(h.Dir, "oem1.inf");
+                File.WriteAllText(inf, "[Version]\nSignature=\"$Windows NT$\"\n");
+                var machine = new JObject
+                {
+                    { "computer_name", "WS-1" },
+                    { "wmi", new JObject { { "root\\CIMV2", new JObject {
+                        { "Win32_OperatingSystem", new JArray { new JObject { { "Caption", "Microsoft Windows 11 Pro" }, { "Version", "10.0.22631" }, { "BuildNumber", "22631" },
+                            { "Manufacturer", "Microsoft Corporation" }, { "WindowsDirectory", "C:\\Windows" }, { "TotalVisibleMemorySize", 16777216 }, { "FreePhysicalMemory", 8388608 } } } },
+                        { "Win32_ComputerSystem", new JArray { new JObject { { "Manufacturer", "Contoso" }, { "Model", "X1" } } } },
+                        { "Win32_Processor", new JArray { new JObject { { "Name", "Intel(R) Core(TM) i7-8700 CPU @ 3.20GHz" } } } },
+                        { "Win32_PnPEntity", new JArray {
+                            UsbDevice("USB Root Hub (USB 3.0)", "USB\\ROOT_HUB30\\4&1"), UsbDevice("USB Mass Storage Device", "USB\\VID_0781&PID_5567\\1"),
+                            new JObject { { "Name", "Unknown device" }, { "Manufacturer", null }, { "PNPDeviceID", "ACPI\\VEN_X" }, { "PNPClass", "System" }, { "ConfigManagerErrorCode", 28 } } } } } } } },
+                    { "volumes", new JArray {
+                        new JObject { { "DriveLetter", "C" }, { "FileSystemLabel", "OS" }, { "FileSystemType", "NTFS" }, { "DriveType", "Fixed" }, { "HealthStatus", "Healthy" },
+                            { "OperationalStatus", "OK" }, { "SizeRemaining", 107374182400L }, { "Size", 274877906944L } },
+                        new JObject { { "DriveLetter", null }, { "FileSystemLabel", "Recovery" }, { "FileSystemType", "NTFS" }, { "Size", 524288000L } } } },
+                    { "windows_drivers", new JArray {
+                        new JObject { { "Driver", "oem1.inf" }, { "ClassDescription", "Display adapters" }, { "OriginalFileName", inf }, { "ProviderName", "Contoso" } },
+                        new JObject { { "Driver", "oem2.inf" }, { "ClassDescription", "System devices" }, { "OriginalFileName", inf }, { "ProviderName", "Microsoft" } } } }
+                };
+                File.WriteAllText(h.MachinePath, machine.ToString());
+                string folder = Path.Combine(h.ProgramData, "hardware");
+                var job = new JObject
+                {
+                    { "forensics_type", "forensics_windows_hardware_analysis" }, { "from_agent", "true" }, { "asset_guid", "asset-1" },
+                    { "hostname", "WS-1" }, { "ip_address", "10.0.0.5" }, { "results_url", h.Url + "/api/results" }, { "results_folder_path", folder }
+                };
+                Assert.Equal(0, h.Run(job));
+                var summary = (JObject)ReadJson(Path.Combine(folder, "Hardware_Analysis_System_Info_Results.txt"))[0];
+                Assert.Equal("16384", (string)summary["installed_physical_memory_mb"]);
+                Assert.Equal(262144, (int)summary["total_system_drive_size_mb"]);
+                Assert.Contains("Unknown device", (string)summary["problem_devices"]);
+                var drivers = JArray.Parse(File.ReadAllText(Path.Combine(folder, "Hardware_Analysis_System_Driver_Results.txt")));
+                Assert.Equal(FileHasher.Sha256File(inf), (string)Assert.Single(drivers)["hash_sha256"]);
+                Assert.Equal(2, JArray.Parse(File.ReadAllText(Path.Combine(folder, "Hardware_Analysis_USB_Device_Results.txt"))).Count);
+                Assert.Equal(4, h.Requests.Count);
+                Assert.DoesNotContain(h.Requests, r => (string)r["body"]?["cmd"] == "send_data_asset_tracking_events_results");
+
+                var m = h.Machine;
+                m["wmi"]["root\\CIMV2"]["Win32_OperatingSystem"][0]["TotalVisibleMemorySize"] = 33554432;
+                ((JArray)m["wmi"]["root\\CIMV2"]["Win32_PnPEntity"]).RemoveAt(1);
+                File.WriteAllText(h.MachinePath, m.ToString());
+                Assert.Equal(0, h.Run(job));
+                var events = h.Requests.Where(r => (string)r["body"]?["cmd"] == "send_data_asset_tracking_events_results")
+                    .SelectMany(r => r["body"]["entries"]).Select(e => e["artifact_type"] + ": " + e["change_type"] + ": " + e["artifact_property"]).Distinct().ToArray();
+                Assert.Equal(new[] { "Physical Memory: Increase: 32768", "USB Device: Hardware Removed: USB Mass Storage Device" }, events);
+                Assert.Single(JArray.Parse(File.ReadAllText(Path.Combine(folder, "Hardware_Analysis_USB_Device_Results.txt"))));
             }
         }
     }

@@ -46,7 +46,7 @@ namespace ForensicsCollectors
                 { "forensics_dlp_analysis", typeof(DlpAnalysis.DlpAnalysisTask) },
                 { "forensics_windows_last_update_tracking", typeof(WindowsUpdateTracking.WindowsLastUpdateTracker) },
                 { "forensics_browsing_history_analysis", typeof(ForensicsCollector.Collectors.BrowsingHistoryAnalysis) },
-                // { "forensics_windows_hardware_analysis", typeof(HardwareAnalysis) },
+                { "forensics_windows_hardware_analysis", typeof(EndpointHardwareAnalysis.HardwareAnalysisCollector) },
                 { "forensics_user_login_activity", typeof(UserLoginActivity.UserLoginActivityCollector) },
                 { "windows_updater", typeof(ForensicsCollector.Collectors.WindowsUpdater) },
                 { "endpoint_security_software", typeof(Qf21daywBCjEPBbhTcv.MicrosoftDefenderHealthDataCollector) },

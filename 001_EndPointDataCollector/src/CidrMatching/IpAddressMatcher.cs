@@ -3,18 +3,15 @@ using System;
 using System.Diagnostics.Eventing.Reader;
 using System.IO.Compression;
 using System.Linq;
-using System.Web.Mail;
 using System.Management.Automation;
 using System.Management.Automation.Runspaces;
 using System.Management;
-using System.Management.Instrumentation;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.ServiceProcess;
 using Microsoft.VisualBasic;
-using Microsoft.VisualBasic.Devices;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 

@@ -36,6 +36,11 @@ namespace EndPointDataCollector
     }
 }
 
+static partial class PowerShellResultConverter
+{
+    public static string get_value_from_psobject(PSObject obj, string propertyName) => EndPointDataCollector.PSObjectExtensions.GetPropertyString(obj, propertyName);
+}
+
 /// <summary>
 /// The PSObject reads under the names the jobs call them by.
 /// </summary>

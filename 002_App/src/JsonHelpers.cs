@@ -19,6 +19,36 @@ static partial class ConfigReader
     public static JArray I6xKopW1b3(JToken token) => JObjectExtensions.AsJArray(token);
 }
 
+static partial class JsonFieldReader
+{
+    public static string JString(JObject config, string key) => config.GetNonEmptyString(key);
+}
+
+static partial class JsonValueReader
+{
+    public static string safeGetValue(JObject config, string key) => config.GetNonEmptyString(key);
+}
+
+static partial class SettingsReader
+{
+    public static string GetStringKeyValue(JObject config, string key) => config.GetNonEmptyString(key);
+}
+
+static partial class JsonArgs
+{
+    public static string VhAutJltvH(JObject config, string key) => config.GetNonEmptyString(key);
+}
+
+static partial class JsonHelpers
+{
+    public static string GetSettingString(this JObject config, string key) => config.GetNonEmptyString(key);
+}
+
+static partial class ConfigReader
+{
+    public static string TryGetValueAsString(JObject config, string key) => config.GetNonEmptyString(key);
+}
+
 static partial class FieldLookup
 {
     public static JToken GetJToken(JObject entry, string[] names) => entry.GetFirstExistingValue(names);

@@ -19,6 +19,8 @@ namespace EndPointDataCollector
             return text;
         }
 
+        public static string GetStringPropertyValue(this PSObject obj, string propertyName) => obj.GetPropertyString(propertyName);
+
         public static object GetPropertyValue(this PSObject obj, string propertyName)
         {
             object value = null;
@@ -34,7 +36,12 @@ namespace EndPointDataCollector
     }
 }
 
-static partial class PowerShellPropertyReader
+/// <summary>
+/// The PSObject reads under the names the jobs call them by.
+/// </summary>
+static class PowerShellPropertyReader
 {
-    public static string GetValueFromProperty(System.Management.Automation.PSObject obj, string propertyName) => EndPointDataCollector.PSObjectExtensions.GetPropertyString(obj, propertyName);
+    public static object GetValue(PSObject obj, string propertyName) => EndPointDataCollector.PSObjectExtensions.GetPropertyValue(obj, propertyName);
+    public static string GetString(PSObject obj, string propertyName) => EndPointDataCollector.PSObjectExtensions.GetPropertyString(obj, propertyName);
+    public static string GetValueFromProperty(PSObject obj, string propertyName) => EndPointDataCollector.PSObjectExtensions.GetPropertyString(obj, propertyName);
 }

@@ -19,8 +19,10 @@ using ForensicsCollector;
 namespace NetworkSharesInventory
 {
 
-    class InventoryNetworkSharesCollector : IRequestHandler
+    class InventoryNetworkSharesCollector : CollectorBase, IRequestHandler
     {
+        public override Task<object> VjkYVBqIJs(JObject config, string configPath) => HandleAsync(config, JobLog(config));
+
         Log logger;
         public async Task<object> HandleAsync(JObject jo, Log logger)
         {
@@ -48,7 +50,7 @@ namespace NetworkSharesInventory
 
             PowerShell ps = PowerShell.Create(RunspaceMode.NewRunspace);
             ps.AddCommand("Invoke-Command");
-            ps.AddParameter("ScriptBlock", ScriptBlock.Create(@"$(Get-SMBshare | Select-Object Name,Path,Description | ConvertTo-Json);"));
+            ps.AddParameter("ScriptBlock", ScriptBlock.Create(@"$(ConvertTo-Json -InputObject @(Get-SMBshare | Select-Object Name,Path,Description));"));
 
             var result = ps.Invoke().ToList();
             string errorString = null;

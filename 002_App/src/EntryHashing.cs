@@ -80,6 +80,11 @@ static partial class GuidHelper
     public static string zxjVtDmjxu(string text) => MachineIdentity.HashToGuid(text);
 }
 
+static partial class HashHelper
+{
+    public static string U8qKOlk3vk(string text) => MachineIdentity.HashToGuid(text);
+}
+
 static partial class EntryIdHasher
 {
     public static string ComputeHash(string text) => EntryHashing.HashString(text);

@@ -35,5 +35,7 @@ namespace EndPointDataCollector
         {
             Add("exception: " + e.GetType().Name + ": " + e.Message);
         }
+
+        public void luFd6tj8R(Exception e) => AddException(e);
     }
 }

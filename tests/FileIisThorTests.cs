@@ -113,7 +113,7 @@ namespace EndPointThreatAnalysis.Tests
             { "bindings", new JArray(bindings.Select(b => new JObject { { "protocol", "http" }, { "bindingInformation", b.binding }, { "host", b.host }, { "sslFlags", 0 } })) }
         };
 
-        [Fact(Skip = "needs the Get-Service stand-in of issue 8 from main")]
+        [Fact]
         public void SecurityControlsAreRunAndJudged()
         {
             var machine = new JObject
@@ -136,6 +136,7 @@ namespace EndPointThreatAnalysis.Tests
                         Control("w3svc-running", "(Get-Service W3SVC).Status", matching: "Contains", value: "Stopped|Running"),
                         Control("w3svc-not-stopped", "(Get-Service W3SVC).Status", matching: "Not Equals", value: "Stopped&Paused"),
                         Control("w3svc-equals", "(Get-Service W3SVC).Status", matching: "Equals", value: "Stopped"),
+                        Control("shop-site", "appcmd list site", matching: "Contains", value: "SITE \"Shop\"&state:Started", method: "cmd"),
                         Control("content-length", "[pscustomobject]@{ Value = 30000000 } | Format-List", special: "MAXALLOWEDCONTENTLENGTH", value: "1000"),
                         Control("old-iis", "(Get-Service W3SVC).Status", matching: "Contains", value: "Running", version: "IIS 8.5") } }
                 };
@@ -149,6 +150,7 @@ namespace EndPointThreatAnalysis.Tests
                 Assert.Equal("Passed", Verdict("w3svc-not-stopped"));
                 Assert.Equal("Failed", Verdict("w3svc-equals"));
                 Assert.Equal("Passed", Verdict("content-length"));
+                Assert.Equal("Passed", Verdict("shop-site"));
                 Assert.Equal("", Verdict("old-iis"));
                 // Shop's only binding is read although ConvertTo-Json writes it as an object.
                 var sites = JArray.Parse((string)entries[0]["security_control_benchmark_property_values"]);
@@ -156,7 +158,7 @@ namespace EndPointThreatAnalysis.Tests
 
                 var body = (JObject)Assert.Single(h.Requests)["body"];
                 Assert.Equal("send_security_control_assesment_data", (string)body["cmd"]);
-                Assert.Equal(7, ((JArray)body["entries"]).Count);
+                Assert.Equal(8, ((JArray)body["entries"]).Count);
             }
         }
 

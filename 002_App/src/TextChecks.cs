@@ -121,3 +121,8 @@ static partial class StringHelper
         public static bool IsNullOrWhiteSpace(string text) => TextChecks.IsNullOrBlank(text);
     }
 }
+
+static partial class StringHelpers
+{
+    public static bool IsNullOrEmpty(this string text) => TextChecks.IsNullOrEmpty(text);
+}

@@ -57,6 +57,11 @@ namespace EndPointThreatAnalysis.Tests
                 Assert.Equal(5, ((JArray)body["entries"]).Count);
                 var settings = JObject.Parse(File.ReadAllText(Path.Combine(h.ProgramData, "forensics", "tools", "settings", "forensics_windows_files_settings_executions.json")));
                 Assert.NotNull(settings["pol-1"]["last_scan_time"]);
+
+                // The next scan rates the files against the saved scan time: all were there before it.
+                Assert.Equal(0, (int)Entry(entries, "file_path", notes)["file_state"]);
+                Assert.Equal(0, h.Run(job));
+                Assert.All(JArray.Parse(File.ReadAllText(results)), e => Assert.Equal(2, (int)e["file_state"]));
             }
         }
 

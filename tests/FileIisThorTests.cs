@@ -9,6 +9,8 @@ namespace EndPointThreatAnalysis.Tests
 {
     public class FileIisThorTests
     {
+        static string FileHasherSha256(string path) => Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(File.ReadAllBytes(path)));
+
         static JObject Entry(JArray entries, string key, string value) => (JObject)entries.Single(e => (string)e[key] == value);
 
         [Fact]
@@ -86,8 +88,13 @@ namespace EndPointThreatAnalysis.Tests
                 var job = new JObject
                 {
                     { "forensics_type", "forensics_iis_analysis" }, { "from_agent", "true" }, { "hostname", "WEB-01" }, { "device_guid", "dev-7" },
-                    { "results_url", h.Url + "/api/results" }, { "results_path", results }
+                    { "results_url", h.Url + "/api/results" }, { "results_path", results },
+                    { "sigcheck_exe_path", Path.Combine(Harness.RepoRoot, "stubs", "bin", "sigcheck.exe") }
                 };
+                var machineWithSignature = h.Machine;
+                machineWithSignature["file_signatures"] = new JObject { { managed, new JObject {
+                    { "signer", "Contoso Ltd" }, { "signing_date", "2026-03-12T17:04:00" }, { "sha256", FileHasherSha256(managed) } } } };
+                File.WriteAllText(h.MachinePath, machineWithSignature.ToString());
                 Assert.Equal(0, h.RunFrom(system, job));
 
                 var entries = JArray.Parse(File.ReadAllText(results));
@@ -98,7 +105,13 @@ namespace EndPointThreatAnalysis.Tests
                 Assert.Equal(version.FileMajorPart, (int)rewrite["version_level1"]);
                 Assert.Equal(version.FileBuildPart, (int)rewrite["version_level3"]);
                 Assert.Equal(new FileInfo(managed).Length.ToString(), (string)rewrite["file_size"]);
-                Assert.Equal(64, ((string)Entry(entries, "file_path", native)["hash_sha256"]).Length);
+                Assert.Equal(1, (int)rewrite["is_signed"]);
+                Assert.Equal("Contoso Ltd", (string)rewrite["signature"]);
+                Assert.Equal(new DateTime(2026, 3, 12, 17, 4, 0), ((DateTime)rewrite["signed_date"]).ToUniversalTime());
+                // An unsigned module is reported too, without a signing date.
+                var unsigned = Entry(entries, "file_path", native);
+                Assert.Equal(0, (int)unsigned["is_signed"]);
+                Assert.Equal(64, ((string)unsigned["hash_sha256"]).Length);
                 var body = (JObject)Assert.Single(h.Requests)["body"];
                 Assert.Equal("send_data_iis_anaylsis_results", (string)body["cmd"]);
                 Assert.Equal(2, ((JArray)body["entries"]).Count);

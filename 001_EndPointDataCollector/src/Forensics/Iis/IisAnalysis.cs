@@ -118,11 +118,10 @@ internal class IisAnalysis : AnalysisTaskBase {
 						entry.Add("product_name", sigcheckInfo["Product"]?.ToString());
 						entry.Add("product_version", sigcheckInfo["Prod version"]?.ToString());
 						entry.Add("is_signed", sigcheckInfo["Verified"]?.ToString() == "Signed" ? 1 : 0);
-						// ParseExact throws when the signing date is missing or matches no
-						// pattern, and that exception drops the whole entry for this file, not
-						// just this field. The value is assumed local yet written with a literal Z
-						// suffix, so the zone is not converted.
-						entry.Add("signed_date", DateTime.ParseExact(sigcheckInfo["Signing date"]?.ToString(), p, cultureInfo, DateTimeStyles.AssumeLocal).ToString("yyyy-MM-ddTHH:mm:ss.fffZ"));
+						// An unsigned file's signing date is "n/a": it gets no date. The value is
+						// assumed local yet written with a literal Z suffix, so the zone is not
+						// converted.
+						entry.Add("signed_date", DateTime.TryParseExact(sigcheckInfo["Signing date"]?.ToString(), p, cultureInfo, DateTimeStyles.AssumeLocal, out DateTime signedDate) ? signedDate.ToString("yyyy-MM-ddTHH:mm:ss.fffZ") : null);
 						entry.Add("signature", sigcheckInfo["Signature"]?.ToString());
 						entry.Add("signature_status", sigcheckInfo["Signature Status"]?.ToString() == "Valid" ? 1 : 0);
 						// An entropy value that fails to parse is recorded as 0 rather than

@@ -20,7 +20,7 @@ namespace EndPointThreatAnalysis.Tests
                 { "Win32_OperatingSystem", new JArray { new JObject { { "Caption", "Microsoft Windows 11 Pro" }, { "SerialNumber", "00330-AA123" } } } },
                 { "Win32_NetworkAdapter", new JArray {
                     new JObject { { "InterfaceIndex", 12 }, { "NetEnabled", true }, { "GUID", "{4D36E972-E325-11CE-BFC1-08002BE10318}" }, { "Name", "Intel(R) Ethernet I219-V" }, { "PhysicalAdapter", true } },
-                    new JObject { { "InterfaceIndex", 7 }, { "NetEnabled", false }, { "GUID", "{11111111-2222-3333-4444-555555555555}" }, { "Name", "Bluetooth Device (PAN)" } } } },
+                    new JObject { { "InterfaceIndex", 7 }, { "NetEnabled", true }, { "GUID", "{11111111-2222-3333-4444-555555555555}" }, { "Name", "Bluetooth Device (PAN)" } } } },
                 { "Win32_NetworkAdapterConfiguration", new JArray {
                     new JObject { { "InterfaceIndex", 12 }, { "IPAddress", new JArray("192.168.1.20", "fe80::1") }, { "DefaultIPGateway", new JArray("192.168.1.1") }, { "DNSServerSearchOrder", new JArray("8.8.8.8", "192.168.1.1") }, { "DHCPEnabled", true } },
                     new JObject { { "InterfaceIndex", 7 }, { "IPAddress", null }, { "DNSServerSearchOrder", null } } } },
@@ -40,7 +40,9 @@ namespace EndPointThreatAnalysis.Tests
             File.WriteAllText(HostsFile, hosts);
         }
 
-        public JArray Dns => (JArray)Machine["wmi"]["root\\CIMV2"]["Win32_NetworkAdapterConfiguration"][0]["DNSServerSearchOrder"];
+        public JArray Dns => (JArray)DnsOf(0);
+
+        public JToken DnsOf(int adapter) => Machine["wmi"]["root\\CIMV2"]["Win32_NetworkAdapterConfiguration"][adapter]["DNSServerSearchOrder"];
 
         public string[] Routes => ((JArray)Machine["net_routes"]).Select(r => r["DestinationPrefix"] + " if" + r["InterfaceIndex"] + " via " + r["NextHop"]).OrderBy(r => r).ToArray();
     }

@@ -58,8 +58,8 @@ namespace EndPointThreatAnalysis.Tests
                 Assert.True((bool)body["backend_set_device_blocked"]);
                 Assert.Equal("203.0.113.7", (string)body["external_ip"]);
                 Assert.Equal("00330-AA123", (string)body["os_serial"]);
-                Assert.Equal(new[] { "Different DNS", "Different External IP" }, body["entries"].Select(e => (string)e["reason"]).OrderBy(r => r));
-                Assert.Equal(2, ((JArray)JObject.Parse(File.ReadAllText(Path.Combine(h.Dir, "results", "tracking.json")))["entries"]).Count);
+                Assert.Equal(new[] { "Different DNS", "Different External IP", "Different External IP" }, body["entries"].Select(e => (string)e["reason"]).OrderBy(r => r));
+                Assert.Equal(3, ((JArray)JObject.Parse(File.ReadAllText(Path.Combine(h.Dir, "results", "tracking.json")))["entries"]).Count);
 
                 var unblock = TrackingJob(h, policy);
                 unblock["force_unblock"] = "true";
@@ -105,6 +105,7 @@ namespace EndPointThreatAnalysis.Tests
                 Assert.Equal(0, h.Run(BlockJob(h, settings)));
 
                 Assert.Equal(new[] { "10.0.0.53" }, h.Dns.Select(d => (string)d));
+                Assert.Equal(new JArray("10.0.0.53"), h.DnsOf(1));
                 Assert.Equal(new[] {
                     "0.0.0.0/0 if12 via 192.168.1.20", "10.0.0.10/32 if12 via 192.168.1.1", "10.0.0.53/32 if12 via 192.168.1.1",
                     "192.168.1.0/24 if12 via 0.0.0.0", "192.168.1.1/32 if12 via 192.168.1.1", "198.51.100.0/24 if12 via 192.168.1.1",
@@ -117,6 +118,7 @@ namespace EndPointThreatAnalysis.Tests
                 var unblock = new JObject { { "forensics_type", "unblock_device_network" }, { "device_guid", "dev-1" }, { "results_url", h.Url + "/api/agent" }, { "from_agent", "true" } };
                 Assert.Equal(0, h.Run(unblock));
                 Assert.Equal(new[] { "8.8.8.8", "192.168.1.1" }, h.Dns.Select(d => (string)d));
+                Assert.Equal(JTokenType.Null, h.DnsOf(1).Type);
                 Assert.Equal(routesBefore, h.Routes);
                 Assert.Equal("127.0.0.1 localhost\n", File.ReadAllText(h.HostsFile).Replace("\r", ""));
                 Assert.Equal("set_device_unblocked", (string)h.Requests.Last()["body"]["cmd"]);

@@ -67,6 +67,7 @@ static partial class PathHelper
 {
     public static bool IsNOE(string text) => TextChecks.IsNullOrEmpty(text);
     public static bool xE23tF2Wrj(string text) => TextChecks.IsNullOrEmpty(text);
+    public static string m053CBNfBB(string path) => path?.Trim().ToLowerInvariant();
 }
 
 static partial class TextChecks
@@ -119,4 +120,9 @@ static partial class StringHelper
     {
         public static bool IsNullOrWhiteSpace(string text) => TextChecks.IsNullOrBlank(text);
     }
+}
+
+static partial class StringHelpers
+{
+    public static bool IsNullOrEmpty(this string text) => TextChecks.IsNullOrEmpty(text);
 }

@@ -34,14 +34,14 @@ namespace EndPointDataCollector
             return value;
         }
     }
+}
 
-    /// <summary>
-    /// The PSObject reads under the names the jobs call them by.
-    /// </summary>
-    internal static class PowerShellPropertyReader
-    {
-        public static object GetValue(PSObject obj, string propertyName) => obj.GetPropertyValue(propertyName);
-        public static string GetString(PSObject obj, string propertyName) => obj.GetPropertyString(propertyName);
-        public static string GetValueFromProperty(PSObject obj, string propertyName) => obj.GetPropertyString(propertyName);
-    }
+/// <summary>
+/// The PSObject reads under the names the jobs call them by.
+/// </summary>
+static class PowerShellPropertyReader
+{
+    public static object GetValue(PSObject obj, string propertyName) => EndPointDataCollector.PSObjectExtensions.GetPropertyValue(obj, propertyName);
+    public static string GetString(PSObject obj, string propertyName) => EndPointDataCollector.PSObjectExtensions.GetPropertyString(obj, propertyName);
+    public static string GetValueFromProperty(PSObject obj, string propertyName) => EndPointDataCollector.PSObjectExtensions.GetPropertyString(obj, propertyName);
 }

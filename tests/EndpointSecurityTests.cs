@@ -168,7 +168,7 @@ namespace EndPointThreatAnalysis.Tests
                 Assert.Equal(new long[] { 1, 3 }, first.Select(r => (long)r["event_record_id"]));
                 Assert.Equal("admin", (string)first[1]["data"]["TargetUserName"]);
                 Assert.Equal("winlog_eventlog", (string)h.Requests[0]["body"]["inventory"]);
-                Assert.Contains("error on query \"*\" of log \"Application\"", Harness.Log("forensics_winlog_eventlog"));
+                Assert.Contains("The specified channel could not be found.", Harness.Log("forensics_winlog_eventlog"));
 
                 AddRecord(h, "Security", Record(4624, 4, new JObject { { "TargetUserName", "bob" } }));
                 Assert.Equal(0, h.Run(job));
@@ -185,7 +185,7 @@ namespace EndPointThreatAnalysis.Tests
                 job["query"] = "*[System[EventID=1]]";
                 Assert.Equal(0, h.Run(job));
                 Assert.Empty(h.Requests);
-                Assert.Contains("Microsoft-Windows-Sysmon/Operational\": The specified channel could not be found.", Harness.Log("forensics_winlog_sysmon"));
+                Assert.Contains("The specified channel could not be found.", Harness.Log("forensics_winlog_sysmon"));
 
                 var m = h.Machine;
                 m["event_logs"]["Microsoft-Windows-Sysmon/Operational"] = new JArray

@@ -1,22 +1,22 @@
 using EndPointDataCollector;
-using EndPointDataCollector.Helpers;
+using EndPointThreatAnalysis;
+using EventLogQueries;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
-using System.Diagnostics.Eventing.Reader;
 using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Xml.Linq;
 
 namespace ForensicsCollectors
 {
     /// <summary>
     /// forensics_winlog_eventlog: the event-log records that the job's queries select
-    /// ("queries": [{ "log_name", "query" (XPath) }]), since the last run. The last record sent of
+    /// ("queries": [{ "log_name", "query" (XPath) }]), read through EventLogHelper, since the last
+    /// run. The last record sent of
     /// each query is its bookmark, kept in
     /// %programdata%\forensics\tools\settings\&lt;forensics_type&gt;_bookmarks.json; it moves on once the
     /// records reached the server (or were saved, when no results_url is given). Results are saved
@@ -34,23 +34,33 @@ namespace ForensicsCollectors
                 .Select(q => ((string)q["log_name"], (string)q["query"] ?? "*"));
         }
 
-        /// <summary>The entry of one record: its system fields and its event data by name.</summary>
-        protected virtual JObject ToEntry(JObject jo, EventRecord record, Dictionary<string, string> data)
+        /// <summary>The entry of one record (as EventLogHelper gives it): its system fields and its event data by name.</summary>
+        protected virtual JObject ToEntry(JObject jo, JObject record, Dictionary<string, string> data)
         {
             var entry = new JObject();
             entry.Add("asset_guid", jo.ItemOfPropertyName("asset_guid"));
             entry.Add("hostname", Hostname(jo));
-            entry.Add("log_name", record.LogName);
-            entry.Add("provider", record.ProviderName);
-            entry.Add("event_id", record.Id);
-            entry.Add("event_record_id", record.RecordId);
-            entry.Add("level", record.Level);
-            entry.Add("time_created", record.TimeCreated.ToJSONTime());
-            entry.Add("computer", record.MachineName);
+            entry.Add("log_name", SystemValue(record, "Channel"));
+            entry.Add("provider", SystemValue(record, "Provider", "@Name"));
+            entry.Add("event_id", (int?)ToNumber(SystemValue(record, "EventID")));
+            entry.Add("event_record_id", ToNumber(SystemValue(record, "EventRecordID")));
+            entry.Add("level", (int?)ToNumber(SystemValue(record, "Level")));
+            entry.Add("time_created", SystemValue(record, "TimeCreated", "@SystemTime"));
+            entry.Add("computer", SystemValue(record, "Computer"));
             entry.Add("data", JObject.FromObject(data));
-            entry.Add("entry_guid", EntryHashing.HashString((Hostname(jo) + "_" + record.LogName + "_" + record.RecordId).ToLower()));
+            entry.Add("entry_guid", EntryHashing.HashString((Hostname(jo) + "_" + entry["log_name"] + "_" + entry["event_record_id"]).ToLower()));
             return entry;
         }
+
+        /// <summary>A System field of the record, or one of its attributes; an element's text when it has attributes too.</summary>
+        protected static string SystemValue(JObject record, string name, string attribute = null)
+        {
+            JToken value = record["System"]?[name];
+            value = attribute != null ? (value as JObject)?[attribute] : value is JObject o ? o["#text"] : value;
+            return value?.ToString();
+        }
+
+        protected static long? ToNumber(string text) => long.TryParse(text, out long n) ? n : (long?)null;
 
         protected static string Hostname(JObject jo) => jo.ItemOfPropertyName("hostname") ?? Environment.MachineName;
 
@@ -77,27 +87,18 @@ namespace ForensicsCollectors
             var bookmarks = File.Exists(bookmarksPath) ? JObject.Parse(File.ReadAllText(bookmarksPath)) : new JObject();
             var entries = new List<JObject>();
 
+            AVLog.Sink = log;
             log.Add("started collecting");
             foreach (var (logName, query) in Queries(jo))
             {
                 string key = logName + "|" + query;
                 long since = (long?)bookmarks[key] ?? -1;
-                try
+                foreach (var record in EventLogHelper.ReadEventLogs(LogSource.EventLogAnalysis, logName, query).OfType<JObject>())
                 {
-                    using (var reader = new EventLogReader(new EventLogQuery(logName, PathType.LogName, query)))
-                    {
-                        for (EventRecord record = reader.ReadEvent(); record != null; record = reader.ReadEvent())
-                        {
-                            long id = record.RecordId ?? 0;
-                            if (id <= since) continue;
-                            entries.Add(ToEntry(jo, record, EventData(record)));
-                            bookmarks[key] = Math.Max(id, (long?)bookmarks[key] ?? -1);
-                        }
-                    }
-                }
-                catch (Exception e)
-                {
-                    log.Add($"error on query \"{query}\" of log \"{logName}\": {e.Message}");
+                    long id = ToNumber(SystemValue(record, "EventRecordID")) ?? 0;
+                    if (id <= since) continue;
+                    entries.Add(ToEntry(jo, record, EventData(record)));
+                    bookmarks[key] = Math.Max(id, (long?)bookmarks[key] ?? -1);
                 }
             }
             log.Add(string.Format("collected entries: {0}", entries.Count));
@@ -151,14 +152,18 @@ namespace ForensicsCollectors
             return true;
         }
 
-        /// <summary>The record's event data, by each Data element's Name (or its position).</summary>
-        static Dictionary<string, string> EventData(EventRecord record)
+        /// <summary>
+        /// The record's event data, by each Data element's Name (or its position). One Data element
+        /// comes as an object rather than an array, and one without text has no "#text".
+        /// </summary>
+        static Dictionary<string, string> EventData(JObject record)
         {
             var data = new Dictionary<string, string>();
-            var items = XElement.Parse(record.ToXml()).Descendants().Where(e => e.Name.LocalName == "Data").ToList();
-            for (int i = 0; i < items.Count; i++)
+            JToken items = (record["EventData"] as JObject)?["Data"];
+            var list = items is JArray a ? a.ToList() : items != null ? new List<JToken> { items } : new List<JToken>();
+            for (int i = 0; i < list.Count; i++)
             {
-                data[(string)items[i].Attribute("Name") ?? i.ToString()] = items[i].Value;
+                data[(string)list[i]["@Name"] ?? i.ToString()] = (string)list[i]["#text"] ?? "";
             }
             return data;
         }

@@ -3,7 +3,8 @@ namespace EndPointThreatAnalysis
     /// <summary>The parts that log through AVLog.</summary>
     enum LogSource
     {
-        ThreatMonitoringCollector
+        ThreatMonitoringCollector,
+        EventLogAnalysis
     }
 
     /// <summary>

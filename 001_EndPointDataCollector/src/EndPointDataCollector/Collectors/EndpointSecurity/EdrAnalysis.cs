@@ -1,9 +1,7 @@
-using EndPointDataCollector.Helpers;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
-using System.Diagnostics.Eventing.Reader;
 using System.IO;
 
 namespace EndPointDataCollector.Collectors.EndpointSecurity
@@ -22,20 +20,22 @@ namespace EndPointDataCollector.Collectors.EndpointSecurity
             yield return (DefenderLog, "*[System[(EventID=1116 or EventID=1117)]]");
         }
 
-        protected override JObject ToEntry(JObject jo, EventRecord record, Dictionary<string, string> data)
+        protected override JObject ToEntry(JObject jo, JObject record, Dictionary<string, string> data)
         {
             string Get(string name) => data.TryGetValue(name, out var v) && v != "" ? v : null;
             int.TryParse(Get("Severity ID"), out int severity);
             string path = DetectedFile(Get("Path"));
             bool exists = path != null && File.Exists(path);
+            string eventId = SystemValue(record, "EventID");
+            string recordId = SystemValue(record, "EventRecordID");
 
             var entry = new EndpointSecuritySoftwareData
             {
                 AssetGuid = jo.ItemOfPropertyName("asset_guid"),
                 IpAddress = jo.ItemOfPropertyName("ip_address"),
                 Hostname = Hostname(jo),
-                EventId = record.Id.ToString(),
-                EventType = record.Id == 1116 ? "threat_detected" : "action_taken",
+                EventId = eventId,
+                EventType = eventId == "1116" ? "threat_detected" : "action_taken",
                 Name = Get("Threat Name"),
                 ThreatId = Get("Threat ID"),
                 DetectionId = Get("Detection ID"),
@@ -59,13 +59,13 @@ namespace EndPointDataCollector.Collectors.EndpointSecurity
                 DetailLink = Get("FWLink"),
                 Origin = Get("Origin Name"),
                 Source = Get("Source Name"),
-                DateTime = Get("Detection Time") ?? record.TimeCreated.ToJSONTime(),
-                EdrRecordId = record.RecordId.ToString(),
-                EventLogChannel = record.LogName,
+                DateTime = Get("Detection Time") ?? SystemValue(record, "TimeCreated", "@SystemTime"),
+                EdrRecordId = recordId,
+                EventLogChannel = SystemValue(record, "Channel"),
                 Data = JsonConvert.SerializeObject(data),
             };
             var result = JObject.FromObject(entry);
-            result.Add("entry_guid", EntryHashing.HashString((entry.Hostname + "_" + record.LogName + "_" + record.RecordId).ToLower()));
+            result.Add("entry_guid", EntryHashing.HashString((entry.Hostname + "_" + entry.EventLogChannel + "_" + recordId).ToLower()));
             return result;
         }
 

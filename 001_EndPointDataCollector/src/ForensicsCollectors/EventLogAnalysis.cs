@@ -16,8 +16,7 @@ namespace ForensicsCollectors
     /// <summary>
     /// forensics_winlog_eventlog: the event-log records that the job's queries select
     /// ("queries": [{ "log_name", "query" (XPath) }]), read through EventLogHelper, since the last
-    /// run. The last record sent of
-    /// each query is its bookmark, kept in
+    /// run. The last record sent of each query is its bookmark, kept in
     /// %programdata%\forensics\tools\settings\&lt;forensics_type&gt;_bookmarks.json; it moves on once the
     /// records reached the server (or were saved, when no results_url is given). Results are saved
     /// and sent as the inventory jobs do.

@@ -9,6 +9,8 @@ namespace EndPointThreatAnalysis.Tests
 {
     public class FileIisThorTests
     {
+        static string FileHasherSha256(string path) => Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(File.ReadAllBytes(path)));
+
         static JObject Entry(JArray entries, string key, string value) => (JObject)entries.Single(e => (string)e[key] == value);
 
         [Fact]
@@ -57,6 +59,11 @@ namespace EndPointThreatAnalysis.Tests
                 Assert.Equal(5, ((JArray)body["entries"]).Count);
                 var settings = JObject.Parse(File.ReadAllText(Path.Combine(h.ProgramData, "forensics", "tools", "settings", "forensics_windows_files_settings_executions.json")));
                 Assert.NotNull(settings["pol-1"]["last_scan_time"]);
+
+                // The next scan rates the files against the saved scan time: all were there before it.
+                Assert.Equal(0, (int)Entry(entries, "file_path", notes)["file_state"]);
+                Assert.Equal(0, h.Run(job));
+                Assert.All(JArray.Parse(File.ReadAllText(results)), e => Assert.Equal(2, (int)e["file_state"]));
             }
         }
 
@@ -81,8 +88,13 @@ namespace EndPointThreatAnalysis.Tests
                 var job = new JObject
                 {
                     { "forensics_type", "forensics_iis_analysis" }, { "from_agent", "true" }, { "hostname", "WEB-01" }, { "device_guid", "dev-7" },
-                    { "results_url", h.Url + "/api/results" }, { "results_path", results }
+                    { "results_url", h.Url + "/api/results" }, { "results_path", results },
+                    { "sigcheck_exe_path", Path.Combine(Harness.RepoRoot, "stubs", "bin", "sigcheck.exe") }
                 };
+                var machineWithSignature = h.Machine;
+                machineWithSignature["file_signatures"] = new JObject { { managed, new JObject {
+                    { "signer", "Contoso Ltd" }, { "signing_date", "2026-03-12T17:04:00" }, { "sha256", FileHasherSha256(managed) } } } };
+                File.WriteAllText(h.MachinePath, machineWithSignature.ToString());
                 Assert.Equal(0, h.RunFrom(system, job));
 
                 var entries = JArray.Parse(File.ReadAllText(results));
@@ -93,7 +105,13 @@ namespace EndPointThreatAnalysis.Tests
                 Assert.Equal(version.FileMajorPart, (int)rewrite["version_level1"]);
                 Assert.Equal(version.FileBuildPart, (int)rewrite["version_level3"]);
                 Assert.Equal(new FileInfo(managed).Length.ToString(), (string)rewrite["file_size"]);
-                Assert.Equal(64, ((string)Entry(entries, "file_path", native)["hash_sha256"]).Length);
+                Assert.Equal(1, (int)rewrite["is_signed"]);
+                Assert.Equal("Contoso Ltd", (string)rewrite["signature"]);
+                Assert.Equal(new DateTime(2026, 3, 12, 17, 4, 0), ((DateTime)rewrite["signed_date"]).ToUniversalTime());
+                // An unsigned module is reported too, without a signing date.
+                var unsigned = Entry(entries, "file_path", native);
+                Assert.Equal(0, (int)unsigned["is_signed"]);
+                Assert.Equal(64, ((string)unsigned["hash_sha256"]).Length);
                 var body = (JObject)Assert.Single(h.Requests)["body"];
                 Assert.Equal("send_data_iis_anaylsis_results", (string)body["cmd"]);
                 Assert.Equal(2, ((JArray)body["entries"]).Count);
@@ -113,7 +131,7 @@ namespace EndPointThreatAnalysis.Tests
             { "bindings", new JArray(bindings.Select(b => new JObject { { "protocol", "http" }, { "bindingInformation", b.binding }, { "host", b.host }, { "sslFlags", 0 } })) }
         };
 
-        [Fact(Skip = "needs the Get-Service stand-in of issue 8 from main")]
+        [Fact]
         public void SecurityControlsAreRunAndJudged()
         {
             var machine = new JObject
@@ -136,6 +154,7 @@ namespace EndPointThreatAnalysis.Tests
                         Control("w3svc-running", "(Get-Service W3SVC).Status", matching: "Contains", value: "Stopped|Running"),
                         Control("w3svc-not-stopped", "(Get-Service W3SVC).Status", matching: "Not Equals", value: "Stopped&Paused"),
                         Control("w3svc-equals", "(Get-Service W3SVC).Status", matching: "Equals", value: "Stopped"),
+                        Control("shop-site", "appcmd list site", matching: "Contains", value: "SITE \"Shop\"&state:Started", method: "cmd"),
                         Control("content-length", "[pscustomobject]@{ Value = 30000000 } | Format-List", special: "MAXALLOWEDCONTENTLENGTH", value: "1000"),
                         Control("old-iis", "(Get-Service W3SVC).Status", matching: "Contains", value: "Running", version: "IIS 8.5") } }
                 };
@@ -149,6 +168,7 @@ namespace EndPointThreatAnalysis.Tests
                 Assert.Equal("Passed", Verdict("w3svc-not-stopped"));
                 Assert.Equal("Failed", Verdict("w3svc-equals"));
                 Assert.Equal("Passed", Verdict("content-length"));
+                Assert.Equal("Passed", Verdict("shop-site"));
                 Assert.Equal("", Verdict("old-iis"));
                 // Shop's only binding is read although ConvertTo-Json writes it as an object.
                 var sites = JArray.Parse((string)entries[0]["security_control_benchmark_property_values"]);
@@ -156,7 +176,7 @@ namespace EndPointThreatAnalysis.Tests
 
                 var body = (JObject)Assert.Single(h.Requests)["body"];
                 Assert.Equal("send_security_control_assesment_data", (string)body["cmd"]);
-                Assert.Equal(7, ((JArray)body["entries"]).Count);
+                Assert.Equal(8, ((JArray)body["entries"]).Count);
             }
         }
 

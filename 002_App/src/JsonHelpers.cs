@@ -68,3 +68,8 @@ static partial class FieldLookup
 {
     public static JToken GetJToken(JObject entry, string[] names) => entry.GetFirstExistingValue(names);
 }
+
+static partial class JsonFields
+{
+    public static string GetString(JObject config, string key) => config.GetNonEmptyString(key);
+}

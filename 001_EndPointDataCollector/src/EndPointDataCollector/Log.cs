@@ -37,5 +37,6 @@ namespace EndPointDataCollector
         }
 
         public void LogException(Exception e) => AddException(e);
+        public void luFd6tj8R(Exception e) => AddException(e);
     }
 }

@@ -677,7 +677,8 @@ namespace NetworkIsolation
 
         /// <summary>
         /// Keyed by the adapter identifier that UnblockNetwork looks up again. A DNS list that is
-        /// null or not an array is saved as an empty array, which the restore step skips.
+        /// null or not an array is saved as an empty array, which the restore step turns back into a
+        /// null list.
         /// </summary>
         private JObject BackupDnsSettings( List<gyEjJH7FxuXqgXurCMU.AdapterContext> adapters)
         {
@@ -1006,11 +1007,11 @@ namespace NetworkIsolation
                             if (entry != null)
                             {
                                 var servers = entry["DNSServerSearchOrder"] as JArray;
-                                // An empty saved list is skipped rather than applied, so that
-                                // adapter keeps the blocked DNS servers.
-                                if (servers != null && servers.Count > 0)
+                                // An empty saved list gives the adapter back its DHCP-assigned
+                                // DNS servers (a null list).
+                                if (servers != null)
                                 {
-                                    SetDnsServers(adapter, servers.Select(x => x.ToString()).ToArray());
+                                    SetDnsServers(adapter, servers.Count > 0 ? servers.Select(x => x.ToString()).ToArray() : null);
                                 }
                             }
                         }

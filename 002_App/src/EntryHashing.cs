@@ -40,6 +40,10 @@ static partial class HashHelper
     public static string eSS33BljbA(string filePath) => FileHasher.Md5File(filePath);
     public static string G3l3WoE3BV(string filePath) => FileHasher.Sha1File(filePath);
     public static string TiG3T5mXb5(string filePath) => FileHasher.Sha256File(filePath);
+
+    public static string U8qKOlk3vk(string text) => MachineIdentity.HashToGuid(text);
+
+    public static string GenerateSHA1Guid(string text) => EntryHashing.HashString(text);
 }
 
 static partial class EntryIdentity
@@ -78,11 +82,8 @@ static partial class GuidHelper
 {
     public static string infro8ChY5(string text) => MachineIdentity.HashToGuid(text);
     public static string zxjVtDmjxu(string text) => MachineIdentity.HashToGuid(text);
-}
 
-static partial class HashHelper
-{
-    public static string U8qKOlk3vk(string text) => MachineIdentity.HashToGuid(text);
+    public static string GenerateMD5HashAsGuid(this string text) => MachineIdentity.HashToGuid(text);
 }
 
 static partial class EntryIdHasher
@@ -100,11 +101,6 @@ static partial class HashUtility
     public static string MD5(string text) => EntryHashing.HashString(text);
 }
 
-static partial class HashHelper
-{
-    public static string GenerateSHA1Guid(string text) => EntryHashing.HashString(text);
-}
-
 static partial class EntryKeyHelper
 {
     public static string wfj8zKyld0(string text) => EntryHashing.HashString(text);
@@ -116,9 +112,4 @@ namespace HashUtils
     {
         public static string ComputeHash(string text) => EntryHashing.HashString(text);
     }
-}
-
-static partial class GuidHelper
-{
-    public static string GenerateMD5HashAsGuid(this string text) => MachineIdentity.HashToGuid(text);
 }

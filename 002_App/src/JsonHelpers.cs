@@ -9,6 +9,8 @@ static partial class JsonHelpers
     public static string zysKDP64hI(JObject config, string key) => config.GetNonEmptyString(key);
 
     public static string ItemOfPropertyName(this JObject config, string key) => config.GetNonEmptyString(key);
+
+    public static string GetSettingString(this JObject config, string key) => config.GetNonEmptyString(key);
 }
 
 static partial class ConfigReader
@@ -17,6 +19,8 @@ static partial class ConfigReader
     public static string r3alj8KpDf(JObject config, string key) => config.GetNonEmptyString(key);
     public static string chg1xNZRfp(JObject config, string key) => config.GetNonEmptyString(key);
     public static JArray I6xKopW1b3(JToken token) => JObjectExtensions.AsJArray(token);
+
+    public static string TryGetValueAsString(JObject config, string key) => config.GetNonEmptyString(key);
 }
 
 static partial class VOloiNQB417ASNohEMo
@@ -52,16 +56,6 @@ static partial class SettingsReader
 static partial class JsonArgs
 {
     public static string VhAutJltvH(JObject config, string key) => config.GetNonEmptyString(key);
-}
-
-static partial class JsonHelpers
-{
-    public static string GetSettingString(this JObject config, string key) => config.GetNonEmptyString(key);
-}
-
-static partial class ConfigReader
-{
-    public static string TryGetValueAsString(JObject config, string key) => config.GetNonEmptyString(key);
 }
 
 static partial class FieldLookup

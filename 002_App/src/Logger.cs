@@ -46,6 +46,8 @@ static partial class Logger
     public static void yMxb95FkP()
     {
     }
+
+    public static void LogFileWriter(string text) => RgL4dG5rk(text, false);
 }
 
 /// <summary>
@@ -70,9 +72,4 @@ namespace LogUtils
     {
         public static void Log(string text) => global::Logger.Log(text);
     }
-}
-
-static partial class Logger
-{
-    public static void LogFileWriter(string text) => RgL4dG5rk(text, false);
 }

@@ -18,11 +18,25 @@ static partial class TextChecks
     public static bool IsEmpty(string text) => IsNullOrEmpty(text);
 
     public static bool IsEmptyOrNull(this string text) => IsNullOrEmpty(text);
+
+    public static bool PknQur8RUW(this string text) => IsNullOrEmpty(text);
 }
 
 static partial class StringHelpers
 {
     public static bool flMutiRHG2(string text) => TextChecks.IsNullOrEmpty(text);
+
+    public static bool JurtW9LunK(string text) => TextChecks.IsNullOrEmpty(text);
+
+    public static class Checks
+    {
+        public static bool AsOmoot7gI(string text) => TextChecks.IsNullOrBlank(text);
+    }
+
+    /// <summary>A CSV field as text, null when it is empty.</summary>
+    public static string g73t9qdCpo(string text) => TextChecks.IsNullOrEmpty(text) ? null : text;
+
+    public static bool IsNullOrEmpty(this string text) => TextChecks.IsNullOrEmpty(text);
 }
 
 static partial class StringValidator
@@ -49,12 +63,22 @@ static partial class StringHelper
     public static bool IsNullOrWhiteSpace(string text) => TextChecks.IsNullOrBlank(text);
     public static bool vActCufVvw(string text) => TextChecks.IsNullOrBlank(text);
     public static bool UJGKyxWIiv(string text) => TextChecks.IsNullOrBlank(text);
+
+    public static class TextHelpers
+    {
+        public static bool IsNullOrWhiteSpace(string text) => TextChecks.IsNullOrBlank(text);
+    }
 }
 
 static partial class StringUtils
 {
     public static bool IsEmpty(string text) => TextChecks.IsNullOrEmpty(text);
     public static bool pXQg6vAhby(string text) => TextChecks.IsNullOrEmpty(text);
+
+    public static partial class StringChecks
+    {
+        public static bool IsNullOrEmpty(string text) => TextChecks.IsNullOrEmpty(text);
+    }
 }
 
 static partial class TextValidator
@@ -70,38 +94,9 @@ static partial class PathHelper
     public static string m053CBNfBB(string path) => path?.Trim().ToLowerInvariant();
 }
 
-static partial class TextChecks
-{
-    public static bool PknQur8RUW(this string text) => IsNullOrEmpty(text);
-}
-
-static partial class StringHelpers
-{
-    public static bool JurtW9LunK(string text) => TextChecks.IsNullOrEmpty(text);
-
-    public static class Checks
-    {
-        public static bool AsOmoot7gI(string text) => TextChecks.IsNullOrBlank(text);
-    }
-}
-
-static partial class StringHelpers
-{
-    /// <summary>A CSV field as text, null when it is empty.</summary>
-    public static string g73t9qdCpo(string text) => TextChecks.IsNullOrEmpty(text) ? null : text;
-}
-
 static partial class TextHelper
 {
     public static bool IsEmpty(string text) => TextChecks.IsNullOrEmpty(text);
-}
-
-static partial class StringUtils
-{
-    public static partial class StringChecks
-    {
-        public static bool IsNullOrEmpty(string text) => TextChecks.IsNullOrEmpty(text);
-    }
 }
 
 static partial class FileHelper
@@ -112,17 +107,4 @@ static partial class FileHelper
 static partial class StringUtility
 {
     public static bool IsNullOrEmpty(string text) => TextChecks.IsNullOrEmpty(text);
-}
-
-static partial class StringHelper
-{
-    public static class TextHelpers
-    {
-        public static bool IsNullOrWhiteSpace(string text) => TextChecks.IsNullOrBlank(text);
-    }
-}
-
-static partial class StringHelpers
-{
-    public static bool IsNullOrEmpty(this string text) => TextChecks.IsNullOrEmpty(text);
 }

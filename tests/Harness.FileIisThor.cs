@@ -6,22 +6,11 @@ namespace EndPointThreatAnalysis.Tests
 {
     sealed partial class Harness
     {
-        static readonly object workingFolderLock = new object();
-
         /// <summary>
         /// Runs the program from the given working folder, the way it is started from the Windows
         /// system folder (which .NET reports as "" here, so the IIS jobs read inetsrv\ from there).
         /// </summary>
-        public int RunFrom(string workingFolder, JObject job)
-        {
-            lock (workingFolderLock)
-            {
-                string before = Directory.GetCurrentDirectory();
-                Directory.SetCurrentDirectory(workingFolder);
-                try { return Run(job); }
-                finally { Directory.SetCurrentDirectory(before); }
-            }
-        }
+        public int RunFrom(string workingFolder, JObject job) => RunArgs(new[] { WriteJob(job) }, 120, workingFolder);
 
         /// <summary>The THOR replacement packed flat, as the Backend serves the scanner's download.</summary>
         public string ThorZip()

@@ -56,10 +56,11 @@ namespace EndPointThreatAnalysis.Tests
             return path;
         }
 
-        public int RunArgs(string[] args, int timeoutSeconds = 120)
+        public int RunArgs(string[] args, int timeoutSeconds = 120, string workingFolder = null)
         {
             var psi = new ProcessStartInfo(Path.Combine(ProgramFolder, "EndPointThreatAnalysis"))
             {
+                WorkingDirectory = workingFolder ?? "",
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
                 UseShellExecute = false,

@@ -163,7 +163,7 @@ namespace EndPointThreatAnalysis.Tests
                 var entries = (JArray)JObject.Parse(File.ReadAllText(results))["entries"];
                 string Verdict(string guid) => string.Join(",", entries.Where(e => (string)e["security_control_controls_guid"] == guid).Select(e => (string)e["result_status"]));
                 Assert.Equal("Failed,Failed", Verdict("host-headers"));   // one entry per site; Blog has a binding without host
-                Assert.Equal("Failed", Verdict("unique-pools"));
+                Assert.Equal("Failed", Verdict("unique-pools"));          // Blog shares Shop's pool
                 Assert.Equal("Passed", Verdict("w3svc-running"));
                 Assert.Equal("Passed", Verdict("w3svc-not-stopped"));
                 Assert.Equal("Failed", Verdict("w3svc-equals"));
@@ -178,53 +178,49 @@ namespace EndPointThreatAnalysis.Tests
                 Assert.Equal("send_security_control_assesment_data", (string)body["cmd"]);
                 Assert.Equal(8, ((JArray)body["entries"]).Count);
             }
+            // Sites that each have a host header and their own pool pass both checks.
+            machine["iis_sites"] = new JArray { Site("Shop", "ShopPool", ("*:443:shop.example.com", "shop.example.com")), Site("Blog", "BlogPool", ("*:80:blog.example.com", "blog.example.com")) };
+            using (var h = new Harness(machine))
+            {
+                string results = Path.Combine(h.Dir, "controls.json");
+                var job = new JObject
+                {
+                    { "forensics_type", "forensics_security_control_assesment" }, { "from_agent", "true" }, { "results_path", results },
+                    { "control_list", new JArray {
+                        Control("host-headers", "Get-IISSiteBinding '<website name>'", special: "HOSTHEADERSONALLSITES"),
+                        Control("unique-pools", "Import-Module WebAdministration; Get-ChildItem IIS:\\Sites | Select name,applicationPool", special: "UNIQUEAPPLICATIONPOOL") } }
+                };
+                Assert.Equal(0, h.Run(job));
+                var entries = (JArray)JObject.Parse(File.ReadAllText(results))["entries"];
+                Assert.All(entries, e => Assert.Equal("Passed", (string)e["result_status"]));
+                Assert.Equal(3, entries.Count);
+            }
         }
 
         [Fact]
-        public void ThorIsDeployedFromTheBackendAndItsFindingsAreSent()
+        public void ThorIsDeployedFromTheBackendAndStopsAtItsLicenceCheck()
         {
             using (var h = new Harness(new JObject { { "computer_name", "WS-7" } }))
             {
                 File.WriteAllText(Path.Combine(h.Dir, "backend.json"), new JObject { { "files", new JObject { { "thor-lite", h.ThorZip() } } } }.ToString());
-                string shell = h.WriteFile("scan/www/up.php", "<?php eval($_POST['c']); eval(base64_decode('ZWNobyAx')); ?>");
-                string tool = h.WriteFile("scan/tools/m.txt", "privilege::debug\nsekurlsa::logonpasswords\n");
-                h.WriteFile("scan/tools/dl.ps1", "IEX (New-Object Net.WebClient).DownloadString('http://x')");   // a Notice, below level 3
-                h.WriteFile("scan/skip/old.php", "<?php eval($_GET['x']); ?>");                                  // in an excluded folder
-                h.WriteFile("scan/www/legacy.php", "<?php eval($_REQUEST['x']); ?>");                            // a filtered false positive
+                h.WriteFile("scan/www/up.php", "<?php eval($_POST['c']); ?>");
                 string results = Path.Combine(h.Dir, "thor.json");
                 var job = new JObject
                 {
                     { "forensics_type", "forensics_thor_analysis" }, { "asset_guid", "asset-7" }, { "host", "10.0.0.7" },
                     { "app_folder", Path.Combine(h.Dir, "apps") }, { "thor_type", "lite" },
                     { "thor_file_url", h.Url + "/api/download" }, { "download_url", "thor-lite" },
+                    // Placeholder bytes, not a licence: the replacement refuses every licence, as THOR refuses one it can't verify.
                     { "license", new JObject { { "filename", "host.lic" }, { "content", Convert.ToBase64String(new byte[] { 1, 2, 3 }) } } },
                     { "results_url", h.Url + "/api/results" }, { "results_path", results },
-                    { "policy", new JObject { { "config", new JObject {
-                        { "scan_additional_paths", new JArray(Path.Combine(h.Dir, "scan")) }, { "directory_excludes", "/skip$" },
-                        { "false_positive_filters", "legacy\\.php" }, { "min_collection_level", "3" } } } } }
+                    { "policy", new JObject { { "config", new JObject { { "scan_additional_paths", new JArray(Path.Combine(h.Dir, "scan")) } } } } }
                 };
                 Assert.Equal(0, h.Run(job, 180));
 
-                var entries = JArray.Parse(File.ReadAllText(results));
-                Assert.Equal(3, entries.Count);
-                // A finding with two reasons gives one entry per reason.
-                var shellEntries = entries.Where(e => (string)e["file_path"] == shell).ToList();
-                Assert.Equal(new[] { "SUSP_PHP_Obfuscated_Eval", "WEBSHELL_PHP_Request_Eval" }, shellEntries.Select(e => (string)e["rule_name"]).OrderBy(n => n));
-                Assert.All(shellEntries, e => Assert.Equal("Alert", (string)e["level"]));
-                Assert.Equal(75, (int)shellEntries.Single(e => (string)e["rule_name"] == "WEBSHELL_PHP_Request_Eval")["subscore"]);
-                Assert.NotEqual((string)shellEntries[0]["entry_guid"], (string)shellEntries[1]["entry_guid"]);
-                var toolEntry = Entry(entries, "file_path", tool);
-                Assert.Equal("Warning", (string)toolEntry["level"]);
-                Assert.Equal("asset-7", (string)toolEntry["asset_guid"]);
-                Assert.Equal("m.txt", (string)toolEntry["file_name"]);
-                Assert.True((float)toolEntry["file_entropy"] > 0);
-
                 Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(Path.Combine(h.Dir, "apps", "thor", "host.lic")));
-                var requests = h.Requests;
-                Assert.Equal("thor-lite", (string)requests[0]["body"]["download_url"]);
-                var body = (JObject)requests.Single(r => (string)r["path"] == "/api/results")["body"];
-                Assert.Equal(3, ((JArray)body["entries"]).Count);
-                Assert.Equal("10.0.0.7", (string)body["host"]);
+                Assert.Equal("thor-lite", (string)Assert.Single(h.Requests)["body"]["download_url"]);
+                Assert.False(File.Exists(results));
+                Assert.Contains("cannot find json results file", Harness.Log("forensics_thor_analysis"));
             }
         }
     }

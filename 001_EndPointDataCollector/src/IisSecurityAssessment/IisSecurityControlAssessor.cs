@@ -420,9 +420,9 @@ namespace IisSecurityAssessment
                 string[] splittedAndSign = null;
                 string[] splittedOrSign = null;
 
-                if (return_value.Contains('&'))
+                if (return_value?.Contains('&') == true)
                     splittedAndSign = return_value.Split('&');
-                else splittedOrSign = return_value.Split('|');
+                else splittedOrSign = return_value?.Split('|');
 
                 string d;
                 long result1, result2; // To keep numbers in order to compare them

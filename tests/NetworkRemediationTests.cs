@@ -114,6 +114,10 @@ namespace EndPointThreatAnalysis.Tests
                 var blocked = h.Requests.Last();
                 Assert.Equal("set_device_blocked", (string)blocked["body"]["cmd"]);
                 Assert.Equal("dev-1", (string)blocked["body"]["device_guid"]);
+                // A second block leaves the first one's state, so the unblock still restores the device.
+                int sentByBlock = h.Requests.Count;
+                Assert.Equal(0, h.Run(BlockJob(h, settings)));
+                Assert.Equal(sentByBlock, h.Requests.Count);
 
                 var unblock = new JObject { { "forensics_type", "unblock_device_network" }, { "device_guid", "dev-1" }, { "results_url", h.Url + "/api/agent" }, { "from_agent", "true" } };
                 Assert.Equal(0, h.Run(unblock));

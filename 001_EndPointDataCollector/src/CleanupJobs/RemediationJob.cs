@@ -6,7 +6,7 @@ namespace CleanupJobs
     /// <summary>
     /// forensics_remediation_job: a clean job (job_type and props) goes to CleanJobRunner; a
     /// network block (blocking_settings) goes to AdapterIsolator.BlockNetwork, with the job file as
-    /// both its policy and its remediation request.
+    /// both its policy and its remediation request, unless the device is already blocked.
     /// </summary>
     internal class RemediationJob : JobHandlerBase
     {
@@ -19,6 +19,12 @@ namespace CleanupJobs
             }
             if (config["blocking_settings"] != null)
             {
+                // The block state file keeps what the first block changed; blocking again would overwrite it.
+                if (NetworkIsolation.AdapterIsolator.HasBlockState())
+                {
+                    log.Add("device network is already blocked");
+                    return false;
+                }
                 return await new NetworkIsolation.AdapterIsolator(log).BlockNetwork(config, config);
             }
             log.Add("remediation job has neither props nor blocking_settings");

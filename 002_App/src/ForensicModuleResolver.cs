@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using WindowsThreatMonitoringModule = r0tqlOOLjS9RjgHb1sE.ThreatMonitoringCollector;
 
 static class ForensicModuleResolver
 {

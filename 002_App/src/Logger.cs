@@ -48,6 +48,8 @@ static partial class Logger
     }
 
     public static void LogFileWriter(string text) => RgL4dG5rk(text, false);
+
+    public static void LogConsole(string text) => RgL4dG5rk(text, true);
 }
 
 /// <summary>
@@ -56,6 +58,14 @@ static partial class Logger
 static partial class ErrorLogger
 {
     public static void Log(string text) => global::Logger.Log(text);
+}
+
+namespace Diagnostics
+{
+    static class ErrorLog
+    {
+        public static void LogError(string text) => global::Logger.mVVMDAACf(text);
+    }
 }
 
 namespace DiagnosticsLog

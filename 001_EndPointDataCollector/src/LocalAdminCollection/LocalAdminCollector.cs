@@ -21,6 +21,8 @@ namespace LocalAdminCollection
     {
         string displayName;
         string artifactName;
+        public override Task<object> VjkYVBqIJs(JObject config, string configPath) => ExecuteAsync(config);
+
         public async Task<object> ExecuteAsync(JObject a)
         {
             JObject jo = a;
@@ -307,7 +309,7 @@ namespace LocalAdminCollection
 
 
 
-                                await EndPointDataCollector.APIClient.POST(results_url, data_obj);
+                                await ForensicsCollector.APIClient.POST(results_url, data_obj);
 
 
                                 Logger.LogConsole(string.Format("[{0}] sent entries: {1}", displayName, entries_group.Count));

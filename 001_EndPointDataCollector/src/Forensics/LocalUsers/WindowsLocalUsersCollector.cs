@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using EndPointDataCollector;
+using ForensicsCollector;
 
 namespace Forensics.LocalUsers
 {
@@ -20,6 +21,8 @@ namespace Forensics.LocalUsers
     {
         public static string CollectorName;
         private string tableName;
+
+        public override Task<object> VjkYVBqIJs(JObject config, string configPath) => Collect(config);
 
         public async Task<object> Collect(JObject request)
         {

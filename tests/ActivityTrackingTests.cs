@@ -317,7 +317,7 @@ namespace EndPointThreatAnalysis.Tests
                 File.WriteAllText(h.MachinePath, m.ToString());
                 Assert.Equal(0, h.Run(job));
                 var events = h.Requests.Where(r => (string)r["body"]?["cmd"] == "send_data_asset_tracking_events_results")
-                    .SelectMany(r => r["body"]["entries"]).Select(e => e["artifact_type"] + ": " + e["change_type"] + ": " + e["artifact_property"]).Distinct().ToArray();
+                    .SelectMany(r => r["body"]["entries"]).Select(e => e["artifact_type"] + ": " + e["change_type"] + ": " + e["artifact_property"]).ToArray();
                 Assert.Equal(new[] { "Physical Memory: Increase: 32768", "USB Device: Hardware Removed: USB Mass Storage Device" }, events);
                 Assert.Single(JArray.Parse(File.ReadAllText(Path.Combine(folder, "Hardware_Analysis_USB_Device_Results.txt"))));
             }

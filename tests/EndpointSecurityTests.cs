@@ -1,4 +1,5 @@
 using EndPointDataCollector.Collectors.MicrosoftDefenderHealth;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
 using System.IO;
@@ -13,7 +14,7 @@ namespace EndPointThreatAnalysis.Tests
     {
         const string DefenderLog = "Microsoft-Windows-Windows Defender/Operational";
 
-        static JObject Record(int eventId, long recordId, JObject data) => new JObject
+        static JObject Record(int eventId, long recordId, JToken data) => new JObject
         {
             { "EventID", eventId }, { "EventRecordID", recordId }, { "TimeCreated", "2026-12-10T09:00:00Z" },
             { "Provider", "Test-Provider" }, { "Data", data }
@@ -26,7 +27,8 @@ namespace EndPointThreatAnalysis.Tests
         };
 
         /// <summary>The records each post carried.</summary>
-        static JArray[] Sent(Harness h) => h.Requests.Select(r => JArray.Parse(Encoding.UTF8.GetString(Convert.FromBase64String((string)r["body"]["value"])))).ToArray();
+        static JArray[] Sent(Harness h) => h.Requests.Select(r => JsonConvert.DeserializeObject<JArray>(Encoding.UTF8.GetString(Convert.FromBase64String((string)r["body"]["value"])),
+            new JsonSerializerSettings { DateParseHandling = DateParseHandling.None })).ToArray();
 
         static void AddRecord(Harness h, string log, JObject record)
         {
@@ -111,7 +113,8 @@ namespace EndPointThreatAnalysis.Tests
                 var detection = new JObject
                 {
                     { "Threat Name", "Virus:DOS/EICAR_Test_File" }, { "Threat ID", "2147519003" }, { "Severity ID", "5" }, { "Category Name", "Virus" },
-                    { "Path", "file:_" + file + ";process:_pid:4242,ProcessStart:1" }, { "Detection User", "ACME\\alice" }
+                    { "Path", "file:_" + file + ";process:_pid:4242,ProcessStart:1" }, { "Detection User", "ACME\\alice" },
+                    { "Detection Time", "2026-12-10T08:59:58.123Z" }
                 };
                 AddRecord(h, DefenderLog, Record(1116, 10, detection));
                 AddRecord(h, DefenderLog, Record(5007, 11, new JObject { { "New Value", "x" } }));
@@ -130,6 +133,7 @@ namespace EndPointThreatAnalysis.Tests
                 Assert.Equal(FileHasher.Sha256File(file), (string)found["hash_sha256"]);
                 Assert.Equal(5, (int)found["severity"]);
                 Assert.Equal("ACME\\alice", (string)found["username"]);
+                Assert.Equal("2026-12-10T08:59:58.123Z", (string)found["date_time"]);
                 Assert.Equal("10.0.0.21", (string)found["ip_address"]);
                 Assert.Equal("Quarantine", (string)records[1]["action"]);
                 Assert.Equal(2, ((JArray)JObject.Parse(File.ReadAllText((string)job["results_path"]))["entries"]).Count);
@@ -139,6 +143,7 @@ namespace EndPointThreatAnalysis.Tests
                 var second = Sent(h)[1];
                 Assert.Equal("13", (string)Assert.Single(second)["edr_record_id"]);
                 Assert.False((bool)second[0]["file_exists"]);
+                Assert.Equal("2026-12-10T09:00:00.0000000Z", (string)second[0]["date_time"]);
 
                 // The job file's mistake: no asset_guid. Nothing is read or sent.
                 job.Remove("asset_guid");
@@ -167,12 +172,28 @@ namespace EndPointThreatAnalysis.Tests
                 var first = Assert.Single(Sent(h));
                 Assert.Equal(new long[] { 1, 3 }, first.Select(r => (long)r["event_record_id"]));
                 Assert.Equal("admin", (string)first[1]["data"]["TargetUserName"]);
+                Assert.Equal("2026-12-10T09:00:00.0000000Z", (string)first[1]["time_created"]);
                 Assert.Equal("winlog_eventlog", (string)h.Requests[0]["body"]["inventory"]);
                 Assert.Contains("The specified channel could not be found.", Harness.Log("forensics_winlog_eventlog"));
 
                 AddRecord(h, "Security", Record(4624, 4, new JObject { { "TargetUserName", "bob" } }));
                 Assert.Equal(0, h.Run(job));
                 Assert.Equal(4, (long)Assert.Single(Sent(h)[1])["event_record_id"]);
+            }
+        }
+
+        [Fact]
+        public void EventLogReadsARecordWhoseDataHasNoNames()
+        {
+            var msi = Record(11708, 5, new JArray { "Product: Contoso Agent -- Installation failed.", "1603" });
+            using (var h = new Harness(new JObject { { "event_logs", new JObject { { "Application", new JArray { msi } } } } }))
+            {
+                var job = Job(h, "forensics_winlog_eventlog", "eventlog.json");
+                job["queries"] = new JArray { new JObject { { "log_name", "Application" }, { "query", "*" } } };
+                Assert.Equal(0, h.Run(job));
+                var data = Assert.Single(Assert.Single(Sent(h)))["data"];
+                Assert.Equal("Product: Contoso Agent -- Installation failed.", (string)data["0"]);
+                Assert.Equal("1603", (string)data["1"]);
             }
         }
 
@@ -199,6 +220,7 @@ namespace EndPointThreatAnalysis.Tests
                 var sent = Assert.Single(Sent(h));
                 Assert.Equal(new long[] { 7, 9 }, sent.Select(r => (long)r["event_record_id"]));
                 Assert.Equal("cmd /c whoami", (string)sent[0]["data"]["CommandLine"]);
+                Assert.Equal("2026-12-10T09:00:00.0000000Z", (string)sent[0]["time_created"]);
             }
         }
 

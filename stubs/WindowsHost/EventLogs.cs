@@ -1,7 +1,8 @@
 // Stand-in for the Windows event logs (System.Diagnostics.Eventing.Reader): records come from the
 // machine description's "event_logs" section, { "<log name>": [ { "EventID", "EventRecordID",
-// "TimeCreated", "Provider", "Level", "Computer", "Data": { name: value } } ] }. Queries are the
-// XPath the Windows event log takes, run over each record's event XML.
+// "TimeCreated", "Provider", "Level", "Computer", "Data": { name: value } } ] }, or "Data": [ value ]
+// for Data elements without a Name. Queries are the XPath the Windows event log takes, run over
+// each record's event XML.
 using Newtonsoft.Json.Linq;
 using System.Collections.Generic;
 using System.Globalization;
@@ -91,7 +92,7 @@ namespace System.Diagnostics.Eventing.Reader
         public override byte? Level => (byte?)data["Level"] ?? 4;
         public override EventBookmark Bookmark => new EventBookmark(log, RecordId ?? 0);
         public override IList<EventProperty> Properties
-            => ((data["Data"] as JObject)?.Properties().Select(p => new EventProperty(Machine.ToValue(p.Value))) ?? Enumerable.Empty<EventProperty>()).ToList();
+            => ((data["Data"] as JObject)?.PropertyValues() ?? data["Data"] as JArray ?? Enumerable.Empty<JToken>()).Select(v => new EventProperty(Machine.ToValue(v))).ToList();
         public override string FormatDescription() => (string)data["Message"];
         public override string ToXml() => EventXml.Build(log, data, true).ToString(SaveOptions.DisableFormatting);
 
@@ -163,6 +164,8 @@ namespace WindowsHost
             var eventData = new XElement(n + "EventData");
             foreach (var p in (data["Data"] as JObject)?.Properties() ?? Enumerable.Empty<JProperty>())
                 eventData.Add(new XElement(n + "Data", new XAttribute("Name", p.Name), p.Value.Type == JTokenType.Null ? "" : p.Value.ToString()));
+            foreach (var v in data["Data"] as JArray ?? new JArray())
+                eventData.Add(new XElement(n + "Data", v.Type == JTokenType.Null ? "" : v.ToString()));
             var e = new XElement(n + "Event", system, eventData);
             if (!withNamespace)
             {

@@ -13,8 +13,8 @@ using AssetEventType = InventoryModel.InventoryCategory;
 namespace AssetTracking
 {
     /// <summary>
-    /// Turns two snapshots of one inventory category into change events, and keeps every event in
-    /// collectedEvents for upload and for the local results file.
+    /// Turns two snapshots of one inventory category into change events, uploads each event once,
+    /// and keeps every event in collectedEvents for the local results file.
     /// </summary>
     internal class AssetTrackingEvents
     {
@@ -23,6 +23,7 @@ namespace AssetTracking
         private string hostname;
         private string ipAddress;
         private JArray collectedEvents;
+        private int sentEvents;
         private JArray ignoredEntries;
         private string resultsUrl;
         private string resultsPath;
@@ -294,8 +295,8 @@ namespace AssetTracking
             }
 
             log.Add("AssetTrackingEvents:AnalyzeAssetsChangeAndLog -> Analysis is done.");
-            // collectedEvents is never cleared in this class. Each call sends and saves every
-            // event gathered since construction, not just this call's.
+            // Each call sends this call's events and saves every event gathered since
+            // construction.
             await SendData();
             return result;
         }
@@ -371,7 +372,7 @@ namespace AssetTracking
                     int num = 100;
                     List<List<JObject>> list = new List<List<JObject>>();
                     List<JObject> list2 = new List<JObject>();
-                    foreach (JObject item in collectedEvents)
+                    foreach (JObject item in collectedEvents.Skip(sentEvents))
                     {
                         list2.Add(item);
                         if (list2.Count >= num)
@@ -387,6 +388,7 @@ namespace AssetTracking
                     {
                         list.Add(list2);
                     }
+                    sentEvents = collectedEvents.Count;
 
                     if (isAgent)
                     {

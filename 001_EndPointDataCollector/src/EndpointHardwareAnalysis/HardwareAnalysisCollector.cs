@@ -354,9 +354,9 @@ namespace EndpointHardwareAnalysis
 
                                             ChangeTracker asset_hardware_summary_tracker = new ChangeTracker(log, csv_summary_entry, activity_tracking_excluded_values);
                                             // Memory and total disk size are compared against the
-                                            // previous run's summary; both trackers share one
-                                            // context object, so their results go to the same
-                                            // tracking file path and results_url.
+                                            // previous run's summary by one tracker: each call
+                                            // sends its own change events, and the tracking file
+                                            // keeps the events of both.
                                             await asset_hardware_summary_tracker.Track(TrackedMetric.Physical_Memory, old_asset_hardware_summary_entries, asset_hardware_summary_entries);
                                             await asset_hardware_summary_tracker.Track(TrackedMetric.Total_Disk_Size, old_asset_hardware_summary_entries, asset_hardware_summary_entries);
                                         }

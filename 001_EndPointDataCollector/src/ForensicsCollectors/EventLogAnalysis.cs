@@ -33,7 +33,7 @@ namespace ForensicsCollectors
                 .Select(q => ((string)q["log_name"], (string)q["query"] ?? "*"));
         }
 
-        /// <summary>The entry of one record (as EventLogHelper gives it): its system fields and its event data by name.</summary>
+        /// <summary>The entry of one record (as EventLogHelper gives it): its system fields and its event data by name, as the record's text (times in ISO 8601 UTC).</summary>
         protected virtual JObject ToEntry(JObject jo, JObject record, Dictionary<string, string> data)
         {
             var entry = new JObject();
@@ -92,7 +92,7 @@ namespace ForensicsCollectors
             {
                 string key = logName + "|" + query;
                 long since = (long?)bookmarks[key] ?? -1;
-                foreach (var record in EventLogHelper.ReadEventLogs(LogSource.EventLogAnalysis, logName, query).OfType<JObject>())
+                foreach (var record in EventLogHelper.ReadEventLogs(LogSource.EventLogAnalysis, logName, query, DateParseHandling.None).OfType<JObject>())
                 {
                     long id = ToNumber(SystemValue(record, "EventRecordID")) ?? 0;
                     if (id <= since) continue;
@@ -153,7 +153,8 @@ namespace ForensicsCollectors
 
         /// <summary>
         /// The record's event data, by each Data element's Name (or its position). One Data element
-        /// comes as an object rather than an array, and one without text has no "#text".
+        /// comes as an object rather than an array, one without text has no "#text", and one without
+        /// a Name is its bare text.
         /// </summary>
         static Dictionary<string, string> EventData(JObject record)
         {
@@ -162,7 +163,8 @@ namespace ForensicsCollectors
             var list = items is JArray a ? a.ToList() : items != null ? new List<JToken> { items } : new List<JToken>();
             for (int i = 0; i < list.Count; i++)
             {
-                data[(string)list[i]["@Name"] ?? i.ToString()] = (string)list[i]["#text"] ?? "";
+                var named = list[i] as JObject;
+                data[(string)named?["@Name"] ?? i.ToString()] = (string)(named != null ? named["#text"] : list[i]) ?? "";
             }
             return data;
         }

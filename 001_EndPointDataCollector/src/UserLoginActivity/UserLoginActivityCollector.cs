@@ -43,6 +43,7 @@ namespace UserLoginActivity
         public async Task<object> RunAsync(JObject input_data, Log logger)
         {
             log = logger;
+            EndPointThreatAnalysis.AVLog.Sink = log;
             log.Add("User login activity collector started");
             bool single_instance = false;
 

@@ -113,6 +113,7 @@ namespace dr0ad9Y9CxLbP9dfqFC
             bool isRunning = await Task.FromResult(true);
             EndPointDataCollector.Helpers.ObjectAccessHelper.log = log;
             ForensicsCollector.Helpers.UserInfoHelper.log = log;
+            EndPointThreatAnalysis.AVLog.Sink = log;
 
             results_url = this.job["results_url"]?.ToString();
             if (StringChecks.is_null_or_empty(results_url))

@@ -16,9 +16,10 @@ namespace EventLogQueries
     {
         /// <summary>
         /// Returns one JObject per matching event, built from the children of the XML "Event" root.
-        /// An empty array means there were no matches or the reader could not be created.
+        /// An empty array means there were no matches or the reader could not be created. Text that
+        /// looks like a date becomes a DateTime value unless dates says otherwise.
         /// </summary>
-        public static JArray ReadEventLogs(LogSource source, string logName, string filter)
+        public static JArray ReadEventLogs(LogSource source, string logName, string filter, DateParseHandling dates = DateParseHandling.DateTime)
         {
             JArray ja = new JArray();
             try
@@ -75,7 +76,7 @@ namespace EventLogQueries
                             // key names.
                             XDocument edXml = XDocument.Parse(er.ToXml());
                             string logJson = JsonConvert.SerializeXNode(edXml);
-                            jEvent = JsonConvert.DeserializeObject(logJson) as JObject;
+                            jEvent = JsonConvert.DeserializeObject(logJson, new JsonSerializerSettings { DateParseHandling = dates }) as JObject;
                             jEvent = jEvent?["Event"] as JObject;
                         }
                         catch (Exception ex)

@@ -5,6 +5,8 @@ using Newtonsoft.Json.Linq;
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using Xunit;
 
@@ -21,10 +23,19 @@ namespace EndPointThreatAnalysis.Tests
             { "results_path", Path.Combine(h.ProgramData, "results", type + ".json") }, { "results_url", h.Url + "/api/results" }
         };
 
-        static JArray Saved(Harness h, string type) => (JArray)JObject.Parse(File.ReadAllText(Path.Combine(h.ProgramData, "results", type + ".json")))["entries"];
+        // Times stay text, as they were saved and sent.
+        static readonly JsonSerializerSettings AsText = new JsonSerializerSettings { DateParseHandling = DateParseHandling.None };
 
-        // Times stay text, as they were sent.
-        static JArray Sent(JObject body) => JsonConvert.DeserializeObject<JArray>(Encoding.UTF8.GetString(Convert.FromBase64String((string)body["value"])), new JsonSerializerSettings { DateParseHandling = DateParseHandling.None });
+        static JArray Saved(Harness h, string type) => (JArray)JsonConvert.DeserializeObject<JObject>(File.ReadAllText(Path.Combine(h.ProgramData, "results", type + ".json")), AsText)["entries"];
+
+        static JArray Sent(JObject body) => JsonConvert.DeserializeObject<JArray>(Encoding.UTF8.GetString(Convert.FromBase64String((string)body["value"])), AsText);
+
+        /// <summary>The entries an analysis or tracking job posted as {cmd, entries}.</summary>
+        static JArray Posted(JObject request, string cmd)
+        {
+            Assert.Equal(cmd, (string)request["body"]["cmd"]);
+            return JsonConvert.DeserializeObject<JArray>(request["body"]["entries"].ToString(), AsText);
+        }
 
         static string Write(string path, string text)
         {
@@ -90,7 +101,7 @@ namespace EndPointThreatAnalysis.Tests
             using (var h = new Harness(machine))
             {
                 Assert.Equal(0, h.Run(Job(h, "forensics_macro_analysis")));
-                var entries = Sent((JObject)Assert.Single(h.Requests)["body"]);
+                var entries = Posted(Assert.Single(h.Requests), "send_data_macro_analysis_results");
                 Assert.Equal(2, entries.Count);
                 var invoice = entries.Single(e => (string)e["file_reg_name"] == "%USERPROFILE%/Documents/invoice.docm");
                 Assert.Equal(Path.Combine(profile, "Documents", "invoice.docm"), (string)invoice["file_path"]);
@@ -159,15 +170,15 @@ namespace EndPointThreatAnalysis.Tests
             using (var h = new Harness(machine))
             {
                 Assert.Equal(0, h.Run(Job(h, "forensics_browsing_history_analysis")));
-                var first = Sent((JObject)Assert.Single(h.Requests)["body"]);
+                var first = Posted(Assert.Single(h.Requests), "send_data_browsing_history_analysis_results");
                 Assert.Equal(new[] { "https://example.org/", "https://contoso.com/", "https://mozilla.org/" }, first.Select(e => (string)e["url"]));
                 Assert.Equal(new[] { "chrome", "chrome", "firefox" }, first.Select(e => (string)e["browser"]));
-                Assert.Equal("2026-12-03T09:30:00.000Z", (string)first[2]["visit_time"]);
+                Assert.Equal("2026-12-03T09:30:00.000Z", (string)Saved(h, "forensics_browsing_history_analysis")[2]["visit_time"]);
                 Assert.Contains("history file not read", Harness.Log("forensics_browsing_history_analysis"));
 
                 History(chrome, Chrome, ChromeVisit, new object[] { 3, "https://new.example/", "New", ChromeTime(new DateTime(2026, 12, 5, 12, 0, 0, DateTimeKind.Utc)) });
                 Assert.Equal(0, h.Run(Job(h, "forensics_browsing_history_analysis")));
-                var second = Sent((JObject)h.Requests[1]["body"]);
+                var second = Posted(h.Requests[1], "send_data_browsing_history_analysis_results");
                 Assert.Equal("https://new.example/", (string)Assert.Single(second)["url"]);
             }
             Directory.Delete(dir, true);
@@ -202,11 +213,33 @@ namespace EndPointThreatAnalysis.Tests
                 File.Delete(b);
                 string c = Write(Path.Combine(folder, "c.txt"), "gamma");
                 Assert.Equal(0, h.Run(job));
-                var second = Sent((JObject)h.Requests[1]["body"]);
+                var second = Posted(h.Requests[1], "send_data_windows_file_activity_tracking_results");
                 Assert.Equal(new[] { a + " changed", b + " deleted", c + " created" }.OrderBy(x => x), second.Select(e => (string)e["file_path"] + " " + (string)e["action"]).OrderBy(x => x));
 
                 Assert.Equal(0, h.Run(job));
                 Assert.Equal(2, h.Requests.Count);
+            }
+        }
+
+        [Fact]
+        public void FileActivityAFailedPostLeftBehindIsSentByTheNextRun()
+        {
+            using (var h = new Harness(new JObject()))
+            {
+                string a = Write(Path.Combine(h.Dir, "watched", "a.txt"), "alpha");
+                var job = Job(h, "forensics_windows_file_activity_tracking");
+                job["folders"] = new JArray(Path.GetDirectoryName(a));
+                // The Backend is down for the first run: nothing listens on the port.
+                var down = new TcpListener(IPAddress.Loopback, 0);
+                down.Start();
+                job["results_url"] = "http://127.0.0.1:" + ((IPEndPoint)down.LocalEndpoint).Port + "/api/results";
+                down.Stop();
+                Assert.Equal(0, h.Run(job));
+
+                job["results_url"] = h.Url + "/api/results";
+                Assert.Equal(0, h.Run(job));
+                var sent = Assert.Single(Posted(Assert.Single(h.Requests), "send_data_windows_file_activity_tracking_results"));
+                Assert.Equal(a + " created", (string)sent["file_path"] + " " + (string)sent["action"]);
             }
         }
 
@@ -247,7 +280,7 @@ namespace EndPointThreatAnalysis.Tests
             using (var h = new Harness(machine))
             {
                 Assert.Equal(0, h.Run(Job(h, "windows_updater")));
-                var entries = Sent((JObject)Assert.Single(h.Requests)["body"]);
+                var entries = Posted(Assert.Single(h.Requests), "send_data_windows_updater_results");
                 Assert.Equal(new[] { "id-5071001", "id-2267602" }, entries.Select(e => (string)e["update_id"]));
                 Assert.Equal("5071001", (string)entries[0]["kb_article_ids"][0]);
                 Assert.All(h.Machine["wmi"][@"root\Microsoft\Windows\WindowsUpdate"]["MSFT_WUUpdate"], u => Assert.True((bool)u["IsInstalled"]));

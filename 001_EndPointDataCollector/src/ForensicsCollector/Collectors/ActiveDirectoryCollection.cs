@@ -58,7 +58,7 @@ namespace ForensicsCollector.Collectors
                 JobResults.Error(log, e);
             }
 
-            var res = await JobResults.SaveAndSend(jo, log, "inventory", "active_directory", "send_data_active_directory_collection_results", entries);
+            var res = await JobResults.SaveAndSend(jo, log, "active_directory", "send_data_active_directory_collection_results", entries);
             log.Add("active_directory_collection finished");
             return res;
         }

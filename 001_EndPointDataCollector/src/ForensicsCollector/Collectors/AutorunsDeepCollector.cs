@@ -87,7 +87,7 @@ namespace ForensicsCollector.Collectors
                 }
             }
 
-            var result = await JobResults.SaveAndSend(jo, log, "inventory", "autoruns_deep", "send_data_win_autoruns_deep", JArray.FromObject(entries));
+            var result = await JobResults.SaveAndSend(jo, log, "autoruns_deep", "send_data_win_autoruns_deep", JArray.FromObject(entries));
             log.Add("autoruns_deep finished");
             return result;
         }

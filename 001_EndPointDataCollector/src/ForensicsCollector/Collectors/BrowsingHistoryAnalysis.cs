@@ -12,7 +12,7 @@ namespace ForensicsCollector.Collectors
     /// <summary>
     /// forensics_browsing_history_analysis: the visits in each user profile's Chrome and Edge
     /// History and Firefox places.sqlite files since the last run. The state keeps, per file, the
-    /// time of the last visit reported.
+    /// time of the last visit reported, and moves on only once the visits were delivered.
     /// </summary>
     class BrowsingHistoryAnalysis : AnalysisTaskBase
     {
@@ -64,8 +64,8 @@ namespace ForensicsCollector.Collectors
                 }
             }
 
-            var result = await JobResults.SaveAndSend(jo, log, "analysis", "browsing_history_analysis", "send_data_browsing_history_analysis_results", entries);
-            JobResults.SaveState(StateName, state);
+            var result = await JobResults.SaveAndSend(jo, log, null, "send_data_browsing_history_analysis_results", entries);
+            if (result) JobResults.SaveState(StateName, state);
             log.Add("browsing_history_analysis finished");
             return result;
         }

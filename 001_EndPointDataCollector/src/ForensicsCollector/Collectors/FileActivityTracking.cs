@@ -10,7 +10,8 @@ namespace ForensicsCollector.Collectors
 {
     /// <summary>
     /// forensics_windows_file_activity_tracking: the files created, changed and deleted in the
-    /// job's "folders" since the last run's snapshot (per file: size and last write time).
+    /// job's "folders" since the last run's snapshot (per file: size and last write time), which
+    /// is kept only once that run's changes were delivered.
     /// </summary>
     class FileActivityTracking : TrackingTaskBase
     {
@@ -48,8 +49,8 @@ namespace ForensicsCollector.Collectors
                 state[folder] = current;
             }
 
-            var result = await JobResults.SaveAndSend(jo, log, "analysis", "file_activity_tracking", "send_data_windows_file_activity_tracking_results", entries);
-            JobResults.SaveState(StateName, state);
+            var result = await JobResults.SaveAndSend(jo, log, null, "send_data_windows_file_activity_tracking_results", entries);
+            if (result) JobResults.SaveState(StateName, state);
             log.Add("file_activity_tracking finished");
             return result;
         }

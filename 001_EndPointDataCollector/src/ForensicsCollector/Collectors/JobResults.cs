@@ -15,7 +15,7 @@ namespace ForensicsCollector.Collectors
 {
     /// <summary>
     /// What the autoruns, macro, browsing history, file activity, packages, updater and directory
-    /// jobs share, written as the inventory jobs do it: the entries' common fields, saving under
+    /// jobs share, written as their sibling jobs do it: the entries' common fields, saving under
     /// results_path and sending to results_url, the state a job keeps between runs, and the host's
     /// user profiles.
     /// </summary>
@@ -51,19 +51,21 @@ namespace ForensicsCollector.Collectors
         }
 
         /// <summary>
-        /// Saves {"entries": [...]} (the payload itself when from_agent) and sends the payload, as
-        /// cmd through the agent's call when from_agent, else posted as it is. Nothing is sent when
-        /// there are no entries.
+        /// Saves {"entries": [...]} and sends the entries; true when they were delivered (nothing to
+        /// send counts as delivered). An inventory (inventory: its name) sends the inventory payload,
+        /// as cmd through the agent's call when from_agent (and saves the payload then), else posted
+        /// as it is; the analysis and tracking jobs (inventory: null) post {cmd, entries} in batches
+        /// of 100, as the IIS and file analyses do.
         /// </summary>
-        public static async Task<object> SaveAndSend(JObject jo, Log log, string kind, string name, string cmd, JArray entries)
+        public static async Task<bool> SaveAndSend(JObject jo, Log log, string inventory, string cmd, JArray entries)
         {
             log.Add(string.Format("collected entries: {0}", entries.Count));
-            var payload = new JObject
+            var payload = inventory == null ? null : new JObject
             {
                 { "value", Convert.ToBase64String(Encoding.UTF8.GetBytes(entries.ToString(Formatting.None))) },
                 { "device_id", jo.ItemOfPropertyName("asset_guid") },
                 { "host", jo.ItemOfPropertyName("ip_address") },
-                { kind, name },
+                { "inventory", inventory },
                 { "broker_callback_url", jo.ItemOfPropertyName("broker_callback_url") }
             };
             bool fromAgent = jo.ItemOfPropertyName("from_agent")?.ToLower()?.Trim() == "true";
@@ -77,7 +79,7 @@ namespace ForensicsCollector.Collectors
                 {
                     var full_results_path = Environment.ExpandEnvironmentVariables(results_path);
                     new FileInfo(full_results_path).Directory.Create();
-                    File.WriteAllText(full_results_path, (fromAgent ? payload : new JObject { { "entries", entries } }).ToString(Formatting.Indented));
+                    File.WriteAllText(full_results_path, (fromAgent && payload != null ? payload : new JObject { { "entries", entries } }).ToString(Formatting.Indented));
                 }
                 catch (Exception e)
                 {
@@ -96,23 +98,35 @@ namespace ForensicsCollector.Collectors
                 return true;
             }
             log.Add("sending data");
+            bool delivered = true;
             try
             {
-                if (fromAgent)
+                if (payload == null)
+                {
+                    for (int i = 0; i < entries.Count; i += 100)
+                    {
+                        var batch = new JArray(entries.Skip(i).Take(100));
+                        delivered &= await APIClient.POST(results_url, new JObject { { "cmd", cmd }, { "entries", batch } }) != null;
+                    }
+                }
+                else if (fromAgent)
                 {
                     var res = new APIClient(results_url).Call(new JObject { { "cmd", cmd }, { "content", payload } });
-                    log.Add(res.Success ? $"Data was sent including entries: {entries.Count}" : "Data sending error: " + (res.Result ?? res.Raw ?? ""));
+                    delivered = res.Success;
+                    if (!delivered) log.Add("Data sending error: " + (res.Result ?? res.Raw ?? ""));
                 }
-                else if (await APIClient.POST(results_url, payload) != null)
+                else
                 {
-                    log.Add($"Data was sent including entries: {entries.Count}");
+                    delivered = await APIClient.POST(results_url, payload) != null;
                 }
             }
             catch (Exception e)
             {
                 Error(log, e);
+                delivered = false;
             }
-            return true;
+            log.Add(delivered ? $"Data was sent including entries: {entries.Count}" : "sending failed");
+            return delivered;
         }
 
         public static void Error(Log log, Exception e)

@@ -58,7 +58,7 @@ namespace ForensicsCollector.Collectors
                 }
             }
 
-            var result = await JobResults.SaveAndSend(jo, log, "analysis", "macro_analysis", "send_data_macro_analysis_results", entries);
+            var result = await JobResults.SaveAndSend(jo, log, null, "send_data_macro_analysis_results", entries);
             log.Add("macro_analysis finished");
             return result;
         }

@@ -34,7 +34,7 @@ namespace ForensicsCollector.Collectors
                 entries.Add(entry);
             }
 
-            var result = await JobResults.SaveAndSend(jo, log, "inventory", "windows_packages", "send_data_win_inventory", entries);
+            var result = await JobResults.SaveAndSend(jo, log, "windows_packages", "send_data_win_inventory", entries);
             log.Add("inventory_windows_packages finished");
             return result;
         }

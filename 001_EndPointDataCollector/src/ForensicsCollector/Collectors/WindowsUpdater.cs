@@ -52,7 +52,7 @@ namespace ForensicsCollector.Collectors
                 JobResults.Error(log, e);
             }
 
-            var result = await JobResults.SaveAndSend(jo, log, "analysis", "windows_updater", "send_data_windows_updater_results", entries);
+            var result = await JobResults.SaveAndSend(jo, log, null, "send_data_windows_updater_results", entries);
             log.Add("windows_updater finished");
             return result;
         }

@@ -35,19 +35,22 @@ namespace EndPointThreatAnalysis.Tests
 
         /// <summary>
         /// Starts a real process (sleep) for each executable and adds it to the description as a
-        /// Win32_Process, with its Sysmon events, the way Windows would show the process starting.
+        /// Win32_Process, with its Sysmon events, the way Windows would show the process starting:
+        /// its parent is parentOf's answer, else the test process (which the description doesn't list).
+        /// The other instances are listed with them.
         /// </summary>
-        public Dictionary<string, Process> StartProcesses(IEnumerable<string> executables, Func<string, int, JArray> sysmonEvents)
+        public Dictionary<string, Process> StartProcesses(IEnumerable<string> executables, Func<string, int, JArray> sysmonEvents, Func<string, int> parentOf = null, params JObject[] others)
         {
             var started = new Dictionary<string, Process>();
             JObject m = Machine;
             var list = (JArray)m["wmi"]["root\\CIMV2"]["Win32_Process"];
             var log = (JArray)m["event_logs"]["Microsoft-Windows-Sysmon/Operational"];
+            foreach (var o in others) list.Add(o);
             foreach (string exe in executables)
             {
                 var p = Process.Start(new ProcessStartInfo("sleep", "300") { UseShellExecute = false });
                 started[exe] = p;
-                list.Add(new JObject { { "ProcessId", p.Id }, { "ParentProcessId", 0 }, { "Name", Path.GetFileName(exe) }, { "ExecutablePath", exe }, { "CommandLine", "\"" + exe + "\" --run" } });
+                list.Add(new JObject { { "ProcessId", p.Id }, { "ParentProcessId", parentOf?.Invoke(exe) ?? Environment.ProcessId }, { "Name", Path.GetFileName(exe) }, { "ExecutablePath", exe }, { "CommandLine", "\"" + exe + "\" --run" } });
                 foreach (var e in sysmonEvents(exe, p.Id)) log.Add(e);
             }
             File.WriteAllText(MachinePath + ".new", m.ToString());

@@ -56,15 +56,20 @@ namespace EndPointThreatAnalysis.Tests
             return path;
         }
 
+        /// <summary>The program's last run, while it runs.</summary>
+        public Process Program;
+
+        /// <summary>The program runs in a session of its own (setsid), so a kill it sends to its process group reaches none of the test's.</summary>
         public int RunArgs(string[] args, int timeoutSeconds = 120, string workingFolder = null)
         {
-            var psi = new ProcessStartInfo(Path.Combine(ProgramFolder, "EndPointThreatAnalysis"))
+            var psi = new ProcessStartInfo("setsid")
             {
                 WorkingDirectory = workingFolder ?? "",
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
                 UseShellExecute = false,
             };
+            psi.ArgumentList.Add(Path.Combine(ProgramFolder, "EndPointThreatAnalysis"));
             foreach (var a in args) psi.ArgumentList.Add(a);
             psi.Environment["WINDOWS_HOST_MACHINE"] = MachinePath;
             psi.Environment["programdata"] = ProgramData;
@@ -73,6 +78,7 @@ namespace EndPointThreatAnalysis.Tests
             psi.Environment["PSModulePath"] = Path.Combine(root, "stubs", "WindowsHost", "Modules");
             using (var p = Process.Start(psi))
             {
+                Program = p;
                 p.StandardOutput.ReadToEndAsync();
                 p.StandardError.ReadToEndAsync();
                 if (!p.WaitForExit(timeoutSeconds * 1000))

@@ -60,6 +60,24 @@ namespace EndPointThreatAnalysis.Tests
             };
         }
 
+        /// <summary>A job whose one rule terminates what it matches.</summary>
+        static JObject TerminatingJob(Harness h, JObject rule, JObject config = null)
+        {
+            rule["_id"] = "r-terminate";
+            rule["risk_score"] = "90";
+            rule["terminate_if_matched"] = "1";
+            (config ??= new JObject())["windows_threat_monitor_rules"] = new JArray(rule);
+            return Job(h, config, new JObject(), withRules: false);
+        }
+
+        const string InternetRule = "Process Creates Network Traffic to Internet";
+
+        static JObject ToInternet => new JObject { { "name", InternetRule }, { "xpath_query", string.Format(Recent, 3) } };
+
+        static JArray Internet(string exe, int pid) => new JArray { Sysmon(3, exe, pid, new JObject { { "DestinationIp", "203.0.113.7" }, { "DestinationPort", "443" } }) };
+
+        static JArray NoEvents(string exe, int pid) => new JArray();
+
         static string AgentFile(Harness h, string name) => Path.Combine(h.Dir, "agent", "files\\analysis\\" + name);
 
         static JArray Findings(Harness h)
@@ -79,12 +97,29 @@ namespace EndPointThreatAnalysis.Tests
             return h.StartProcesses(exes, events);
         }
 
-        static void Stop(Dictionary<string, Process> processes, Task<int> run)
+        /// <summary>Runs the job, starts the processes once the watcher is up, checks, then stops the processes and the job.</summary>
+        static void Monitor(Harness h, JObject job, IEnumerable<string> exes, Func<string, int, JArray> events, Action<Dictionary<string, Process>, Task<int>> check)
+        {
+            Task<int> run = null;
+            var p = new Dictionary<string, Process>();
+            try
+            {
+                p = Start(h, job, 120, out run, exes, events);
+                check(p, run);
+            }
+            finally
+            {
+                Stop(h, p, run);
+            }
+        }
+
+        static void Stop(Harness h, Dictionary<string, Process> processes, Task<int> run)
         {
             foreach (var p in processes.Values)
             {
                 try { if (!p.HasExited) p.Kill(); } catch (Exception) { }
             }
+            try { h.Program?.Kill(); } catch (Exception) { } // the job runs until it is killed
             run?.Wait();
         }
 
@@ -146,7 +181,7 @@ namespace EndPointThreatAnalysis.Tests
                 }
                 finally
                 {
-                    Stop(p ?? new Dictionary<string, Process>(), run);
+                    Stop(h, p ?? new Dictionary<string, Process>(), run);
                 }
             }
         }
@@ -210,8 +245,76 @@ namespace EndPointThreatAnalysis.Tests
                 }
                 finally
                 {
-                    Stop(p ?? new Dictionary<string, Process>(), run);
+                    Stop(h, p ?? new Dictionary<string, Process>(), run);
                 }
+            }
+        }
+
+        [Fact]
+        public void AScriptRuleTerminatesTheScriptItMatchesWithItsParentAndNothingElse()
+        {
+            using (var h = new Harness(Machine()))
+            {
+                var launcher = h.NewExecutable("launcher.exe");
+                var dropped = h.NewExecutable("dropped/powershell.exe");
+                var tool = h.NewExecutable("tools/powershell.exe");
+                var job = TerminatingJob(h, new JObject { { "name", "Script Run From Drop Folder" }, { "script_analysis", "1" }, { "risky_command_lines", new JArray("/dropped/") } }, new JObject { { "report_unknown_processes_except_whitelisted", true } });
+                Monitor(h, job, new[] { launcher.path }, NoEvents, (p, run) =>
+                {
+                    foreach (var s in h.StartProcesses(new[] { dropped.path, tool.path }, NoEvents, exe => p[launcher.path].Id)) p.Add(s.Key, s.Value);
+                    var expected = new[]
+                    {
+                        "dropped/powershell.exe: Script Run From Drop Folder, Terminated", "dropped/powershell.exe: Unknown File Hash Detected, Terminated",
+                        "files/launcher.exe: Unknown File Hash Detected, Terminated", "tools/powershell.exe: Unknown File Hash Detected, Logged"
+                    };
+                    string[] Actions() => Findings(h).Select(f => Path.GetFileName(Path.GetDirectoryName((string)f["file_path"])) + "/" + f["process_name"] + ": " + f["matched_rule"] + ", " + f["action"]).OrderBy(x => x).ToArray();
+                    Harness.WaitFor(() => Actions().SequenceEqual(expected), 60);
+
+                    Assert.Equal(expected, Actions());
+                    Assert.True(p[dropped.path].HasExited && p[launcher.path].HasExited);
+                    Assert.False(p[tool.path].HasExited);
+                });
+            }
+        }
+
+        [Fact]
+        public void AMaliciousHashsProcessStaysTerminatedOnLaterPasses()
+        {
+            using (var h = new Harness(Machine()))
+            {
+                var malware = h.NewExecutable("malware.exe");
+                File.WriteAllText(Path.Combine(h.Dir, "backend.json"), new JObject { { "hash_verdicts", new JObject { { malware.sha256, new JObject { { "isMalicious", true }, { "riskScore", 100 } } } } } }.ToString());
+                var job = TerminatingJob(h, ToInternet, new JObject { { "terminate_if_hash_is_malicious_except_whitelisted", true } });
+                int saves = Count(Harness.Log(LogName), "\" entries are saved.");
+                Monitor(h, job, new[] { malware.path }, Internet, (p, run) =>
+                {
+                    JArray findings = null;
+                    Assert.True(Harness.WaitFor(() => Count(Harness.Log(LogName), "\" entries are saved.") >= saves + 3 && (findings = Findings(h)).Count == 2, 60));
+
+                    Assert.True(p[malware.path].HasExited);
+                    Assert.Equal(new[] { "Malicious File Hash Detected", InternetRule }, findings.Select(f => (string)f["matched_rule"]).OrderBy(x => x));
+                    Assert.All(findings, f => Assert.Equal(("Terminated", null), ((string)f["action"], (string)f["action_exception"])));
+                });
+            }
+        }
+
+        [Fact]
+        public void AScriptHostWhoseParentIsIdZeroOrTheJobTerminatesNothingElse()
+        {
+            using (var h = new Harness(Machine()))
+            {
+                var orphan = h.NewExecutable("orphan/powershell.exe");
+                var child = h.NewExecutable("child/powershell.exe");
+                Monitor(h, TerminatingJob(h, ToInternet), new string[0], Internet, (p, run) =>
+                {
+                    // Both are listed, as Windows lists the idle process and the job itself.
+                    JObject Listed(int id, string name) => new JObject { { "ProcessId", id }, { "ParentProcessId", 0 }, { "Name", name }, { "ExecutablePath", JValue.CreateNull() } };
+                    foreach (var s in h.StartProcesses(new[] { orphan.path, child.path }, Internet, exe => exe == orphan.path ? 0 : h.Program.Id, Listed(0, "System Idle Process"), Listed(h.Program.Id, "EndPointThreatAnalysis"))) p.Add(s.Key, s.Value);
+                    Assert.True(Harness.WaitFor(() => run.IsCompleted || Findings(h).Count(f => (string)f["action"] == "Terminated") == 2, 60));
+
+                    Assert.False(run.IsCompleted);
+                    Assert.True(Harness.WaitFor(() => p.Values.All(x => x.HasExited), 10));
+                });
             }
         }
     }

@@ -83,18 +83,26 @@ namespace System.Management
 
         internal IEnumerable<string> Names() => Data.Properties().Select(p => p.Name);
 
+        /// <summary>A property of an instance, by name in any case; a Win32_Process's Handle is its ProcessId as text, as on Windows.</summary>
+        internal static JToken Find(JObject data, string className, string name)
+        {
+            var prop = data.Properties().FirstOrDefault(p => string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase));
+            if (prop == null && string.Equals(className, "Win32_Process", StringComparison.OrdinalIgnoreCase) && string.Equals(name, "Handle", StringComparison.OrdinalIgnoreCase) && data["ProcessId"] != null) return data["ProcessId"].ToString();
+            return prop?.Value;
+        }
+
         public object this[string propertyName]
         {
             get
             {
-                var prop = Data.Properties().FirstOrDefault(p => string.Equals(p.Name, propertyName, StringComparison.OrdinalIgnoreCase));
-                if (prop == null)
+                var value = Find(Data, ClassName, propertyName);
+                if (value == null)
                 {
                     if (propertyName == "__CLASS") return ClassName;
                     throw new ManagementException("Not found");
                 }
-                if (prop.Value is JObject embedded && embedded["__CLASS"] != null) return new ManagementBaseObject(Namespace, (string)embedded["__CLASS"], embedded); // an embedded object (an event's TargetInstance)
-                return Machine.ToValue(prop.Value);
+                if (value is JObject embedded && embedded["__CLASS"] != null) return new ManagementBaseObject(Namespace, (string)embedded["__CLASS"], embedded); // an embedded object (an event's TargetInstance)
+                return Machine.ToValue(value);
             }
             set
             {
@@ -135,7 +143,7 @@ namespace System.Management
         {
             var all = Wmi.Instances(Namespace, ClassName);
             JObject found = lookupKey == null ? all.FirstOrDefault()
-                : all.FirstOrDefault(o => o.Properties().Any(p => string.Equals(p.Name, lookupKey, StringComparison.OrdinalIgnoreCase) && string.Equals(p.Value.ToString(), lookupValue, StringComparison.OrdinalIgnoreCase)));
+                : all.FirstOrDefault(o => string.Equals(Find(o, ClassName, lookupKey)?.ToString(), lookupValue, StringComparison.OrdinalIgnoreCase));
             if (found == null) throw new ManagementException("Not found");
             Data = found;
         }

@@ -618,9 +618,9 @@ namespace r0tqlOOLjS9RjgHb1sE
                             parentProcessId = Convert.ToInt32(managementObject["ParentProcessId"]);
                         }
 
-                        // When the parent has exited, this throws and the child is still recorded,
-                        // but with no parent.
-                        processById = Process.GetProcessById(parentProcessId);
+                        // Only a parent the host lists is looked up (IsHostProcess). When it has
+                        // exited, this throws and the child is still recorded, but with no parent.
+                        processById = IsHostProcess(parentProcessId) ? Process.GetProcessById(parentProcessId) : null;
                         text2 = processById?.MainModule?.FileName;
                     }
                     catch (Exception)
@@ -785,9 +785,9 @@ namespace r0tqlOOLjS9RjgHb1sE
 
                 try
                 {
-                    // Parent ID 0 or a parent that has already exited makes this throw. The child
-                    // is then queued without parent data.
-                    Process processById = Process.GetProcessById((int)result2);
+                    // Only a parent the host lists is looked up (IsHostProcess), and one that has
+                    // already exited makes this throw. The child is then queued without parent data.
+                    Process processById = IsHostProcess((int)result2) ? Process.GetProcessById((int)result2) : null;
                     if (item != null && processById != null && !StringUtils.pXQg6vAhby(processById.MainModule.FileName))
                     {
                         item.ParentProcess = new ProcessProperties
@@ -1182,7 +1182,7 @@ namespace r0tqlOOLjS9RjgHb1sE
                 // DNS event is found and either the rule or the policy asks for termination, or
                 // when a risky or uncategorized DNS event is found and the policy asks for it. Any
                 // termination also forces a report.
-                if (flag5 || (flag2 && flag6) || (flag2 && terminateIfDnsMalicious) || (flag3 && terminateIfDnsRisky) || (flag4 && terminateIfDnsUnknown))
+                if ((flag && flag5) || (flag2 && flag6) || (flag2 && terminateIfDnsMalicious) || (flag3 && terminateIfDnsRisky) || (flag4 && terminateIfDnsUnknown))
                 {
                     flag = true;
                     AVLog.Log(LogSource.ThreatMonitoringCollector, "\tmain process will be killed: \"" + processData.MainProcess.Path + "\".");
@@ -1193,6 +1193,10 @@ namespace r0tqlOOLjS9RjgHb1sE
                     if (isScriptProcess && processData.ParentProcess != null)
                     {
                         AVLog.Log(LogSource.ThreatMonitoringCollector, "\tparent process will be killed because its child is script process: \"" + processData.ParentProcess.Path + "\".");
+                        // The kill is kept in the parent's own watch entry when it has one, so its
+                        // findings say Terminated and it is not killed again; otherwise in its
+                        // verdict, or in an empty one when it has none.
+                        processData.ParentProcess.UnknownAnalysis = watchedProcesses.FirstOrDefault(w => w.MainProcess.ID == processData.ParentProcess.ID)?.MainProcess.UnknownAnalysis ?? processData.ParentProcess.UnknownAnalysis ?? new ProcessUnknownAnalysis();
                         processData.ParentProcess.UnknownAnalysis.IsKilled = KillProcessById(processData.ParentProcess, out exMsg);
                         processData.ParentProcess.UnknownAnalysis.ExceptionMessageOnKilling = exMsg;
                     }
@@ -1927,14 +1931,20 @@ namespace r0tqlOOLjS9RjgHb1sE
         }
 
         /// <summary>
-        /// Terminates a process unless it is signed as Microsoft Windows or lies under a protected
-        /// path. Returns true only when Kill was called, and explains a refusal or a failure
-        /// through exceptionMessage.
+        /// Terminates a process the host lists (IsHostProcess) unless it is signed as Microsoft
+        /// Windows or lies under a protected path. Returns true only when Kill was called, now or on
+        /// an earlier pass (a terminated process is not killed again), and explains a refusal or a
+        /// failure through exceptionMessage.
         /// </summary>
         private bool KillProcessById(ProcessProperties process, out string exceptionMessage)
         {
             bool result = false;
             exceptionMessage = null;
+            if (process.UnknownAnalysis?.IsKilled == true)
+            {
+                return true;
+            }
+
             string[] list = new string[2]
             {
                 "Microsoft Windows",
@@ -1963,7 +1973,11 @@ namespace r0tqlOOLjS9RjgHb1sE
                     }
                 }
 
-                if (!num && !flag)
+                if (!IsHostProcess((int)process.ID))
+                {
+                    exceptionMessage = "Process cannot be killed because the host does not list it: " + process.ID;
+                }
+                else if (!num && !flag)
                 {
                     Process.GetProcessById((int)process.ID)?.Kill();
                     result = true;
@@ -1984,6 +1998,15 @@ namespace r0tqlOOLjS9RjgHb1sE
             }
 
             return result;
+        }
+
+        /// <summary>
+        /// True for a process the host lists as a Win32_Process, other than ID 0 and this job's own
+        /// process. Only these are looked up as parents or terminated.
+        /// </summary>
+        private static bool IsHostProcess(int processId)
+        {
+            return processId != 0 && processId != Environment.ProcessId && new ManagementObjectSearcher($"SELECT ProcessId FROM Win32_Process WHERE ProcessId = {processId}").Get().Count > 0;
         }
 
         private void LogRAMUsage()

@@ -109,28 +109,8 @@ namespace ForensicsCollectors
             metadata.Add("host", Hostname(jo));
             metadata.Add("inventory", type.Replace("forensics_", ""));
             metadata.Add("broker_callback_url", jo.ItemOfPropertyName("broker_callback_url"));
-            var results_path = jo.ItemOfPropertyName("results_path");
             var results_url = jo.ItemOfPropertyName("results_url");
-
-            if (!results_path.IsEmptyOrNull())
-            {
-                log.Add("saving results");
-                try
-                {
-                    var full_results_path = Environment.ExpandEnvironmentVariables(results_path);
-                    new FileInfo(full_results_path).Directory.Create();
-                    var res = new JObject { { "entries", JArray.Parse(data) } };
-                    if (jo.ItemOfPropertyName("from_agent")?.ToLower()?.Trim() == "true")
-                    {
-                        res = metadata;
-                    }
-                    File.WriteAllText(full_results_path, res.ToString(Formatting.Indented));
-                }
-                catch (Exception e)
-                {
-                    log.AddException(e);
-                }
-            }
+            ForensicsCollector.Collectors.JobResults.Save(jo, log, metadata, JArray.Parse(data));
 
             // The bookmarks move on only when the records reached the server, so that records a
             // failed post left behind are sent again by the next run.

@@ -69,23 +69,8 @@ namespace ForensicsCollector.Collectors
                 { "broker_callback_url", jo.ItemOfPropertyName("broker_callback_url") }
             };
             bool fromAgent = jo.ItemOfPropertyName("from_agent")?.ToLower()?.Trim() == "true";
-            string results_path = jo.ItemOfPropertyName("results_path");
             string results_url = jo.ItemOfPropertyName("results_url");
-
-            if (!results_path.IsEmptyOrNull())
-            {
-                log.Add("saving results");
-                try
-                {
-                    var full_results_path = Environment.ExpandEnvironmentVariables(results_path);
-                    new FileInfo(full_results_path).Directory.Create();
-                    File.WriteAllText(full_results_path, (fromAgent && payload != null ? payload : new JObject { { "entries", entries } }).ToString(Formatting.Indented));
-                }
-                catch (Exception e)
-                {
-                    Error(log, e);
-                }
-            }
+            Save(jo, log, payload, entries);
 
             if (results_url.IsEmptyOrNull())
             {
@@ -127,6 +112,28 @@ namespace ForensicsCollector.Collectors
             }
             log.Add(delivered ? $"Data was sent including entries: {entries.Count}" : "sending failed");
             return delivered;
+        }
+
+        /// <summary>
+        /// Saves {"entries": [...]} under results_path, or the payload itself when from_agent and
+        /// there is one.
+        /// </summary>
+        public static void Save(JObject jo, Log log, JObject payload, JArray entries)
+        {
+            string results_path = jo.ItemOfPropertyName("results_path");
+            if (results_path.IsEmptyOrNull()) return;
+            log.Add("saving results");
+            try
+            {
+                var full_results_path = Environment.ExpandEnvironmentVariables(results_path);
+                new FileInfo(full_results_path).Directory.Create();
+                bool fromAgent = jo.ItemOfPropertyName("from_agent")?.ToLower()?.Trim() == "true";
+                File.WriteAllText(full_results_path, (fromAgent && payload != null ? payload : new JObject { { "entries", entries } }).ToString(Formatting.Indented));
+            }
+            catch (Exception e)
+            {
+                Error(log, e);
+            }
         }
 
         public static void Error(Log log, Exception e)

@@ -88,39 +88,30 @@ namespace EndPointThreatAnalysis.Tests
 
         static int Count(string text, string part) => (text.Length - text.Replace(part, "").Length) / part.Length;
 
-        /// <summary>Runs the job in the background (killed after the given seconds) and starts the processes once the watcher is up.</summary>
-        static Dictionary<string, Process> Start(Harness h, JObject job, int seconds, out Task<int> run, IEnumerable<string> exes, Func<string, int, JArray> events)
-        {
-            int watchers = Count(Harness.Log(LogName), "Event watcher registered.");
-            run = Task.Run(() => h.Run(job, seconds));
-            Assert.True(Harness.WaitFor(() => Count(Harness.Log(LogName), "Event watcher registered.") > watchers, 30));
-            return h.StartProcesses(exes, events);
-        }
-
-        /// <summary>Runs the job, starts the processes once the watcher is up, checks, then stops the processes and the job.</summary>
+        /// <summary>
+        /// Runs the job in the background, starts the processes once the watcher is up, checks, then
+        /// stops the processes and the job (which runs until it is killed).
+        /// </summary>
         static void Monitor(Harness h, JObject job, IEnumerable<string> exes, Func<string, int, JArray> events, Action<Dictionary<string, Process>, Task<int>> check)
         {
-            Task<int> run = null;
-            var p = new Dictionary<string, Process>();
+            var processes = new Dictionary<string, Process>();
+            int watchers = Count(Harness.Log(LogName), "Event watcher registered.");
+            var run = Task.Run(() => h.Run(job, 120));
             try
             {
-                p = Start(h, job, 120, out run, exes, events);
-                check(p, run);
+                Assert.True(Harness.WaitFor(() => Count(Harness.Log(LogName), "Event watcher registered.") > watchers, 30));
+                processes = h.StartProcesses(exes, events);
+                check(processes, run);
             }
             finally
             {
-                Stop(h, p, run);
+                foreach (var p in processes.Values)
+                {
+                    try { if (!p.HasExited) p.Kill(); } catch (Exception) { }
+                }
+                try { h.Program?.Kill(); } catch (Exception) { }
+                run.Wait();
             }
-        }
-
-        static void Stop(Harness h, Dictionary<string, Process> processes, Task<int> run)
-        {
-            foreach (var p in processes.Values)
-            {
-                try { if (!p.HasExited) p.Kill(); } catch (Exception) { }
-            }
-            try { h.Program?.Kill(); } catch (Exception) { } // the job runs until it is killed
-            run?.Wait();
         }
 
         [Fact]
@@ -145,15 +136,12 @@ namespace EndPointThreatAnalysis.Tests
                     { "trusted_process_signer_list", new JArray("Contoso Software") }
                 }, new JObject());
 
-                Task<int> run = null;
-                Dictionary<string, Process> p = null;
-                try
+                Monitor(h, job, new[] { malware.path, contoso.path, tool.path }, (exe, pid) => exe != tool.path ? new JArray() : new JArray
                 {
-                    p = Start(h, job, 120, out run, new[] { malware.path, contoso.path, tool.path }, (exe, pid) => exe != tool.path ? new JArray() : new JArray
-                    {
-                        Dns(exe, pid, "fresh-domain.example"),
-                        Sysmon(3, exe, pid, new JObject { { "SourceIp", "10.0.0.5" }, { "DestinationIp", "203.0.113.7" }, { "DestinationPort", "443" }, { "Protocol", "tcp" } })
-                    });
+                    Dns(exe, pid, "fresh-domain.example"),
+                    Sysmon(3, exe, pid, new JObject { { "SourceIp", "10.0.0.5" }, { "DestinationIp", "203.0.113.7" }, { "DestinationPort", "443" }, { "Protocol", "tcp" } })
+                }, (p, run) =>
+                {
                     Assert.True(Harness.WaitFor(() => h.Requests.Any(r => (string)r["body"]["cmd"] == "send_data_win_autoruns_deep"), 110));
 
                     Assert.True(p[malware.path].HasExited);
@@ -178,11 +166,7 @@ namespace EndPointThreatAnalysis.Tests
                     Assert.Equal(tool.sha256, (string)processes.First(x => (string)x["process_name"] == "tool.exe")["hash_sha256"]);
                     Assert.True(File.Exists(AgentFile(h, "Threat_Monitoring_Collector_Results.txt")));
                     Assert.True(File.Exists(AgentFile(h, "Threat_Monitoring_Collected_Process_Properties.json")));
-                }
-                finally
-                {
-                    Stop(h, p ?? new Dictionary<string, Process>(), run);
-                }
+                });
             }
         }
 
@@ -217,15 +201,12 @@ namespace EndPointThreatAnalysis.Tests
                 }.ToString());
                 var job = Job(h, new JObject { { "trusted_process_path_list", new JArray(Path.GetDirectoryName(trusted.path) + "/upd*") } }, new JObject());
 
-                Task<int> run = null;
-                Dictionary<string, Process> p = null;
-                try
+                Monitor(h, job, new[] { backup.path, trusted.path, listed.path, dropper.path, beacon.path }, (exe, pid) => exe != beacon.path ? new JArray() : new JArray
                 {
-                    p = Start(h, job, 50, out run, new[] { backup.path, trusted.path, listed.path, dropper.path, beacon.path }, (exe, pid) => exe != beacon.path ? new JArray() : new JArray
-                    {
-                        Dns(exe, pid, "nowhere.example"), Dns(exe, pid, "evil.example"),
-                        Sysmon(3, exe, pid, new JObject { { "SourceIp", "10.0.0.5" }, { "DestinationIp", "192.168.1.20" }, { "DestinationPort", "445" } })
-                    });
+                    Dns(exe, pid, "nowhere.example"), Dns(exe, pid, "evil.example"),
+                    Sysmon(3, exe, pid, new JObject { { "SourceIp", "10.0.0.5" }, { "DestinationIp", "192.168.1.20" }, { "DestinationPort", "445" } })
+                }, (p, run) =>
+                {
                     Assert.True(Harness.WaitFor(() => Findings(h).Any(f => (string)f["matched_rule"] == "Malicious DNS Request Detected") && p[beacon.path].HasExited, 45));
                     var findings = Findings(h);
 
@@ -242,11 +223,7 @@ namespace EndPointThreatAnalysis.Tests
                     Assert.Contains("Uncategorized DNS Request Detected", beaconRules);
                     Assert.DoesNotContain("Process Creates Network Traffic to Internet", beaconRules);
                     Assert.Equal("Terminated", (string)findings.First(f => (string)f["matched_rule"] == "Malicious DNS Request Detected")["action"]);
-                }
-                finally
-                {
-                    Stop(h, p ?? new Dictionary<string, Process>(), run);
-                }
+                });
             }
         }
 

@@ -597,8 +597,7 @@ namespace r0tqlOOLjS9RjgHb1sE
                 AVLog.Log(LogSource.ThreatMonitoringCollector, "GetAllRunningProcesses -> Getting all running processes...", isDebugEnabled);
                 GC.Collect();
                 GC.WaitForPendingFinalizers();
-                // The host's processes are the Win32_Process instances WMI reports.
-                HashSet<int> hostProcessIds = new HashSet<int>(new ManagementObjectSearcher("SELECT ProcessId FROM Win32_Process").Get().Cast<ManagementObject>().Select(o => Convert.ToInt32(o["ProcessId"])));
+                HashSet<int> hostProcessIds = HostProcessIds();
                 Process[] processes = Process.GetProcesses().Where(p => hostProcessIds.Contains(p.Id)).ToArray();
                 foreach (Process process in processes)
                 {
@@ -618,9 +617,9 @@ namespace r0tqlOOLjS9RjgHb1sE
                             parentProcessId = Convert.ToInt32(managementObject["ParentProcessId"]);
                         }
 
-                        // Only a parent the host lists is looked up (IsHostProcess). When it has
+                        // Only a parent the host lists is looked up (HostProcessIds). When it has
                         // exited, this throws and the child is still recorded, but with no parent.
-                        processById = IsHostProcess(parentProcessId) ? Process.GetProcessById(parentProcessId) : null;
+                        processById = hostProcessIds.Contains(parentProcessId) ? Process.GetProcessById(parentProcessId) : null;
                         text2 = processById?.MainModule?.FileName;
                     }
                     catch (Exception)
@@ -2001,13 +2000,18 @@ namespace r0tqlOOLjS9RjgHb1sE
         }
 
         /// <summary>
-        /// True for a process the host lists as a Win32_Process, other than ID 0 and this job's own
-        /// process. Only these are looked up as parents or terminated.
+        /// The processes the host lists as Win32_Process instances, other than ID 0 and this job's
+        /// own process. Only these are looked at, looked up as parents or terminated.
         /// </summary>
-        private static bool IsHostProcess(int processId)
+        private static HashSet<int> HostProcessIds()
         {
-            return processId != 0 && processId != Environment.ProcessId && new ManagementObjectSearcher($"SELECT ProcessId FROM Win32_Process WHERE ProcessId = {processId}").Get().Count > 0;
+            HashSet<int> ids = new HashSet<int>(new ManagementObjectSearcher("SELECT ProcessId FROM Win32_Process").Get().Cast<ManagementObject>().Select(o => Convert.ToInt32(o["ProcessId"])));
+            ids.Remove(0);
+            ids.Remove(Environment.ProcessId);
+            return ids;
         }
+
+        private static bool IsHostProcess(int processId) => HostProcessIds().Contains(processId);
 
         private void LogRAMUsage()
         {

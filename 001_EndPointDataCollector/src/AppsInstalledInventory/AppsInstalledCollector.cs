@@ -24,10 +24,10 @@ namespace AppsInstalledInventory
 			Logger.fqqPKUOnu2("inventory_apps_installed started");
 			List<InventoryAppsInstalledEntry> internetInstalledEntry = new List<InventoryAppsInstalledEntry>();
 			string text = "forensics_inventory_apps_installed";
-			// The named mutex is never released or disposed here, so only the first run in a
-			// process can acquire it; a second call waits 1 ms and returns false instead of the
-			// usual true.
-			if (!new Mutex(false, text).WaitOne(1))
+			// The named mutex is held until the run ends; a second call meanwhile waits 1 ms and
+			// returns false instead of the usual true.
+			using HeldMutex mutex = new HeldMutex(text);
+			if (!mutex.WaitOne(1))
 			{
 				Logger.fqqPKUOnu2("Canceled. Another instance of inventory_apps_installed running.");
 				return false;

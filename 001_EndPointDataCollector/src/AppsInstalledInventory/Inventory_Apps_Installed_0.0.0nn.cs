@@ -29,10 +29,10 @@ namespace AppsInstalledInventory
             List<InventoryAppsInstalledEntry> entries = new List<InventoryAppsInstalledEntry>();
 
             var mutexName = "forensics_inventory_apps_installed";
-            // The mutex is never released or disposed, so it stays held for as long as the process
-            // lives; a second call inside that process returns false at once instead of
-            // collecting.
-            if (!new System.Threading.Mutex(false, mutexName).WaitOne(1))
+            // The mutex is held until the run ends; a second call meanwhile returns false at once
+            // instead of collecting.
+            using var mutex = new HeldMutex(mutexName);
+            if (!mutex.WaitOne(1))
             {
                 this.logger.Add("Canceled. Another instance of inventory_apps_installed running.");
                 return false;

@@ -34,7 +34,7 @@ namespace DlpAnalysis
 
             try
             {
-                using (var mutex = new Mutex(false, mutexName))
+                using (var mutex = new HeldMutex(mutexName))
                 {
                     if (!mutex.WaitOne(1000))
                     {

@@ -29,7 +29,7 @@ namespace EndPointDataCollector
             List<string> entry_guids = new List<string> { };
 
             const string appGuid = "forensics_inventory_computer_analysis";
-            var mutex = new System.Threading.Mutex(false, appGuid);
+            using var mutex = new HeldMutex(appGuid);
             // WaitOne(1) waits only one millisecond for the named mutex, so a second run gives up
             // almost at once and returns false instead of the usual true.
             if (!mutex.WaitOne(1))

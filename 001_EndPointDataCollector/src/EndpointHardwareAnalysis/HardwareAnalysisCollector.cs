@@ -31,7 +31,7 @@ namespace EndpointHardwareAnalysis
             bool script_run_status = false;
             string mutex_name = "forensics_windows_hardware_analysis";
 
-            using (Mutex mutex = new Mutex(false, mutex_name))
+            using (HeldMutex mutex = new HeldMutex(mutex_name))
             {
                 if (!mutex.WaitOne(1000, false))
                 {

@@ -33,7 +33,7 @@ namespace FirewallInventory
 
             // The named mutex lets only one run at a time on the machine; a second caller waits 1
             // ms and then returns false instead of collecting.
-            var autoEvent = new System.Threading.Mutex(false, "forensics_inventory_" + InventoryName);
+            using var autoEvent = new HeldMutex("forensics_inventory_" + InventoryName);
             if (!autoEvent.WaitOne(TimeSpan.FromMilliseconds(1)))
             {
                 log.Add("canceled. another instance of inventory_" + InventoryName + " running.");

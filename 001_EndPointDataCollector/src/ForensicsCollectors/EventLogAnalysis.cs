@@ -69,7 +69,7 @@ namespace ForensicsCollectors
             string type = jo.ItemOfPropertyName("forensics_type");
             log.Add(type + " started");
 
-            var mutex = new Mutex(false, type);
+            using var mutex = new HeldMutex(type);
             if (!mutex.WaitOne(TimeSpan.FromMilliseconds(1)))
             {
                 log.Add("canceled. another instance of " + type + " running.");

@@ -38,7 +38,7 @@ namespace IisSecurityAssessment
 
             // Create mutex to avoid running same process multiple times
             string mutexName = "forensics_security_control_assesment";
-            Mutex mutex = null;
+            HeldMutex mutex = null;
 
             try
             {
@@ -46,7 +46,7 @@ namespace IisSecurityAssessment
 
                 logger.Add("SecurityControlAssesment started");
 
-                mutex = new Mutex(false, mutexName);
+                mutex = new HeldMutex(mutexName);
 
                 bool hasOwnership = mutex.WaitOne(100);
                 if (!hasOwnership)

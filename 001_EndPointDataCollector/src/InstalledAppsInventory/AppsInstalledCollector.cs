@@ -29,7 +29,7 @@ namespace InstalledAppsInventory
 
             // singleton execution
             string mutex_name = @"forensics_inventory_apps_installed";
-            var running_mutex = new Mutex(false, mutex_name);
+            using var running_mutex = new HeldMutex(mutex_name);
             // Named mutexes are shared across processes, so a second run waits only 1 ms and then
             // returns false without collecting.
             if (!running_mutex.WaitOne(1))

@@ -42,12 +42,12 @@ namespace LU08bmVfygEZYg4xy9C
             bool result = false;
 
             string mutexName = "forensics_file_analysis";
-            Mutex mutex = new Mutex(false, mutexName);
+            HeldMutex mutex = new HeldMutex(mutexName);
 
             try
             {
-                // The mutex is never released, only disposed in the finally block, and the call
-                // returns false whenever the config or directory is missing.
+                // The mutex is let go in the finally block, and the call returns false whenever
+                // the config or directory is missing.
                 if (!mutex.WaitOne(1000, false))
                 {
                     Logger.fqqPKUOnu2("canceled. another instance of fileanalysis running.");

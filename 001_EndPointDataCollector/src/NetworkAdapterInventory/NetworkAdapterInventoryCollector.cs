@@ -32,7 +32,7 @@ namespace NetworkAdapterInventory
             // time. WaitOne(1) waits just 1 ms, so a second run gives up almost at once and
             // returns false instead of the usual true.
             string mutexId = @"forensics_inventory_network_adapters";
-            var mutex = new Mutex(false, mutexId);
+            using var mutex = new HeldMutex(mutexId);
             if (!mutex.WaitOne(1))
             {
                 log.Add("Canceled. Another instance of inventory_network_adapters running.");

@@ -43,12 +43,13 @@ namespace NetworkAdapterTracking
 			string reasonExternalIp = "Different External IP";
 			string reasonDns = "Different DNS";
 			string reasonSensitiveType = "Sensitive Adaptor Type";
+			HeldMutex instanceMutex = null;
 			try
 			{
 				output["backend_set_device_blocked"] = false;
 				output["logs"] = new JArray();
 				string mutexName = "forensics_network_adapter_activity_analysis";
-				Mutex instanceMutex = new Mutex(false, mutexName);
+				instanceMutex = new HeldMutex(mutexName);
 				bool acquired = instanceMutex.WaitOne(1);
 				if (!acquired)
 				{
@@ -567,6 +568,10 @@ namespace NetworkAdapterTracking
 			{
 				log.RvOn0lpjB(ex);
 				log.Add("error: " + ex.Message);
+			}
+			finally
+			{
+				instanceMutex?.Dispose();
 			}
 			string osSerial = null;
 			try

@@ -65,6 +65,7 @@ namespace NetworkAdapterTracking
             // bool.TryParse leaves false when the value is missing or not a boolean.
             bool.TryParse(data?["from_agent"]?.ToString()?.ToLower()?.Trim(), out fromAgent);
             string resultsUrl = data?["results_url"]?.ToString();
+            HeldMutex mutex = null;
 
             try
             {
@@ -76,7 +77,7 @@ namespace NetworkAdapterTracking
                 {
                     // check mutex
                     string mutexName = "forensics_network_adapter_activity_analysis";
-                    System.Threading.Mutex mutex = new System.Threading.Mutex(false, mutexName);
+                    mutex = new HeldMutex(mutexName);
                     // WaitOne(1) waits only one millisecond, so a second run gives up at once
                     // instead of queueing behind the first. The name has no Global\ prefix, so it
                     // is shared only within the same session.
@@ -714,6 +715,10 @@ namespace NetworkAdapterTracking
             {
                 this.logger.AddException(ex);
                 this.logger.Add("error: " + ex.Message + (ex.InnerException != null ? "\n\tinner message: " + ex.InnerException.Message : "") + "\n\tstack trace: " + ex.StackTrace);
+            }
+            finally
+            {
+                mutex?.Dispose();
             }
 
             // get serialnumber

@@ -34,7 +34,7 @@ namespace NetworkAdapters
             List<InventoryNetworkAdaptersEntry> entries = new List<InventoryNetworkAdaptersEntry>();
             List<string> entryGuids = new List<string>();
             string mutexName = "forensics_inventory_network_adapters";
-            Mutex mutex = new Mutex(false, mutexName);
+            using HeldMutex mutex = new HeldMutex(mutexName);
             // The mutex is named, so it is shared system-wide. Waiting only 1 ms means a second
             // run returns false at once instead of queuing behind the first.
             if (!mutex.WaitOne(1))

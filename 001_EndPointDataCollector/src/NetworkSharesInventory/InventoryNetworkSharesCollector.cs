@@ -32,7 +32,7 @@ namespace NetworkSharesInventory
             List<string> guids = new List<string>();
 
             string semaforeName = "forensics_inventory_network_shares";
-            Mutex m = new Mutex(false, semaforeName);
+            using HeldMutex m = new HeldMutex(semaforeName);
             if (!m.WaitOne(1))
             {
                 logger.Add("Canceled. Another instance of inventory_network_shares running.");

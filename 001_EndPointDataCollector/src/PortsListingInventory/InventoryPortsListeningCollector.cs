@@ -28,7 +28,7 @@ namespace PortsListingInventory
 
             string mutexId = "forensics_inventory_ports_listening";
 
-            var createdNew = new System.Threading.Mutex(false, mutexId);
+            using var createdNew = new HeldMutex(mutexId);
             if (!createdNew.WaitOne(1))
             {
                 log.Add("Canceled. Another instance of inventory_ports_listening running.");

@@ -33,7 +33,7 @@ namespace Qf21daywBCjEPBbhTcv
             {
                 // A named mutex keeps two collection passes from overlapping, whether in this
                 // process or another on the same machine.
-                using (Mutex mutex = new Mutex(false, "endpoint_security_software"))
+                using (HeldMutex mutex = new HeldMutex("endpoint_security_software"))
                 {
                     // Waits at most one second; if the lock is still taken, this pass is skipped
                     // rather than queued.

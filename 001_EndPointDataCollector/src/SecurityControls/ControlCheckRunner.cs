@@ -25,7 +25,7 @@ namespace SecurityControls
 				await Task.FromResult<bool>(false);
 				this.logger.Add("SecurityControlChecks started");
 				string name = "forensics_security_control_benchmark";
-				Mutex mutex = new Mutex(false, name);
+				using HeldMutex mutex = new HeldMutex(name);
 				if (!mutex.WaitOne(100))
 				{
 					this.logger.Add("canceled. another instance of SecurityControlChecks running.");

@@ -29,7 +29,7 @@ namespace ThorCollection {
             var isFinished = false;
 
             var mutexId = "forensics_thor_analysis";
-            var mutex = new Mutex(false, mutexId);
+            var mutex = new HeldMutex(mutexId);
             try {
                 if (!mutex.WaitOne(1000, false)) {
                     this.logger.Add("canceled. another instance of thorcollector running.");

@@ -51,7 +51,7 @@ namespace UserLoginActivity
             string lock_mutex_name = "forensics_user_login_activity";
             // The named mutex lets only one collector run at a time across processes; a second one
             // waits up to one second and then quits.
-            using (Mutex lock_mutex = new Mutex(false, lock_mutex_name))
+            using (HeldMutex lock_mutex = new HeldMutex(lock_mutex_name))
             {
                 //Validate if another instance is running
                 if (!lock_mutex.WaitOne(1000, false))

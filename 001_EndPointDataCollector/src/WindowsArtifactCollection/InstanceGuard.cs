@@ -3,8 +3,8 @@ using System.Threading;
 namespace WindowsArtifactCollection
 {
     /// <summary>
-    /// Lets one generic-artifacts run at a time collect in this process: the named mutex is never
-    /// released, so a second run in the same process could otherwise enter it again.
+    /// Lets one generic-artifacts run at a time collect in this process; a second one waits for
+    /// the first to finish.
     /// </summary>
     static class InstanceGuard
     {

@@ -53,12 +53,11 @@ namespace WindowsArtifactCollection
             logger = f;
             logger.Add("[" + name + "] started");
             bool r = await Task.FromResult(true);
-            Mutex mutex = new Mutex(false, mutexName);
+            HeldMutex mutex = new HeldMutex(mutexName);
             try
             {
                 // A 100 ms wait means a concurrent run is declined rather than queued. The mutex
-                // is never released here, only disposed, so a second call in the same process can
-                // still re-enter it.
+                // is let go in the finally block.
                 if (!mutex.WaitOne(100))
                 {
                     logger.Add("[" + name + "] canceled. another instance of " + name + " running.");

@@ -25,9 +25,9 @@ namespace WindowsLastUpdateTracking
             bool result = false;
             string mutexName = "forensics_windows_last_update_tracking";
             // The named mutex is visible to other processes, so two copies of this task cannot run
-            // at once even when they are in separate processes. It is disposed in the finally
+            // at once even when they are in separate processes. It is let go in the finally
             // block below.
-            Mutex mutex = new Mutex(false, mutexName);
+            HeldMutex mutex = new HeldMutex(mutexName);
             try
             {
                 // Waits at most one second for the mutex. If it is not acquired, the caller gets

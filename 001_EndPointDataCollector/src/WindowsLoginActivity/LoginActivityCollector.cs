@@ -37,7 +37,7 @@ namespace WindowsLoginActivity
 
             bool collectionSuccessful = false;
             string mutexName = "forensics_user_login_activity";
-            Mutex mutex = new Mutex(false, mutexName);
+            HeldMutex mutex = new HeldMutex(mutexName);
             try
             {
                 if (!mutex.WaitOne(1000, false))

@@ -23,7 +23,7 @@ namespace WindowsUpdateTracking
             bool ret = false;
 
             const string mutexId = "forensics_windows_last_update_tracking";
-            using (var m = new Mutex(false, mutexId))
+            using (var m = new HeldMutex(mutexId))
             {
                 // The named mutex lets only one run at a time on the machine. A run that cannot
                 // get it within one second stops and returns false without collecting anything.

@@ -36,7 +36,7 @@ namespace App.ComputerInventory
             // The mutex is named, so only one run of this collector can hold it at a time. Holding
             // it is what stops a second run from starting while one is active.
             string mutexId = string.Format("forensics_{0}", "inventory_computer_analysis");
-            var mutex = new Mutex(false, mutexId);
+            using var mutex = new HeldMutex(mutexId);
             // A 1 ms timeout makes a concurrent run give up almost at once instead of queueing
             // behind the active one.
             if (!mutex.WaitOne(TimeSpan.FromMilliseconds(1)))

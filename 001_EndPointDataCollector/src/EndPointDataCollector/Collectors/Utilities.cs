@@ -60,7 +60,7 @@ namespace NetworkSharesInventory
             bool result = true;
 
             // check if previous instance running
-            var mutex = new Mutex(false, mutex_name);
+            using var mutex = new HeldMutex(mutex_name);
             // Waits only 1 ms, so an overlapping run gives up at once and returns false.
             if (!mutex.WaitOne(1))
             {

@@ -32,7 +32,7 @@ internal class IisAnalysis : AnalysisTaskBase {
 
 		bool retVal = false;
 		string mutName = "forensics_iis_analysis";
-		Mutex mut = new Mutex(false, mutName);
+		HeldMutex mut = new HeldMutex(mutName);
 		try {
 			// A named mutex keeps only one run per machine; a second caller waits one second and
 			// then gives up with false rather than queuing.

@@ -23,7 +23,8 @@ namespace ForensicsCollector.Collectors
 
         public async Task<object> CollectAsync(JObject jo, Log log)
         {
-            if (!JobResults.Begin(log, "active_directory_collection", "active_directory_collection")) return false;
+            using var running = JobResults.Begin(log, "active_directory_collection", "active_directory_collection");
+            if (running == null) return false;
             var entries = new JArray();
             try
             {

@@ -29,7 +29,8 @@ namespace ForensicsCollector.Collectors
 
         public async Task<object> CollectAsync(JObject jo, Log log)
         {
-            if (!JobResults.Begin(log, "autoruns_deep", "forensics_autoruns_deep")) return false;
+            using var running = JobResults.Begin(log, "autoruns_deep", "forensics_autoruns_deep");
+            if (running == null) return false;
             var entries = new List<AutorunsEntry>();
 
             // Run and RunOnce values of the machine and of each loaded user hive.

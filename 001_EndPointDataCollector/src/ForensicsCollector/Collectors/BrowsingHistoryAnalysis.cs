@@ -25,7 +25,8 @@ namespace ForensicsCollector.Collectors
 
         public async Task<object> AnalyzeAsync(JObject jo, Log log)
         {
-            if (!JobResults.Begin(log, "browsing_history_analysis", "forensics_browsing_history_analysis")) return false;
+            using var running = JobResults.Begin(log, "browsing_history_analysis", "forensics_browsing_history_analysis");
+            if (running == null) return false;
             var state = JobResults.LoadState(StateName);
             var entries = new JArray();
             foreach (var profile in JobResults.Profiles())

@@ -21,7 +21,8 @@ namespace ForensicsCollector.Collectors
 
         public async Task<object> TrackAsync(JObject jo, Log log)
         {
-            if (!JobResults.Begin(log, "file_activity_tracking", "forensics_windows_file_activity_tracking")) return false;
+            using var running = JobResults.Begin(log, "file_activity_tracking", "forensics_windows_file_activity_tracking");
+            if (running == null) return false;
             var state = JobResults.LoadState(StateName);
             var entries = new JArray();
             foreach (var folder in ConfigReader.I6xKopW1b3(jo["folders"]).Select(f => Environment.ExpandEnvironmentVariables(f.ToString())))

@@ -21,20 +21,21 @@ namespace ForensicsCollector.Collectors
     /// </summary>
     static class JobResults
     {
-        static Mutex held;
-
-        /// <summary>Logs the start and takes the job's machine-wide mutex; false when another run holds it.</summary>
-        public static bool Begin(Log log, string name, string mutexName)
+        /// <summary>
+        /// Logs the start and takes the job's machine-wide mutex, which the job lets go by disposing
+        /// it when it ends; null when another run holds it.
+        /// </summary>
+        public static HeldMutex Begin(Log log, string name, string mutexName)
         {
             log.Add(name + " started");
-            held = new Mutex(false, mutexName);
+            var held = new HeldMutex(mutexName);
             if (!held.WaitOne(TimeSpan.FromMilliseconds(1)))
             {
                 log.Add("canceled. another instance of " + name + " running.");
-                return false;
+                return null;
             }
             log.Add("started collecting");
-            return true;
+            return held;
         }
 
         /// <summary>A new entry with the common fields; entry_guid hashes asset_guid and the given parts.</summary>

@@ -19,7 +19,8 @@ namespace ForensicsCollector.Collectors
 
         public async Task<object> AnalyzeAsync(JObject jo, Log log)
         {
-            if (!JobResults.Begin(log, "macro_analysis", "forensics_macro_analysis")) return false;
+            using var running = JobResults.Begin(log, "macro_analysis", "forensics_macro_analysis");
+            if (running == null) return false;
             var profiles = JobResults.Profiles().ToDictionary(p => p.Key, p => p.Value, StringComparer.OrdinalIgnoreCase);
             var entries = new JArray();
             foreach (var sid in Registry.Users.GetSubKeyNames())

@@ -13,7 +13,8 @@ namespace ForensicsCollector.Collectors
 
         public async Task<object> CollectAsync(JObject jo, Log log)
         {
-            if (!JobResults.Begin(log, "inventory_windows_packages", "windows_packages")) return false;
+            using var running = JobResults.Begin(log, "inventory_windows_packages", "windows_packages");
+            if (running == null) return false;
             var packages = JobResults.RunPowerShell("Get-AppxPackage -AllUsers | Select-Object Name,PackageFullName,Version,Publisher,Architecture,InstallLocation,SignatureKind,IsFramework | ConvertTo-Json", log);
             if (packages == null) return false;
             var entries = new JArray();

@@ -17,7 +17,8 @@ namespace ForensicsCollector.Collectors
 
         public async Task<object> RunAsync(JObject jo, Log log)
         {
-            if (!JobResults.Begin(log, "windows_updater", "windows_updater")) return false;
+            using var running = JobResults.Begin(log, "windows_updater", "windows_updater");
+            if (running == null) return false;
             var entries = new JArray();
             try
             {

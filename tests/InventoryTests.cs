@@ -119,6 +119,33 @@ namespace EndPointThreatAnalysis.Tests
             }
         }
 
+        [Theory]
+        [InlineData("forensics_inventory_computer_analysis")]
+        [InlineData("forensics_inventory_network_adapters")]
+        [InlineData("forensics_inventory_network_shares")]
+        public void InventoryWithoutIpAddressIsSavedAndSentWithoutAHost(string type)
+        {
+            var machine = new JObject
+            {
+                { "wmi", new JObject { { "root\\CIMV2", new JObject {
+                    { "Win32_ComputerSystem", new JArray { new JObject { { "Name", "WS-1" } } } },
+                    { "Win32_NetworkAdapterConfiguration", new JArray { new JObject { { "IPEnabled", true }, { "IPAddress", new JArray("10.0.0.5") }, { "InterfaceIndex", 12 }, { "MACAddress", "00:11:22:33:44:55" } } } },
+                } } } },
+                { "smb_shares", new JArray { new JObject { { "Name", "Projects" }, { "Path", "D:\\Projects" } } } },
+                { "smb_share_access", new JArray { new JObject { { "Name", "Projects" }, { "AccountName", "Everyone" }, { "AccessControlType", 0 }, { "AccessRight", 2 } } } }
+            };
+            using (var h = new Harness(machine))
+            {
+                var job = h.InventoryJob(type);
+                job.Remove("ip_address");
+                Assert.Equal(0, h.Run(job));
+                Assert.Single(h.Saved(type)["entries"]);
+                var body = (JObject)Assert.Single(h.Requests)["body"];
+                Assert.Equal(JTokenType.Null, body["host"].Type);
+                Assert.Single(Harness.SentEntries(body));
+            }
+        }
+
         [Fact]
         public void NetworkSharesListEveryAccessEntryOfEachShare()
         {

@@ -164,7 +164,7 @@ namespace NetworkAdapterInventory
             JObject collectionResult = new JObject();
             collectionResult.Add("value", encoded);
             collectionResult.Add("device_id", jo["asset_guid"].ToString());
-            collectionResult.Add("host", jo?["ip_address"].ToString());
+            collectionResult.Add("host", jo["ip_address"]?.ToString());
             collectionResult.Add("inventory", "network_adapters");
             collectionResult.Add("broker_callback_url", ConfigReader.GetString(jo, "broker_callback_url"));
 

@@ -191,7 +191,7 @@ namespace NetworkAdapters
             JObject payload = new JObject();
             payload.Add("value", encoded);
             payload.Add("device_id", request["asset_guid"].ToString());
-            payload.Add("host", request?["ip_address"].ToString());
+            payload.Add("host", request["ip_address"]?.ToString());
             payload.Add("inventory", "network_adapters");
             payload.Add("broker_callback_url", JsonArgs.VhAutJltvH(request, "broker_callback_url"));
             string resultsPath = JsonArgs.VhAutJltvH(request, "results_path");

@@ -190,7 +190,7 @@ namespace NetworkSharesInventory
             var dbJson = new JObject();
             dbJson.Add("value", encodedResults);
             dbJson.Add("device_id", jo["asset_guid"].ToString());
-            dbJson.Add("host", jo?["ip_address"].ToString());
+            dbJson.Add("host", jo["ip_address"]?.ToString());
             dbJson.Add("inventory", "network_shares");
 
             dbJson.Add("broker_callback_url", SettingsReader.GetStringKeyValue(jo, "broker_callback_url"));

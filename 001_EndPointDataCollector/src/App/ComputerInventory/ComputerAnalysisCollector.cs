@@ -289,7 +289,7 @@ namespace App.ComputerInventory
             JObject compressed_data = new JObject();
             compressed_data.Add("value", data_json_compressed);
             compressed_data.Add("device_id", jo["asset_guid"].ToString());
-            compressed_data.Add("host", jo?["ip_address"].ToString());
+            compressed_data.Add("host", jo["ip_address"]?.ToString());
             compressed_data.Add("inventory", "computer_analysis");
             compressed_data.Add("broker_callback_url", JsonFieldReader.JString(jo, "broker_callback_url"));
             string results_path = JsonFieldReader.JString(jo, "results_path");

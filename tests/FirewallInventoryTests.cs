@@ -23,6 +23,7 @@ namespace EndPointThreatAnalysis.Tests
                 { "wmi", new JObject { { "root\\SecurityCenter2", new JObject { { "FirewallProduct", new JArray {
                     Product("Contoso Firewall", 397568),   // 0x61100: running, up to date
                     Product("Fabrikam Shield", 393488),    // 0x60110: off, out of date
+                    Product("Tailspin Guard", 0),          // no state: off
                     Product("", 397568),                   // no name: skipped
                 } } } } } }
             };
@@ -38,13 +39,16 @@ namespace EndPointThreatAnalysis.Tests
                 Assert.Equal(0, h.Run(job));
 
                 var entries = (JArray)JObject.Parse(File.ReadAllText(results))["entries"];
-                Assert.Equal(2, entries.Count);
+                Assert.Equal(3, entries.Count);
                 var contoso = entries.Single(e => (string)e["display_name"] == "Contoso Firewall");
                 Assert.Equal(1, (int)contoso["running_state"]);
                 Assert.Equal(1, (int)contoso["health_status"]);
                 var fabrikam = entries.Single(e => (string)e["display_name"] == "Fabrikam Shield");
                 Assert.Equal(0, (int)fabrikam["running_state"]);
                 Assert.Equal(0, (int)fabrikam["update_state"]);
+                var tailspin = entries.Single(e => (string)e["display_name"] == "Tailspin Guard");
+                Assert.Equal(0, (int)tailspin["running_state"]);
+                Assert.Equal(0, (int)tailspin["health_status"]);
 
                 var post = Assert.Single(h.Requests);
                 Assert.Equal("/api/results", (string)post["path"]);
@@ -52,8 +56,8 @@ namespace EndPointThreatAnalysis.Tests
                 Assert.Equal("security_center_firewall", (string)body["inventory"]);
                 Assert.Equal("dev-1", (string)body["device_id"]);
                 var sent = JArray.Parse(Encoding.UTF8.GetString(Convert.FromBase64String((string)body["value"])));
-                Assert.Equal(2, sent.Count);
-                Assert.Contains("collected entries: 2", Harness.Log("forensics_inventory_security_center_firewall"));
+                Assert.Equal(3, sent.Count);
+                Assert.Contains("collected entries: 3", Harness.Log("forensics_inventory_security_center_firewall"));
             }
         }
 

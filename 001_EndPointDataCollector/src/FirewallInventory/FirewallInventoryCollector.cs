@@ -80,9 +80,10 @@ namespace FirewallInventory
                         string state = null;
                         try
                         {
-                            // A non-numeric or missing productState is logged and leaves state
-                            // null, which keeps the three flags at 0 without dropping the entry.
-                            state = Convert.ToInt32(entry.state).ToString("X");
+                            // A non-numeric productState is logged and leaves state null, which
+                            // keeps the three flags at 0 without dropping the entry; a missing one
+                            // reads as 0.
+                            state = Convert.ToInt32(entry.state).ToString("X5");
                         }
                         catch (Exception e)
                         {
@@ -95,11 +96,10 @@ namespace FirewallInventory
                         if (!state.IsEmptyOrNull())
                         {
                             entry.running_state = 0;
-                            // productState is formatted as uppercase hex with no padding, so for a
-                            // six-digit value such as 397568 (hex 61100) the characters at index
-                            // 1-2 ("11") hold the running state; "10" or "11" count as running. A
-                            // value of fewer than five hex digits makes Substring throw here, and
-                            // nothing in this method catches it.
+                            // productState is formatted as uppercase hex padded to five digits, so
+                            // for a value such as 397568 (hex 61100) the characters at index 1-2
+                            // ("11") hold the running state; "10" or "11" count as running. A
+                            // smaller value such as 0 becomes "00000" and keeps the same places.
                             if (state.Substring(1, 2) == "10" || state.Substring(1, 2) == "11")
                             {
                                 entry.running_state = 1;

@@ -66,6 +66,14 @@ namespace EndPointThreatAnalysis.Tests
                 Assert.Empty(h.Requests);
                 Assert.Equal(2, ((JArray)h.Saved("forensics_inventory_apps_installed")["entries"]).Count);
                 Assert.Contains("Setting results_url not found. Data sending skipped", Harness.Log("EndPointThreatAnalysis"));
+
+                // The next run takes these plain entries as its baseline and saves the change.
+                var m = h.Machine;
+                ((JObject)m["registry"]).Remove(Uninstall + "{B}");
+                File.WriteAllText(h.MachinePath, m.ToString());
+                Assert.Equal(0, h.Run(job));
+                var change = Assert.Single(JArray.Parse(File.ReadAllText(Path.Combine(h.ProgramData, "results", "Inventory_Apps_Installed_Tracking.txt"))));
+                Assert.Equal("Software Uninstalled Fabrikam Viewer", change["change_type"] + " " + change["artifact_property"]);
             }
         }
 

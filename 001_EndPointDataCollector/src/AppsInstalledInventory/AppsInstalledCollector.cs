@@ -153,8 +153,9 @@ namespace AppsInstalledInventory
 				{
 					JObject jobject = JObject.Parse(File.ReadAllText(path2));
 					// The stored "value" is Base64 of UTF-8 JSON, matching how text4 is built
-					// below; any parse failure leaves source as an empty array.
-					source = JArray.Parse(Encoding.UTF8.GetString(Convert.FromBase64String(jobject["value"]?.ToString())));
+					// below; a run without from_agent stored the plain "entries" array instead.
+					// Any parse failure leaves source as an empty array.
+					source = ((jobject["value"] == null) ? ((JArray)jobject["entries"]) : JArray.Parse(Encoding.UTF8.GetString(Convert.FromBase64String(jobject["value"]?.ToString()))));
 				}
 				catch (Exception ex)
 				{
@@ -228,8 +229,8 @@ namespace AppsInstalledInventory
 							ex2.StackTrace
 						}));
 					}
-					// In agent mode the file holds the Base64 envelope, the format the baseline
-					// read expects next run; otherwise it holds plain entries.
+					// In agent mode the file holds the Base64 envelope; otherwise it holds plain
+					// entries. The baseline read takes either form next run.
 					if (result2)
 					{
 						jobject4 = jobject2;

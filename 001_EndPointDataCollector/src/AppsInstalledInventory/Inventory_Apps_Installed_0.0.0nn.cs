@@ -135,7 +135,7 @@ namespace AppsInstalledInventory
 
             this.logger.Add(String.Format("Collected entries: {0}", entries.Count));
 
-            string resultsPath = ConfigReader.TryGetValueAsString(jo, "results_path");
+            string resultsPath = Environment.ExpandEnvironmentVariables(ConfigReader.TryGetValueAsString(jo, "results_path") ?? "");
             string resultsUrl = ConfigReader.TryGetValueAsString(jo, "results_url");
             string jsonResults = JsonConvert.SerializeObject(entries, Newtonsoft.Json.Formatting.None);
 
@@ -146,8 +146,9 @@ namespace AppsInstalledInventory
                 {
                     JObject oldStateJSON = JObject.Parse(File.ReadAllText(resultsPath));
                     // The previous run stores its entries as a Base64 string of UTF-8 JSON under
-                    // "value", so it has to be decoded in that order before it can be compared.
-                    oldResultsJArray = JArray.Parse(Encoding.UTF8.GetString(Convert.FromBase64String(oldStateJSON["value"]?.ToString())));
+                    // "value", so it has to be decoded in that order before it can be compared; a
+                    // run not from the agent stored the plain "entries" array instead.
+                    oldResultsJArray = oldStateJSON["value"] == null ? (JArray)oldStateJSON["entries"] : JArray.Parse(Encoding.UTF8.GetString(Convert.FromBase64String(oldStateJSON["value"]?.ToString())));
                 }
                 catch (Exception ex)
                 {
@@ -201,9 +202,8 @@ namespace AppsInstalledInventory
             JObject results = new JObject();
             results.Add("value", resultsEncoded);
             results.Add("device_id", jo["asset_guid"].ToString());
-            // The null-conditional applies only to jo; a missing "ip_address" key still throws
-            // here, as does a missing "asset_guid" above.
-            results.Add("host", jo?["ip_address"].ToString());
+            // A missing "ip_address" key leaves host null; a missing "asset_guid" throws above.
+            results.Add("host", jo["ip_address"]?.ToString());
             results.Add("inventory", "apps_installed");
             results.Add("broker_callback_url", ConfigReader.TryGetValueAsString(jo, "broker_callback_url"));
 
@@ -226,8 +226,8 @@ namespace AppsInstalledInventory
                         this.logger.Add("Saving error: " + ex.Message + (ex.InnerException != null ? "\n\tinner message: " + ex.InnerException.Message : "") + "\n\tstack trace: " + ex.StackTrace);
                     }
                     // When called from the agent, the full results object with the Base64 "value"
-                    // is saved, which matches what the parsing of old results expects; otherwise
-                    // only the readable "entries" array is written.
+                    // is saved; otherwise only the readable "entries" array is written. The parsing
+                    // of old results reads either.
                     if (isFromAgent)
                     {
                         resultsForSaving = results;

@@ -48,7 +48,7 @@ namespace NetworkSharesInventory
 
             // GETTING SMB SHARES
 
-            PowerShell ps = PowerShell.Create(RunspaceMode.NewRunspace);
+            using PowerShell ps = PowerShell.Create(RunspaceMode.NewRunspace);
             ps.AddCommand("Invoke-Command");
             ps.AddParameter("ScriptBlock", ScriptBlock.Create(@"$(ConvertTo-Json -InputObject @(Get-SMBshare | Select-Object Name,Path,Description));"));
 
@@ -85,7 +85,7 @@ namespace NetworkSharesInventory
                 try
                 {
                     //Get SMB Share Access
-                    PowerShell ps2 = PowerShell.Create(RunspaceMode.NewRunspace);
+                    using PowerShell ps2 = PowerShell.Create(RunspaceMode.NewRunspace);
                     ps2.AddCommand("Invoke-Command");
                     ps2.AddParameter("ScriptBlock", ScriptBlock.Create(@"param($shareName) Get-SmbShareAccess -Name $shareName | Select-Object Name,ScopeName,AccountName,AccessControlType,AccessRight| ConvertTo-Json"));
                     ps2.AddParameter("ArgumentList", new object[] { share["Name"]?.ToString() });
@@ -103,7 +103,7 @@ namespace NetworkSharesInventory
                             errorString += error.Exception.Message + "\n";
                         }
                         logger.Add($@"Script error: ""{errorString}"".");
-                        return false;
+                        continue;
                     }
 
                     if (result.Count > 0)   //if any results were found

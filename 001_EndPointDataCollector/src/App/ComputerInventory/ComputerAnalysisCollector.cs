@@ -118,7 +118,7 @@ namespace App.ComputerInventory
             int? bitlocker_status = null;
             try
             {
-                PowerShell ps = PowerShell.Create(RunspaceMode.NewRunspace);
+                using PowerShell ps = PowerShell.Create(RunspaceMode.NewRunspace);
                 ps.AddCommand("Invoke-Command");
                 ps.AddParameter("ScriptBlock", ScriptBlock.Create("$(Get-BitLockerVolume);"));
                 foreach (PSObject PSResult in ps.Invoke().ToList())

@@ -78,8 +78,9 @@ namespace NetworkSharesInventory
             ps.AddCommand("Invoke-Command");
 
             // Share list is serialized to JSON inside PowerShell so it can be parsed with
-            // Newtonsoft instead of reading PSObject properties.
-            ps.AddParameter("ScriptBlock", ScriptBlock.Create("$(Get-SMBshare | Select-Object Name,Path,Description | ConvertTo-Json);"));
+            // Newtonsoft instead of reading PSObject properties; as an array even for one share
+            // or none.
+            ps.AddParameter("ScriptBlock", ScriptBlock.Create("$(ConvertTo-Json -InputObject @(Get-SMBshare | Select-Object Name,Path,Description));"));
 
             // ConvertTo-Json may come back as several output objects; they are concatenated below.
             var output = ps.Invoke().ToList();
@@ -99,6 +100,7 @@ namespace NetworkSharesInventory
 
                 logger.Add("script error: \"" + error + "\".");
 
+                ps.Dispose();
                 // Any PowerShell error aborts the whole collection, so nothing is saved or posted.
                 return false;
             }
@@ -119,8 +121,7 @@ namespace NetworkSharesInventory
             }
 
 
-            // If the share query produced no output, json stays null and parsing throws outside
-            // any try, ending the method with an exception.
+            ps.Dispose();
             foreach (JObject netshare in JArray.Parse(json))
             {
                 try
@@ -152,9 +153,9 @@ namespace NetworkSharesInventory
 
                         logger.Add("script error: \"" + error + "\".");
 
-                        // An access-query error on one share ends the whole run, unlike parse
-                        // errors, which are only logged.
-                        return false;
+                        // An access-query error on one share skips that share, as parse
+                        // errors do.
+                        continue;
                     }
                     else
                     {
@@ -242,6 +243,10 @@ namespace NetworkSharesInventory
                 {
                     logger.AddException(ex);
                     logger.Add("error: " + ex.Message + (ex.InnerException != null ? "\n\tinner message: " + ex.InnerException.Message : "") + "\n\tstack trace: " + ex.StackTrace);
+                }
+                finally
+                {
+                    ps.Dispose();
                 }
             }
 

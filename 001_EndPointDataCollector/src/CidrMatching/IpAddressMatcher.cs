@@ -27,14 +27,18 @@ namespace CidrMatching
             if ((addressOrCidr.Contains("/")))
             {
                 string[] values = addressOrCidr.Trim().Split('/');
-                Int32 i = BitConverter.ToInt32(address.GetAddressBytes(), 0);
-                Int32 j = BitConverter.ToInt32(IPAddress.Parse(values[0]).GetAddressBytes(), 0);
+                byte[] i = address.GetAddressBytes();
+                byte[] j = IPAddress.Parse(values[0]).GetAddressBytes();
                 Int32 prefixLength = Int32.Parse(values[1]);
-                // C# uses only the low five bits of a shift count, so /0 would shift by 0 and give
-                // an all-ones mask. For /24, -1 << 8 is 0xFFFFFF00, swapped to network order to
-                // match the raw address bytes.
-                Int32 k = prefixLength == 0 ? 0 : IPAddress.HostToNetworkOrder(-1 << (32 - prefixLength));
-                flag = ((i & k) == (j & k));
+                // Every byte of the address is compared under its part of the prefix: all eight
+                // bits inside it, the leading bits in the byte where it ends, none after it. For
+                // /20 the third byte's mask is 0xF0. Addresses of two families never match.
+                flag = (i.Length == j.Length);
+                for (Int32 b = 0; flag && b < i.Length; b++)
+                {
+                    Int32 k = (0xFF00 >> Math.Min(Math.Max(prefixLength - 8 * b, 0), 8)) & 0xFF;
+                    flag = ((i[b] & k) == (j[b] & k));
+                }
             }
             else
                 flag = (address.ToString() == addressOrCidr);

@@ -207,8 +207,7 @@ namespace EndpointHardwareAnalysis
                             {
                                 // No output means no device reports a ConfigManagerErrorCode, so
                                 // problem_devices stays empty. A single problem device produces
-                                // one object from ConvertTo-Json, which fails to parse as an array
-                                // and is also recorded as empty.
+                                // one object from ConvertTo-Json, which is read as a list of one.
                                 if (temp_result["result"] != null)
                                 {
                                     JToken parsed_result = JToken.Parse(temp_result["result"].ToString());

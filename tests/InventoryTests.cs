@@ -66,6 +66,14 @@ namespace EndPointThreatAnalysis.Tests
                 Assert.Empty(h.Requests);
                 Assert.Equal(2, ((JArray)h.Saved("forensics_inventory_apps_installed")["entries"]).Count);
                 Assert.Contains("Setting results_url not found. Data sending skipped", Harness.Log("EndPointThreatAnalysis"));
+
+                // The next run takes these plain entries as its baseline and saves the change.
+                var m = h.Machine;
+                ((JObject)m["registry"]).Remove(Uninstall + "{B}");
+                File.WriteAllText(h.MachinePath, m.ToString());
+                Assert.Equal(0, h.Run(job));
+                var change = Assert.Single(JArray.Parse(File.ReadAllText(Path.Combine(h.ProgramData, "results", "Inventory_Apps_Installed_Tracking.txt"))));
+                Assert.Equal("Software Uninstalled Fabrikam Viewer", change["change_type"] + " " + change["artifact_property"]);
             }
         }
 
@@ -116,6 +124,33 @@ namespace EndPointThreatAnalysis.Tests
                 Assert.NotEqual((string)sent[0]["entry_guid"], (string)sent[1]["entry_guid"]);
                 // The agent's run saves the envelope it sends.
                 Assert.Equal("network_adapters", (string)h.Saved("forensics_inventory_network_adapters")["inventory"]);
+            }
+        }
+
+        [Theory]
+        [InlineData("forensics_inventory_computer_analysis")]
+        [InlineData("forensics_inventory_network_adapters")]
+        [InlineData("forensics_inventory_network_shares")]
+        public void InventoryWithoutIpAddressIsSavedAndSentWithoutAHost(string type)
+        {
+            var machine = new JObject
+            {
+                { "wmi", new JObject { { "root\\CIMV2", new JObject {
+                    { "Win32_ComputerSystem", new JArray { new JObject { { "Name", "WS-1" } } } },
+                    { "Win32_NetworkAdapterConfiguration", new JArray { new JObject { { "IPEnabled", true }, { "IPAddress", new JArray("10.0.0.5") }, { "InterfaceIndex", 12 }, { "MACAddress", "00:11:22:33:44:55" } } } },
+                } } } },
+                { "smb_shares", new JArray { new JObject { { "Name", "Projects" }, { "Path", "D:\\Projects" } } } },
+                { "smb_share_access", new JArray { new JObject { { "Name", "Projects" }, { "AccountName", "Everyone" }, { "AccessControlType", 0 }, { "AccessRight", 2 } } } }
+            };
+            using (var h = new Harness(machine))
+            {
+                var job = h.InventoryJob(type);
+                job.Remove("ip_address");
+                Assert.Equal(0, h.Run(job));
+                Assert.Single(h.Saved(type)["entries"]);
+                var body = (JObject)Assert.Single(h.Requests)["body"];
+                Assert.Equal(JTokenType.Null, body["host"].Type);
+                Assert.Single(Harness.SentEntries(body));
             }
         }
 

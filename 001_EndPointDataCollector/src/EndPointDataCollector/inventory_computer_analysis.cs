@@ -101,7 +101,7 @@ namespace EndPointDataCollector
             try
             {
                 // A new runspace gives the BitLocker query a PowerShell session of its own.
-                PowerShell PowerShellInstance = PowerShell.Create(RunspaceMode.NewRunspace);
+                using PowerShell PowerShellInstance = PowerShell.Create(RunspaceMode.NewRunspace);
                 PowerShellInstance.AddCommand("Invoke-Command");
                 PowerShellInstance.AddParameter("ScriptBlock", ScriptBlock.Create("$(Get-BitLockerVolume);"));
                 Collection<PSObject> PSOutput = PowerShellInstance.Invoke();

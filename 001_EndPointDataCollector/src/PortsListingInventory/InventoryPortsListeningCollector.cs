@@ -51,7 +51,7 @@ namespace PortsListingInventory
 
             // detect listening ports
             List<string> _listening = new List<string>();
-            PowerShell ps = PowerShell.Create(RunspaceMode.NewRunspace);
+            using PowerShell ps = PowerShell.Create(RunspaceMode.NewRunspace);
             ps.AddCommand("Invoke-Command")
               .AddParameter("ScriptBlock", ScriptBlock.Create($@"$_x = $(chcp 437); $(netstat -aon);"));
 

@@ -56,6 +56,9 @@ namespace EndPointThreatAnalysis.Tests
             return path;
         }
 
+        /// <summary>Variables set for the program's runs over the ones below (a time zone, another programdata).</summary>
+        public readonly Dictionary<string, string> Env = new Dictionary<string, string>();
+
         /// <summary>The program's last run, while it runs.</summary>
         public Process Program;
 
@@ -76,6 +79,7 @@ namespace EndPointThreatAnalysis.Tests
             string root = RepoRoot;
             psi.Environment["PATH"] = Path.Combine(root, "stubs", "bin") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH");
             psi.Environment["PSModulePath"] = Path.Combine(root, "stubs", "WindowsHost", "Modules");
+            foreach (var v in Env) psi.Environment[v.Key] = v.Value;
             using (var p = Process.Start(psi))
             {
                 Program = p;

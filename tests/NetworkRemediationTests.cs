@@ -70,6 +70,22 @@ namespace EndPointThreatAnalysis.Tests
         }
 
         [Fact]
+        public void TrackingBlocksButKeepsTheHostsFileWhenItsSettingsFolderIsMissing()
+        {
+            using (var h = new Harness(Harness.NetworkMachine(), MyIp))
+            {
+                h.UseWindowsFolder();
+                // No settings folder under %programdata%: the hosts file's backup can't be written.
+                h.Env["programdata"] = Path.Combine(h.Dir, "absent", "programdata");
+                var policy = JObject.Parse(@"{ 'permitted_dns_servers': ['192.168.1.0/24'], 'monitor_dns_server_ip_address': 'true', 'block_by_other_dns_server': 'true',
+                    'dns_servers_when_blocked': ['10.0.0.53'], 'dns_server_exclusions': ['10.0.0.10 agent.acme.local'] }");
+                Assert.Equal(0, h.Run(TrackingJob(h, policy)));
+                Assert.Equal(new[] { "10.0.0.53" }, h.Dns.Select(d => (string)d));
+                Assert.Equal("127.0.0.1 localhost\n", File.ReadAllText(h.HostsFile));
+            }
+        }
+
+        [Fact]
         public void TrackingLeavesAPermittedAdapterAloneAndStopsWithoutAPolicy()
         {
             using (var h = new Harness(Harness.NetworkMachine(), MyIp))

@@ -955,13 +955,18 @@ namespace NetworkAdapterTracking
             {
                 // The new hosts content is built from the backup, not from the current hosts file.
                 // Repeated runs therefore replace earlier exclusion lines instead of stacking them
-                // again.
+                // again. Without a backup the hosts file is left as it is, since writing would
+                // drop its content.
                 var hostsBackupPath = System.Environment.ExpandEnvironmentVariables(@"%programdata%\forensics\tools\settings\hosts_backup.txt");
 
                 string backup_data = "";
                 if (File.Exists(hostsBackupPath))
                 {
                     backup_data = File.ReadAllText(hostsBackupPath);
+                }
+                else
+                {
+                    return;
                 }
 
                 StringBuilder new_hosts = new StringBuilder();

@@ -68,7 +68,11 @@ namespace EndPointThreatAnalysis.Tests
                 Assert.True((bool)health["quick_scan_performed"]);
                 Assert.Equal(new[] { "RealTimeProtectionEnabled" }, health["enabled_modules"].ToObject<string[]>());
                 Assert.Equal("asset-1", (string)health["asset_guid"]);
-                var analyzer = JObject.Parse(File.ReadAllText(Path.Combine(h.ProgramData, "results", "defender.json")));
+                // The results file keeps both entries of the pass: the health entry, then the analyzer's.
+                var saved = JArray.Parse(File.ReadAllText(Path.Combine(h.ProgramData, "results", "defender.json")));
+                Assert.Equal(2, saved.Count);
+                Assert.True((bool)saved[0]["quick_scan_performed"]);
+                var analyzer = (JObject)saved[1];
                 Assert.True((bool)analyzer["analyzer_executed"]);
                 Assert.Equal("errors", (string)analyzer["result"]);
                 Assert.Contains("Defender for Endpoint sensor service (sense) is stopped", analyzer["errors"].ToObject<string[]>());

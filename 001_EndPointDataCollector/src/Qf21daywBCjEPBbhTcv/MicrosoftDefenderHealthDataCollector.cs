@@ -17,6 +17,8 @@ namespace Qf21daywBCjEPBbhTcv
     class MicrosoftDefenderHealthDataCollector : CollectorBase
     {
         MicrosoftDefenderSettings setting;
+        // The entries this pass saved: the results file holds them all.
+        JArray savedEntries = new JArray();
 
         public override Task<object> VjkYVBqIJs(JObject config, string configPath) => Collect(config);
 
@@ -211,9 +213,10 @@ namespace Qf21daywBCjEPBbhTcv
                 Logger.LogFileWriter("SendMicrosoftDefenderHealthResults -> Saving entries...");
                 var storeAt = new FileInfo(setting.ResultsPath);
                 // Creates the parent folder so the write below does not fail on a fresh machine;
-                // the analyzer send writes to the same path and overwrites this file.
+                // the analyzer send writes to the same path, adding its entry to this one.
                 storeAt.Directory.Create();
-                File.WriteAllText(setting.ResultsPath, JsonConvert.SerializeObject(entryData, Formatting.Indented));
+                savedEntries.Add(entryData);
+                File.WriteAllText(setting.ResultsPath, JsonConvert.SerializeObject(savedEntries, Formatting.Indented));
                 Logger.LogFileWriter("SendMicrosoftDefenderHealthResults -> Saved defender entry.");
             }
             catch (Exception ex)
@@ -283,9 +286,10 @@ namespace Qf21daywBCjEPBbhTcv
                 Logger.LogFileWriter("SendMDEClientAnalyzerResults -> Saving entries...");
                 var storeAt = new FileInfo(setting.ResultsPath);
                 storeAt.Directory.Create();
-                // Overwrites the health entry saved earlier in the same pass, because both sends
-                // use the same results path.
-                File.WriteAllText(setting.ResultsPath, JsonConvert.SerializeObject(entryData, Formatting.Indented));
+                // Both sends use the same results path, so the health entry saved earlier in the
+                // same pass is written again beside this one.
+                savedEntries.Add(entryData);
+                File.WriteAllText(setting.ResultsPath, JsonConvert.SerializeObject(savedEntries, Formatting.Indented));
                 Logger.LogFileWriter("SendMDEClientAnalyzerResults -> Saved analyzer entry.");
             }
             catch (Exception ex)

@@ -151,7 +151,7 @@ namespace EndPointThreatAnalysis.Tests
                 Assert.Equal(0, h.Run(LoginJob(h, "alice")));
                 Assert.Equal(new[] { "Machine Locked alice" }, Activities(h));
                 Assert.Equal(4, (int)ReadJson(statePath)["State"]);
-                Assert.Equal("Machine Locked", (string)ReadJson(Path.Combine(h.ProgramData, "results", "login.json"))["activity_type"]);
+                Assert.Equal("Machine Locked", (string)ReadJson(Path.Combine(h.ProgramData, "results", "login.json")).Single()["activity_type"]);
             }
         }
 
@@ -168,6 +168,21 @@ namespace EndPointThreatAnalysis.Tests
 
                 Assert.Equal(0, h.Run(LoginJob(h, "carol")));
                 Assert.Equal(new[] { "User Logoff bob", "User Login carol" }, Activities(h).Skip(4));
+            }
+        }
+
+        [Fact]
+        public void AUserSwitchWithNoLogoffOrShutdownLoggedIsSavedWholeAndDatedNow()
+        {
+            using (var h = new Harness(LoginMachine()))
+            {
+                Assert.Equal(0, h.Run(LoginJob(h, "alice")));
+                DateTime before = DateTime.UtcNow.AddSeconds(-1);
+                Assert.Equal(0, h.Run(LoginJob(h, "bob")));
+                Assert.Equal(new[] { "User Logoff alice", "User Login bob" }, Activities(h));
+                var saved = (JArray)ReadJson(Path.Combine(h.ProgramData, "results", "login.json"));
+                Assert.Equal(new[] { "User Logoff alice", "User Login bob" }, saved.Select(e => e["activity_type"] + " " + e["username"]));
+                Assert.All(saved, e => Assert.True(DateTime.Parse((string)e["activity_time"]).ToUniversalTime() >= before));
             }
         }
 

@@ -29,6 +29,8 @@ namespace UserLoginActivity
         private string ip_address;
         private bool from_agent;
         private string settings_path;
+        // The entries this run sent: the results file holds them all.
+        private JArray saved_entries = new JArray();
 
         public static ulong GetTickCount64() => (ulong)Environment.TickCount64;
 
@@ -234,8 +236,9 @@ namespace UserLoginActivity
                         pc_state.Username = old_pc_state.Username;
                         pc_state.State = ComputerStateType.User_Logoff;
                         // The logoff time comes from the event log only while a user is signed in
-                        // or logonui is running; otherwise the current time is used.
-                        pc_state.StateChangeTime = is_machine_locked || logonui_process_running ? security_historical_data.LastUserInitiatedLogoutTime > DateTime.MinValue ? security_historical_data.LastUserInitiatedLogoutTime : security_historical_data.LastShutdownTime : DateTime.Now;
+                        // or logonui is running; otherwise, or when the log holds neither a logoff
+                        // nor a shutdown, the current time is used.
+                        pc_state.StateChangeTime = is_machine_locked || logonui_process_running ? security_historical_data.LastUserInitiatedLogoutTime > DateTime.MinValue ? security_historical_data.LastUserInitiatedLogoutTime : security_historical_data.LastShutdownTime > DateTime.MinValue ? security_historical_data.LastShutdownTime : DateTime.Now : DateTime.Now;
                         await SendData(pc_state);
 
                         pc_state.Username = username;
@@ -253,7 +256,7 @@ namespace UserLoginActivity
                         {
                             pc_state.Username = old_pc_state.Username;
                             pc_state.State = ComputerStateType.User_Logoff;
-                            pc_state.StateChangeTime = is_machine_locked || logonui_process_running ? security_historical_data.LastUserInitiatedLogoutTime > DateTime.MinValue ? security_historical_data.LastUserInitiatedLogoutTime : security_historical_data.LastShutdownTime : DateTime.Now;
+                            pc_state.StateChangeTime = is_machine_locked || logonui_process_running ? security_historical_data.LastUserInitiatedLogoutTime > DateTime.MinValue ? security_historical_data.LastUserInitiatedLogoutTime : security_historical_data.LastShutdownTime > DateTime.MinValue ? security_historical_data.LastShutdownTime : DateTime.Now : DateTime.Now;
                             await SendData(pc_state);
 
                             is_state_notified = true;
@@ -704,9 +707,10 @@ namespace UserLoginActivity
                     {
                         FileInfo results_fileinfo = new FileInfo(results_path);
                         results_fileinfo.Directory.Create();
-                        // The file is overwritten on every send, so after a run it holds only the
-                        // last entry sent.
-                        File.WriteAllText(results_path, data.ToString(Formatting.Indented));
+                        // The file is written again on every send, so after a run it holds every
+                        // entry the run sent.
+                        saved_entries.Add(data);
+                        File.WriteAllText(results_path, saved_entries.ToString(Formatting.Indented));
                         log.Add("SendData -> Saved entry.");
                     }
                     catch (Exception e)

@@ -28,6 +28,8 @@ namespace WindowsLoginActivity
         bool fromAgent;
 
         string stateFilePath;
+        // The entries this run sent: the results file holds them all.
+        JArray savedEntries = new JArray();
 
 
         public async Task<object> CollectLoginActivityAsync(JObject request, Log logger)
@@ -138,7 +140,7 @@ namespace WindowsLoginActivity
                         //this was not a reboot, a user must have logged out and logged back in
                         system_activity_dates.Username = last_computer_state.Username;
                         system_activity_dates.State = ComputerStateType.User_Logoff;
-                        system_activity_dates.StateChangeTime = last_system_activity_dates.LastUserInitiatedLogoutTime > DateTime.MinValue ? last_system_activity_dates.LastUserInitiatedLogoutTime : last_system_activity_dates.LastShutdownTime;
+                        system_activity_dates.StateChangeTime = last_system_activity_dates.LastUserInitiatedLogoutTime > DateTime.MinValue ? last_system_activity_dates.LastUserInitiatedLogoutTime : last_system_activity_dates.LastShutdownTime > DateTime.MinValue ? last_system_activity_dates.LastShutdownTime : DateTime.Now;
                         await SendData(system_activity_dates);
 
                         //logon
@@ -472,7 +474,8 @@ namespace WindowsLoginActivity
                     {
                         FileInfo fileInfo = new FileInfo(resultsPath);
                         fileInfo.Directory.Create(); // If the directory already exists, this method does nothing.
-                        File.WriteAllText(resultsPath, jsonObjDataToSend.ToString(Formatting.Indented));
+                        savedEntries.Add(jsonObjDataToSend);
+                        File.WriteAllText(resultsPath, savedEntries.ToString(Formatting.Indented));
                         log.Add($"SendData -> Saved entry.");
                     }
                     catch (Exception ex)

@@ -221,6 +221,14 @@ namespace EndPointThreatAnalysis.Tests
                 Assert.Equal("thor-lite", (string)Assert.Single(h.Requests)["body"]["download_url"]);
                 Assert.False(File.Exists(results));
                 Assert.Contains("cannot find json results file", Harness.Log("forensics_thor_analysis"));
+
+                // Entries an earlier run failed to send are sent again first; with the server out
+                // of reach they stay to be sent later.
+                string failed = Path.Combine(h.Dir, "apps", "thor", "output", "failed_entries.json");
+                File.WriteAllText(failed, new JArray { new JObject { { "rule", "Webshell" }, { "file_path", "/srv/www/up.php" } } }.ToString());
+                job["results_url"] = "http://127.0.0.1:1/api/results";
+                Assert.Equal(0, h.Run(job, 180));
+                Assert.Equal("/srv/www/up.php", (string)Assert.Single(JArray.Parse(File.ReadAllText(failed)))["file_path"]);
             }
         }
     }

@@ -620,7 +620,9 @@ namespace ThorCollection {
                     var tempOutputRootDirectories = Directory.GetDirectories(temp_output_root_folder);
                     foreach (var tempOutputRootDirectory in tempOutputRootDirectories)
                     {
-                        if (string.Equals(tempOutputRootDirectory, this.temp_output_folder, StringComparison.OrdinalIgnoreCase)) {
+                        // The folder a still running scan writes to stays: its results are read below.
+                        if (string.Equals(tempOutputRootDirectory, this.temp_output_folder, StringComparison.OrdinalIgnoreCase) ||
+                            string.Equals(tempOutputRootDirectory, possible_thor_dir, StringComparison.OrdinalIgnoreCase)) {
                             continue;
                         }
 
@@ -1291,7 +1293,10 @@ namespace ThorCollection {
                             apiParams.Add("hostname", System.Environment.MachineName);
 
                             try {
-                                await ForensicsCollector.APIClient.POST(results_url, apiParams);
+                                // A post that fails answers null: its entries are kept as failed ones.
+                                if (await ForensicsCollector.APIClient.POST(results_url, apiParams) == null) {
+                                    throw new Exception("sending entries failed");
+                                }
 
                                 this.logger.Add(String.Format("sent entries: {0}", eachData.Count));
                             }
@@ -1316,7 +1321,10 @@ namespace ThorCollection {
                             apiParams.Add("broker_callback_url",  jo["broker_callback_url"]);
 
                             try {
-                                await ForensicsCollector.APIClient.POST(results_url, apiParams);
+                                // A post that fails answers null: its entries are kept as failed ones.
+                                if (await ForensicsCollector.APIClient.POST(results_url, apiParams) == null) {
+                                    throw new Exception("sending entries failed");
+                                }
 
                                 this.logger.Add(String.Format("sent entries: {0}", eachData.Count));
                             }
@@ -1339,6 +1347,11 @@ namespace ThorCollection {
                     if (failedEntries.Count > 0) {
                         try {
                             var failedEntriesFile = Path.Combine(Directory.GetParent(this.temp_output_folder).FullName, "failed_entries.json");
+                            // Entries of earlier runs that are still unsent stay in the file beside
+                            // this run's; a retry of them writes back only the ones that failed again.
+                            if (!is_failed_entries && File.Exists(failedEntriesFile)) {
+                                failedEntries.InsertRange(0, JsonConvert.DeserializeObject<List<JObject>>(File.ReadAllText(failedEntriesFile)));
+                            }
                             var failedEntriesFileContent = JsonConvert.SerializeObject(failedEntries, Newtonsoft.Json.Formatting.None);
                             File.WriteAllText(failedEntriesFile, failedEntriesFileContent);
                         }

@@ -80,6 +80,7 @@ namespace EndPointThreatAnalysis.Tests
                 string managed = Path.Combine(h.Dir, "modules", "rewrite.dll");
                 Directory.CreateDirectory(Path.GetDirectoryName(managed));
                 File.Copy(typeof(JObject).Assembly.Location, managed);
+                File.SetLastWriteTimeUtc(managed, new DateTime(2026, 3, 1, 12, 0, 0, DateTimeKind.Utc));
                 string native = h.WriteFile("modules/cachuri.dll", "MZ native module");
                 h.WriteFile("System32/inetsrv/config/applicationHost.config",
                     $"<configuration><globalModules><add name=\"UriCache\" image=\"{native}\" /><add name=\"Rewrite\" image=\"{managed}\" />" +
@@ -95,6 +96,8 @@ namespace EndPointThreatAnalysis.Tests
                 machineWithSignature["file_signatures"] = new JObject { { managed, new JObject {
                     { "signer", "Contoso Ltd" }, { "signing_date", "2026-03-12T17:04:00" }, { "sha256", FileHasherSha256(managed) } } } };
                 File.WriteAllText(h.MachinePath, machineWithSignature.ToString());
+                // A host east of UTC: its local times are written in UTC.
+                h.Env["TZ"] = "Asia/Tokyo";
                 Assert.Equal(0, h.RunFrom(system, job));
 
                 var entries = JArray.Parse(File.ReadAllText(results));
@@ -107,7 +110,9 @@ namespace EndPointThreatAnalysis.Tests
                 Assert.Equal(new FileInfo(managed).Length.ToString(), (string)rewrite["file_size"]);
                 Assert.Equal(1, (int)rewrite["is_signed"]);
                 Assert.Equal("Contoso Ltd", (string)rewrite["signature"]);
-                Assert.Equal(new DateTime(2026, 3, 12, 17, 4, 0), ((DateTime)rewrite["signed_date"]).ToUniversalTime());
+                Assert.Equal(new DateTime(2026, 3, 1, 12, 0, 0), ((DateTime)rewrite["file_modified"]).ToUniversalTime());
+                // sigcheck prints the signing date in local time: 17:04 in Tokyo.
+                Assert.Equal(new DateTime(2026, 3, 12, 8, 4, 0), ((DateTime)rewrite["signed_date"]).ToUniversalTime());
                 // An unsigned module is reported too, without a signing date.
                 var unsigned = Entry(entries, "file_path", native);
                 Assert.Equal(0, (int)unsigned["is_signed"]);

@@ -119,9 +119,8 @@ internal class IisAnalysis : AnalysisTaskBase {
 						entry.Add("product_version", sigcheckInfo["Prod version"]?.ToString());
 						entry.Add("is_signed", sigcheckInfo["Verified"]?.ToString() == "Signed" ? 1 : 0);
 						// An unsigned file's signing date is "n/a": it gets no date. The value is
-						// assumed local yet written with a literal Z suffix, so the zone is not
-						// converted.
-						entry.Add("signed_date", DateTime.TryParseExact(sigcheckInfo["Signing date"]?.ToString(), p, cultureInfo, DateTimeStyles.AssumeLocal, out DateTime signedDate) ? signedDate.ToString("yyyy-MM-ddTHH:mm:ss.fffZ") : null);
+						// assumed local and converted to UTC for its Z suffix.
+						entry.Add("signed_date", DateTime.TryParseExact(sigcheckInfo["Signing date"]?.ToString(), p, cultureInfo, DateTimeStyles.AssumeLocal, out DateTime signedDate) ? signedDate.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffZ") : null);
 						entry.Add("signature", sigcheckInfo["Signature"]?.ToString());
 						entry.Add("signature_status", sigcheckInfo["Signature Status"]?.ToString() == "Valid" ? 1 : 0);
 						// An entropy value that fails to parse is recorded as 0 rather than
@@ -281,12 +280,12 @@ internal class IisAnalysis : AnalysisTaskBase {
 			// Basic date information
 			property = file.Properties.GetProperty(SystemProperties.System.DateCreated);
 			// The shell date is turned into text and parsed again with the current culture, then
-			// written with a Z suffix without conversion to UTC.
-			result.Add("file_created", property != null && property.ValueAsObject != null ? DateTime.Parse(property.ValueAsObject.ToString()).ToString("yyyy-MM-ddTHH:mm:ss.fffZ") : "");
+			// converted from local time to UTC and written with a Z suffix.
+			result.Add("file_created", property != null && property.ValueAsObject != null ? DateTime.Parse(property.ValueAsObject.ToString()).ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffZ") : "");
 			property = file.Properties.GetProperty(SystemProperties.System.DateAccessed);
-			result.Add("file_accessed", property != null && property.ValueAsObject != null ? DateTime.Parse(property.ValueAsObject.ToString()).ToString("yyyy-MM-ddTHH:mm:ss.fffZ") : "");
+			result.Add("file_accessed", property != null && property.ValueAsObject != null ? DateTime.Parse(property.ValueAsObject.ToString()).ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffZ") : "");
 			property = file.Properties.GetProperty(SystemProperties.System.DateModified);
-			result.Add("file_modified", property != null && property.ValueAsObject != null ? DateTime.Parse(property.ValueAsObject.ToString()).ToString("yyyy-MM-ddTHH:mm:ss.fffZ") : "");
+			result.Add("file_modified", property != null && property.ValueAsObject != null ? DateTime.Parse(property.ValueAsObject.ToString()).ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffZ") : "");
 			property = file.Properties.GetProperty(SystemProperties.System.Size);
 			result.Add("file_size", property != null && property.ValueAsObject != null ? property.ValueAsObject.ToString() : "");
 			property = file.Properties.GetProperty(SystemProperties.System.Document.LastAuthor);

@@ -570,7 +570,7 @@ namespace IisSecurityAssessment
                 logger.Add("script to run: \"" + command + "\"");
 
 
-                PowerShell powerShell = PowerShell.Create(RunspaceMode.NewRunspace);
+                using PowerShell powerShell = PowerShell.Create(RunspaceMode.NewRunspace);
 
                 if (usePowershell)
                 {

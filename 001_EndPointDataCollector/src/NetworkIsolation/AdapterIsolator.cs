@@ -746,7 +746,7 @@ namespace NetworkIsolation
                 var script = "$res=$null; $err=$null; try{$res = $(Remove-NetRoute -DestinationPrefix \"" + Destination + "\" -AddressFamily IPv4 -Confirm:$false -PolicyStore All);}catch{ $err=$_.ToString(); };";
                 removeRouteScripts.AppendLine(script);
 
-                PowerShell shell = PowerShell.Create(RunspaceMode.NewRunspace);
+                using PowerShell shell = PowerShell.Create(RunspaceMode.NewRunspace);
                 shell.AddCommand("Remove-NetRoute");
                 shell.AddParameter("DestinationPrefix", Destination);
                 shell.AddParameter("AddressFamily", "IPv4");
@@ -770,7 +770,7 @@ namespace NetworkIsolation
                 var script = "$res=$null; $err=$null; try{$res = $(New-NetRoute -DestinationPrefix \"" + Destination + "\" -InterfaceIndex "+ InterfaceIndex + " -AddressFamily IPv4 -NextHop " + NextHop + " -Confirm:$false);}catch{ $err=$_.ToString(); }";
                 addRouteScripts.AppendLine(script);
 
-                PowerShell shell = PowerShell.Create(RunspaceMode.NewRunspace);
+                using PowerShell shell = PowerShell.Create(RunspaceMode.NewRunspace);
                 shell.AddCommand("New-NetRoute");
                 shell.AddParameter("DestinationPrefix", Destination);
                 shell.AddParameter("InterfaceIndex", InterfaceIndex);
@@ -795,7 +795,7 @@ namespace NetworkIsolation
             {
                 var script = "$res=$null; $err=$null; try{$res = $(ipconfig /renew);}catch{ $err=$_.ToString(); }";
 
-                PowerShell shell = PowerShell.Create(RunspaceMode.NewRunspace);
+                using PowerShell shell = PowerShell.Create(RunspaceMode.NewRunspace);
                 shell.AddCommand("Invoke-Command");
                 shell.AddParameter("ScriptBlock", ScriptBlock.Create(script));
                 shell.Invoke().Cast<PSObject>().ToList();

@@ -432,7 +432,7 @@ namespace UserLoginActivity
 
             try
             {
-                PowerShell ps = PowerShell.Create(RunspaceMode.NewRunspace);
+                using PowerShell ps = PowerShell.Create(RunspaceMode.NewRunspace);
 
                 ps.AddCommand("Invoke-Command");
                 ps.AddParameter("ScriptBlock", ScriptBlock.Create("(Get-CimInstance -ClassName Win32_ComputerSystem).Username"));

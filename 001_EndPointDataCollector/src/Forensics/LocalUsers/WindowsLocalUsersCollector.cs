@@ -67,7 +67,7 @@ namespace Forensics.LocalUsers
                     return false;
                 }
 
-                var ps = PowerShell.Create(RunspaceMode.NewRunspace);
+                using var ps = PowerShell.Create(RunspaceMode.NewRunspace);
                 ps.AddCommand("Invoke-Command");
                 ps.AddParameter("ScriptBlock", ScriptBlock.Create(script));
 

@@ -61,7 +61,7 @@ namespace Forensics.WindowsLocalUsers
                     return false;
                 }
 
-                var ps = PowerShell.Create(RunspaceMode.NewRunspace);
+                using var ps = PowerShell.Create(RunspaceMode.NewRunspace);
                 ps.AddCommand("Invoke-Command");
                 ps.AddParameter("ScriptBlock", ScriptBlock.Create(psScript));
                 var result = ps.Invoke().Cast<PSObject>().ToList();

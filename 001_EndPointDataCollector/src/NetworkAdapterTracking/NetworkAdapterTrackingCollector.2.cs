@@ -770,6 +770,11 @@ namespace NetworkAdapterTracking
 				{
 					backupText = File.ReadAllText(backupPath);
 				}
+				else
+				{
+					// Without a backup the hosts file is left as it is, since writing would drop its content.
+					return;
+				}
 				StringBuilder hostsBuilder = new StringBuilder();
 				hostsBuilder.AppendLine(backupText);
 				hostsBuilder.AppendLine();

@@ -37,11 +37,12 @@ namespace EndPointThreatAnalysis.Tests
                         { "wait_interval_ms", 0 }, { "entry_guid", "pol-1" }, { "name", "web root" },
                         { "calculate_entropy", "1" }, { "enable_investigation", "1" }, { "enable_content_analysis_all_files", "0" },
                         { "enable_content_analysis_updated_files", "0" }, { "get_content_for_risky_files", "0" },
-                        { "content_analysis_file_types_json", new JArray(".php", ".html") }, { "investigated_functions_json", new JArray("mail") } } } } }
+                        { "content_analysis_file_types_json", new JArray(".php", ".html") }, { "investigated_functions_json", new JArray("mail", "exec(") } } } } }
                 };
                 Assert.Equal(0, h.Run(job));
 
                 var entries = JArray.Parse(File.ReadAllText(results));
+                // The function name holding a parenthesis is looked for as written: no file is lost over it.
                 Assert.Equal(5, entries.Count);
                 // Only wsa rates the upload a web shell: NeoPI's high-risk signatures don't match it.
                 Assert.Equal(3, (int)Entry(entries, "file_path", upload)["file_risk_detected"]);

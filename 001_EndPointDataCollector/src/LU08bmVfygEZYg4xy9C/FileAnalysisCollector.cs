@@ -258,11 +258,10 @@ namespace LU08bmVfygEZYg4xy9C
                                 // field, not as nested arrays.
                                 fileEntry.Add("file_url_list", urlList.ToString());
 
-                                // Each configured function name is inserted into the pattern as
-                                // is, so a name holding regex metacharacters changes what is
-                                // matched. Null or empty names are skipped.
+                                // Each configured function name is matched literally as a whole
+                                // word. Null or empty names are skipped.
                                 bool hasInvestigatedFunction = investigatedFunctions.Any(f =>
-                                    !string.IsNullOrEmpty(f) && Regex.IsMatch(content, "\\b" + f + "\\b",
+                                    !string.IsNullOrEmpty(f) && Regex.IsMatch(content, "\\b" + Regex.Escape(f) + "\\b",
                                         RegexOptions.IgnoreCase | RegexOptions.Multiline | RegexOptions.CultureInvariant));
 
                                 bool hasRiskyFunction = Regex.IsMatch(content,

@@ -69,6 +69,45 @@ namespace EndPointThreatAnalysis.Tests
         }
 
         [Fact]
+        public void FileAnalysisOfAPolicyWithoutListsGivesUtcDatesAndAnalysesAFileEditedSinceTheLastScan()
+        {
+            using (var h = new Harness(new JObject()))
+            {
+                h.Env["TZ"] = "Asia/Tokyo";
+                string notes = h.WriteFile("docs/notes.txt", "notes");
+                string plan = h.WriteFile("docs/plan.txt", "plan");
+                // Windows keeps a file's creation date when it is edited: the description gives it.
+                File.WriteAllText(h.MachinePath, new JObject { { "shell_properties", new JObject {
+                    { notes, new JObject { { "System.DateCreated", "2026-01-05T08:00:00Z" } } } } } }.ToString());
+                string results = Path.Combine(h.Dir, "files.json");
+                // The policy turns on the analysis of updated files and gives no other flag and no list.
+                var job = new JObject
+                {
+                    { "forensics_type", "forensics_file_analysis" }, { "results_path", results },
+                    { "policy", new JObject { { "config", new JObject {
+                        { "directory", Path.Combine(h.Dir, "docs") }, { "wait_interval_ms", 0 }, { "entry_guid", "pol-2" }, { "name", "docs" },
+                        { "enable_investigation", "1" }, { "enable_content_analysis_updated_files", "1" } } } } }
+                };
+                Assert.Equal(0, h.Run(job));
+
+                var entries = Newtonsoft.Json.JsonConvert.DeserializeObject<JArray>(File.ReadAllText(results),
+                    new Newtonsoft.Json.JsonSerializerSettings { DateParseHandling = Newtonsoft.Json.DateParseHandling.None });
+                Assert.Equal(2, entries.Count);
+                Assert.Equal(File.GetLastWriteTimeUtc(plan).ToString("yyyy-MM-ddTHH:mm:ss") + ".000Z", (string)Entry(entries, "file_path", plan)["file_modified"]);
+                Assert.Equal("2026-01-05T08:00:00.000Z", (string)Entry(entries, "file_path", notes)["file_created"]);
+
+                System.Threading.Thread.Sleep(1100);
+                File.AppendAllText(notes, ", edited");
+                Assert.Equal(0, h.Run(job));
+                entries = JArray.Parse(File.ReadAllText(results));
+                Assert.Equal(1, (int)Entry(entries, "file_path", notes)["file_state"]);
+                Assert.NotNull(Entry(entries, "file_path", notes)["tags"]);
+                Assert.Equal(2, (int)Entry(entries, "file_path", plan)["file_state"]);
+                Assert.Null(Entry(entries, "file_path", plan)["tags"]);
+            }
+        }
+
+        [Fact]
         public void IisAnalysisReportsTheModulesOfApplicationHostConfig()
         {
             var machine = new JObject { { "services", new JArray { new JObject { { "name", "W3SVC" }, { "status", "Running" } } } } };

@@ -59,6 +59,9 @@ namespace EndPointThreatAnalysis.Tests
         /// <summary>The program's last run, while it runs.</summary>
         public Process Program;
 
+        /// <summary>Further environment variables of the program's runs, e.g. the machine's time zone (TZ).</summary>
+        public readonly Dictionary<string, string> Env = new Dictionary<string, string>();
+
         /// <summary>The program runs in a session of its own (setsid), so a kill it sends to its process group reaches none of the test's.</summary>
         public int RunArgs(string[] args, int timeoutSeconds = 120, string workingFolder = null)
         {
@@ -76,6 +79,7 @@ namespace EndPointThreatAnalysis.Tests
             string root = RepoRoot;
             psi.Environment["PATH"] = Path.Combine(root, "stubs", "bin") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH");
             psi.Environment["PSModulePath"] = Path.Combine(root, "stubs", "WindowsHost", "Modules");
+            foreach (var e in Env) psi.Environment[e.Key] = e.Value;
             using (var p = Process.Start(psi))
             {
                 Program = p;

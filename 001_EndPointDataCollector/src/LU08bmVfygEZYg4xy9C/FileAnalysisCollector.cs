@@ -76,9 +76,9 @@ namespace LU08bmVfygEZYg4xy9C
                 }
 
                 // create file type list from policy
-                string[] fileTypes = config["file_types_json"]?.ToObject<string[]>();
-                string[] excludedDirectories = config["excluded_directory_list_json"]?.ToObject<string[]>();
-                string[] excludedFileTypes = config["excluded_file_types_json"]?.ToObject<string[]>();
+                string[] fileTypes = config["file_types_json"]?.ToObject<string[]>() ?? new string[0];
+                string[] excludedDirectories = config["excluded_directory_list_json"]?.ToObject<string[]>() ?? new string[0];
+                string[] excludedFileTypes = config["excluded_file_types_json"]?.ToObject<string[]>() ?? new string[0];
 
                 //create function to filter file according to the policy
                 bool isFileEligible(string file)
@@ -123,21 +123,20 @@ namespace LU08bmVfygEZYg4xy9C
 
                 string lastScanTime = GetSettingsLastScanTime(config["entry_guid"]?.ToString());
 
-                // These flags are true only for the exact string "1". A missing key makes the
-                // nullable empty, so Value throws and the scan ends.
-                bool calculateEntropy = (config["calculate_entropy"]?.ToString()?.Equals("1")).Value;
+                // These flags are true only for the exact string "1"; a missing key is false.
+                bool calculateEntropy = (config["calculate_entropy"]?.ToString()?.Equals("1")) ?? false;
 
-                bool enableInvestigation = (config["enable_investigation"]?.ToString()?.Equals("1")).Value;
+                bool enableInvestigation = (config["enable_investigation"]?.ToString()?.Equals("1")) ?? false;
 
-                bool analyzeAllFiles = (config["enable_content_analysis_all_files"]?.ToString()?.Equals("1")).Value;
+                bool analyzeAllFiles = (config["enable_content_analysis_all_files"]?.ToString()?.Equals("1")) ?? false;
 
-                bool analyzeUpdatedFiles = (config["enable_content_analysis_updated_files"]?.ToString()?.Equals("1")).Value;
+                bool analyzeUpdatedFiles = (config["enable_content_analysis_updated_files"]?.ToString()?.Equals("1")) ?? false;
 
-                bool getContentForRiskyFiles = (config["get_content_for_risky_files"]?.ToString()?.Equals("1")).Value;
+                bool getContentForRiskyFiles = (config["get_content_for_risky_files"]?.ToString()?.Equals("1")) ?? false;
 
-                string[] contentAnalysisFileTypes = config["content_analysis_file_types_json"]?.ToObject<string[]>();
+                string[] contentAnalysisFileTypes = config["content_analysis_file_types_json"]?.ToObject<string[]>() ?? new string[0];
 
-                string[] investigatedFunctions = config["investigated_functions_json"]?.ToObject<string[]>();
+                string[] investigatedFunctions = config["investigated_functions_json"]?.ToObject<string[]>() ?? new string[0];
 
                 JArray entries = new JArray();
 
@@ -469,21 +468,20 @@ namespace LU08bmVfygEZYg4xy9C
                 ShellFile shellFile = ShellFile.FromFilePath(filePath);     //requires Microsoft.WindowsAPICodePack.Shell
 
                 IShellProperty createdProperty = shellFile.Properties.GetProperty(SystemProperties.System.DateCreated);
-                // The value is parsed in local culture and written with a literal Z, without
-                // converting to UTC.
+                // The value is parsed in local culture and time, and written in UTC with a Z.
                 attributes.Add("file_created", createdProperty != null && createdProperty.ValueAsObject != null
-                    ? DateTime.Parse(createdProperty.ValueAsObject.ToString()).ToString("yyyy-MM-ddTHH:mm:ss.fffZ")
+                    ? DateTime.Parse(createdProperty.ValueAsObject.ToString()).ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffZ")
                     : "");
 
                 IShellProperty accessedProperty = shellFile.Properties.GetProperty(SystemProperties.System.DateAccessed);
                 attributes.Add("file_accessed",
                     accessedProperty != null && accessedProperty.ValueAsObject != null
-                        ? DateTime.Parse(accessedProperty.ValueAsObject.ToString()).ToString("yyyy-MM-ddTHH:mm:ss.fffZ")
+                        ? DateTime.Parse(accessedProperty.ValueAsObject.ToString()).ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffZ")
                         : "");
 
                 IShellProperty modifiedProperty = shellFile.Properties.GetProperty(SystemProperties.System.DateModified);
                 attributes.Add("file_modified", modifiedProperty != null && modifiedProperty.ValueAsObject != null
-                    ? DateTime.Parse(modifiedProperty.ValueAsObject.ToString()).ToString("yyyy-MM-ddTHH:mm:ss.fffZ")
+                    ? DateTime.Parse(modifiedProperty.ValueAsObject.ToString()).ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffZ")
                     : "");
 
                 IShellProperty sizeProperty = shellFile.Properties.GetProperty(SystemProperties.System.Size);
@@ -559,8 +557,9 @@ namespace LU08bmVfygEZYg4xy9C
 
         /// <summary>
         /// Returns 0, 1 or 2. With no last scan, 1 means the file was last modified more than the
-        /// age in days ago (default 30). Otherwise 2 means it was created before the last scan, 1
-        /// means it was modified before it, and 0 means it is newer. A parse error gives 0.
+        /// age in days ago (default 30). Otherwise 2 means it was created and last modified before
+        /// the last scan, 1 means it was modified after it though created before it, or modified
+        /// before it though created after it, and 0 means it is newer. A parse error gives 0.
         /// </summary>
         private int CalculateFileState(string lastScanTime, string fileCreated,
             string fileModified, string contentAnalysisFileAgeDays)
@@ -591,7 +590,7 @@ namespace LU08bmVfygEZYg4xy9C
 
                 if (!lastScan.HasValue)
                 {
-                    if (DateTime.Now.AddDays(-1 * fileAgeDays) > modified)
+                    if (DateTime.UtcNow.AddDays(-1 * fileAgeDays) > modified)
                     {
                         result = 1;
                     }
@@ -604,11 +603,10 @@ namespace LU08bmVfygEZYg4xy9C
                 else
                 {
 
-                    // A file created before the last scan gets 2 even if it was modified after it,
-                    // because the creation check comes first.
+                    // A file created before the last scan gets 2, or 1 when it was modified after it.
                     if (lastScan > created)
                     {
-                        result = 2;
+                        result = lastScan > modified ? 2 : 1;
                     }
                     else if (lastScan > modified)
                     {

@@ -265,6 +265,40 @@ namespace EndPointThreatAnalysis.Tests
             }
         }
 
+        [Fact]
+        public void ObjectAccessRulesUnderDesktopOrDocumentsNameTheirFileInTheUsersShellFolder()
+        {
+            using (var h = new Harness(new JObject()))
+            {
+                const string sid = "S-1-5-21-1004336348-1177238915-682003330-1001";
+                string desktop = Path.Combine(h.Dir, "OneDrive", "Desktop"), documents = Path.Combine(h.Dir, "Documents");
+                Directory.CreateDirectory(desktop);
+                Directory.CreateDirectory(documents);
+                var machine = HoneypotMachine(0);
+                machine["wmi"]["root\\CIMV2"]["Win32_UserAccount"] = new JArray { new JObject { { "Name", "alice" }, { "SID", sid } } };
+                machine["registry"] = new JObject { { "HKEY_USERS\\" + sid + "\\Software\\Microsoft\\Windows\\CurrentVersion\\Explorer\\User Shell Folders",
+                    new JObject { { "Desktop", desktop }, { "Personal", documents } } } };
+                File.WriteAllText(h.MachinePath, machine.ToString());
+                JObject Decoy(string name, string path) => new JObject
+                {
+                    { "name", name }, { "object_type", "file" }, { "object_property", path }, { "is_honeypot", true },
+                    { "enable_tracking_for", "risky_process_document_access" }, { "audit_level", 2 }
+                };
+                var job = HoneypotJob(h, Decoy("Salaries", "%userprofile%\\desktop\\Finance\\salaries.xlsx"));
+                job["logged_in_user"] = "alice";
+                ((JArray)job["policy"]["config"]["windows_object_access_rules"]).Add(Decoy("Plans", "C:\\Users\\alice\\Documents\\Plans\\q3.docx"));
+                Assert.Equal(0, h.Run(job));
+
+                // Each decoy is the named file, its subfolder kept, under the user's own folder.
+                var auditRules = (JObject)h.Machine["audit_rules"];
+                foreach (string decoy in new[] { Path.Combine(desktop, "Finance\\salaries.xlsx"), Path.Combine(documents, "Plans\\q3.docx") })
+                {
+                    Assert.True(File.Exists(decoy), decoy);
+                    Assert.NotNull(auditRules[decoy]);
+                }
+            }
+        }
+
         static JObject UsbDevice(string name, string id) => new JObject { { "Name", name }, { "PNPDeviceID", id }, { "PNPClass", "USB" }, { "ConfigManagerErrorCode", 0 } };
 
         [Fact]

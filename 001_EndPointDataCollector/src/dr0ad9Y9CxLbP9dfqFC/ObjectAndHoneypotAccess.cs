@@ -297,7 +297,7 @@ namespace dr0ad9Y9CxLbP9dfqFC
                         // A path with %userprofile% is expanded once for every profile folder
                         // listed in the registry, replacing only the first %...% token. When it
                         // also contains \Desktop or \Documents, the logged-in user's real shell
-                        // folder is added with the rest of the path with all backslashes removed.
+                        // folder is added with the rest of the path.
                         if (objectProperty.ToLower().Contains("%userprofile%"))
                         {
                             foreach (var user in GetUserDirectories())
@@ -307,11 +307,9 @@ namespace dr0ad9Y9CxLbP9dfqFC
                             string key = GetSpecialFolder(objectProperty);
                             if (!StringChecks.is_null_or_empty(key))
                             {
-                                int index_of_key = objectProperty.IndexOf(key);
-                                // Every backslash in the tail is removed, so only a single file or
-                                // folder name after the special folder keeps its meaning.
-                                // "\Desktop\a.txt" gives "a.txt".
-                                string cropped = objectProperty.Substring(index_of_key + key.Length).Replace("\\", "");
+                                int index_of_key = objectProperty.IndexOf(key, StringComparison.OrdinalIgnoreCase);
+                                // The tail keeps its subfolders: "\Desktop\a\b.txt" gives "a\b.txt".
+                                string cropped = objectProperty.Substring(index_of_key + key.Length).TrimStart('\\');
                                 if (key.Equals("\\Desktop"))
                                     objectProperties.Add(Path.Combine(ForensicsCollector.Helpers.UserInfoHelper.GetSpecificFolderForUsername(logged_in_user, "Desktop"), cropped));
                                 else if (key.Equals("\\Documents"))
@@ -324,15 +322,14 @@ namespace dr0ad9Y9CxLbP9dfqFC
                             string key = GetSpecialFolder(objectProperty);
                             if (!StringChecks.is_null_or_empty(key))
                             {
-                                int index_of_key = objectProperty.IndexOf(key);
-                                string cropped = objectProperty.Substring(index_of_key + key.Length).Replace("\\", "");
-                                // Without %userprofile%, a Desktop or Documents path is replaced
-                                // by the logged-in user's shell folder itself; the tail in cropped
-                                // is not used here.
+                                int index_of_key = objectProperty.IndexOf(key, StringComparison.OrdinalIgnoreCase);
+                                string cropped = objectProperty.Substring(index_of_key + key.Length).TrimStart('\\');
+                                // Without %userprofile%, a Desktop or Documents path is taken
+                                // under the logged-in user's shell folder.
                                 if (key.Equals("\\Desktop"))
-                                    objectProperties.Add(ForensicsCollector.Helpers.UserInfoHelper.GetSpecificFolderForUsername(logged_in_user, "Desktop"));
+                                    objectProperties.Add(Path.Combine(ForensicsCollector.Helpers.UserInfoHelper.GetSpecificFolderForUsername(logged_in_user, "Desktop"), cropped));
                                 else if (key.Equals("\\Documents"))
-                                    objectProperties.Add(ForensicsCollector.Helpers.UserInfoHelper.GetSpecificFolderForUsername(logged_in_user, "Personal"));
+                                    objectProperties.Add(Path.Combine(ForensicsCollector.Helpers.UserInfoHelper.GetSpecificFolderForUsername(logged_in_user, "Personal"), cropped));
                             }
                             else
                             {

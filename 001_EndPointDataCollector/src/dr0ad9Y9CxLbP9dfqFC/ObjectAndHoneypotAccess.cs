@@ -33,6 +33,13 @@ namespace dr0ad9Y9CxLbP9dfqFC
         /// </summary>
         SecurityIdentifier sid = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
 
+        /// <summary>
+        /// Rights a registry key is opened with to add an audit rule: reading and changing its
+        /// security, and ACCESS_SYSTEM_SECURITY (0x01000000, not named in RegistryRights) for its
+        /// audit list.
+        /// </summary>
+        RegistryRights auditKeyRights = RegistryRights.ReadPermissions | RegistryRights.ChangePermissions | (RegistryRights)0x01000000;
+
         // output variables
         string results_url = null;
         string sigcheck_exe_path = null;
@@ -999,7 +1006,7 @@ namespace dr0ad9Y9CxLbP9dfqFC
                 if (keypath.Contains("HKLM") || keypath.Contains("HKEY_LOCAL_MACHINE"))
                 {
                     using (RegistryKey rKey = Registry.LocalMachine.OpenSubKey(keypath.Replace("HKLM:", "HKEY_LOCAL_MACHINE").Replace("HKEY_LOCAL_MACHINE\\", ""),
-                    RegistryKeyPermissionCheck.ReadWriteSubTree, System.Security.AccessControl.RegistryRights.ChangePermissions))
+                    RegistryKeyPermissionCheck.ReadWriteSubTree, auditKeyRights))
                     {
                         if (rKey != null)
                         {
@@ -1021,8 +1028,8 @@ namespace dr0ad9Y9CxLbP9dfqFC
                 }
                 else if (keypath.Contains("HKCU") || keypath.Contains("HKEY_CURRENT_USER"))
                 {
-                    using (RegistryKey rKey = Registry.CurrentUser.OpenSubKey(keypath.Replace("HKCU:", "").Replace("HKEY_CURRENT_USER\\", ""),
-                    RegistryKeyPermissionCheck.ReadWriteSubTree, System.Security.AccessControl.RegistryRights.ChangePermissions))
+                    using (RegistryKey rKey = Registry.CurrentUser.OpenSubKey(keypath.Replace("HKCU:\\", "").Replace("HKEY_CURRENT_USER\\", ""),
+                    RegistryKeyPermissionCheck.ReadWriteSubTree, auditKeyRights))
                     {
                         if (rKey != null)
                         {
@@ -1045,7 +1052,7 @@ namespace dr0ad9Y9CxLbP9dfqFC
                 else if (keypath.Contains("HKU") || keypath.Contains("HKEY_USERS"))
                 {
                     using (RegistryKey rKey = Registry.Users.OpenSubKey(keypath.Replace("HKU:\\", "").Replace("HKEY_USERS\\", ""),
-                    RegistryKeyPermissionCheck.ReadWriteSubTree, System.Security.AccessControl.RegistryRights.ChangePermissions))
+                    RegistryKeyPermissionCheck.ReadWriteSubTree, auditKeyRights))
                     {
                         if (rKey != null)
                         {

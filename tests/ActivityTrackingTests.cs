@@ -299,6 +299,35 @@ namespace EndPointThreatAnalysis.Tests
             }
         }
 
+        [Fact]
+        public void ObjectAccessKeepsWhatItCouldNotSendOrAuditForTheNextRun()
+        {
+            using (var h = new Harness(new JObject()))
+            {
+                string report = Path.Combine(h.Dir, "report.docx");
+                File.WriteAllText(h.MachinePath, HoneypotMachine(0,
+                    ObjectAccess(301, DateTime.UtcNow.AddMinutes(-5), "mallory", report, 0x999999, "/usr/bin/cat", "%%4416")).ToString());
+                var rule = new JObject
+                {
+                    { "name", "Report" }, { "object_type", "file" }, { "object_property", report },
+                    { "enable_tracking_for", "risky_process_document_access" }, { "audit_level", 2 }
+                };
+                // The server can't be reached, and the file isn't there yet to be audited.
+                var job = HoneypotJob(h, rule);
+                job["results_url"] = "http://127.0.0.1:1/api/results";
+                Assert.Equal(0, h.Run(job));
+                Assert.Single(JArray.Parse(File.ReadAllText(Path.Combine(h.Dir, "to_send.json"))));
+
+                File.WriteAllText(report, "report");
+                job = HoneypotJob(h, rule);
+                job["last_exec_time"] = DateTime.UtcNow.ToString("o");
+                Assert.Equal(0, h.Run(job));
+                Assert.Equal("mallory", (string)Assert.Single(ObjectAccessEntries(h))["username"]);
+                Assert.False(File.Exists(Path.Combine(h.Dir, "to_send.json")));
+                Assert.NotNull(h.Machine["audit_rules"]?[report]);
+            }
+        }
+
         static JObject UsbDevice(string name, string id) => new JObject { { "Name", name }, { "PNPDeviceID", id }, { "PNPClass", "USB" }, { "ConfigManagerErrorCode", 0 } };
 
         [Fact]

@@ -915,26 +915,28 @@ namespace dr0ad9Y9CxLbP9dfqFC
 
                 DateTime lastCheckDate = EndPointDataCollector.Helpers.ObjectAccessHelper.GetObjectAccessLastUpdateDate(objectProperty);
                 // Audit rules per object are reapplied only when the cached date is older than
-                // seven days. The date is updated even when adding the rule failed and was only
-                // logged.
+                // seven days. The date is updated only when the rule was added, so a failed
+                // attempt is retried on the next run.
                 if ((DateTime.Now - lastCheckDate).TotalDays > 7)
                 {
                     log.Add($"EnableAuditingForObject: auditing is enabling for item: {objectProperty}.");
 
+                    bool added = false;
                     switch (objectType)
                     {
                         case "file":
-                            AddFileAuditRule(objectProperty);
+                            added = AddFileAuditRule(objectProperty);
                             break;
                         case "folder":
-                            AddFolderAuditRule(objectProperty, auditSubItems);
+                            added = AddFolderAuditRule(objectProperty, auditSubItems);
                             break;
                         case "registry":
-                            AddRegistryAuditRule(objectProperty, auditSubItems);
+                            added = AddRegistryAuditRule(objectProperty, auditSubItems);
                             break;
                     }
 
-                    EndPointDataCollector.Helpers.ObjectAccessHelper.UpdateLocalObjectAccessAuditCache(objectProperty);
+                    if (added)
+                        EndPointDataCollector.Helpers.ObjectAccessHelper.UpdateLocalObjectAccessAuditCache(objectProperty);
                 }
                 else
                 {
@@ -948,8 +950,9 @@ namespace dr0ad9Y9CxLbP9dfqFC
             }
         }
 
-        private void AddFileAuditRule(string filePath)
+        private bool AddFileAuditRule(string filePath)
         {
+            bool result = false;
             try
             {
                 FileSecurity fSecurity = new FileInfo(filePath).GetAccessControl();
@@ -962,19 +965,22 @@ namespace dr0ad9Y9CxLbP9dfqFC
                         PropagationFlags.None,
                         AuditFlags.Success | AuditFlags.Failure));
                 new FileInfo(filePath).SetAccessControl(fSecurity);
+                result = true;
             }
             catch (Exception ex)
             {
                 log.AddException(ex);
                 log.Add($"AddFileAuditRule: error: {ex.Message}" + (ex.InnerException != null ? "\n\tinner message: " + ex.InnerException.Message : "") + "\n\tstack trace: " + ex.StackTrace);
             }
+            return result;
         }
 
         /// <summary>
         /// With auditSubItems the rule is inherited by child files and folders.
         /// </summary>
-        private void AddFolderAuditRule(string folderPath, bool auditSubItems)
+        private bool AddFolderAuditRule(string folderPath, bool auditSubItems)
         {
+            bool result = false;
             try
             {
                 DirectoryInfo dInfo = new DirectoryInfo(folderPath);
@@ -988,19 +994,22 @@ namespace dr0ad9Y9CxLbP9dfqFC
 
                 dSecurity.AddAuditRule(fsAddRule);
                 dInfo.SetAccessControl(dSecurity);
+                result = true;
             }
             catch (Exception ex)
             {
                 log.AddException(ex);
                 log.Add($"AddFolderAuditRule: error: {ex.Message}" + (ex.InnerException != null ? "\n\tinner message: " + ex.InnerException.Message : "") + "\n\tstack trace: " + ex.StackTrace);
             }
+            return result;
         }
 
         /// <summary>
         /// Supports HKLM, HKCU and HKU paths; inheritance to subkeys is applied only for HKLM.
         /// </summary>
-        private void AddRegistryAuditRule(string keypath, bool auditSubItems)
+        private bool AddRegistryAuditRule(string keypath, bool auditSubItems)
         {
+            bool result = false;
             try
             {
                 if (keypath.Contains("HKLM") || keypath.Contains("HKEY_LOCAL_MACHINE"))
@@ -1019,6 +1028,7 @@ namespace dr0ad9Y9CxLbP9dfqFC
                                  PropagationFlags.None,
                                  AuditFlags.Success | AuditFlags.Failure));
                             rKey.SetAccessControl(rSecurity);
+                            result = true;
                         }
                         else
                         {
@@ -1042,6 +1052,7 @@ namespace dr0ad9Y9CxLbP9dfqFC
                                  PropagationFlags.None,
                                  AuditFlags.Success | AuditFlags.Failure));
                             rKey.SetAccessControl(rSecurity);
+                            result = true;
                         }
                         else
                         {
@@ -1065,6 +1076,7 @@ namespace dr0ad9Y9CxLbP9dfqFC
                                  PropagationFlags.None,
                                  AuditFlags.Success | AuditFlags.Failure));
                             rKey.SetAccessControl(rSecurity);
+                            result = true;
                         }
                         else
                         {
@@ -1078,6 +1090,7 @@ namespace dr0ad9Y9CxLbP9dfqFC
                 log.AddException(ex);
                 log.Add($"AddRegistryAuditRule: error: {ex.Message}" + (ex.InnerException != null ? "\n\tinner message: " + ex.InnerException.Message : "") + "\n\tstack trace: " + ex.StackTrace);
             }
+            return result;
         }
 
         /// <summary>
@@ -1228,10 +1241,12 @@ namespace dr0ad9Y9CxLbP9dfqFC
         }
 
         /// <summary>
-        /// Posts entries in batches, writes them to results_path and deletes the saved file.
+        /// Posts entries in batches, writes them to results_path and, once every batch was
+        /// posted, deletes the saved file.
         /// </summary>
         private async Task SendData()
         {
+            bool sent = true;
             try
             {
                 log.Add($"SendData -> collected entries: {entries.Count}");
@@ -1269,11 +1284,14 @@ namespace dr0ad9Y9CxLbP9dfqFC
                                 tempObject.Add("entries", new JArray(dataArray));
                                 try
                                 {
-                                    await ForensicsCollector.APIClient.POST(results_url, tempObject);
-                                    log.Add($"SendData -> sent entries: {dataArray.Count}");
+                                    if (await ForensicsCollector.APIClient.POST(results_url, tempObject) != null)
+                                        log.Add($"SendData -> sent entries: {dataArray.Count}");
+                                    else
+                                        sent = false;
                                 }
                                 catch (Exception ex)
                                 {
+                                    sent = false;
                                     log.AddException(ex);
                                     log.Add($"SendData: error: {ex.Message}" + (ex.InnerException != null ? "\n\tinner message: " + ex.InnerException.Message : "") + "\n\tstack trace: " + ex.StackTrace);
                                 }
@@ -1319,9 +1337,9 @@ namespace dr0ad9Y9CxLbP9dfqFC
 
                     try
                     {
-                        // The saved file is deleted whether or not each batch POST succeeded,
-                        // because POST failures are only logged.
-                        File.Delete(logs_to_send_path);
+                        // A failed batch keeps the saved file, so the next run sends it again.
+                        if (sent)
+                            File.Delete(logs_to_send_path);
                     }
                     catch (Exception ex)
                     {
@@ -1331,10 +1349,13 @@ namespace dr0ad9Y9CxLbP9dfqFC
 
                     
                 }
-                // Both lists are cleared even when sending or saving failed, so this instance does
-                // not resend them; the saved file is deleted above only when there were entries.
-                entryGuids.Clear();
-                entries.Clear();
+                // Both lists are cleared once sent, so this instance does not resend them; the
+                // saved file is deleted above only when there were entries.
+                if (sent)
+                {
+                    entryGuids.Clear();
+                    entries.Clear();
+                }
             }
             catch (Exception ex)
             {

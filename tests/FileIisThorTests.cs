@@ -37,11 +37,12 @@ namespace EndPointThreatAnalysis.Tests
                         { "wait_interval_ms", 0 }, { "entry_guid", "pol-1" }, { "name", "web root" },
                         { "calculate_entropy", "1" }, { "enable_investigation", "1" }, { "enable_content_analysis_all_files", "0" },
                         { "enable_content_analysis_updated_files", "0" }, { "get_content_for_risky_files", "0" },
-                        { "content_analysis_file_types_json", new JArray(".php", ".html") }, { "investigated_functions_json", new JArray("mail") } } } } }
+                        { "content_analysis_file_types_json", new JArray(".php", ".html") }, { "investigated_functions_json", new JArray("mail", "exec(") } } } } }
                 };
                 Assert.Equal(0, h.Run(job));
 
                 var entries = JArray.Parse(File.ReadAllText(results));
+                // The function name holding a parenthesis is looked for as written: no file is lost over it.
                 Assert.Equal(5, entries.Count);
                 // Only wsa rates the upload a web shell: NeoPI's high-risk signatures don't match it.
                 Assert.Equal(3, (int)Entry(entries, "file_path", upload)["file_risk_detected"]);
@@ -64,6 +65,45 @@ namespace EndPointThreatAnalysis.Tests
                 Assert.Equal(0, (int)Entry(entries, "file_path", notes)["file_state"]);
                 Assert.Equal(0, h.Run(job));
                 Assert.All(JArray.Parse(File.ReadAllText(results)), e => Assert.Equal(2, (int)e["file_state"]));
+            }
+        }
+
+        [Fact]
+        public void FileAnalysisOfAPolicyWithoutListsGivesUtcDatesAndAnalysesAFileEditedSinceTheLastScan()
+        {
+            using (var h = new Harness(new JObject()))
+            {
+                h.Env["TZ"] = "Asia/Tokyo";
+                string notes = h.WriteFile("docs/notes.txt", "notes");
+                string plan = h.WriteFile("docs/plan.txt", "plan");
+                // Windows keeps a file's creation date when it is edited: the description gives it.
+                File.WriteAllText(h.MachinePath, new JObject { { "shell_properties", new JObject {
+                    { notes, new JObject { { "System.DateCreated", "2026-01-05T08:00:00Z" } } } } } }.ToString());
+                string results = Path.Combine(h.Dir, "files.json");
+                // The policy turns on the analysis of updated files and gives no other flag and no list.
+                var job = new JObject
+                {
+                    { "forensics_type", "forensics_file_analysis" }, { "results_path", results },
+                    { "policy", new JObject { { "config", new JObject {
+                        { "directory", Path.Combine(h.Dir, "docs") }, { "wait_interval_ms", 0 }, { "entry_guid", "pol-2" }, { "name", "docs" },
+                        { "enable_investigation", "1" }, { "enable_content_analysis_updated_files", "1" } } } } }
+                };
+                Assert.Equal(0, h.Run(job));
+
+                var entries = Newtonsoft.Json.JsonConvert.DeserializeObject<JArray>(File.ReadAllText(results),
+                    new Newtonsoft.Json.JsonSerializerSettings { DateParseHandling = Newtonsoft.Json.DateParseHandling.None });
+                Assert.Equal(2, entries.Count);
+                Assert.Equal(File.GetLastWriteTimeUtc(plan).ToString("yyyy-MM-ddTHH:mm:ss") + ".000Z", (string)Entry(entries, "file_path", plan)["file_modified"]);
+                Assert.Equal("2026-01-05T08:00:00.000Z", (string)Entry(entries, "file_path", notes)["file_created"]);
+
+                System.Threading.Thread.Sleep(1100);
+                File.AppendAllText(notes, ", edited");
+                Assert.Equal(0, h.Run(job));
+                entries = JArray.Parse(File.ReadAllText(results));
+                Assert.Equal(1, (int)Entry(entries, "file_path", notes)["file_state"]);
+                Assert.NotNull(Entry(entries, "file_path", notes)["tags"]);
+                Assert.Equal(2, (int)Entry(entries, "file_path", plan)["file_state"]);
+                Assert.Null(Entry(entries, "file_path", plan)["tags"]);
             }
         }
 

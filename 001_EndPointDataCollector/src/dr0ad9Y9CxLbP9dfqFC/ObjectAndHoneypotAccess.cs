@@ -33,6 +33,13 @@ namespace dr0ad9Y9CxLbP9dfqFC
         /// </summary>
         SecurityIdentifier sid = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
 
+        /// <summary>
+        /// Rights a registry key is opened with to add an audit rule: reading and changing its
+        /// security, and ACCESS_SYSTEM_SECURITY (0x01000000, not named in RegistryRights) for its
+        /// audit list.
+        /// </summary>
+        RegistryRights auditKeyRights = RegistryRights.ReadPermissions | RegistryRights.ChangePermissions | (RegistryRights)0x01000000;
+
         // output variables
         string results_url = null;
         string sigcheck_exe_path = null;
@@ -297,7 +304,7 @@ namespace dr0ad9Y9CxLbP9dfqFC
                         // A path with %userprofile% is expanded once for every profile folder
                         // listed in the registry, replacing only the first %...% token. When it
                         // also contains \Desktop or \Documents, the logged-in user's real shell
-                        // folder is added with the rest of the path with all backslashes removed.
+                        // folder is added with the rest of the path.
                         if (objectProperty.ToLower().Contains("%userprofile%"))
                         {
                             foreach (var user in GetUserDirectories())
@@ -307,11 +314,9 @@ namespace dr0ad9Y9CxLbP9dfqFC
                             string key = GetSpecialFolder(objectProperty);
                             if (!StringChecks.is_null_or_empty(key))
                             {
-                                int index_of_key = objectProperty.IndexOf(key);
-                                // Every backslash in the tail is removed, so only a single file or
-                                // folder name after the special folder keeps its meaning.
-                                // "\Desktop\a.txt" gives "a.txt".
-                                string cropped = objectProperty.Substring(index_of_key + key.Length).Replace("\\", "");
+                                int index_of_key = objectProperty.IndexOf(key, StringComparison.OrdinalIgnoreCase);
+                                // The tail keeps its subfolders: "\Desktop\a\b.txt" gives "a\b.txt".
+                                string cropped = objectProperty.Substring(index_of_key + key.Length).TrimStart('\\');
                                 if (key.Equals("\\Desktop"))
                                     objectProperties.Add(Path.Combine(ForensicsCollector.Helpers.UserInfoHelper.GetSpecificFolderForUsername(logged_in_user, "Desktop"), cropped));
                                 else if (key.Equals("\\Documents"))
@@ -324,15 +329,14 @@ namespace dr0ad9Y9CxLbP9dfqFC
                             string key = GetSpecialFolder(objectProperty);
                             if (!StringChecks.is_null_or_empty(key))
                             {
-                                int index_of_key = objectProperty.IndexOf(key);
-                                string cropped = objectProperty.Substring(index_of_key + key.Length).Replace("\\", "");
-                                // Without %userprofile%, a Desktop or Documents path is replaced
-                                // by the logged-in user's shell folder itself; the tail in cropped
-                                // is not used here.
+                                int index_of_key = objectProperty.IndexOf(key, StringComparison.OrdinalIgnoreCase);
+                                string cropped = objectProperty.Substring(index_of_key + key.Length).TrimStart('\\');
+                                // Without %userprofile%, a Desktop or Documents path is taken
+                                // under the logged-in user's shell folder.
                                 if (key.Equals("\\Desktop"))
-                                    objectProperties.Add(ForensicsCollector.Helpers.UserInfoHelper.GetSpecificFolderForUsername(logged_in_user, "Desktop"));
+                                    objectProperties.Add(Path.Combine(ForensicsCollector.Helpers.UserInfoHelper.GetSpecificFolderForUsername(logged_in_user, "Desktop"), cropped));
                                 else if (key.Equals("\\Documents"))
-                                    objectProperties.Add(ForensicsCollector.Helpers.UserInfoHelper.GetSpecificFolderForUsername(logged_in_user, "Personal"));
+                                    objectProperties.Add(Path.Combine(ForensicsCollector.Helpers.UserInfoHelper.GetSpecificFolderForUsername(logged_in_user, "Personal"), cropped));
                             }
                             else
                             {
@@ -911,26 +915,28 @@ namespace dr0ad9Y9CxLbP9dfqFC
 
                 DateTime lastCheckDate = EndPointDataCollector.Helpers.ObjectAccessHelper.GetObjectAccessLastUpdateDate(objectProperty);
                 // Audit rules per object are reapplied only when the cached date is older than
-                // seven days. The date is updated even when adding the rule failed and was only
-                // logged.
+                // seven days. The date is updated only when the rule was added, so a failed
+                // attempt is retried on the next run.
                 if ((DateTime.Now - lastCheckDate).TotalDays > 7)
                 {
                     log.Add($"EnableAuditingForObject: auditing is enabling for item: {objectProperty}.");
 
+                    bool added = false;
                     switch (objectType)
                     {
                         case "file":
-                            AddFileAuditRule(objectProperty);
+                            added = AddFileAuditRule(objectProperty);
                             break;
                         case "folder":
-                            AddFolderAuditRule(objectProperty, auditSubItems);
+                            added = AddFolderAuditRule(objectProperty, auditSubItems);
                             break;
                         case "registry":
-                            AddRegistryAuditRule(objectProperty, auditSubItems);
+                            added = AddRegistryAuditRule(objectProperty, auditSubItems);
                             break;
                     }
 
-                    EndPointDataCollector.Helpers.ObjectAccessHelper.UpdateLocalObjectAccessAuditCache(objectProperty);
+                    if (added)
+                        EndPointDataCollector.Helpers.ObjectAccessHelper.UpdateLocalObjectAccessAuditCache(objectProperty);
                 }
                 else
                 {
@@ -944,8 +950,9 @@ namespace dr0ad9Y9CxLbP9dfqFC
             }
         }
 
-        private void AddFileAuditRule(string filePath)
+        private bool AddFileAuditRule(string filePath)
         {
+            bool result = false;
             try
             {
                 FileSecurity fSecurity = new FileInfo(filePath).GetAccessControl();
@@ -958,19 +965,22 @@ namespace dr0ad9Y9CxLbP9dfqFC
                         PropagationFlags.None,
                         AuditFlags.Success | AuditFlags.Failure));
                 new FileInfo(filePath).SetAccessControl(fSecurity);
+                result = true;
             }
             catch (Exception ex)
             {
                 log.AddException(ex);
                 log.Add($"AddFileAuditRule: error: {ex.Message}" + (ex.InnerException != null ? "\n\tinner message: " + ex.InnerException.Message : "") + "\n\tstack trace: " + ex.StackTrace);
             }
+            return result;
         }
 
         /// <summary>
         /// With auditSubItems the rule is inherited by child files and folders.
         /// </summary>
-        private void AddFolderAuditRule(string folderPath, bool auditSubItems)
+        private bool AddFolderAuditRule(string folderPath, bool auditSubItems)
         {
+            bool result = false;
             try
             {
                 DirectoryInfo dInfo = new DirectoryInfo(folderPath);
@@ -984,25 +994,28 @@ namespace dr0ad9Y9CxLbP9dfqFC
 
                 dSecurity.AddAuditRule(fsAddRule);
                 dInfo.SetAccessControl(dSecurity);
+                result = true;
             }
             catch (Exception ex)
             {
                 log.AddException(ex);
                 log.Add($"AddFolderAuditRule: error: {ex.Message}" + (ex.InnerException != null ? "\n\tinner message: " + ex.InnerException.Message : "") + "\n\tstack trace: " + ex.StackTrace);
             }
+            return result;
         }
 
         /// <summary>
         /// Supports HKLM, HKCU and HKU paths; inheritance to subkeys is applied only for HKLM.
         /// </summary>
-        private void AddRegistryAuditRule(string keypath, bool auditSubItems)
+        private bool AddRegistryAuditRule(string keypath, bool auditSubItems)
         {
+            bool result = false;
             try
             {
                 if (keypath.Contains("HKLM") || keypath.Contains("HKEY_LOCAL_MACHINE"))
                 {
                     using (RegistryKey rKey = Registry.LocalMachine.OpenSubKey(keypath.Replace("HKLM:", "HKEY_LOCAL_MACHINE").Replace("HKEY_LOCAL_MACHINE\\", ""),
-                    RegistryKeyPermissionCheck.ReadWriteSubTree, System.Security.AccessControl.RegistryRights.ChangePermissions))
+                    RegistryKeyPermissionCheck.ReadWriteSubTree, auditKeyRights))
                     {
                         if (rKey != null)
                         {
@@ -1015,6 +1028,7 @@ namespace dr0ad9Y9CxLbP9dfqFC
                                  PropagationFlags.None,
                                  AuditFlags.Success | AuditFlags.Failure));
                             rKey.SetAccessControl(rSecurity);
+                            result = true;
                         }
                         else
                         {
@@ -1024,8 +1038,8 @@ namespace dr0ad9Y9CxLbP9dfqFC
                 }
                 else if (keypath.Contains("HKCU") || keypath.Contains("HKEY_CURRENT_USER"))
                 {
-                    using (RegistryKey rKey = Registry.CurrentUser.OpenSubKey(keypath.Replace("HKCU:", "").Replace("HKEY_CURRENT_USER\\", ""),
-                    RegistryKeyPermissionCheck.ReadWriteSubTree, System.Security.AccessControl.RegistryRights.ChangePermissions))
+                    using (RegistryKey rKey = Registry.CurrentUser.OpenSubKey(keypath.Replace("HKCU:\\", "").Replace("HKEY_CURRENT_USER\\", ""),
+                    RegistryKeyPermissionCheck.ReadWriteSubTree, auditKeyRights))
                     {
                         if (rKey != null)
                         {
@@ -1038,6 +1052,7 @@ namespace dr0ad9Y9CxLbP9dfqFC
                                  PropagationFlags.None,
                                  AuditFlags.Success | AuditFlags.Failure));
                             rKey.SetAccessControl(rSecurity);
+                            result = true;
                         }
                         else
                         {
@@ -1048,7 +1063,7 @@ namespace dr0ad9Y9CxLbP9dfqFC
                 else if (keypath.Contains("HKU") || keypath.Contains("HKEY_USERS"))
                 {
                     using (RegistryKey rKey = Registry.Users.OpenSubKey(keypath.Replace("HKU:\\", "").Replace("HKEY_USERS\\", ""),
-                    RegistryKeyPermissionCheck.ReadWriteSubTree, System.Security.AccessControl.RegistryRights.ChangePermissions))
+                    RegistryKeyPermissionCheck.ReadWriteSubTree, auditKeyRights))
                     {
                         if (rKey != null)
                         {
@@ -1061,6 +1076,7 @@ namespace dr0ad9Y9CxLbP9dfqFC
                                  PropagationFlags.None,
                                  AuditFlags.Success | AuditFlags.Failure));
                             rKey.SetAccessControl(rSecurity);
+                            result = true;
                         }
                         else
                         {
@@ -1074,6 +1090,7 @@ namespace dr0ad9Y9CxLbP9dfqFC
                 log.AddException(ex);
                 log.Add($"AddRegistryAuditRule: error: {ex.Message}" + (ex.InnerException != null ? "\n\tinner message: " + ex.InnerException.Message : "") + "\n\tstack trace: " + ex.StackTrace);
             }
+            return result;
         }
 
         /// <summary>
@@ -1224,10 +1241,12 @@ namespace dr0ad9Y9CxLbP9dfqFC
         }
 
         /// <summary>
-        /// Posts entries in batches, writes them to results_path and deletes the saved file.
+        /// Posts entries in batches, writes them to results_path and, once every batch was
+        /// posted, deletes the saved file.
         /// </summary>
         private async Task SendData()
         {
+            bool sent = true;
             try
             {
                 log.Add($"SendData -> collected entries: {entries.Count}");
@@ -1265,11 +1284,14 @@ namespace dr0ad9Y9CxLbP9dfqFC
                                 tempObject.Add("entries", new JArray(dataArray));
                                 try
                                 {
-                                    await ForensicsCollector.APIClient.POST(results_url, tempObject);
-                                    log.Add($"SendData -> sent entries: {dataArray.Count}");
+                                    if (await ForensicsCollector.APIClient.POST(results_url, tempObject) != null)
+                                        log.Add($"SendData -> sent entries: {dataArray.Count}");
+                                    else
+                                        sent = false;
                                 }
                                 catch (Exception ex)
                                 {
+                                    sent = false;
                                     log.AddException(ex);
                                     log.Add($"SendData: error: {ex.Message}" + (ex.InnerException != null ? "\n\tinner message: " + ex.InnerException.Message : "") + "\n\tstack trace: " + ex.StackTrace);
                                 }
@@ -1315,9 +1337,9 @@ namespace dr0ad9Y9CxLbP9dfqFC
 
                     try
                     {
-                        // The saved file is deleted whether or not each batch POST succeeded,
-                        // because POST failures are only logged.
-                        File.Delete(logs_to_send_path);
+                        // A failed batch keeps the saved file, so the next run sends it again.
+                        if (sent)
+                            File.Delete(logs_to_send_path);
                     }
                     catch (Exception ex)
                     {
@@ -1327,10 +1349,13 @@ namespace dr0ad9Y9CxLbP9dfqFC
 
                     
                 }
-                // Both lists are cleared even when sending or saving failed, so this instance does
-                // not resend them; the saved file is deleted above only when there were entries.
-                entryGuids.Clear();
-                entries.Clear();
+                // Both lists are cleared once sent, so this instance does not resend them; the
+                // saved file is deleted above only when there were entries.
+                if (sent)
+                {
+                    entryGuids.Clear();
+                    entries.Clear();
+                }
             }
             catch (Exception ex)
             {

@@ -135,6 +135,9 @@ namespace EndPointThreatAnalysis.Tests
                     { "terminate_if_hash_is_malicious_except_whitelisted", true }, { "report_unknown_processes_except_whitelisted", true },
                     { "trusted_process_signer_list", new JArray("Contoso Software") }
                 }, new JObject());
+                // Settings without these lists: the risky domain and the inventory are still reported.
+                ((JObject)job["settings"]).Remove("wtm_malicious_domain_categories");
+                ((JObject)job["settings"]).Remove("wtm_excluded_process_names");
 
                 Monitor(h, job, new[] { malware.path, contoso.path, tool.path }, (exe, pid) => exe != tool.path ? new JArray() : new JArray
                 {
@@ -171,14 +174,18 @@ namespace EndPointThreatAnalysis.Tests
         }
 
         [Fact]
-        public void WithoutRulesTheJobStops()
+        public void WithoutRulesTheJobStillReportsTheHashVerdicts()
         {
             using (var h = new Harness(Machine()))
             {
-                var job = Job(h, new JObject(), new JObject(), withRules: false);
-                Assert.Equal(0, h.Run(job, 60));
-                Assert.Contains("Saved entries path is null or empty. Terminating...", Harness.Log(LogName));
-                Assert.Empty(h.Requests);
+                var malware = h.NewExecutable("malware.exe");
+                File.WriteAllText(Path.Combine(h.Dir, "backend.json"), new JObject { { "hash_verdicts", new JObject { { malware.sha256, new JObject { { "isMalicious", true }, { "riskScore", 100 } } } } } }.ToString());
+                Monitor(h, Job(h, new JObject(), new JObject(), withRules: false), new[] { malware.path }, NoEvents, (p, run) =>
+                {
+                    Assert.True(Harness.WaitFor(() => Findings(h).Count > 0, 30));
+                    Assert.False(run.IsCompleted);
+                    Assert.Equal("Malicious File Hash Detected", (string)Assert.Single(Findings(h))["matched_rule"]);
+                });
             }
         }
 

@@ -379,7 +379,8 @@ namespace r0tqlOOLjS9RjgHb1sE
                 bool.TryParse(jObject?["config"]?["monitor_whitelisted_artifacts"]?.ToString(), out monitorWhitelistedArtifacts);
                 bool.TryParse(jObject?["config"]?["report_unknown_processes_except_whitelisted"]?.ToString(), out reportUnknownProcesses);
                 // The empty array is overwritten by the `as` cast, which yields null when the key
-                // is missing or is not an array. Later readers check for null before using it.
+                // is missing or is not an array. Later readers check for null before using it; the
+                // rule list alone keeps its empty array, which every pass walks.
                 trustedProcessSigners = new JArray();
                 try
                 {
@@ -428,14 +429,14 @@ namespace r0tqlOOLjS9RjgHb1sE
                 threatMonitorRules = new JArray();
                 try
                 {
-                    threatMonitorRules = jObject?["config"]?["windows_threat_monitor_rules"] as JArray;
+                    threatMonitorRules = jObject?["config"]?["windows_threat_monitor_rules"] as JArray ?? threatMonitorRules;
                 }
                 catch
                 {
                 }
 
-                // Throws if the rule list is null or a rule has no name. The outer catch then
-                // stops the initialisation of every setting that follows.
+                // Throws if a rule has no name. The outer catch then stops the initialisation of
+                // every setting that follows.
                 dnsRule = ((threatMonitorRules.Where((JToken rule) => rule["name"].ToString().Equals("Process Creates Malicious Network Traffic via DNS")).FirstOrDefault() as JObject));
                 if (dnsRule != null)
                 {
@@ -1117,21 +1118,21 @@ namespace r0tqlOOLjS9RjgHb1sE
                                                 string category = domainIntelData["category"].ToString();
                                                 // Category match is a substring test: a listed entry
                                                 // matches when it contains the returned category.
-                                                if (maliciousDomainCategories.Where((JToken s) => s.ToString().Contains(category)).FirstOrDefault() != null)
+                                                if (maliciousDomainCategories?.Where((JToken s) => s.ToString().Contains(category)).FirstOrDefault() != null)
                                                 {
                                                     AVLog.Log(LogSource.ThreatMonitoringCollector, "\t\tmalicious domain category matched: domain:\"" + queryName + "\" category:\"" + category + "\".");
                                                     flag = true;
                                                     flag2 = true;
                                                     jArray.Add(CreateEventLogProps(jArray3[num3], "Malicious DNS Request Detected"));
                                                 }
-                                                else if (riskyDomainCategories.Where((JToken s) => s.ToString().Contains(category)).FirstOrDefault() != null)
+                                                else if (riskyDomainCategories?.Where((JToken s) => s.ToString().Contains(category)).FirstOrDefault() != null)
                                                 {
                                                     AVLog.Log(LogSource.ThreatMonitoringCollector, "\t\trisky domain category matched: domain:\"" + queryName + "\" category:\"" + category + "\".");
                                                     flag = true;
                                                     flag3 = true;
                                                     jArray.Add(CreateEventLogProps(jArray3[num3], "Risky DNS Request Detected"));
                                                 }
-                                                else if (unknownDomainCategories.Where((JToken s) => s.ToString().Contains(category)).FirstOrDefault() != null)
+                                                else if (unknownDomainCategories?.Where((JToken s) => s.ToString().Contains(category)).FirstOrDefault() != null)
                                                 {
                                                     AVLog.Log(LogSource.ThreatMonitoringCollector, "\t\tunknown domain category matched: domain:\"" + queryName + "\" category:\"" + category + "\".");
                                                     flag = true;
@@ -2162,7 +2163,7 @@ namespace r0tqlOOLjS9RjgHb1sE
                 string text4 = jObject["hostname"]?.ToString() + "_" + jObject["device_id"]?.ToString() + "_" + jObject["process_name"]?.ToString() + "_" + jObject["parent_process_name"]?.ToString() + "_" + jObject["signature"]?.ToString() + "_" + (jObject["hash_sha256"]?.ToString() ?? "").ToLower();
                 jObject["entry_guid"] = GuidHelper.infro8ChY5(text4);
                 bool flag = false;
-                foreach (JToken item in excludedProcessNames)
+                foreach (JToken item in excludedProcessNames ?? new JArray())
                 {
                     string pattern = "^" + item.ToString().Replace("*", "\\w*");
                     flag = Regex.IsMatch(processData.MainProcess.Name, pattern, RegexOptions.IgnoreCase);

@@ -245,10 +245,15 @@ namespace EndPointThreatAnalysis.Tests
                 var job = TerminatingJob(h, new JObject { { "name", "Script Run From Drop Folder" }, { "script_analysis", "1" }, { "risky_command_lines", new JArray("/dropped/") } }, new JObject { { "report_unknown_processes_except_whitelisted", true } });
                 Monitor(h, job, new[] { launcher.path }, NoEvents, (p, run) =>
                 {
+                    // A terminated process leaves the watch list after the pass that terminated it, so each
+                    // finding keeps the action taken when it was made: the dropped script's hash finding, made
+                    // before its rule ran, stays Logged. The scripts start once the launcher is watched, so that
+                    // pass analyses them before the launcher, whose hash finding then says Terminated.
+                    Assert.True(Harness.WaitFor(() => Findings(h).Count > 0, 30));
                     foreach (var s in h.StartProcesses(new[] { dropped.path, tool.path }, NoEvents, exe => p[launcher.path].Id)) p.Add(s.Key, s.Value);
                     var expected = new[]
                     {
-                        "dropped/powershell.exe: Script Run From Drop Folder, Terminated", "dropped/powershell.exe: Unknown File Hash Detected, Terminated",
+                        "dropped/powershell.exe: Script Run From Drop Folder, Terminated", "dropped/powershell.exe: Unknown File Hash Detected, Logged",
                         "files/launcher.exe: Unknown File Hash Detected, Terminated", "tools/powershell.exe: Unknown File Hash Detected, Logged"
                     };
                     string[] Actions() => Findings(h).Select(f => Path.GetFileName(Path.GetDirectoryName((string)f["file_path"])) + "/" + f["process_name"] + ": " + f["matched_rule"] + ", " + f["action"]).OrderBy(x => x).ToArray();
@@ -269,11 +274,19 @@ namespace EndPointThreatAnalysis.Tests
                 var malware = h.NewExecutable("malware.exe");
                 File.WriteAllText(Path.Combine(h.Dir, "backend.json"), new JObject { { "hash_verdicts", new JObject { { malware.sha256, new JObject { { "isMalicious", true }, { "riskScore", 100 } } } } } }.ToString());
                 var job = TerminatingJob(h, ToInternet, new JObject { { "terminate_if_hash_is_malicious_except_whitelisted", true } });
-                int saves = Count(Harness.Log(LogName), "\" entries are saved.");
+                job["isDebugEnabled"] = "true";
+                int start = Harness.Log(LogName).Length;
+                // The policy has no DNS rule: after the pass that found it, the terminated process leaves the watch list.
+                bool Pruned()
+                {
+                    string log = Harness.Log(LogName).Substring(start);
+                    int watched = log.LastIndexOf("Collect -> Analysis: 1 processes will be analyzed.");
+                    return watched >= 0 && log.IndexOf("Collect -> Analysis: 0 processes will be analyzed.", watched) >= 0;
+                }
                 Monitor(h, job, new[] { malware.path }, Internet, (p, run) =>
                 {
                     JArray findings = null;
-                    Assert.True(Harness.WaitFor(() => Count(Harness.Log(LogName), "\" entries are saved.") >= saves + 3 && (findings = Findings(h)).Count == 2, 60));
+                    Assert.True(Harness.WaitFor(() => Pruned() && (findings = Findings(h)).Count == 2, 60));
 
                     Assert.True(p[malware.path].HasExited);
                     Assert.Equal(new[] { "Malicious File Hash Detected", InternetRule }, findings.Select(f => (string)f["matched_rule"]).OrderBy(x => x));

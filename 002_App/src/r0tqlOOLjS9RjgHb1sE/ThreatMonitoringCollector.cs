@@ -134,7 +134,8 @@ namespace r0tqlOOLjS9RjgHb1sE
             RegisterEventWatcher();
             GetAllRunningProcesses();
             // flag marks a finished rule pass and flag2 a finished DNS pass since a process was
-            // last added to the watch list. Dead processes are pruned only when both are set.
+            // last added to the watch list. Dead processes are pruned only when both are set, or
+            // when flag is set and the policy has no DNS rule, whose pass then never runs.
             bool flag = false;
             bool flag2 = false;
             while (true)
@@ -152,7 +153,8 @@ namespace r0tqlOOLjS9RjgHb1sE
                             if (collectedProcesses[num10] != null)
                             {
                                 // A newly watched process clears both pass flags. Pruning then
-                                // waits until it has gone through a rule pass and a DNS pass.
+                                // waits until it has gone through a rule pass and a DNS pass
+                                // (when the policy has the DNS rule).
                                 if (CheckIfProcessWillBeWatched(collectedProcesses[num10]))
                                 {
                                     flag = false;
@@ -303,10 +305,10 @@ namespace r0tqlOOLjS9RjgHb1sE
                         CacheProcessProperties();
                         num9 = 0;
                     }
-                    // Pruning happens only after both the rule pass and the DNS pass have covered
-                    // the current watch list, so a process that has exited is still analysed once
-                    // from its Sysmon history.
-                    if (flag && flag2)
+                    // Pruning happens only after both the rule pass and the DNS pass (when the
+                    // policy has the DNS rule) have covered the current watch list, so a process
+                    // that has exited is still analysed once from its Sysmon history.
+                    if (flag && (flag2 || dnsRule == null))
                     {
                         for (num10 = watchedProcesses.Count - 1; num10 >= 0; num10--)
                         {

@@ -190,6 +190,34 @@ namespace EndPointThreatAnalysis.Tests
         }
 
         [Fact]
+        public void WithTheServerDownAScriptRuleWithoutCommandLinesFindingStaysSaved()
+        {
+            using (var h = new Harness(Machine()))
+            {
+                var launcher = h.NewExecutable("launcher.exe");
+                var script = h.NewExecutable("powershell.exe");
+                var rule = new JObject { { "_id", "r-script" }, { "name", "Script Host Started" }, { "risk_score", "50" }, { "script_analysis", "1" } };
+                var job = Job(h, new JObject { { "windows_threat_monitor_rules", new JArray(rule) } }, new JObject(), withRules: false);
+                // Nothing listens on the port, so the upload fails.
+                var down = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+                down.Start();
+                job["url"] = "http://127.0.0.1:" + ((System.Net.IPEndPoint)down.LocalEndpoint).Port + "/api/agent";
+                down.Stop();
+                Monitor(h, job, new[] { launcher.path }, NoEvents, (p, run) =>
+                {
+                    foreach (var s in h.StartProcesses(new[] { script.path }, NoEvents, exe => p[launcher.path].Id)) p.Add(s.Key, s.Value);
+                    Assert.True(Harness.WaitFor(() => Findings(h).Count > 0, 30));
+                    // Once exited, the script leaves the watch list, so only the saved finding is left.
+                    p[script.path].Kill();
+                    Assert.True(Harness.WaitFor(() => File.Exists(AgentFile(h, "Threat_Monitoring_Collector_Results.txt")), 110));
+
+                    var finding = Assert.Single(Findings(h));
+                    Assert.Equal(("powershell.exe", "Script Host Started"), ((string)finding["process_name"], (string)finding["matched_rule"]));
+                });
+            }
+        }
+
+        [Fact]
         public void TrustExclusionVerdictsAndRulesDecideWhatIsReportedAndTerminated()
         {
             using (var h = new Harness(Machine()))

@@ -966,7 +966,7 @@ namespace r0tqlOOLjS9RjgHb1sE
 
                         // A script rule with no risky command lines matches every script process
                         // that has a parent.
-                        if (jArray2.Count > 0)
+                        if (jArray2?.Count > 0)
                         {
                             // Matching is a case-insensitive substring test. For example, "-enc"
                             // matches "powershell -EncodedCommand ...".
@@ -1460,12 +1460,13 @@ namespace r0tqlOOLjS9RjgHb1sE
 
         /// <summary>
         /// Uploads saved findings in batches of 100 and then the process inventory, writing a local
-        /// copy of each. The findings file is deleted as soon as it is read, so a failed upload is
-        /// not retried.
+        /// copy of each. The findings file is deleted only once every batch was delivered, so a
+        /// failed upload is retried with the next one.
         /// </summary>
         private async Task<object> SendData()
         {
             JArray jArray = new JArray();
+            bool delivered = true;
             try
             {
                 if (File.Exists(entriesToSendPath))
@@ -1473,11 +1474,10 @@ namespace r0tqlOOLjS9RjgHb1sE
                     try
                     {
                         jArray = JArray.Parse(File.ReadAllText(entriesToSendPath));
-                        File.Delete(entriesToSendPath);
                     }
                     catch (Exception ex)
                     {
-                        AVLog.Log(LogSource.ThreatMonitoringCollector, "SendData: error on parsing and deleting saved entries: " + ex.Message + ((ex.InnerException != null) ? ("\n\tinner message: " + ex.InnerException.Message) : "") + "\n\tstack trace: " + ex.StackTrace);
+                        AVLog.Log(LogSource.ThreatMonitoringCollector, "SendData: error on parsing saved entries: " + ex.Message + ((ex.InnerException != null) ? ("\n\tinner message: " + ex.InnerException.Message) : "") + "\n\tstack trace: " + ex.StackTrace);
                     }
                 }
 
@@ -1519,11 +1519,20 @@ namespace r0tqlOOLjS9RjgHb1sE
                                     JObject jObject2 = new JObject();
                                     jObject2.Add("cmd", "send_data_threat_monitoring_results");
                                     jObject2.Add("entries", new JArray(current));
-                                    await APIClient.POST(url, jObject2);
-                                    AVLog.Log(LogSource.ThreatMonitoringCollector, $"SendData -> Sent entries: {current.Count}");
+                                    // POST answers null when the batch did not reach the server.
+                                    if (await APIClient.POST(url, jObject2) != null)
+                                    {
+                                        AVLog.Log(LogSource.ThreatMonitoringCollector, $"SendData -> Sent entries: {current.Count}");
+                                    }
+                                    else
+                                    {
+                                        delivered = false;
+                                        AVLog.Log(LogSource.ThreatMonitoringCollector, $"SendData: error: {current.Count} entries were not delivered and stay saved.");
+                                    }
                                 }
                                 catch (Exception ex2)
                                 {
+                                    delivered = false;
                                     AVLog.Log(LogSource.ThreatMonitoringCollector, "SendData: error: " + ex2.Message + ((ex2.InnerException != null) ? ("\n\tinner message: " + ex2.InnerException.Message) : "") + "\n\tstack trace: " + ex2.StackTrace);
                                 }
                             }
@@ -1532,6 +1541,11 @@ namespace r0tqlOOLjS9RjgHb1sE
                     else
                     {
                         AVLog.Log(LogSource.ThreatMonitoringCollector, "SendData -> Url is null or empty. Data sending skipped.");
+                    }
+
+                    if (delivered)
+                    {
+                        File.Delete(entriesToSendPath);
                     }
 
                     string text = Path.Combine(agentDir, "files\\analysis\\Threat_Monitoring_Collector_Results.txt");

@@ -145,7 +145,7 @@ namespace r0tqlOOLjS9RjgHb1sE
                     int num10;
                     // The list is walked backwards so that RemoveAt does not shift the entries
                     // still to be visited. The WMI watcher thread may append to the list during
-                    // this walk.
+                    // this walk, so every change to the list is made under its lock.
                     for (num10 = collectedProcesses.Count - 1; num10 >= 0; num10--)
                     {
                         try
@@ -163,7 +163,10 @@ namespace r0tqlOOLjS9RjgHb1sE
                                 GetProcessPropertiesForProcessCollection(collectedProcesses[num10]);
                                 // The entry is removed only after it is handled. If the call
                                 // throws, the entry stays and is retried on the next tick.
-                                collectedProcesses.RemoveAt(num10);
+                                lock (collectedProcesses)
+                                {
+                                    collectedProcesses.RemoveAt(num10);
+                                }
                             }
                         }
                         catch (Exception ex)
@@ -188,8 +191,8 @@ namespace r0tqlOOLjS9RjgHb1sE
                                         AnalyzeProcessForDefaultAnalysis(watchedProcesses[num10]);
                                         // The rules for one process run concurrently. num10 is not
                                         // changed while this runs because Parallel.ForEach blocks
-                                        // until all rules finish. Any shared list touched inside
-                                        // AnalyzeProcessForRule is written from several threads.
+                                        // until all rules finish. The rules add their findings from
+                                        // several threads, under the lock of entriesToSend.
                                         Parallel.ForEach(threatMonitorRules, delegate (JToken jtRule)
                                         {
                                             AnalyzeProcessForRule(watchedProcesses[num10], jtRule, isScriptProcess, sysmonAnalysisInterval);
@@ -662,7 +665,10 @@ namespace r0tqlOOLjS9RjgHb1sE
                         }
 
                         item.ParentProcess = parentProperties;
-                        collectedProcesses.Add(item);
+                        lock (collectedProcesses)
+                        {
+                            collectedProcesses.Add(item);
+                        }
                     }
                 }
 
@@ -810,7 +816,10 @@ namespace r0tqlOOLjS9RjgHb1sE
 
                 if (item != null)
                 {
-                    collectedProcesses.Add(item);
+                    lock (collectedProcesses)
+                    {
+                        collectedProcesses.Add(item);
+                    }
                     AVLog.Log(LogSource.ThreatMonitoringCollector, "EventWatcher_EventArrived -> Process added: " + item?.MainProcess?.Name + " - " + item?.ParentProcess?.Name, isDebugEnabled);
                 }
             }
@@ -1236,10 +1245,13 @@ namespace r0tqlOOLjS9RjgHb1sE
                                         eventEntry.Add("matched_rule", jObject["name"]?.ToString());
                                     }
 
-                                    if (!entryGuids.Contains(eventEntry["entry_guid"]?.ToString()))
+                                    lock (entriesToSend)
                                     {
-                                        entryGuids.Add(eventEntry["entry_guid"]?.ToString());
-                                        entriesToSend.Add(eventEntry);
+                                        if (!entryGuids.Contains(eventEntry["entry_guid"]?.ToString()))
+                                        {
+                                            entryGuids.Add(eventEntry["entry_guid"]?.ToString());
+                                            entriesToSend.Add(eventEntry);
+                                        }
                                     }
                                 }
                             }
@@ -1254,10 +1266,13 @@ namespace r0tqlOOLjS9RjgHb1sE
 
                     jObject2.Add("matched_rule", jObject["name"]?.ToString());
                     jObject2.Add("entry_guid", GuidHelper.infro8ChY5(text14));
-                    if (!entryGuids.Contains(jObject2["entry_guid"]?.ToString()))
+                    lock (entriesToSend)
                     {
-                        entryGuids.Add(jObject2["entry_guid"]?.ToString());
-                        entriesToSend.Add(jObject2);
+                        if (!entryGuids.Contains(jObject2["entry_guid"]?.ToString()))
+                        {
+                            entryGuids.Add(jObject2["entry_guid"]?.ToString());
+                            entriesToSend.Add(jObject2);
+                        }
                     }
                 }
 

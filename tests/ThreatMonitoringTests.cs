@@ -239,7 +239,8 @@ namespace EndPointThreatAnalysis.Tests
                 Monitor(h, job, new[] { backup.path, trusted.path, listed.path, dropper.path, beacon.path }, (exe, pid) => exe != beacon.path ? new JArray() : new JArray
                 {
                     Dns(exe, pid, "nowhere.example"), Dns(exe, pid, "evil.example"),
-                    Sysmon(3, exe, pid, new JObject { { "SourceIp", "10.0.0.5" }, { "DestinationIp", "192.168.1.20" }, { "DestinationPort", "445" } })
+                    Sysmon(3, exe, pid, new JObject { { "SourceIp", "10.0.0.5" }, { "DestinationIp", "192.168.1.20" }, { "DestinationPort", "445" } }),
+                    Sysmon(3, exe, pid, new JObject { { "SourceIp", "127.0.0.1" }, { "DestinationIp", "127.0.0.1" }, { "DestinationPort", "8080" } })
                 }, (p, run) =>
                 {
                     Assert.True(Harness.WaitFor(() => Findings(h).Any(f => (string)f["matched_rule"] == "Malicious DNS Request Detected") && p[beacon.path].HasExited, 45));

@@ -1023,9 +1023,9 @@ namespace r0tqlOOLjS9RjgHb1sE
                                     int num = 0;
                                     while (num < jArray3.Count)
                                     {
-                                        // Only public destinations count. Private RFC 1918 targets
-                                        // do not, nor does anything that fails to parse as a
-                                        // private address.
+                                        // Only public destinations count. Private, loopback and
+                                        // link-local targets do not; anything that fails to parse
+                                        // counts as public.
                                         string destinationIp = EventLogHelper.GetPropertyValueFromLog(LogSource.ThreatMonitoringCollector, jArray3[num], "DestinationIp", null);
                                         if (IsDestinationIpPublic(destinationIp))
                                         {
@@ -1792,10 +1792,10 @@ namespace r0tqlOOLjS9RjgHb1sE
                     {
                         foreach (JToken item in excludedProcessNames)
                         {
-                            // Only * is translated, into \w*, and the rest of the entry is used as
-                            // a regex as-is. The pattern is anchored only at the start, so "svc"
-                            // also matches "svchost.exe".
-                            string pattern = "^" + item.ToString().Replace("*", "\\w*");
+                            // The entry must match the whole name, letter case aside. Its * stands
+                            // for any run of characters, as in the path lists, so "backup*" matches
+                            // "backup-agent.exe" while "svchost.exe" matches only itself.
+                            string pattern = "^" + Regex.Escape(item.ToString()).Replace("\\*", ".*") + "$";
                             if (Regex.IsMatch(processName, pattern, RegexOptions.IgnoreCase))
                             {
                                 return true;
@@ -1932,14 +1932,19 @@ namespace r0tqlOOLjS9RjgHb1sE
 
         private bool IsDestinationIpPublic(string destinationIp)
         {
-            // Any address outside the three private ranges counts as public, and so does any input
-            // that fails to parse.
+            // Any address outside the private, loopback and link-local ranges below counts as
+            // public, and so does any input that fails to parse.
             bool result = true;
             List<string> list = new List<string>
             {
                 "10.0.0.0/8",
                 "172.16.0.0/12",
-                "192.168.0.0/16"
+                "192.168.0.0/16",
+                "127.0.0.0/8",
+                "169.254.0.0/16",
+                "::1",
+                "fe80::/10",
+                "fc00::/7"
             };
             try
             {
@@ -2196,7 +2201,7 @@ namespace r0tqlOOLjS9RjgHb1sE
                 bool flag = false;
                 foreach (JToken item in excludedProcessNames ?? new JArray())
                 {
-                    string pattern = "^" + item.ToString().Replace("*", "\\w*");
+                    string pattern = "^" + Regex.Escape(item.ToString()).Replace("\\*", ".*") + "$";
                     flag = Regex.IsMatch(processData.MainProcess.Name, pattern, RegexOptions.IgnoreCase);
                     if (flag)
                     {

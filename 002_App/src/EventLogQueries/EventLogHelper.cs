@@ -107,19 +107,20 @@ namespace EventLogQueries
             string ret = null;
             try
             {
-                // If there is only one Data entry, the conversion yields an object instead of an
-                // array. The cast then throws, the error is logged, and null is returned without
-                // checking System.
-                JArray eventDataJa = (JArray)log["EventData"]?["Data"];
+                // If there is only one Data entry, the conversion yields that entry instead of an
+                // array, so it is taken as an array of one. An unnamed entry is text, not an
+                // object, and is passed over; a named one without text gives null.
+                JToken eventData = log["EventData"]?["Data"];
+                JArray eventDataJa = eventData as JArray ?? (eventData != null ? new JArray(eventData) : null);
                 if (eventDataJa != null)
                 {
                     if (eventDataJa.Count > 0)
                     {
-                        foreach (var val in eventDataJa.Cast<JObject>())
+                        foreach (var val in eventDataJa.OfType<JObject>())
                         {
-                            if (val["@Name"].ToString().Equals(propertyName))
+                            if (val["@Name"]?.ToString() == propertyName)
                             {
-                                ret = val["#text"].ToString();
+                                ret = val["#text"]?.ToString();
                                 break;
                             }
                         }

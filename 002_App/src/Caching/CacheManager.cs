@@ -613,11 +613,13 @@ namespace Caching
 
                 try
                 {
-                    // Quotes are trimmed from both ends and then every remaining quote is removed,
-                    // so "C:\a b\x.exe" becomes C:\a b\x.exe. GetFullPath also resolves a relative
-                    // path against the process's current directory, so the same relative input can
-                    // map to different cache keys.
-                    filePath = System.IO.Path.GetFullPath(imagePath.Trim(new[] { '"' }).Replace("\"", ""));
+                    // A path in quotes is taken without the arguments after it, so "C:\a b\x.exe" -k
+                    // becomes C:\a b\x.exe; otherwise quotes are trimmed from both ends and every
+                    // remaining quote is removed. GetFullPath also resolves a relative path against
+                    // the process's current directory, so the same relative input can map to
+                    // different cache keys.
+                    var quoted = System.Text.RegularExpressions.Regex.Match(imagePath, "^\\s*\"([^\"]+)\"");
+                    filePath = System.IO.Path.GetFullPath(quoted.Success ? quoted.Groups[1].Value : imagePath.Trim(new[] { '"' }).Replace("\"", ""));
                 }
                 catch
                 {

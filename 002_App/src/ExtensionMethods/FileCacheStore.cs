@@ -344,8 +344,8 @@ namespace ExtensionMethods
         }
 
         /// <summary>
-        /// Runs Get-AuthenticodeSignature in a new runspace and returns the first output object, or
-        /// null when there is no output or the call throws.
+        /// Runs Get-AuthenticodeSignature in a new runspace, disposed with its PowerShell instance,
+        /// and returns the first output object, or null when there is no output or the call throws.
         /// </summary>
         private static PSObject GetAuthenticodeSignature(string path)
         {
@@ -354,7 +354,7 @@ namespace ExtensionMethods
             try
             {
                 string filePath = sanitizePath(path);
-                PowerShell powerShell = PowerShell.Create(RunspaceMode.NewRunspace);
+                using PowerShell powerShell = PowerShell.Create(RunspaceMode.NewRunspace);
                 powerShell.AddCommand("Invoke-Command");
                 // The path is passed as a script parameter through ArgumentList rather than
                 // spliced into the script text, so quotes or other characters in it are not parsed

@@ -135,6 +135,9 @@ namespace EndPointThreatAnalysis.Tests
                     { "terminate_if_hash_is_malicious_except_whitelisted", true }, { "report_unknown_processes_except_whitelisted", true },
                     { "trusted_process_signer_list", new JArray("Contoso Software") }
                 }, new JObject());
+                // Settings without these lists: the risky domain and the inventory are still reported.
+                ((JObject)job["settings"]).Remove("wtm_malicious_domain_categories");
+                ((JObject)job["settings"]).Remove("wtm_excluded_process_names");
 
                 Monitor(h, job, new[] { malware.path, contoso.path, tool.path }, (exe, pid) => exe != tool.path ? new JArray() : new JArray
                 {
@@ -171,14 +174,46 @@ namespace EndPointThreatAnalysis.Tests
         }
 
         [Fact]
-        public void WithoutRulesTheJobStops()
+        public void WithoutRulesTheJobStillReportsTheHashVerdicts()
         {
             using (var h = new Harness(Machine()))
             {
-                var job = Job(h, new JObject(), new JObject(), withRules: false);
-                Assert.Equal(0, h.Run(job, 60));
-                Assert.Contains("Saved entries path is null or empty. Terminating...", Harness.Log(LogName));
-                Assert.Empty(h.Requests);
+                var malware = h.NewExecutable("malware.exe");
+                File.WriteAllText(Path.Combine(h.Dir, "backend.json"), new JObject { { "hash_verdicts", new JObject { { malware.sha256, new JObject { { "isMalicious", true }, { "riskScore", 100 } } } } } }.ToString());
+                Monitor(h, Job(h, new JObject(), new JObject(), withRules: false), new[] { malware.path }, NoEvents, (p, run) =>
+                {
+                    Assert.True(Harness.WaitFor(() => Findings(h).Count > 0, 30));
+                    Assert.False(run.IsCompleted);
+                    Assert.Equal("Malicious File Hash Detected", (string)Assert.Single(Findings(h))["matched_rule"]);
+                });
+            }
+        }
+
+        [Fact]
+        public void WithTheServerDownAScriptRuleWithoutCommandLinesFindingStaysSaved()
+        {
+            using (var h = new Harness(Machine()))
+            {
+                var launcher = h.NewExecutable("launcher.exe");
+                var script = h.NewExecutable("powershell.exe");
+                var rule = new JObject { { "_id", "r-script" }, { "name", "Script Host Started" }, { "risk_score", "50" }, { "script_analysis", "1" } };
+                var job = Job(h, new JObject { { "windows_threat_monitor_rules", new JArray(rule) } }, new JObject(), withRules: false);
+                // Nothing listens on the port, so the upload fails.
+                var down = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+                down.Start();
+                job["url"] = "http://127.0.0.1:" + ((System.Net.IPEndPoint)down.LocalEndpoint).Port + "/api/agent";
+                down.Stop();
+                Monitor(h, job, new[] { launcher.path }, NoEvents, (p, run) =>
+                {
+                    foreach (var s in h.StartProcesses(new[] { script.path }, NoEvents, exe => p[launcher.path].Id)) p.Add(s.Key, s.Value);
+                    Assert.True(Harness.WaitFor(() => Findings(h).Count > 0, 30));
+                    // Once exited, the script leaves the watch list, so only the saved finding is left.
+                    p[script.path].Kill();
+                    Assert.True(Harness.WaitFor(() => File.Exists(AgentFile(h, "Threat_Monitoring_Collector_Results.txt")), 110));
+
+                    var finding = Assert.Single(Findings(h));
+                    Assert.Equal(("powershell.exe", "Script Host Started"), ((string)finding["process_name"], (string)finding["matched_rule"]));
+                });
             }
         }
 
@@ -204,7 +239,8 @@ namespace EndPointThreatAnalysis.Tests
                 Monitor(h, job, new[] { backup.path, trusted.path, listed.path, dropper.path, beacon.path }, (exe, pid) => exe != beacon.path ? new JArray() : new JArray
                 {
                     Dns(exe, pid, "nowhere.example"), Dns(exe, pid, "evil.example"),
-                    Sysmon(3, exe, pid, new JObject { { "SourceIp", "10.0.0.5" }, { "DestinationIp", "192.168.1.20" }, { "DestinationPort", "445" } })
+                    Sysmon(3, exe, pid, new JObject { { "SourceIp", "10.0.0.5" }, { "DestinationIp", "192.168.1.20" }, { "DestinationPort", "445" } }),
+                    Sysmon(3, exe, pid, new JObject { { "SourceIp", "127.0.0.1" }, { "DestinationIp", "127.0.0.1" }, { "DestinationPort", "8080" } })
                 }, (p, run) =>
                 {
                     Assert.True(Harness.WaitFor(() => Findings(h).Any(f => (string)f["matched_rule"] == "Malicious DNS Request Detected") && p[beacon.path].HasExited, 45));
@@ -238,10 +274,15 @@ namespace EndPointThreatAnalysis.Tests
                 var job = TerminatingJob(h, new JObject { { "name", "Script Run From Drop Folder" }, { "script_analysis", "1" }, { "risky_command_lines", new JArray("/dropped/") } }, new JObject { { "report_unknown_processes_except_whitelisted", true } });
                 Monitor(h, job, new[] { launcher.path }, NoEvents, (p, run) =>
                 {
+                    // A terminated process leaves the watch list after the pass that terminated it, so each
+                    // finding keeps the action taken when it was made: the dropped script's hash finding, made
+                    // before its rule ran, stays Logged. The scripts start once the launcher is watched, so that
+                    // pass analyses them before the launcher, whose hash finding then says Terminated.
+                    Assert.True(Harness.WaitFor(() => Findings(h).Count > 0, 30));
                     foreach (var s in h.StartProcesses(new[] { dropped.path, tool.path }, NoEvents, exe => p[launcher.path].Id)) p.Add(s.Key, s.Value);
                     var expected = new[]
                     {
-                        "dropped/powershell.exe: Script Run From Drop Folder, Terminated", "dropped/powershell.exe: Unknown File Hash Detected, Terminated",
+                        "dropped/powershell.exe: Script Run From Drop Folder, Terminated", "dropped/powershell.exe: Unknown File Hash Detected, Logged",
                         "files/launcher.exe: Unknown File Hash Detected, Terminated", "tools/powershell.exe: Unknown File Hash Detected, Logged"
                     };
                     string[] Actions() => Findings(h).Select(f => Path.GetFileName(Path.GetDirectoryName((string)f["file_path"])) + "/" + f["process_name"] + ": " + f["matched_rule"] + ", " + f["action"]).OrderBy(x => x).ToArray();
@@ -262,11 +303,19 @@ namespace EndPointThreatAnalysis.Tests
                 var malware = h.NewExecutable("malware.exe");
                 File.WriteAllText(Path.Combine(h.Dir, "backend.json"), new JObject { { "hash_verdicts", new JObject { { malware.sha256, new JObject { { "isMalicious", true }, { "riskScore", 100 } } } } } }.ToString());
                 var job = TerminatingJob(h, ToInternet, new JObject { { "terminate_if_hash_is_malicious_except_whitelisted", true } });
-                int saves = Count(Harness.Log(LogName), "\" entries are saved.");
+                job["isDebugEnabled"] = "true";
+                int start = Harness.Log(LogName).Length;
+                // The policy has no DNS rule: after the pass that found it, the terminated process leaves the watch list.
+                bool Pruned()
+                {
+                    string log = Harness.Log(LogName).Substring(start);
+                    int watched = log.LastIndexOf("Collect -> Analysis: 1 processes will be analyzed.");
+                    return watched >= 0 && log.IndexOf("Collect -> Analysis: 0 processes will be analyzed.", watched) >= 0;
+                }
                 Monitor(h, job, new[] { malware.path }, Internet, (p, run) =>
                 {
                     JArray findings = null;
-                    Assert.True(Harness.WaitFor(() => Count(Harness.Log(LogName), "\" entries are saved.") >= saves + 3 && (findings = Findings(h)).Count == 2, 60));
+                    Assert.True(Harness.WaitFor(() => Pruned() && (findings = Findings(h)).Count == 2, 60));
 
                     Assert.True(p[malware.path].HasExited);
                     Assert.Equal(new[] { "Malicious File Hash Detected", InternetRule }, findings.Select(f => (string)f["matched_rule"]).OrderBy(x => x));

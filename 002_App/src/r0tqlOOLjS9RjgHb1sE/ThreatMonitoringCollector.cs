@@ -134,7 +134,8 @@ namespace r0tqlOOLjS9RjgHb1sE
             RegisterEventWatcher();
             GetAllRunningProcesses();
             // flag marks a finished rule pass and flag2 a finished DNS pass since a process was
-            // last added to the watch list. Dead processes are pruned only when both are set.
+            // last added to the watch list. Dead processes are pruned only when both are set, or
+            // when flag is set and the policy has no DNS rule, whose pass then never runs.
             bool flag = false;
             bool flag2 = false;
             while (true)
@@ -144,7 +145,7 @@ namespace r0tqlOOLjS9RjgHb1sE
                     int num10;
                     // The list is walked backwards so that RemoveAt does not shift the entries
                     // still to be visited. The WMI watcher thread may append to the list during
-                    // this walk.
+                    // this walk, so every change to the list is made under its lock.
                     for (num10 = collectedProcesses.Count - 1; num10 >= 0; num10--)
                     {
                         try
@@ -152,7 +153,8 @@ namespace r0tqlOOLjS9RjgHb1sE
                             if (collectedProcesses[num10] != null)
                             {
                                 // A newly watched process clears both pass flags. Pruning then
-                                // waits until it has gone through a rule pass and a DNS pass.
+                                // waits until it has gone through a rule pass and a DNS pass
+                                // (when the policy has the DNS rule).
                                 if (CheckIfProcessWillBeWatched(collectedProcesses[num10]))
                                 {
                                     flag = false;
@@ -161,7 +163,10 @@ namespace r0tqlOOLjS9RjgHb1sE
                                 GetProcessPropertiesForProcessCollection(collectedProcesses[num10]);
                                 // The entry is removed only after it is handled. If the call
                                 // throws, the entry stays and is retried on the next tick.
-                                collectedProcesses.RemoveAt(num10);
+                                lock (collectedProcesses)
+                                {
+                                    collectedProcesses.RemoveAt(num10);
+                                }
                             }
                         }
                         catch (Exception ex)
@@ -186,8 +191,8 @@ namespace r0tqlOOLjS9RjgHb1sE
                                         AnalyzeProcessForDefaultAnalysis(watchedProcesses[num10]);
                                         // The rules for one process run concurrently. num10 is not
                                         // changed while this runs because Parallel.ForEach blocks
-                                        // until all rules finish. Any shared list touched inside
-                                        // AnalyzeProcessForRule is written from several threads.
+                                        // until all rules finish. The rules add their findings from
+                                        // several threads, under the lock of entriesToSend.
                                         Parallel.ForEach(threatMonitorRules, delegate (JToken jtRule)
                                         {
                                             AnalyzeProcessForRule(watchedProcesses[num10], jtRule, isScriptProcess, sysmonAnalysisInterval);
@@ -303,10 +308,10 @@ namespace r0tqlOOLjS9RjgHb1sE
                         CacheProcessProperties();
                         num9 = 0;
                     }
-                    // Pruning happens only after both the rule pass and the DNS pass have covered
-                    // the current watch list, so a process that has exited is still analysed once
-                    // from its Sysmon history.
-                    if (flag && flag2)
+                    // Pruning happens only after both the rule pass and the DNS pass (when the
+                    // policy has the DNS rule) have covered the current watch list, so a process
+                    // that has exited is still analysed once from its Sysmon history.
+                    if (flag && (flag2 || dnsRule == null))
                     {
                         for (num10 = watchedProcesses.Count - 1; num10 >= 0; num10--)
                         {
@@ -379,7 +384,8 @@ namespace r0tqlOOLjS9RjgHb1sE
                 bool.TryParse(jObject?["config"]?["monitor_whitelisted_artifacts"]?.ToString(), out monitorWhitelistedArtifacts);
                 bool.TryParse(jObject?["config"]?["report_unknown_processes_except_whitelisted"]?.ToString(), out reportUnknownProcesses);
                 // The empty array is overwritten by the `as` cast, which yields null when the key
-                // is missing or is not an array. Later readers check for null before using it.
+                // is missing or is not an array. Later readers check for null before using it; the
+                // rule list alone keeps its empty array, which every pass walks.
                 trustedProcessSigners = new JArray();
                 try
                 {
@@ -428,14 +434,14 @@ namespace r0tqlOOLjS9RjgHb1sE
                 threatMonitorRules = new JArray();
                 try
                 {
-                    threatMonitorRules = jObject?["config"]?["windows_threat_monitor_rules"] as JArray;
+                    threatMonitorRules = jObject?["config"]?["windows_threat_monitor_rules"] as JArray ?? threatMonitorRules;
                 }
                 catch
                 {
                 }
 
-                // Throws if the rule list is null or a rule has no name. The outer catch then
-                // stops the initialisation of every setting that follows.
+                // Throws if a rule has no name. The outer catch then stops the initialisation of
+                // every setting that follows.
                 dnsRule = ((threatMonitorRules.Where((JToken rule) => rule["name"].ToString().Equals("Process Creates Malicious Network Traffic via DNS")).FirstOrDefault() as JObject));
                 if (dnsRule != null)
                 {
@@ -659,7 +665,10 @@ namespace r0tqlOOLjS9RjgHb1sE
                         }
 
                         item.ParentProcess = parentProperties;
-                        collectedProcesses.Add(item);
+                        lock (collectedProcesses)
+                        {
+                            collectedProcesses.Add(item);
+                        }
                     }
                 }
 
@@ -807,7 +816,10 @@ namespace r0tqlOOLjS9RjgHb1sE
 
                 if (item != null)
                 {
-                    collectedProcesses.Add(item);
+                    lock (collectedProcesses)
+                    {
+                        collectedProcesses.Add(item);
+                    }
                     AVLog.Log(LogSource.ThreatMonitoringCollector, "EventWatcher_EventArrived -> Process added: " + item?.MainProcess?.Name + " - " + item?.ParentProcess?.Name, isDebugEnabled);
                 }
             }
@@ -963,7 +975,7 @@ namespace r0tqlOOLjS9RjgHb1sE
 
                         // A script rule with no risky command lines matches every script process
                         // that has a parent.
-                        if (jArray2.Count > 0)
+                        if (jArray2?.Count > 0)
                         {
                             // Matching is a case-insensitive substring test. For example, "-enc"
                             // matches "powershell -EncodedCommand ...".
@@ -1011,9 +1023,9 @@ namespace r0tqlOOLjS9RjgHb1sE
                                     int num = 0;
                                     while (num < jArray3.Count)
                                     {
-                                        // Only public destinations count. Private RFC 1918 targets
-                                        // do not, nor does anything that fails to parse as a
-                                        // private address.
+                                        // Only public destinations count. Private, loopback and
+                                        // link-local targets do not; anything that fails to parse
+                                        // counts as public.
                                         string destinationIp = EventLogHelper.GetPropertyValueFromLog(LogSource.ThreatMonitoringCollector, jArray3[num], "DestinationIp", null);
                                         if (IsDestinationIpPublic(destinationIp))
                                         {
@@ -1117,21 +1129,21 @@ namespace r0tqlOOLjS9RjgHb1sE
                                                 string category = domainIntelData["category"].ToString();
                                                 // Category match is a substring test: a listed entry
                                                 // matches when it contains the returned category.
-                                                if (maliciousDomainCategories.Where((JToken s) => s.ToString().Contains(category)).FirstOrDefault() != null)
+                                                if (maliciousDomainCategories?.Where((JToken s) => s.ToString().Contains(category)).FirstOrDefault() != null)
                                                 {
                                                     AVLog.Log(LogSource.ThreatMonitoringCollector, "\t\tmalicious domain category matched: domain:\"" + queryName + "\" category:\"" + category + "\".");
                                                     flag = true;
                                                     flag2 = true;
                                                     jArray.Add(CreateEventLogProps(jArray3[num3], "Malicious DNS Request Detected"));
                                                 }
-                                                else if (riskyDomainCategories.Where((JToken s) => s.ToString().Contains(category)).FirstOrDefault() != null)
+                                                else if (riskyDomainCategories?.Where((JToken s) => s.ToString().Contains(category)).FirstOrDefault() != null)
                                                 {
                                                     AVLog.Log(LogSource.ThreatMonitoringCollector, "\t\trisky domain category matched: domain:\"" + queryName + "\" category:\"" + category + "\".");
                                                     flag = true;
                                                     flag3 = true;
                                                     jArray.Add(CreateEventLogProps(jArray3[num3], "Risky DNS Request Detected"));
                                                 }
-                                                else if (unknownDomainCategories.Where((JToken s) => s.ToString().Contains(category)).FirstOrDefault() != null)
+                                                else if (unknownDomainCategories?.Where((JToken s) => s.ToString().Contains(category)).FirstOrDefault() != null)
                                                 {
                                                     AVLog.Log(LogSource.ThreatMonitoringCollector, "\t\tunknown domain category matched: domain:\"" + queryName + "\" category:\"" + category + "\".");
                                                     flag = true;
@@ -1233,10 +1245,13 @@ namespace r0tqlOOLjS9RjgHb1sE
                                         eventEntry.Add("matched_rule", jObject["name"]?.ToString());
                                     }
 
-                                    if (!entryGuids.Contains(eventEntry["entry_guid"]?.ToString()))
+                                    lock (entriesToSend)
                                     {
-                                        entryGuids.Add(eventEntry["entry_guid"]?.ToString());
-                                        entriesToSend.Add(eventEntry);
+                                        if (!entryGuids.Contains(eventEntry["entry_guid"]?.ToString()))
+                                        {
+                                            entryGuids.Add(eventEntry["entry_guid"]?.ToString());
+                                            entriesToSend.Add(eventEntry);
+                                        }
                                     }
                                 }
                             }
@@ -1251,10 +1266,13 @@ namespace r0tqlOOLjS9RjgHb1sE
 
                     jObject2.Add("matched_rule", jObject["name"]?.ToString());
                     jObject2.Add("entry_guid", GuidHelper.infro8ChY5(text14));
-                    if (!entryGuids.Contains(jObject2["entry_guid"]?.ToString()))
+                    lock (entriesToSend)
                     {
-                        entryGuids.Add(jObject2["entry_guid"]?.ToString());
-                        entriesToSend.Add(jObject2);
+                        if (!entryGuids.Contains(jObject2["entry_guid"]?.ToString()))
+                        {
+                            entryGuids.Add(jObject2["entry_guid"]?.ToString());
+                            entriesToSend.Add(jObject2);
+                        }
                     }
                 }
 
@@ -1457,12 +1475,13 @@ namespace r0tqlOOLjS9RjgHb1sE
 
         /// <summary>
         /// Uploads saved findings in batches of 100 and then the process inventory, writing a local
-        /// copy of each. The findings file is deleted as soon as it is read, so a failed upload is
-        /// not retried.
+        /// copy of each. The findings file is deleted only once every batch was delivered, so a
+        /// failed upload is retried with the next one.
         /// </summary>
         private async Task<object> SendData()
         {
             JArray jArray = new JArray();
+            bool delivered = true;
             try
             {
                 if (File.Exists(entriesToSendPath))
@@ -1470,11 +1489,10 @@ namespace r0tqlOOLjS9RjgHb1sE
                     try
                     {
                         jArray = JArray.Parse(File.ReadAllText(entriesToSendPath));
-                        File.Delete(entriesToSendPath);
                     }
                     catch (Exception ex)
                     {
-                        AVLog.Log(LogSource.ThreatMonitoringCollector, "SendData: error on parsing and deleting saved entries: " + ex.Message + ((ex.InnerException != null) ? ("\n\tinner message: " + ex.InnerException.Message) : "") + "\n\tstack trace: " + ex.StackTrace);
+                        AVLog.Log(LogSource.ThreatMonitoringCollector, "SendData: error on parsing saved entries: " + ex.Message + ((ex.InnerException != null) ? ("\n\tinner message: " + ex.InnerException.Message) : "") + "\n\tstack trace: " + ex.StackTrace);
                     }
                 }
 
@@ -1516,11 +1534,20 @@ namespace r0tqlOOLjS9RjgHb1sE
                                     JObject jObject2 = new JObject();
                                     jObject2.Add("cmd", "send_data_threat_monitoring_results");
                                     jObject2.Add("entries", new JArray(current));
-                                    await APIClient.POST(url, jObject2);
-                                    AVLog.Log(LogSource.ThreatMonitoringCollector, $"SendData -> Sent entries: {current.Count}");
+                                    // POST answers null when the batch did not reach the server.
+                                    if (await APIClient.POST(url, jObject2) != null)
+                                    {
+                                        AVLog.Log(LogSource.ThreatMonitoringCollector, $"SendData -> Sent entries: {current.Count}");
+                                    }
+                                    else
+                                    {
+                                        delivered = false;
+                                        AVLog.Log(LogSource.ThreatMonitoringCollector, $"SendData: error: {current.Count} entries were not delivered and stay saved.");
+                                    }
                                 }
                                 catch (Exception ex2)
                                 {
+                                    delivered = false;
                                     AVLog.Log(LogSource.ThreatMonitoringCollector, "SendData: error: " + ex2.Message + ((ex2.InnerException != null) ? ("\n\tinner message: " + ex2.InnerException.Message) : "") + "\n\tstack trace: " + ex2.StackTrace);
                                 }
                             }
@@ -1529,6 +1556,11 @@ namespace r0tqlOOLjS9RjgHb1sE
                     else
                     {
                         AVLog.Log(LogSource.ThreatMonitoringCollector, "SendData -> Url is null or empty. Data sending skipped.");
+                    }
+
+                    if (delivered)
+                    {
+                        File.Delete(entriesToSendPath);
                     }
 
                     string text = Path.Combine(agentDir, "files\\analysis\\Threat_Monitoring_Collector_Results.txt");
@@ -1760,10 +1792,10 @@ namespace r0tqlOOLjS9RjgHb1sE
                     {
                         foreach (JToken item in excludedProcessNames)
                         {
-                            // Only * is translated, into \w*, and the rest of the entry is used as
-                            // a regex as-is. The pattern is anchored only at the start, so "svc"
-                            // also matches "svchost.exe".
-                            string pattern = "^" + item.ToString().Replace("*", "\\w*");
+                            // The entry must match the whole name, letter case aside. Its * stands
+                            // for any run of characters, as in the path lists, so "backup*" matches
+                            // "backup-agent.exe" while "svchost.exe" matches only itself.
+                            string pattern = "^" + Regex.Escape(item.ToString()).Replace("\\*", ".*") + "$";
                             if (Regex.IsMatch(processName, pattern, RegexOptions.IgnoreCase))
                             {
                                 return true;
@@ -1900,14 +1932,19 @@ namespace r0tqlOOLjS9RjgHb1sE
 
         private bool IsDestinationIpPublic(string destinationIp)
         {
-            // Any address outside the three private ranges counts as public, and so does any input
-            // that fails to parse.
+            // Any address outside the private, loopback and link-local ranges below counts as
+            // public, and so does any input that fails to parse.
             bool result = true;
             List<string> list = new List<string>
             {
                 "10.0.0.0/8",
                 "172.16.0.0/12",
-                "192.168.0.0/16"
+                "192.168.0.0/16",
+                "127.0.0.0/8",
+                "169.254.0.0/16",
+                "::1",
+                "fe80::/10",
+                "fc00::/7"
             };
             try
             {
@@ -2162,9 +2199,9 @@ namespace r0tqlOOLjS9RjgHb1sE
                 string text4 = jObject["hostname"]?.ToString() + "_" + jObject["device_id"]?.ToString() + "_" + jObject["process_name"]?.ToString() + "_" + jObject["parent_process_name"]?.ToString() + "_" + jObject["signature"]?.ToString() + "_" + (jObject["hash_sha256"]?.ToString() ?? "").ToLower();
                 jObject["entry_guid"] = GuidHelper.infro8ChY5(text4);
                 bool flag = false;
-                foreach (JToken item in excludedProcessNames)
+                foreach (JToken item in excludedProcessNames ?? new JArray())
                 {
-                    string pattern = "^" + item.ToString().Replace("*", "\\w*");
+                    string pattern = "^" + Regex.Escape(item.ToString()).Replace("\\*", ".*") + "$";
                     flag = Regex.IsMatch(processData.MainProcess.Name, pattern, RegexOptions.IgnoreCase);
                     if (flag)
                     {

@@ -1612,8 +1612,11 @@ namespace r0tqlOOLjS9RjgHb1sE
                             JObject jObject4 = new JObject();
                             jObject4.Add("cmd", "send_data_win_autoruns_deep");
                             jObject4.Add("content", jObject3);
-                            await APIClient.POST(url, jObject4);
-                            AVLog.Log(LogSource.ThreatMonitoringCollector, $"SendData -> Sent process entries: {jArray.Count}");
+                            // POST answers null when the inventory did not reach the server.
+                            if (await APIClient.POST(url, jObject4) != null)
+                            {
+                                AVLog.Log(LogSource.ThreatMonitoringCollector, $"SendData -> Sent process entries: {jArray.Count}");
+                            }
                         }
                         catch (Exception ex5)
                         {

@@ -8,7 +8,6 @@ using System.IO;
 using System.Linq;
 using System.Management.Automation;
 using System.Text;
-using System.Threading;
 using System.Threading.Tasks;
 
 namespace ForensicsCollector.Collectors
